@@ -1,0 +1,9 @@
+namespace Hi.SessionCommands
+{
+    /// <summary>
+    /// This class declares no members and holds no state.
+    /// </summary>
+    public class Lang
+    {
+    }
+}

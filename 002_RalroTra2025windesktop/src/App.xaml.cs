@@ -1,0 +1,124 @@
+using System.Windows;
+
+using Hi.Common;
+using Hi.RalroTraKits;
+using Hi.MachiningProcs;
+
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+
+using RalroTra_2025_win_desktop.Resources.Localization;
+
+
+namespace RalroTra_2025_win_desktop {
+    /// <summary>
+    /// Interaction logic for App.xaml
+    /// </summary>
+    public partial class App : Application {
+        private IHost? _host;
+
+        public static IServiceProvider? ServiceProvider { get; private set; }
+
+
+        protected override void OnStartup(StartupEventArgs e) {
+            base.OnStartup(e);
+
+            Hi.RalroTraKits.LocalApp.AppBegin();
+
+            _host = Host.CreateDefaultBuilder()
+                .ConfigureAppConfiguration((context, config) => {
+                    var env = context.HostingEnvironment;
+                    // Both JSON files resolve against the current working directory, not the
+                    // executable folder; a missing appsettings.json throws because it is not
+                    // optional.
+                    config.SetBasePath(Directory.GetCurrentDirectory())
+                          .AddJsonFile("appsettings.json", optional: false, reloadOnChange: true)
+                          .AddJsonFile($"appsettings.{env.EnvironmentName}.json", optional: true, reloadOnChange: true);
+                })
+                .ConfigureServices((context, services) => {
+                    ConfigureServices(context.Configuration, services);
+                })
+                .Build();
+
+            ServiceProvider = _host.Services;
+
+            InitializeLanguage();
+
+            // MainWindow is a singleton, so this resolves the one shared instance, after language
+            // setup so it starts with the chosen language.
+            var mainWindow = ServiceProvider.GetRequiredService<MainWindow>();
+            mainWindow.Show();
+
+            // Shutdown runs in reverse of startup: the host and its singletons are stopped and
+            // disposed before LocalApp.AppEnd, pairing with AppBegin.
+            this.Exit += async (s, args) => {
+                await _host.StopAsync();
+                _host.Dispose();
+
+                Hi.RalroTraKits.LocalApp.AppEnd();
+            };
+        }
+
+
+        private void ConfigureServices(IConfiguration configuration, IServiceCollection services) {
+            services.AddSingleton(configuration);
+
+            services.AddSingleton<LocalProjectService>();
+
+            services.AddSingleton<AppService>((serviceProvider) => {
+                AppService appService = new AppService();
+
+                // A relative path, so it is also looked up in the current directory; when absent,
+                // AppConfigPath and AppConfig keep their defaults.
+                string appConfigPath = "AppConfig.xml";
+                if (File.Exists(appConfigPath)) {
+                    appService.AppConfigPath = appConfigPath;
+                    appService.AppConfig = XmlUtils.XFactory.GenByFile<AppConfig>(".", appConfigPath);
+                }
+
+                return appService;
+            });
+
+            services.AddSingleton<LanguageManager>();
+
+            // 窗口/页面
+            services.AddSingleton<MainWindow>();
+
+            services.AddSingleton<Preference.StepPresentPreferenceWindow>();
+
+            services.AddSingleton<Mech.MachiningChains.MachiningChainWindow>();
+
+            // Transient windows get a new instance on every resolve, while singleton windows are
+            // reused and must not be closed and shown again.
+            services.AddTransient<Mech.ToolHouse.ToolHouseWindow>();
+
+            services.AddTransient<Mech.Fixtures.FixtureWindow>();
+
+            services.AddTransient<Mech.Workpieces.WorkpieceWindow>();
+
+
+            services.AddSingleton<Numerical.Controller.ControllerWindow>();
+
+            services.AddTransient<Geom.GeometryManagementWindow>();
+
+            services.AddSingleton<Mech.Topo.TransformerDemoWindow>();
+
+
+            services.AddTransient<Mission.MissionWindow>();
+        }
+
+
+        
+        void InitializeLanguage() {
+            try {
+                // Resolving LanguageManager constructs it here; the instance is not used further,
+                // and any failure is shown instead of stopping startup.
+                LanguageManager? langManager = App.ServiceProvider.GetRequiredService<LanguageManager>();
+            } catch (Exception ex) {
+                ExceptionUtil.ShowException(ex, this);
+            }
+        }
+    }
+
+}
