@@ -36,7 +36,7 @@ internal sealed class BrotliCodec
         if (!BrotliEncoder.TryCompress(data, _buffer, out int written, CompressionQuality, WindowBits))
         {
             throw new InvalidOperationException(
-                $"{Resources2.StringTable.aI()}{data.Length}{Resources2.StringTable.ai()}");
+                $"{ala.atx.aI()}{data.Length}{ala.atx.ai()}");
         }
 
         // The span aliases _buffer, so the next Compress call overwrites it.
@@ -57,7 +57,7 @@ internal sealed class BrotliCodec
         if (formatVersion != FormatVersion)
         {
             throw new InvalidDataException(
-                $"{context}{Resources2.StringTable.aJ()}{formatVersion}{Resources2.StringTable.aj()}{FormatVersion}{Resources2.StringTable.aK()}");
+                $"{context}{ala.atx.aJ()}{formatVersion}{ala.atx.aj()}{FormatVersion}{ala.atx.aK()}");
         }
 
         // Negative lengths are rejected here so they surface as InvalidDataException instead of
@@ -65,7 +65,7 @@ internal sealed class BrotliCodec
         if (uncompressedLength < 0)
         {
             throw new InvalidDataException(
-                $"{context}{Resources2.StringTable.ak()}{uncompressedLength}{Resources2.StringTable.aL()}");
+                $"{context}{ala.atx.ak()}{uncompressedLength}{ala.atx.aL()}");
         }
 
         // A reused buffer may be longer than uncompressedLength; only the first uncompressedLength
@@ -77,7 +77,7 @@ internal sealed class BrotliCodec
             || written != uncompressedLength)
         {
             throw new InvalidDataException(
-                $"{context}{Resources2.StringTable.al()}{uncompressedLength}{Resources2.StringTable.aL()}");
+                $"{context}{ala.atx.al()}{uncompressedLength}{ala.atx.aL()}");
         }
 
         return result;
