@@ -512,7 +512,7 @@ public sealed class CompiledStepColorTree
       ? Compile(tree, issues)
       : null;
 
-    var ownerOf = tree.NodeIds().Item1;
+    var ownerOf = tree.CreateIdMap().IdByNode;
 
     var keyIndexOf = new Dictionary<string, int>(StringComparer.Ordinal);
     var keys = new List<string>();

@@ -411,8 +411,8 @@ namespace Hi.MachiningProcs
             if (unreadableSource is not null) return new(unreadableSource);
             var (idByNode, nextId) = CreateIdMap();
             return new(XName,
-                new XAttribute(AttributeNames.StepColorKey, StepVariable.Escape(key) ?? string.Empty),
-                name is null ? null : new XAttribute(AttributeNames.StepColorMemo, StepVariable.Escape(name)),
+                new XAttribute(AttributeNames.StepColorKey, StepVariable.ReplaceInvalidXmlChars(key) ?? string.Empty),
+                name is null ? null : new XAttribute(AttributeNames.StepColorMemo, StepVariable.ReplaceInvalidXmlChars(name)),
                 new XAttribute(AttributeNames.StepColorNextId, XmlConvert.ToString(nextId)),
                 (Nodes ?? []).Where(n => n is not null).Select(n => MakeXmlSource(n, idByNode)));
         }
@@ -424,10 +424,10 @@ namespace Hi.MachiningProcs
             var isLeaf = node is StepColorLeaf;
             return new(isLeaf ? AttributeNames.StepColorLeaf : AttributeNames.StepColorGroup,
                 new XAttribute(AttributeNames.StepColorId, XmlConvert.ToString(idByNode[node])),
-                node.Name is null ? null : new XAttribute(AttributeNames.StepColorMemo, StepVariable.Escape(node.Name)),
-                string.IsNullOrEmpty((node as StepColorLeaf)?.ShortName) ? null : new XAttribute(AttributeNames.StepColorShortName, StepVariable.Escape((node as StepColorLeaf)?.ShortName)),
+                node.Name is null ? null : new XAttribute(AttributeNames.StepColorMemo, StepVariable.ReplaceInvalidXmlChars(node.Name)),
+                string.IsNullOrEmpty((node as StepColorLeaf)?.ShortName) ? null : new XAttribute(AttributeNames.StepColorShortName, StepVariable.ReplaceInvalidXmlChars((node as StepColorLeaf)?.ShortName)),
                 (node as StepColorLeaf)?.Hue_deg is { } hue ? new XAttribute(AttributeNames.StepColorHueDeg, XmlConvert.ToString(hue)) : null,
-                string.IsNullOrEmpty((node as StepColorLeaf)?.ValueKey) ? null : new XAttribute(AttributeNames.StepColorValueFrom, StepVariable.Escape((node as StepColorLeaf)?.ValueKey)),
+                string.IsNullOrEmpty((node as StepColorLeaf)?.ValueKey) ? null : new XAttribute(AttributeNames.StepColorValueFrom, StepVariable.ReplaceInvalidXmlChars((node as StepColorLeaf)?.ValueKey)),
                 node.When is null ? null : MakeXmlSource(node.When),
                 isLeaf ? null : ((StepColorGroup)node).Children?.Where(c => c is not null).Select(c => MakeXmlSource(c, idByNode)));
         }
@@ -435,7 +435,7 @@ namespace Hi.MachiningProcs
             new(AttributeNames.StepColorCondition,
                 new XAttribute(AttributeNames.StepColorJoin, cond.Join),
                 (cond.Terms ?? []).Where(t => t is not null).Select(t => new XElement(AttributeNames.StepColorTerm,
-                    new XAttribute(AttributeNames.StepColorKey, StepVariable.Escape(t.Key) ?? string.Empty),
+                    new XAttribute(AttributeNames.StepColorKey, StepVariable.ReplaceInvalidXmlChars(t.Key) ?? string.Empty),
                     new XAttribute(AttributeNames.StepColorOp, t.Op),
                     // しきい値がNaNなら属性を書かない。
                     double.IsNaN(t.Threshold) ? null : new XAttribute(AttributeNames.StepColorThreshold, XmlConvert.ToString(t.Threshold)))));
@@ -446,14 +446,14 @@ namespace Hi.MachiningProcs
         /// </summary>
         /// <returns>コンパイルした木</returns>
         public CompiledStepColorTree Compile()
-            => CompiledStepColorTree.Generate(this, FindProblems(), null);
+            => CompiledStepColorTree.Compile(this, FindProblems(), null);
         /// <summary>
         /// 存在しない属性キーを指定して、分類用にコンパイルする
         /// </summary>
         /// <param name="absentKeys">存在しない属性キー</param>
         /// <returns>コンパイルした木</returns>
         public CompiledStepColorTree Compile(IReadOnlySet<string> absentKeys)
-            => CompiledStepColorTree.Generate(this, FindProblems(), absentKeys);
+            => CompiledStepColorTree.Compile(this, FindProblems(), absentKeys);
         /// <summary>
         /// 根列から深さ優先の木順に、ノードとそのパスを列挙する
         /// </summary>
