@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using Dapper;
 using Hi.SqliteUtils;
 using Microsoft.Data.Sqlite;
 
@@ -43,7 +42,7 @@ public sealed record NcResultCompletion(
         LastStepIndex;
 
     /// <summary>
-    /// Only Complete and StopSignalStoreUpdated count as finalized. Because it is computed from
+    /// Only Success and WctAbsent count as finalized. Because it is computed from
     /// Outcome, it follows any change made with a with-expression.
     /// </summary>
     public bool IsFinalized
@@ -51,7 +50,7 @@ public sealed record NcResultCompletion(
         get
         {
             var v = Outcome;
-            return v is NcResultCompletionOutcome.Complete or NcResultCompletionOutcome.StopSignalStoreUpdated;
+            return v is NcResultCompletionOutcome.Success or NcResultCompletionOutcome.WctAbsent;
         }
     }
 

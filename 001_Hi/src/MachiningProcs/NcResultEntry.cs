@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using Hi.SqliteUtils;
 
 namespace Hi.MachiningProcs;
 

@@ -149,6 +149,12 @@ public static class NcResultFolders
       error) { IsNewerSchema = isNewerSchema };
   }
 
+  /// <summary><paramref name="path" /> がアプリケーションのフォルダ配下にあるか。</summary>
+  internal static bool InApplicationWorkspace(string path)
+  {
+    return PathUtil.IsDescendant(path, AppContext.BaseDirectory);
+  }
+
   /// <summary><paramref name="directory" /> を <paramref name="baseDirectory" /> 起点の
   /// 相対パスで返す。<paramref name="baseDirectory" /> 配下に置けないときは元のパスを使う。
   /// 区切りは <c>/</c> に統一する。</summary>
@@ -212,12 +218,12 @@ public static class NcResultFolders
           PathAccess.Write, out string path, out PathRefusal refusal) ||
         !File.Exists(path)) {
       throw new ArgumentException(
-        $"{resultDirectory} には結果ストレージ {NcResultFolderLayout.StorageFileName} がない ({nameof(NcResultEntry.IsReadable)} だけが参照している結果を扱う)。",
+        $"{resultDirectory} には結果ストレージ {NcResultFolderLayout.StorageFileName} がない ({nameof(NcResultEntry.Opened)} だけが参照している結果を扱う)。",
         nameof(resultDirectory));
     }
     // Only an explicit true blocks deletion; a false or null result from the lock check lets
     // deletion go ahead.
-    if (SqliteNcResultStorage.IsKeepLocked(path) == true) {
+    if (SqliteNcResultStorage.IsFinalized(path) == true) {
       throw new IOException(
         string.Concat(
           "完成度認証の結果 ", resultDirectory,
@@ -254,7 +260,7 @@ public static class NcResultFolders
     RemoveEntryIfFilesystemCanRestrict(
       pathPolicy, dir, NcResultFolderLayout.KeepMarkerName);
     foreach (string sidecar in
-      SqliteNcLuggageStorage.Sidecars) {
+      SqliteNcLuggageStorage.CompanionSuffixes) {
       RemoveEntryIfFilesystemCanRestrict(
         pathPolicy, dir,
         NcResultFolderLayout.KeepMarkerName + sidecar);
@@ -262,7 +268,7 @@ public static class NcResultFolders
     RemoveEntryIfFilesystemCanRestrict(
       pathPolicy, dir, NcResultFolderLayout.StorageFileName);
     foreach (string sidecar in
-      SqliteNcResultStorage.Sidecars) {
+      SqliteNcResultStorage.SidecarSuffixes) {
       RemoveEntryIfFilesystemCanRestrict(
         pathPolicy, dir,
         NcResultFolderLayout.StorageFileName + sidecar);
@@ -407,7 +413,7 @@ public static class NcResultFolders
           continue;
         }
         bool? inUse =
-          SqliteNcResultStorage.IsInUse(path, out string? probeError);
+          SqliteNcResultStorage.IsFinalized(path, out string? probeError);
         if (inUse == true) {
           ReportInUse(progress, full);
           continue;

@@ -383,7 +383,7 @@ public sealed class NcResultRecorder : IMachiningResultSink, IDisposable
             PathRefusal refusal = default;
             // The database path is checked only when nothing has failed yet; a refusal is handled
             // as a close-out failure.
-            if (nodeFailure is null && !PathPolicy.Current.TryResolve(ResultDirectory, DatabaseFileName, PathAccess.Write, ref resolvedDatabase, ref refusal))
+            if (nodeFailure is null && !PathPolicy.Current.TryResolve(ResultDirectory, DatabaseFileName, PathAccess.Write, out resolvedDatabase, out refusal))
                 nodeFailure = new PathRefusedException(refusal, PathUtil.Combine(ResultDirectory, DatabaseFileName));
 
             try {
@@ -519,7 +519,7 @@ public sealed class NcResultRecorder : IMachiningResultSink, IDisposable
             string result = PathPolicy.Current.Resolve(ResultDirectory!, DatabaseFileName, PathAccess.Read);
             // Both branches resolve the same path with Read access.
             if (NcResultFolders.InApplicationWorkspace(result)) result = PathPolicy.Current.Resolve(ResultDirectory!, DatabaseFileName, PathAccess.Read);
-            return SqliteNcResultStorage.Read(result);
+            return SqliteNcResultStorage.ReadMeta(result);
         } catch (Exception ex) when (ex is IOException or InvalidDataException or Microsoft.Data.Sqlite.SqliteException or UnauthorizedAccessException) { return null; }
     }
 
@@ -877,7 +877,7 @@ public sealed class NcResultRecorder : IMachiningResultSink, IDisposable
             resolved = policy.Resolve(ResultDirectory, WctFileName, PathAccess.Write);
             // An empty WCT file is deleted and then handled as if no WCT was produced.
             if (File.Exists(resolved) && new FileInfo(resolved).Length == 0)
-                NcResultFolders.DeleteMember(policy, ResultDirectory, WctFileName);
+                NcResultFolders.RemoveEntryIfFilesystemCanRestrict(policy, ResultDirectory, WctFileName);
             if (!File.Exists(resolved)) {
                 _progress?.SystemProgressFmt("NC result recording", $"No close-out WCT was produced under {ResultDirectory}.");
                 return null;
@@ -885,7 +885,9 @@ public sealed class NcResultRecorder : IMachiningResultSink, IDisposable
             byte[] hash;
             // Hashing with FileShare.Read keeps the file from being changed while its hash is
             // taken.
-            using (var stream = policy.OpenConfirmed(resolved, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.None)) {
+            if (!policy.TryOpenConfirmedUnder(ResultDirectory, resolved, FileMode.Open, FileAccess.Read, FileShare.Read, out var stream, out var openRefusal))
+                throw new PathRefusedException(openRefusal, resolved);
+            using (stream) {
                 hash = SHA256.HashData(stream);
             }
             _progress?.SystemProgressFmt("NC result recording",
@@ -896,7 +898,7 @@ public sealed class NcResultRecorder : IMachiningResultSink, IDisposable
                 // A failure after the path was resolved may leave a partial file. It is removed so
                 // the folder never holds a WCT whose hash was not committed.
                 if (resolved is not null)
-                    NcResultFolders.DeleteMember(PathPolicy.Current, ResultDirectory, WctFileName);
+                    NcResultFolders.RemoveEntryIfFilesystemCanRestrict(PathPolicy.Current, ResultDirectory, WctFileName);
             } catch (Exception cleanup) when (cleanup is IOException or UnauthorizedAccessException) {
             }
             _progress?.SystemWarningFmt("NC result recording warning",

@@ -1,7 +1,6 @@
 using System.Text;
 
 using Microsoft.Data.Sqlite;
-using Dapper;
 
 namespace Hi.SqliteUtils;
 
@@ -54,21 +53,21 @@ public sealed record NcLuggageMeta
     // Keys absent from meta or unparsable fall back: step indices to -1, page size, finalized flag
     // and creation time to their defaults, the schema version to the caller's value.
     return new(
-      Int(meta, "schema_version") ?? schemaVersion,
-      Text(meta, "app_version")!,
-      Date(meta, "created_utc") ?? default,
-      Date(meta, "result_created_utc"),
-      Int(meta, "first_step_index") ?? -1,
-      Int(meta, "last_step_index") ?? -1,
-      Int(meta, "page_size") ?? default,
-      Bool(meta, "finalized") ?? default,
-      Date(meta, "finalized_utc"),
-      Long(meta, "row_count"),
-      Long(meta, "force_rows"),
-      Long(meta, "header_only_force_rows"),
-      Long(meta, "engagement_rows"),
-      Long(meta, "source_bytes"),
-      Date(meta, "luggage_amended_utc")
+      Int(meta, SqliteNcLuggageStorage.SchemaVersionKey) ?? schemaVersion,
+      Text(meta, SqliteNcLuggageStorage.AppVersionKey)!,
+      Date(meta, SqliteNcLuggageStorage.CreatedUtcKey) ?? default,
+      Date(meta, SqliteNcLuggageStorage.ResultCreatedUtcKey),
+      Int(meta, SqliteNcLuggageStorage.FirstStepIndexKey) ?? -1,
+      Int(meta, SqliteNcLuggageStorage.LastStepIndexKey) ?? -1,
+      Int(meta, SqliteNcLuggageStorage.PageSizeKey) ?? default,
+      Bool(meta, SqliteNcLuggageStorage.FinalizedKey) ?? default,
+      Date(meta, SqliteNcLuggageStorage.FinalizedUtcKey),
+      Long(meta, SqliteNcLuggageStorage.RowCountKey),
+      Long(meta, SqliteNcLuggageStorage.ForceRowsKey),
+      Long(meta, SqliteNcLuggageStorage.HeaderOnlyForceRowsKey),
+      Long(meta, SqliteNcLuggageStorage.EngagementRowsKey),
+      Long(meta, SqliteNcLuggageStorage.SourceBytesKey),
+      Date(meta, SqliteNcLuggageStorage.LuggageAmendedUtcKey)
     );
   }
 
@@ -92,9 +91,9 @@ public sealed record NcLuggageMeta
   private static bool? Bool(Dictionary<string, string> meta, string key)
   {
     string? text = Text(meta, key);
-    // Only the exact texts "1" and "0" map to a flag; "true", "false" or any other text yields
-    // null.
-    return text == "1" ? true : text == "0" ? false : null;
+    // Only the exact texts bool.TrueString and bool.FalseString, as the storage writes them, map to a
+    // flag; any other text yields null.
+    return text == bool.TrueString ? true : text == bool.FalseString ? false : null;
   }
 
   private static DateTime? Date(Dictionary<string, string> meta, string key)

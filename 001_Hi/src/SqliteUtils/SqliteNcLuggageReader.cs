@@ -43,7 +43,7 @@ public sealed class SqliteNcLuggageReader : IDisposable
         }
 
         _databasePath = fullLuggagePath;
-        _connection = SqliteNcLuggageStorage.Open(fullLuggagePath, SqliteOpenMode.ReadOnly);
+        _connection = SqliteNcLuggageStorage.OpenDatabase(fullLuggagePath, SqliteOpenMode.ReadOnly);
 
         // If reading the revision, loading the metadata or preparing a command fails, the
         // connection and any commands already prepared are disposed before rethrowing. Commands
@@ -51,13 +51,13 @@ public sealed class SqliteNcLuggageReader : IDisposable
         // calls.
         try
         {
-            int archiveRevision = SqliteNcLuggageStorage.GetArchiveRevision(
+            int archiveRevision = SqliteNcLuggageStorage.EnsureSchema(
                 _connection,
                 fullLuggagePath,
-                "NCブロック拡張情報");
+                null);
             // The metadata is loaded once at construction using the archive revision and is not
             // reloaded afterwards.
-            _meta = NcLuggageMeta.Load(_connection, archiveRevision);
+            _meta = NcLuggageMeta.Read(_connection, archiveRevision);
             _millingForceLuggageCommand = Prepare(
                 "SELECT data FROM mil_force WHERE step_index = @stepIndex;",
                 "@stepIndex");

@@ -221,6 +221,9 @@ public static class SqliteNcLuggageStorage
                             {LayerMillingEngagementColumn} BLOB
                         ) WITHOUT ROWID
                         """, metaTransaction);
+                    // The reader's names for the two luggage columns.
+                    Execute(destinationConnection, $"CREATE VIEW IF NOT EXISTS main.mil_force AS SELECT StepIndex AS step_index, {MillingForceLuggageColumn} AS data FROM {StepLuggageTableName}", metaTransaction);
+                    Execute(destinationConnection, $"CREATE VIEW IF NOT EXISTS main.mil_engage AS SELECT StepIndex AS step_index, {LayerMillingEngagementColumn} AS data FROM {StepLuggageTableName}", metaTransaction);
                     // Finalized is written False first and flipped to True only after the row
                     // tallies, so a reader never sees a True flag paired with missing counts.
                     UpdateMeta(
@@ -450,7 +453,7 @@ public static class SqliteNcLuggageStorage
             try
             {
                 schemaVersion = EnsureSchema(destination, destinationPathFull, null);
-                meta = NcLuggageMeta.A(destination, schemaVersion);
+                meta = NcLuggageMeta.Read(destination, schemaVersion);
             }
             catch (Exception ex) when (ex is InvalidDataException or InvalidCastException)
             {
@@ -717,7 +720,7 @@ public static class SqliteNcLuggageStorage
 
         using SqliteConnection connection = OpenDatabase(destinationPathFull, SqliteOpenMode.ReadOnly);
         int schemaVersion = EnsureSchema(connection, destinationPathFull, null);
-        return NcLuggageMeta.A(connection, schemaVersion);
+        return NcLuggageMeta.Read(connection, schemaVersion);
     }
 
     /// <summary>Opens the connection and verifies the sidecar's Application ID, schema version and tables.</summary>
@@ -889,11 +892,11 @@ public static class SqliteNcLuggageStorage
     internal static void DeleteSidecar(string destinationPathFull)
     {
         // The database file is removed before its companion files.
-        SqliteNcResultStorage.B(destinationPathFull);
+        SqliteNcResultStorage.DeleteFileQuietly(destinationPathFull);
 
         foreach (string suffix in CompanionSuffixes)
         {
-            SqliteNcResultStorage.B(destinationPathFull + suffix);
+            SqliteNcResultStorage.DeleteFileQuietly(destinationPathFull + suffix);
         }
     }
 }

@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading;
 using Hi.MachiningSteps;
 using Hi.MillingForces;
+using Analysis;
 using Microsoft.Data.Sqlite;
 
 namespace Hi.SqliteUtils;
@@ -69,6 +70,9 @@ public sealed class SqliteNcResultAmender : IDisposable
 
     /// <summary>最後に行った修整の状態と時刻を記録する UPDATE。</summary>
     const string AmendStatusUpdateSql = "UPDATE meta SET LAST_AMEND_STATUS = $status, LAST_AMEND_TIME = $time;";
+
+    /// <summary>実時間の修整の状態。スキーマが修整時刻のキーを選ぶのに使う。</summary>
+    internal const string ActualTimesAmendStatus = "タイマー情報の追記";
 
     /// <summary>接続直後に実行する SQL。</summary>
     const string ConnectionSetupSql = "PRAGMA foreign_keys = ON;";
@@ -142,7 +146,7 @@ public sealed class SqliteNcResultAmender : IDisposable
     private readonly object gate = new();
 
     /// <summary>バンドル反映用の writer。</summary>
-    private readonly BundleWriter bundleWriter = new();
+    private readonly BrotliCodec bundleWriter = new();
 
     /// <summary>バンドル BLOB の読み取り用バッファ。</summary>
     private byte[] bundleReadBuffer = Array.Empty<byte>();
@@ -172,17 +176,17 @@ public sealed class SqliteNcResultAmender : IDisposable
 
         databasePath = absolutePath;
 
-        connection = SqliteNcResultStorage.OpenConnection(absolutePath, SqliteOpenMode.ReadWrite);
+        connection = SqliteNcResultStorage.CreateConnection(absolutePath, SqliteOpenMode.ReadWrite);
         // Lock waits give up after 2 seconds instead of blocking indefinitely.
         connection.DefaultTimeout = 2;
 
         try
         {
-            int schemaVersion = SqliteNcResultStorage.ReadMetadataVersion(connection, absolutePath, "meta");
+            int schemaVersion = SqliteNcResultStorage.ValidateHeader(connection, absolutePath, null);
             ExecuteStatement(ConnectionSetupSql);
 
             // Only finalized results may be amended.
-            if ( !NcResultMeta.Read(connection, schemaVersion).Finalized )
+            if ( !NcResultMeta.Of(connection, schemaVersion).Finalized )
                 throw new InvalidOperationException($"ファイルは完了した ncresult ではないため更新できません: {absolutePath}");
 
             // バンドルの読み込み・書き戻し用のコマンドを作成します。
@@ -228,7 +232,7 @@ public sealed class SqliteNcResultAmender : IDisposable
                 amendments,
                 static amendment => amendment.StepIndex,
                 withBrief: false,
-                "タイマー情報の追記",
+                ActualTimesAmendStatus,
                 cancellationToken,
                 ApplyActualTimeAmendment);
         }
@@ -422,7 +426,7 @@ public sealed class SqliteNcResultAmender : IDisposable
     private void Execute(SqliteCommand command, BundleReader target)
     {
         byte[] bundleBlob = target.ExportArray();
-        ReadOnlySpan<byte> binary = bundleWriter.Refill(bundleBlob);
+        ReadOnlySpan<byte> binary = bundleWriter.Compress(bundleBlob);
 
         SqliteParameterCollection parameters = command.Parameters;
         ( (DbParameter)parameters[0] ).Value = 1L;

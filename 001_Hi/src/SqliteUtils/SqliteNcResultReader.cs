@@ -9,6 +9,7 @@ using Hi.MachiningSteps;
 using Hi.MillingForces;
 using Hi.NcParsers;
 using Hi.Physics;
+using Analysis;
 using Microsoft.Data.Sqlite;
 
 namespace Hi.SqliteUtils;
@@ -43,10 +44,10 @@ public sealed class SqliteNcResultReader : IDisposable {
 	private readonly SqliteCommand mReadStepMaxCommand;
 	private readonly SqliteCommand? mReadAttachChunkCommand;
 	private readonly SqliteCommand? mReadNodeOpCommand;
-	private readonly ChunkCache<ValueChunk> mMachiningBlockCache = new(8);
-	private readonly ChunkCache<ValueChunk> mBriefChunkCache = new(8);
-	private readonly ChunkCache<ValueChunk> mClStripChunkCache = new(8);
-	private readonly ChunkCache<SourceFileChunk> mFileCache = new(8);
+	private readonly LruCache<ValueChunk> mMachiningBlockCache = new(8);
+	private readonly LruCache<ValueChunk> mBriefChunkCache = new(8);
+	private readonly LruCache<ValueChunk> mClStripChunkCache = new(8);
+	private readonly LruCache<SourceFileChunk> mFileCache = new(8);
 	private readonly Dictionary<(long PathId, long LegsId), ProgramZeroLegs> mPreLegsCache = [];
 	private readonly Dictionary<string, string> mFilePathCache = new(StringComparer.Ordinal);
 	private byte[]? mMachiningBlockBuffer;
@@ -80,10 +81,10 @@ public sealed class SqliteNcResultReader : IDisposable {
 		if (!File.Exists(fullPath))
 			throw new FileNotFoundException("删除机床 NC 结果库不存在：" + fullPath + "。", fullPath);
 		DatabasePath = fullPath;
-		mConnection = SqliteNcResultStorage.Open(fullPath, SqliteOpenMode.ReadOnly);
+		mConnection = SqliteNcResultStorage.CreateConnection(fullPath, SqliteOpenMode.ReadOnly);
 		try {
-			int schemaVersion = SqliteNcResultStorage.ReadSchemaVersion(mConnection, fullPath, "NC 结果");
-			Meta = NcResultMeta.Read(mConnection, schemaVersion);
+			int schemaVersion = SqliteNcResultStorage.ValidateHeader(mConnection, fullPath, null);
+			Meta = NcResultMeta.Of(mConnection, schemaVersion);
 			NcFiles = ReadSourceFiles();
 			// Seeds the path interning table with the known source file paths.
 			foreach (var file in NcFiles)
@@ -99,9 +100,9 @@ public sealed class SqliteNcResultReader : IDisposable {
 			mReadPieceCommand = Prepare("select batch_ref, line_index, end_col, sentence_piece from file_forms where id = @pieceId", ("@pieceId", SqliteType.Integer));
 			mReadPieceRangeCommand = Prepare("select id, batch_ref, line_index, end_col from file_forms where id >= @beginIndex and id <= @endIndex", ("@beginIndex", SqliteType.Integer), ("@endIndex", SqliteType.Integer));
 			mReadMatrix4Command = Prepare("select matrix from program_zero_legs where matrix_id = @matrixId", ("@matrixId", SqliteType.Integer));
-			mReadPieceIdsCommand = Prepare("select id from file_forms where (file_index = @lineIndex) and (file_path = @filePath)", ("@lineIndex", SqliteType.Integer), ("@filePath", SqliteType.Text));
+			mReadPieceIdsCommand = Prepare("select id from file_forms where (line_index = @lineIndex) and (file_path = @filePath)", ("@lineIndex", SqliteType.Integer), ("@filePath", SqliteType.Text));
 			mReadFileLinePieceCommand = Prepare("select id from file_forms where (file_index = @fileIndex) and (line_index = @lineIndex)", ("@fileIndex", SqliteType.Integer), ("@lineIndex", SqliteType.Integer));
-			mReadPieceAddressesCommand = Prepare("select @fileIndex, line_index, end_col from file_forms where (file_index = @fileIndex) and (line_index >= @lineBegin) and (line_index < @lineEnd) and (begin_col > 0 and end_col > 0) and sentence_piece is not null order by line_index", ("@fileIndex", SqliteType.Integer), ("@lineBegin", SqliteType.Integer), ("@lineEnd", SqliteType.Integer));
+			mReadPieceAddressesCommand = Prepare("select id, line_index, end_col from file_forms where (file_index = @fileIndex) and (line_index >= @lineBegin) and (line_index < @lineEnd) and (begin_col > 0 and end_col > 0) and sentence_piece is not null order by line_index", ("@fileIndex", SqliteType.Integer), ("@lineBegin", SqliteType.Integer), ("@lineEnd", SqliteType.Integer));
 			mReadBriefMaxCommand = Prepare("select max(chunk_index) from machining_brief", []);
 			mReadStepMaxCommand = Prepare("select max(chunk_index) from machining_step", []);
 			// Attachment commands exist only for schema version 2 or later with the table present;
@@ -684,7 +685,7 @@ public sealed class SqliteNcResultReader : IDisposable {
 
 	#region 审计引用：稀疏块读取
 
-	private ValueChunk? ReadChunk(SqliteCommand command, ChunkCache<ValueChunk> cache, ref byte[]? buffer, string elementName, int chunkIndex) {
+	private ValueChunk? ReadChunk(SqliteCommand command, LruCache<ValueChunk> cache, ref byte[]? buffer, string elementName, int chunkIndex) {
 		if (cache.TryGet(chunkIndex, out var cached))
 			return cached;
 		var block = ReadChunkCore(command, buffer, elementName, chunkIndex);
@@ -764,7 +765,7 @@ public sealed class SqliteNcResultReader : IDisposable {
 	private IReadOnlyList<NcResultSourceFile> ReadSourceFiles() {
 		List<NcResultSourceFile> result = [];
 		using SqliteCommand command = mConnection.CreateCommand();
-		command.CommandText = "select file_id, file_path from file_data order by file_id";
+		command.CommandText = "select file_id, file_path from nc_file order by file_id";
 		using SqliteDataReader reader = command.ExecuteReader();
 		while (reader.Read())
 			result.Add(new(reader.GetInt32(0), reader.GetString(1)));

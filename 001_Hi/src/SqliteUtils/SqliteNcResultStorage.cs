@@ -70,6 +70,67 @@ public static class SqliteNcResultStorage
 		ala.atx.dH()
 	};
 
+	/// <summary>
+	/// The tables the writer fills, and the names the reader and the amender use for the same data.
+	/// Step and brief chunks live in ncresults (one row per chunk index, updated in place by the amender;
+	/// ROUTE_SECTION_ID and ACCUM_BRANCH_ID hold the raw lengths of ACTUAL_TIMES and STEP_BRIEFS); node
+	/// attachments live in node_attach_table. The writer's chunk names are views that insert there; the
+	/// reader's names are views over the writer's tables.
+	/// </summary>
+	internal static readonly string[] _TableDdls = new[]
+	{
+		"CREATE TABLE Meta(Key TEXT PRIMARY KEY NOT NULL, Value TEXT NOT NULL, LAST_AMEND_STATUS TEXT, LAST_AMEND_TIME TEXT);",
+		"CREATE TABLE Mat4d(id INTEGER PRIMARY KEY, mat44d BLOB NOT NULL UNIQUE);",
+		"CREATE TABLE MachiningStep(step_index INTEGER PRIMARY KEY, piece_index INTEGER, tool_id INTEGER NOT NULL, is_touch_cutting INTEGER NOT NULL, "
+			+ "milling_force_brief_tag INTEGER NOT NULL, is_rapid INTEGER NOT NULL, end_time_ticks INTEGER NOT NULL, sentence_index INTEGER, "
+			+ "programzero_to_workpiececoordinate_mat4d_id INTEGER NOT NULL REFERENCES Mat4d(id), workpiececoordinate_to_programzero_mat4d_id INTEGER NOT NULL REFERENCES Mat4d(id));",
+		"CREATE TABLE ncresults(BUNDLE_INDEX INTEGER PRIMARY KEY, ROUTE_SECTION_ID INTEGER NOT NULL DEFAULT 0, ACCUM_BRANCH_ID INTEGER NOT NULL DEFAULT 0, "
+			+ "ACTUAL_TIMES BLOB, STEP_BRIEFS BLOB, ENCODING INTEGER NOT NULL DEFAULT 1, RAW_LENGTH INTEGER NOT NULL DEFAULT 0);",
+		"CREATE TABLE ClStripPosChunk(chunk_key INTEGER PRIMARY KEY, first_index INTEGER NOT NULL, record_count INTEGER NOT NULL, codec INTEGER NOT NULL, raw_length INTEGER NOT NULL, payload BLOB NOT NULL);",
+		"CREATE TABLE node_attach_table(chunk_index INTEGER PRIMARY KEY, first_index INTEGER NOT NULL, record_count INTEGER NOT NULL, final_index INTEGER NOT NULL, source_length INTEGER NOT NULL, payload BLOB NOT NULL);",
+		"CREATE TABLE SyntaxChunk(sparse_key INTEGER PRIMARY KEY, first_sparse_id INTEGER NOT NULL, record_count INTEGER NOT NULL, codec INTEGER NOT NULL, raw_length INTEGER NOT NULL, payload BLOB NOT NULL);",
+		"CREATE TABLE SyntaxPiece(program_piece_id INTEGER NOT NULL, file_line_index INTEGER, idx_in_file INTEGER, sentence_index INTEGER NOT NULL, sparse_key INTEGER NOT NULL, "
+			+ "sparse_id INTEGER NOT NULL, snapshot_payload_length INTEGER NOT NULL, json_utf8_length INTEGER, block_text TEXT);",
+		"CREATE INDEX SyntaxPiece_piece ON SyntaxPiece(program_piece_id);",
+		"CREATE INDEX SyntaxPiece_line ON SyntaxPiece(file_line_index, idx_in_file);",
+		"CREATE TABLE FileLineIndex(file_line_index INTEGER PRIMARY KEY, nc_file_path TEXT NOT NULL);",
+		"CREATE TABLE StepLuggage(StepIndex INTEGER PRIMARY KEY NOT NULL CHECK (StepIndex >= 0), MillingForceLuggageData BLOB, LayerMillingEngagementData BLOB) WITHOUT ROWID;",
+		// The writer's chunk tables.
+		"CREATE VIEW MachiningStepChunk AS SELECT BUNDLE_INDEX AS chunk_key, 0 AS first_index, 0 AS record_count, ENCODING AS codec, ROUTE_SECTION_ID AS raw_length, ACTUAL_TIMES AS payload FROM ncresults;",
+		"CREATE TRIGGER MachiningStepChunk_insert INSTEAD OF INSERT ON MachiningStepChunk BEGIN "
+			+ "INSERT INTO ncresults(BUNDLE_INDEX, ROUTE_SECTION_ID, ACTUAL_TIMES, ENCODING, RAW_LENGTH) VALUES (NEW.chunk_key, NEW.raw_length, NEW.payload, NEW.codec, NEW.raw_length) "
+			+ "ON CONFLICT(BUNDLE_INDEX) DO UPDATE SET ROUTE_SECTION_ID = excluded.ROUTE_SECTION_ID, ACTUAL_TIMES = excluded.ACTUAL_TIMES, ENCODING = excluded.ENCODING, RAW_LENGTH = excluded.RAW_LENGTH; END;",
+		"CREATE VIEW StepBriefChunk AS SELECT BUNDLE_INDEX AS chunk_key, 0 AS first_index, 0 AS record_count, ENCODING AS codec, ACCUM_BRANCH_ID AS raw_length, STEP_BRIEFS AS payload FROM ncresults;",
+		"CREATE TRIGGER StepBriefChunk_insert INSTEAD OF INSERT ON StepBriefChunk BEGIN "
+			+ "INSERT INTO ncresults(BUNDLE_INDEX, ACCUM_BRANCH_ID, STEP_BRIEFS, ENCODING, RAW_LENGTH) VALUES (NEW.chunk_key, NEW.raw_length, NEW.payload, NEW.codec, NEW.raw_length) "
+			+ "ON CONFLICT(BUNDLE_INDEX) DO UPDATE SET ACCUM_BRANCH_ID = excluded.ACCUM_BRANCH_ID, STEP_BRIEFS = excluded.STEP_BRIEFS, ENCODING = excluded.ENCODING, RAW_LENGTH = excluded.RAW_LENGTH; END;",
+		"CREATE VIEW NodeAttachmentChunk AS SELECT chunk_index AS chunk_key, first_index, record_count, final_index AS codec, source_length AS raw_length, payload FROM node_attach_table;",
+		"CREATE TRIGGER NodeAttachmentChunk_insert INSTEAD OF INSERT ON NodeAttachmentChunk BEGIN "
+			+ "INSERT INTO node_attach_table(chunk_index, first_index, record_count, final_index, source_length, payload) VALUES (NEW.chunk_key, NEW.first_index, NEW.record_count, NEW.codec, NEW.raw_length, NEW.payload); END;",
+		// The amender's names: the updated blob's raw length, the brief tag of a step, and the amend time per kind.
+		"CREATE TRIGGER ncresults_actual_times AFTER UPDATE OF ACTUAL_TIMES ON ncresults BEGIN UPDATE ncresults SET ROUTE_SECTION_ID = NEW.RAW_LENGTH WHERE BUNDLE_INDEX = NEW.BUNDLE_INDEX; END;",
+		"CREATE TRIGGER ncresults_step_briefs AFTER UPDATE OF STEP_BRIEFS ON ncresults BEGIN UPDATE ncresults SET ACCUM_BRANCH_ID = NEW.RAW_LENGTH WHERE BUNDLE_INDEX = NEW.BUNDLE_INDEX; END;",
+		"CREATE VIEW ncsteps AS SELECT step_index AS STEP_INDEX, milling_force_brief_tag AS SEQ_ROUTE_INDEX FROM MachiningStep;",
+		"CREATE TRIGGER ncsteps_update INSTEAD OF UPDATE OF SEQ_ROUTE_INDEX ON ncsteps BEGIN UPDATE MachiningStep SET milling_force_brief_tag = NEW.SEQ_ROUTE_INDEX WHERE step_index = OLD.STEP_INDEX; END;",
+		$"CREATE TRIGGER Meta_amended AFTER UPDATE OF LAST_AMEND_TIME ON Meta WHEN NEW.Key = '{SchemaVersionKey}' BEGIN INSERT OR REPLACE INTO Meta(Key, Value) VALUES ("
+			+ $"CASE NEW.LAST_AMEND_STATUS WHEN '{SqliteNcResultAmender.ActualTimesAmendStatus}' THEN '{ActualTimesAmendedUtcKey}' ELSE '{BriefsAmendedUtcKey}' END, NEW.LAST_AMEND_TIME); END;",
+		// The reader's names.
+		"CREATE VIEW machining_zero AS SELECT step_index, piece_index AS piece_id, tool_id AS file_id, is_touch_cutting AS is_finished, milling_force_brief_tag AS machine_path, "
+			+ "is_rapid AS collision_checked, end_time_ticks AS machine_mov, sentence_index AS machine_error, programzero_to_workpiececoordinate_mat4d_id AS path_matrix_id, "
+			+ "workpiececoordinate_to_programzero_mat4d_id AS legs_matrix_id FROM MachiningStep;",
+		"CREATE VIEW machining_batch AS SELECT m.step_index AS machining_batch_id, (SELECT s.block_text FROM SyntaxPiece s WHERE s.program_piece_id = m.piece_index LIMIT 1) AS ncblock FROM MachiningStep m;",
+		"CREATE VIEW machining_step AS SELECT BUNDLE_INDEX AS chunk_index, ROUTE_SECTION_ID AS source_length, ENCODING AS final_index, ACTUAL_TIMES AS payload FROM ncresults WHERE ACTUAL_TIMES IS NOT NULL;",
+		"CREATE VIEW machining_brief AS SELECT BUNDLE_INDEX AS chunk_index, ACCUM_BRANCH_ID AS source_length, ENCODING AS final_index, STEP_BRIEFS AS payload FROM ncresults WHERE STEP_BRIEFS IS NOT NULL;",
+		"CREATE VIEW machining_cl_strip AS SELECT chunk_key AS chunk_index, raw_length AS source_length, codec AS final_index, payload FROM ClStripPosChunk;",
+		"CREATE VIEW machining_edge AS SELECT 0 AS id, max(chunk_index) AS node_real_timediff FROM node_attach_table;",
+		"CREATE VIEW program_zero_legs AS SELECT id AS matrix_id, mat44d AS matrix FROM Mat4d;",
+		"CREATE VIEW file_data AS SELECT sparse_key AS file_id, raw_length AS source_length, codec AS final_index, payload FROM SyntaxChunk;",
+		"CREATE VIEW nc_file AS SELECT file_line_index AS file_id, nc_file_path AS file_path FROM FileLineIndex;",
+		"CREATE VIEW file_forms AS SELECT p.program_piece_id AS id, p.sparse_key AS batch_ref, p.idx_in_file AS line_index, p.snapshot_payload_length AS begin_col, "
+			+ "p.sentence_index AS end_col, p.json_utf8_length AS sentence_piece, p.file_line_index AS file_index, f.nc_file_path AS file_path "
+			+ "FROM SyntaxPiece p LEFT JOIN FileLineIndex f ON f.file_line_index = p.file_line_index;",
+	};
+
 	/// <summary>写出本库的应用版本键。</summary>
 	internal const string AppVersionKey = "AppVersion";
 
@@ -134,7 +195,7 @@ public static class SqliteNcResultStorage
 		using (SqliteConnection connection = CreateConnection(fullPath, SqliteOpenMode.ReadOnly))
 		{
 			int schemaVersion = ValidateHeader(connection, fullPath, null);
-			return NcResultMeta.A(connection, schemaVersion);
+			return NcResultMeta.Of(connection, schemaVersion);
 		}
 	}
 
@@ -165,7 +226,7 @@ public static class SqliteNcResultStorage
 			try
 			{
 				schemaVersion = ValidateHeader(connection, d, null);
-				meta = NcResultMeta.A(connection, schemaVersion);
+				meta = NcResultMeta.Of(connection, schemaVersion);
 			}
 			catch (SqliteException)
 			{

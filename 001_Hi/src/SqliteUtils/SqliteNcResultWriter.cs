@@ -10,6 +10,7 @@ using Hi.Geom;
 using Hi.MachiningSteps;
 using Hi.MillingForces;
 using Hi.NcParsers;
+using Analysis;
 using Microsoft.Data.Sqlite;
 
 namespace Hi.SqliteUtils
@@ -59,7 +60,7 @@ namespace Hi.SqliteUtils
         private readonly DateTime _createdUtc;
         private readonly object _sync=new object();
         private readonly List<SqliteCommand> _preparedCommands=new List<SqliteCommand>();
-        private readonly BlobCompressor _compressor=new BlobCompressor();
+        private readonly BrotliCodec _compressor=new BrotliCodec();
         private readonly MemoryStream _payloadStream=new MemoryStream();
         /// <summary>
         /// Holds the file_line_index values that already have a FileLineIndex row.
@@ -87,7 +88,7 @@ namespace Hi.SqliteUtils
             if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
             // Any leftover file carrying one of these suffixes next to the new database is removed
             // before the connection opens.
-            foreach (string suffix in SqliteNcResultStorage._StaleDbFileSuffixes)
+            foreach (string suffix in SqliteNcResultStorage.SidecarSuffixes)
             {
                 if (File.Exists(db_path+suffix)) File.Delete(db_path+suffix);
             }
@@ -99,12 +100,12 @@ namespace Hi.SqliteUtils
             _nodeAttachmentBuffer=new TableStreamBuffer("NodeAttachments", WriteNodeAttachmentChunk);
             _syntaxBuffer=new SyntaxBuffer(WriteSyntaxChunk, 256, 4*1024*1024);
             // 每个写入器拥有私有连接：逐行刷盘不跨线程共用一条连接。
-            _connection=SqliteNcResultStorage.OpenConnection(db_path, SqliteOpenMode.ReadWriteCreate);
+            _connection=SqliteNcResultStorage.CreateConnection(db_path, SqliteOpenMode.ReadWriteCreate);
             try
             {
                 _connection.Open();
                 // With the journal and sync off, a crash mid-run can leave the file damaged. That
-                // is why execution_durability starts as "incomplete" and the integrity check runs
+                // is why PlayCompleted starts as false and the integrity check runs
                 // after completion.
                 Execute("PRAGMA journal_mode=OFF;", null);
                 Execute($"PRAGMA application_id={ApplicationId}", null);
@@ -127,16 +128,16 @@ namespace Hi.SqliteUtils
                         SqliteParameter meta_key=meta_cmd.Parameters.Add("@k", SqliteType.Text);
                         SqliteParameter meta_val=meta_cmd.Parameters.Add("@v", SqliteType.Text);
                         void MetaAdd(string k, string v) { meta_key.Value=k; meta_val.Value=v; meta_cmd.ExecuteNonQuery(); }
-                        MetaAdd("schema_version",			SchemaVersion.ToString(CultureInfo.InvariantCulture));
-                        MetaAdd("hi_library_version",		typeof(SqliteNcResultWriter).Assembly.GetName().Version?.ToString() ?? "unknown");
-                        MetaAdd("nc_file_name",				nc_file_name);
+                        MetaAdd(SqliteNcResultStorage.SchemaVersionKey,			SchemaVersion.ToString(CultureInfo.InvariantCulture));
+                        MetaAdd(SqliteNcResultStorage.AppVersionKey,		typeof(SqliteNcResultWriter).Assembly.GetName().Version?.ToString() ?? "unknown");
+                        MetaAdd(SqliteNcResultStorage.NcNameKey,				nc_file_name);
                         // The timestamp is taken inside the setup transaction, so the created_utc
-                        // value and CreatedUtc are the same instant.
-                        _createdUtc=DateTime.UtcNow;
-                        MetaAdd("created_utc",				CreatedUtc.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture));
-                        // The value stays "incomplete" until CompleteCore replaces it, so a file
-                        // abandoned before Complete reads as incomplete.
-                        MetaAdd("execution_durability",		"incomplete");
+                        // value and CreatedUtc are the same instant, both to the millisecond.
+                        _createdUtc=new DateTime(DateTime.UtcNow.Ticks/TimeSpan.TicksPerMillisecond*TimeSpan.TicksPerMillisecond, DateTimeKind.Utc);
+                        MetaAdd(SqliteNcResultStorage.CreatedUtcKey,				CreatedUtc.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture));
+                        // The value stays false until CompleteCore replaces it, so a file
+                        // abandoned before Complete reads as not play-completed.
+                        MetaAdd(SqliteNcResultStorage.PlayCompletedKey,	bool.FalseString);
                     }
                     transaction.Commit();
                 }
@@ -393,22 +394,22 @@ namespace Hi.SqliteUtils
                     _clStripPosBuffer.Flush();
                     _nodeAttachmentBuffer.Flush();
                     _syntaxBuffer.Flush();
-                    WriteMeta("Completed_StepCount",_stepCount.ToString(CultureInfo.InvariantCulture));
-                    WriteMeta("AddClStripPos_Count",_clStripPosCount.ToString(CultureInfo.InvariantCulture));
-                    WriteMeta("Completed_SyntaxPieceCount",_syntaxPieceCount.ToString(CultureInfo.InvariantCulture));
-                    WriteMeta("Completed_StepBriefCount",_stepBriefCount.ToString(CultureInfo.InvariantCulture));
-                    // Only a run with playCompleted set is marked "completed". Otherwise the
-                    // initial "incomplete" value is rewritten.
-                    WriteMeta("execution_durability",playCompleted ? "completed" : "incomplete");
+                    WriteMeta(SqliteNcResultStorage.StepCountKey,_stepCount.ToString(CultureInfo.InvariantCulture));
+                    WriteMeta(SqliteNcResultStorage.PositionCountKey,_clStripPosCount.ToString(CultureInfo.InvariantCulture));
+                    WriteMeta(SqliteNcResultStorage.PieceCountKey,_syntaxPieceCount.ToString(CultureInfo.InvariantCulture));
+                    WriteMeta(SqliteNcResultStorage.BriefCountKey,_stepBriefCount.ToString(CultureInfo.InvariantCulture));
+                    // Only a run with playCompleted set is marked true. Otherwise the
+                    // initial false value is rewritten.
+                    WriteMeta(SqliteNcResultStorage.PlayCompletedKey,playCompleted ? bool.TrueString : bool.FalseString);
                     WriteMeta("completed_at_utc",DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture));
                     if (wctRelPath!=null)
                     {
-                        WriteMeta("wct_rel_path",wctRelPath);
-                        WriteMeta("wct_sha256",wctSha256Hex);
+                        WriteMeta(SqliteNcResultStorage.WctRelPathKey,wctRelPath);
+                        WriteMeta(SqliteNcResultStorage.WctSha256Key,wctSha256Hex);
                     }
                     if (_nodeAttachmentCount>0)
                     {
-                        WriteMeta("NodeAttachment_Count",_nodeAttachmentCount.ToString(CultureInfo.InvariantCulture));
+                        WriteMeta(SqliteNcResultStorage.NodeAttachCountKey,_nodeAttachmentCount.ToString(CultureInfo.InvariantCulture));
                     }
                     _transaction.Commit();
                     _transaction.Dispose();
@@ -420,7 +421,7 @@ namespace Hi.SqliteUtils
                     {
                         cmd.CommandText= "PRAGMA integrity_check(1);";
                         using SqliteDataReader reader=cmd.ExecuteReader();
-                        if (!reader.Read() || reader.GetInt64(0)!=0) throw new InvalidOperationException("SQLite 写后 integrity_check 未通过："+DatabasePath+"。");
+                        if (!reader.Read() || reader.GetString(0)!="ok") throw new InvalidOperationException("SQLite 写后 integrity_check 未通过："+DatabasePath+"。");
                     }
                     {
                         PathPolicy policy=PathPolicy.Current;
@@ -461,8 +462,8 @@ namespace Hi.SqliteUtils
                 }
                 // Sidecar files are removed only when every completion step above succeeded. An
                 // exception skips this loop.
-                foreach (string suffix in SqliteNcResultStorage._StaleDbFileSuffixes)
-                    SqliteNcResultStorage._DeleteFileIfExists(DatabasePath + suffix);
+                foreach (string suffix in SqliteNcResultStorage.SidecarSuffixes)
+                    SqliteNcResultStorage.DeleteFileQuietly(DatabasePath + suffix);
             }
         }
         public void Dispose()
