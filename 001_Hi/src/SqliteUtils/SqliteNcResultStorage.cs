@@ -75,7 +75,8 @@ public static class SqliteNcResultStorage
 	/// Step and brief chunks live in ncresults (one row per chunk index, updated in place by the amender;
 	/// ROUTE_SECTION_ID and ACCUM_BRANCH_ID hold the raw lengths of ACTUAL_TIMES and STEP_BRIEFS); node
 	/// attachments live in node_attach_table. The writer's chunk names are views that insert there; the
-	/// reader's names are views over the writer's tables.
+	/// reader's names are views over the writer's tables. A bundle without one of its blobs holds an
+	/// empty blob there, which the amender reads as a bundle without records.
 	/// </summary>
 	internal static readonly string[] _TableDdls = new[]
 	{
@@ -85,7 +86,7 @@ public static class SqliteNcResultStorage
 			+ "milling_force_brief_tag INTEGER NOT NULL, is_rapid INTEGER NOT NULL, end_time_ticks INTEGER NOT NULL, sentence_index INTEGER, "
 			+ "programzero_to_workpiececoordinate_mat4d_id INTEGER NOT NULL REFERENCES Mat4d(id), workpiececoordinate_to_programzero_mat4d_id INTEGER NOT NULL REFERENCES Mat4d(id));",
 		"CREATE TABLE ncresults(BUNDLE_INDEX INTEGER PRIMARY KEY, ROUTE_SECTION_ID INTEGER NOT NULL DEFAULT 0, ACCUM_BRANCH_ID INTEGER NOT NULL DEFAULT 0, "
-			+ "ACTUAL_TIMES BLOB, STEP_BRIEFS BLOB, ENCODING INTEGER NOT NULL DEFAULT 1, RAW_LENGTH INTEGER NOT NULL DEFAULT 0);",
+			+ "ACTUAL_TIMES BLOB NOT NULL DEFAULT x'', STEP_BRIEFS BLOB NOT NULL DEFAULT x'', ENCODING INTEGER NOT NULL DEFAULT 1, RAW_LENGTH INTEGER NOT NULL DEFAULT 0);",
 		"CREATE TABLE ClStripPosChunk(chunk_key INTEGER PRIMARY KEY, first_index INTEGER NOT NULL, record_count INTEGER NOT NULL, codec INTEGER NOT NULL, raw_length INTEGER NOT NULL, payload BLOB NOT NULL);",
 		"CREATE TABLE node_attach_table(chunk_index INTEGER PRIMARY KEY, first_index INTEGER NOT NULL, record_count INTEGER NOT NULL, final_index INTEGER NOT NULL, source_length INTEGER NOT NULL, payload BLOB NOT NULL);",
 		"CREATE TABLE SyntaxChunk(sparse_key INTEGER PRIMARY KEY, first_sparse_id INTEGER NOT NULL, record_count INTEGER NOT NULL, codec INTEGER NOT NULL, raw_length INTEGER NOT NULL, payload BLOB NOT NULL);",
@@ -119,15 +120,15 @@ public static class SqliteNcResultStorage
 			+ "is_rapid AS collision_checked, end_time_ticks AS machine_mov, sentence_index AS machine_error, programzero_to_workpiececoordinate_mat4d_id AS path_matrix_id, "
 			+ "workpiececoordinate_to_programzero_mat4d_id AS legs_matrix_id FROM MachiningStep;",
 		"CREATE VIEW machining_batch AS SELECT m.step_index AS machining_batch_id, (SELECT s.block_text FROM SyntaxPiece s WHERE s.program_piece_id = m.piece_index LIMIT 1) AS ncblock FROM MachiningStep m;",
-		"CREATE VIEW machining_step AS SELECT BUNDLE_INDEX AS chunk_index, ROUTE_SECTION_ID AS source_length, ENCODING AS final_index, ACTUAL_TIMES AS payload FROM ncresults WHERE ACTUAL_TIMES IS NOT NULL;",
-		"CREATE VIEW machining_brief AS SELECT BUNDLE_INDEX AS chunk_index, ACCUM_BRANCH_ID AS source_length, ENCODING AS final_index, STEP_BRIEFS AS payload FROM ncresults WHERE STEP_BRIEFS IS NOT NULL;",
+		"CREATE VIEW machining_step AS SELECT BUNDLE_INDEX AS chunk_index, ROUTE_SECTION_ID AS source_length, ENCODING AS final_index, ACTUAL_TIMES AS payload FROM ncresults WHERE length(ACTUAL_TIMES) > 0;",
+		"CREATE VIEW machining_brief AS SELECT BUNDLE_INDEX AS chunk_index, ACCUM_BRANCH_ID AS source_length, ENCODING AS final_index, STEP_BRIEFS AS payload FROM ncresults WHERE length(STEP_BRIEFS) > 0;",
 		"CREATE VIEW machining_cl_strip AS SELECT chunk_key AS chunk_index, raw_length AS source_length, codec AS final_index, payload FROM ClStripPosChunk;",
 		"CREATE VIEW machining_edge AS SELECT 0 AS id, max(chunk_index) AS node_real_timediff FROM node_attach_table;",
 		"CREATE VIEW program_zero_legs AS SELECT id AS matrix_id, mat44d AS matrix FROM Mat4d;",
 		"CREATE VIEW file_data AS SELECT sparse_key AS file_id, raw_length AS source_length, codec AS final_index, payload FROM SyntaxChunk;",
 		"CREATE VIEW nc_file AS SELECT file_line_index AS file_id, nc_file_path AS file_path FROM FileLineIndex;",
-		"CREATE VIEW file_forms AS SELECT p.program_piece_id AS id, p.sparse_key AS batch_ref, p.idx_in_file AS line_index, p.snapshot_payload_length AS begin_col, "
-			+ "p.sentence_index AS end_col, p.json_utf8_length AS sentence_piece, p.file_line_index AS file_index, f.nc_file_path AS file_path "
+		"CREATE VIEW file_forms AS SELECT p.program_piece_id AS id, p.sparse_key AS batch_ref, coalesce(p.idx_in_file, -1) AS line_index, p.snapshot_payload_length AS begin_col, "
+			+ "p.sentence_index AS end_col, p.json_utf8_length AS sentence_piece, coalesce(p.file_line_index, -1) AS file_index, f.nc_file_path AS file_path "
 			+ "FROM SyntaxPiece p LEFT JOIN FileLineIndex f ON f.file_line_index = p.file_line_index;",
 	};
 
