@@ -3,9 +3,23 @@ namespace Hi.Geom;
 /// <summary>A 3D vector as a settable object.</summary>
 public class Vec3d
 {
-    public double X { get; set; }
-    public double Y { get; set; }
-    public double Z { get; set; }
+    double x, y, z;
+
+    public double X { get => x; set => x = value; }
+    public double Y { get => y; set => y = value; }
+    public double Z { get => z; set => z = value; }
+
+    /// <summary>The part by index (0 is X, 1 is Y, 2 is Z), writable in place.</summary>
+    public ref double At(int index)
+    {
+        switch (index)
+        {
+            case 0: return ref x;
+            case 1: return ref y;
+            case 2: return ref z;
+            default: throw new ArgumentOutOfRangeException(nameof(index));
+        }
+    }
 
     public Vec3d() { }
     public Vec3d(double x, double y, double z) => (X, Y, Z) = (x, y, z);
@@ -31,4 +45,13 @@ public class Box3d
         Min = new Vec3d(minX, minY, minZ);
         Max = new Vec3d(maxX, maxY, maxZ);
     }
+
+    /// <summary>The corner by index: 0 is <see cref="Min"/>, 1 is <see cref="Max"/>.</summary>
+    public Vec3d MemberAt(int index)
+        => index switch
+        {
+            0 => Min,
+            1 => Max,
+            _ => throw new ArgumentOutOfRangeException(nameof(index)),
+        };
 }

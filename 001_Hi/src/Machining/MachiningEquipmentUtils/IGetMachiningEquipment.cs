@@ -1,0 +1,6 @@
+namespace Hi.Machining.MachiningEquipmentUtils;
+
+public interface IGetMachiningEquipment
+{
+    MachiningEquipment MachiningEquipment { get; }
+}

@@ -1,0 +1,16 @@
+namespace Hi.Mech.Topo;
+
+/// <summary>A named frame of the machine's topology (for example a workpiece's program zero).</summary>
+public class Anchor
+{
+    public Anchor() { }
+
+    public Anchor(string name)
+    {
+        Name = name;
+    }
+
+    public string Name { get; set; }
+
+    public override string ToString() => Name;
+}

@@ -1,0 +1,6 @@
+namespace Hi.Milling.Apts;
+
+public interface IGetGeneralApt
+{
+    GeneralApt GetGeneralApt();
+}
