@@ -1,6 +1,7 @@
 using System.Xml.Linq;
 using Hi.Common.PathUtils;
 using Hi.Common.XmlUtils;
+using Hi.Machining;
 
 namespace Hi.Geom;
 
@@ -33,7 +34,7 @@ public class StlFile : IStlSource
     }
 
     public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly)
-        => new(XName, new XElement(nameof(SourceFile), SourceFile));
+        => new(XName, ModelXml.Text(nameof(SourceFile), SourceFile));
 
     public string SourceFile { get; set; }
 

@@ -31,7 +31,7 @@ public class Vec3d
 }
 
 /// <summary>An axis-aligned box; a new box is empty (min above max).</summary>
-public class Box3d
+public partial class Box3d
 {
     public Vec3d Min { get; set; }
     public Vec3d Max { get; set; }

@@ -18,6 +18,7 @@ public class FreeformRemover : ICutter, INameNote
     {
         factory ??= XFactory.Default;
         StlFile.Reg(factory);
+        Box3d.Reg(factory);
         StaticTranslation.Reg(factory);
         StaticRotation.Reg(factory);
         factory.Generators.TryAdd(XName, (c, d, e, f, g) => new FreeformRemover(c, d));
@@ -38,8 +39,8 @@ public class FreeformRemover : ICutter, INameNote
 
     public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly)
         => new(XName,
-            new XElement(nameof(Name), Name),
-            new XElement(nameof(Note), Note),
+            ModelXml.Text(nameof(Name), Name),
+            ModelXml.Text(nameof(Note), Note),
             ModelXml.Child(nameof(StrutGeom), StrutGeom, baseDirectory, relFile, exhibitionOnly),
             ModelXml.Child(nameof(ShaperGeom), ShaperGeom, baseDirectory, relFile, exhibitionOnly),
             ModelXml.Child(nameof(GeomToHolderTransformer), GeomToHolderTransformer, baseDirectory, relFile, exhibitionOnly),

@@ -24,6 +24,10 @@ internal static class ModelXml
     public static string Str(XElement src, string name, string def)
         => src.Element(name) is { } e ? e.Value : def;
 
+    /// <summary>A text element; a null text writes nothing, so it reads back as null.</summary>
+    public static XElement Text(string name, string value)
+        => value == null ? null : new XElement(name, value);
+
     public static T Enum<T>(XElement src, string name, T def) where T : struct, System.Enum
         => src.Element(name) is { } e && System.Enum.TryParse(e.Value, out T v) ? v : def;
 

@@ -25,8 +25,8 @@ public class SpindleCapability : INameNote, IMakeXmlSource
 
     public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly)
         => new(XName,
-            new XElement(nameof(Name), Name),
-            new XElement(nameof(Note), Note));
+            ModelXml.Text(nameof(Name), Name),
+            ModelXml.Text(nameof(Note), Note));
 
     public string Name { get; set; }
     public string Note { get; set; }

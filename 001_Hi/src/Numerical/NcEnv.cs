@@ -17,6 +17,7 @@ public class NcEnv : IMakeXmlSource
     public static void Reg(XFactory factory = null)
     {
         factory ??= XFactory.Default;
+        Box3d.Reg(factory);
         factory.Generators.TryAdd(XName, (c, d, e, f, g) => new NcEnv(c, d));
     }
 
@@ -32,8 +33,8 @@ public class NcEnv : IMakeXmlSource
         RapidFeedrate_mmdmin = ModelXml.Double(src, nameof(RapidFeedrate_mmdmin), RapidFeedrate_mmdmin);
         if (src.Element(nameof(ToolingTime)) is { } tooling)
             ToolingTime = XmlConvert.ToTimeSpan(tooling.Value);
-        StrokeLimitXyz_mm = ReadBox(src, nameof(StrokeLimitXyz_mm), StrokeLimitXyz_mm);
-        StrokeLimitAbc_rad = ReadBox(src, nameof(StrokeLimitAbc_rad), StrokeLimitAbc_rad);
+        StrokeLimitXyz_mm = ModelXml.Child(src, nameof(StrokeLimitXyz_mm), baseDirectory, StrokeLimitXyz_mm);
+        StrokeLimitAbc_rad = ModelXml.Child(src, nameof(StrokeLimitAbc_rad), baseDirectory, StrokeLimitAbc_rad);
         MaxRotarySpeedABC_radds = ModelXml.Vec(src, nameof(MaxRotarySpeedABC_radds), MaxRotarySpeedABC_radds);
         IsAxisAExisted = ModelXml.Bool(src, nameof(IsAxisAExisted), IsAxisAExisted);
         IsAxisBExisted = ModelXml.Bool(src, nameof(IsAxisBExisted), IsAxisBExisted);
@@ -54,8 +55,8 @@ public class NcEnv : IMakeXmlSource
             new XElement(nameof(EnableShortestRotary), EnableShortestRotary),
             new XElement(nameof(RapidFeedrate_mmdmin), RapidFeedrate_mmdmin),
             new XElement(nameof(ToolingTime), XmlConvert.ToString(ToolingTime)),
-            WriteBox(nameof(StrokeLimitXyz_mm), StrokeLimitXyz_mm),
-            WriteBox(nameof(StrokeLimitAbc_rad), StrokeLimitAbc_rad),
+            ModelXml.Child(nameof(StrokeLimitXyz_mm), StrokeLimitXyz_mm, baseDirectory, relFile, exhibitionOnly),
+            ModelXml.Child(nameof(StrokeLimitAbc_rad), StrokeLimitAbc_rad, baseDirectory, relFile, exhibitionOnly),
             ModelXml.Vec(nameof(MaxRotarySpeedABC_radds), MaxRotarySpeedABC_radds),
             new XElement(nameof(IsAxisAExisted), IsAxisAExisted),
             new XElement(nameof(IsAxisBExisted), IsAxisBExisted),
@@ -63,18 +64,6 @@ public class NcEnv : IMakeXmlSource
             IsoCoordinateTable.ToXml(nameof(IsoCoordinateTable)),
             HeidenhainDatumPresetTable.ToXml(nameof(HeidenhainDatumPresetTable)),
             HeidenhainDatumShiftTable.ToXml(nameof(HeidenhainDatumShiftTable)));
-
-    static XElement WriteBox(string name, Box3d box)
-        => new(name, ModelXml.Vec("Min", box.Min), ModelXml.Vec("Max", box.Max));
-
-    static Box3d ReadBox(XElement src, string name, Box3d def)
-    {
-        if (src.Element(name) is not { } e)
-            return def;
-        var min = ModelXml.Vec(e, "Min", def.Min);
-        var max = ModelXml.Vec(e, "Max", def.Max);
-        return new Box3d(min.X, min.Y, min.Z, max.X, max.Y, max.Z);
-    }
 
     public CncBrand CncBrand { get; set; }
 

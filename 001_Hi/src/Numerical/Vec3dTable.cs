@@ -29,9 +29,5 @@ public class Vec3dTable : Dictionary<int, Vec3d>
 
     public XElement ToXml(string name)
         => new(name, this.OrderBy(x => x.Key).Select(x =>
-        {
-            var e = Machining.ModelXml.Vec(RowElement, x.Value);
-            e.AddFirst(new XAttribute(IdAttribute, x.Key));
-            return e;
-        }));
+            new XElement(RowElement, new XAttribute(IdAttribute, x.Key), Machining.ModelXml.Vec(RowElement, x.Value).Attributes())));
 }

@@ -28,8 +28,8 @@ public class StructureMaterial : IStructureMaterial
 
     public virtual XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly)
         => new(ElementName,
-            new XElement(nameof(Name), Name),
-            new XElement(nameof(Note), Note));
+            ModelXml.Text(nameof(Name), Name),
+            ModelXml.Text(nameof(Note), Note));
 
     public string Name { get; set; }
     public string Note { get; set; }

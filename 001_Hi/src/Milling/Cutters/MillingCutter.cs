@@ -11,7 +11,7 @@ namespace Hi.Milling.Cutters;
 /// A milling cutter as data: its outline (<see cref="ShaperProfile"/>), flutes, core, edge hone,
 /// and the materials of shank, flutes and coating layers.
 /// </summary>
-public class MillingCutter : ICutter, IGetFluteNum
+public partial class MillingCutter : ICutter, IGetFluteNum
 {
     public enum IntegralModeEnum
     {

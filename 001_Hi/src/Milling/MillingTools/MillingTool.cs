@@ -1,5 +1,5 @@
-using System.Xml;
 using System.Xml.Linq;
+using System.Xml;
 using Hi.Common.XmlUtils;
 using Hi.Machining;
 using Hi.Milling.Cutters;
@@ -11,7 +11,7 @@ namespace Hi.Milling.MillingTools;
 /// A milling tool of the tool house: cutter, holder, note, and the setup facts measured on the
 /// machine (setup angle, holder zero azimuth, observation height, channel lead).
 /// </summary>
-public class MillingTool : IMachiningTool
+public partial class MillingTool : IMachiningTool
 {
     public static string XName => nameof(MillingTool);
 
@@ -43,7 +43,7 @@ public class MillingTool : IMachiningTool
 
     public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly)
         => new(XName,
-            new XElement(nameof(Note), Note),
+            ModelXml.Text(nameof(Note), Note),
             ModelXml.Child(nameof(Cutter), Cutter, baseDirectory, relFile, exhibitionOnly),
             ModelXml.Child(nameof(Holder), Holder, baseDirectory, relFile, exhibitionOnly),
             new XElement(nameof(SetupAngle_deg), SetupAngle_deg),
@@ -51,10 +51,10 @@ public class MillingTool : IMachiningTool
             HolderZeroAzimuthDate is { } date
                 ? new XElement(nameof(HolderZeroAzimuthDate), XmlConvert.ToString(date, XmlDateTimeSerializationMode.RoundtripKind))
                 : null,
-            HolderZeroAzimuthStand == null ? null : new XElement(nameof(HolderZeroAzimuthStand), HolderZeroAzimuthStand),
+            ModelXml.Text(nameof(HolderZeroAzimuthStand), HolderZeroAzimuthStand),
             new XElement(nameof(ObservationHeightFromToolTip), ObservationHeightFromToolTip),
             new XElement(nameof(MzChannelLead_ms), MzChannelLead_ms),
-            SmartHolderId == null ? null : new XElement(nameof(SmartHolderId), SmartHolderId));
+            ModelXml.Text(nameof(SmartHolderId), SmartHolderId));
 
     /// <summary>A deep copy (through the XML form), kept under the same tool number.</summary>
     public MillingTool Duplicate()

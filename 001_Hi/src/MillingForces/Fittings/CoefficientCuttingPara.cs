@@ -44,8 +44,8 @@ public abstract class CoefficientCuttingPara : ICuttingPara
 
     public virtual XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly)
         => new(ElementName,
-            new XElement(nameof(Name), Name),
-            new XElement(nameof(Note), Note),
+            ModelXml.Text(nameof(Name), Name),
+            ModelXml.Text(nameof(Note), Note),
             new XElement(nameof(PhysicsModelVersion), PhysicsModelVersion),
             new XElement(nameof(FluteFormNum), FluteFormNum),
             new XElement(nameof(Elements), string.Join(" ", Elements.Select(v => v.ToString("R", CultureInfo.InvariantCulture)))));

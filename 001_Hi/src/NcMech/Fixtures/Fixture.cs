@@ -10,7 +10,7 @@ namespace Hi.NcMech.Fixtures;
 /// The fixture as data: its geometry, where the workpiece sits on it and where it sits on the
 /// machine table.
 /// </summary>
-public class Fixture : IMakeXmlSource
+public partial class Fixture : IMakeXmlSource
 {
     public static string XName => nameof(Fixture);
 
@@ -18,6 +18,7 @@ public class Fixture : IMakeXmlSource
     {
         factory ??= XFactory.Default;
         StlFile.Reg(factory);
+        Box3d.Reg(factory);
         StaticTranslation.Reg(factory);
         StaticRotation.Reg(factory);
         factory.Generators.TryAdd(XName, (c, d, e, f, g) => new Fixture(c, d));

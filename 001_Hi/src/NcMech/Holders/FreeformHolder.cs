@@ -14,6 +14,7 @@ public class FreeformHolder : IHolder
     {
         factory ??= XFactory.Default;
         StlFile.Reg(factory);
+        Box3d.Reg(factory);
         factory.Generators.TryAdd(XName, (c, d, e, f, g) => new FreeformHolder(c, d));
     }
 

@@ -15,7 +15,7 @@ namespace Hi.NcMech.Workpieces;
 /// on the fixture, where its program zero is, the resolution of its initial meshing, its material
 /// and the cutting parameter used for its milling forces.
 /// </summary>
-public class Workpiece : IMakeXmlSource
+public partial class Workpiece : IMakeXmlSource
 {
     public static string XName => nameof(Workpiece);
 
@@ -23,6 +23,7 @@ public class Workpiece : IMakeXmlSource
     {
         factory ??= XFactory.Default;
         StlFile.Reg(factory);
+        Box3d.Reg(factory);
         StaticTranslation.Reg(factory);
         StaticRotation.Reg(factory);
         WorkpieceMaterial.Reg(factory);
