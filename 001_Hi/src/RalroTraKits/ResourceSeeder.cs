@@ -218,7 +218,7 @@ public static partial class ResourceSeeder
             }
             else
             {
-                logger?.LogWarning("跳过斜红资源清单（{Reason}）：{Path}", VersionStampFileName, versionStampRefusal);
+                logger?.LogWarning("跳过斜红资源清单（{Reason}）：{Path}", versionStampRefusal, VersionStampFileName);
             }
         }
 
@@ -341,7 +341,7 @@ public static partial class ResourceSeeder
     private static void RemoveDirectoryConfirmedUnder(PathPolicy policy, string rootFull, string directoryPath)
     {
         Exception? fault = null;
-        RemoveTreeUnder(policy, rootFull, directoryPath, ref fault);
+        RemoveTreeUnder(policy, rootFull, directoryPath, directoryPath);
         if (fault is not null)
             ExceptionDispatchInfo.Throw(fault);
     }

@@ -57,7 +57,7 @@ public static class CloudIdentityReset
 
             // Read before the directory is deleted, so the login can still be reported. A missing
             // or unreadable record only skips that line.
-            var chain = CloudFiles.ReadJson<ChainRecord>(Path.Combine(dataDirectory, ala.atx.Rv()));
+            var chain = CloudFiles.ReadJson<ChainRecord>(Path.Combine(dataDirectory, ala.atx.Rv()), null);
             if (chain?.Login is not null)
             {
                 output.WriteLine(ala.atx.RW() + chain.Login + ala.atx.Rw());

@@ -172,7 +172,7 @@ public static class LicenseSourceChoice
             // The probe P/Invokes into core.dll, so it refuses to run before the linker reports
             // Ready; this check sits inside the lock and after the cache check, so a cached result
             // is returned regardless of the current state.
-            if (state is not LeaseSourceState.Ready)
+            if (state is not LeaseState.Ready)
                 throw new InvalidOperationException(
                     "Install the core.dll linker before probing the sentinel: Hidrip's entry class " +
                     "runs core_linker_Place first (HiTar Hidrip.Program.Main).");

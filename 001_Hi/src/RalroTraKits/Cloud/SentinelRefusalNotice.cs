@@ -106,8 +106,8 @@ public sealed partial record SentinelRefusalNotice(
         // Advice exists only for statuses the page lists. Any other status leaves it null, and no
         // advice sentence is appended.
         string? advice = decisiveStatus is { } s && page.Status.TryGetValue(s, out var known) ? known : null;
-        var url = string.IsNullOrWhiteSpace(updatePageUrl) || cause is SentinelRefusalCause.RuntimeMissing
-                  || cause is SentinelRefusalCause.RuntimeOlder ? null : updatePageUrl.Trim();
+        var url = string.IsNullOrWhiteSpace(updatePageUrl) || cause is not (SentinelRefusalCause.RuntimeMissing
+                  or SentinelRefusalCause.RuntimeOlder) ? null : updatePageUrl.Trim();
 
         // The invariant culture keeps the numbers in the diagnostic in plain digits whatever the
         // user's culture.
