@@ -17,17 +17,17 @@ public sealed partial class CloudLeaseClient : IDisposable
     /// </summary>
     private void ReloadLeaseState()
     {
-        LeaseStateRecord leaseStateRecord = CloudFiles.ReadJson<LeaseStateRecord>(b(), jN);
+        LeaseStateRecord leaseStateRecord = CloudFiles.ReadJson<LeaseStateRecord>(LeaseStateFile, Logger);
         if (leaseStateRecord == null)
         {
             return;
         }
-        Kd = leaseStateRecord;
-        Kf = leaseStateRecord.LastSyncUtc;
-        KG = leaseStateRecord.LastSyncOk;
-        Ke = leaseStateRecord.LastError;
-        KF = leaseStateRecord.LastErrorUtc;
-        LeaseSource.CloudStepHint = BuildStepHint(leaseStateRecord, KD);
+        LeaseRecord = leaseStateRecord;
+        LastSyncUtc = leaseStateRecord.LastSyncUtc;
+        LastSyncOk = leaseStateRecord.LastSyncOk;
+        StateError = leaseStateRecord.LastError;
+        StateErrorUtc = leaseStateRecord.LastErrorUtc;
+        LeaseSource.CloudStepHint = BuildStepHint(leaseStateRecord, Lease);
         RefreshConsent();
         ApplyCollectReports();
     }
@@ -41,48 +41,45 @@ public sealed partial class CloudLeaseClient : IDisposable
     /// </summary>
     private void LoadCachedLease()
     {
-        Kd = CloudFiles.ReadJson<LeaseStateRecord>(b(), jN);
-        KD = LeasePayload.TryRead(Kc);
-        if (KD == null)
+        LeaseRecord = CloudFiles.ReadJson<LeaseStateRecord>(LeaseStateFile, Logger);
+        Lease = LeasePayload.TryRead(LeaseToken);
+        if (Lease == null)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(jN, ala.atx.Sb());
-            o();
+            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(Logger, ala.atx.Sb());
+            ClearLease();
             return;
         }
-        System.DateTime now = jo();
+        System.DateTime now = Now();
         // With a state record, remaining time comes from the receipt data and the high water, so a
         // clock set back cannot stretch it. Without one, it is the payload expiry minus now,
         // clamped.
-        int remaining = ((Kd != null) ? LeaseTiming.RemainingAtRestart(Kd.ReceivedUtc, Kd.RemainingAtReceipt, Kd.HighWaterUtc, now) : LeaseTiming.ClampSeconds(KD.Expires - LeaseTiming.ToUnix(now)));
-        if (Kd != null)
+        int remaining = ((LeaseRecord != null) ? LeaseTiming.RemainingAtRestart(LeaseRecord.ReceivedUtc, LeaseRecord.RemainingAtReceipt, LeaseRecord.HighWaterUtc, now) : LeaseTiming.ClampSeconds(Lease.Expires - LeaseTiming.ToUnix(now)));
+        if (LeaseRecord != null)
         {
-            Kf = Kd.LastSyncUtc;
-            KG = Kd.LastSyncOk;
-            Ke = Kd.LastError;
-            KF = Kd.LastErrorUtc;
+            LastSyncUtc = LeaseRecord.LastSyncUtc;
+            LastSyncOk = LeaseRecord.LastSyncOk;
+            StateError = LeaseRecord.LastError;
+            StateErrorUtc = LeaseRecord.LastErrorUtc;
         }
         // Rollback is measured against the highest time seen. A positive value is recorded as the
         // last error.
-        Kg = LeaseTiming.ClockMovedBackMinutes(Kd?.HighWaterUtc, now);
-        if (Kg > 0)
+        ClockBackMinutes = LeaseTiming.ClockMovedBackMinutes(LeaseRecord?.HighWaterUtc, now);
+        if (ClockBackMinutes > 0)
         {
-            Ke = $"{ala.atx.SC()}{Kg}{ala.atx.Sc()}";
-            KF = now;
-            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(jN, ala.atx.SD(), Kg, remaining);
+            StateError = $"{ala.atx.SC()}{ClockBackMinutes}{ala.atx.Sc()}";
+            StateErrorUtc = now;
+            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(Logger, ala.atx.SD(), ClockBackMinutes, remaining);
         }
-        LeaseSource.CloudStepHint = BuildStepHint(Kd, KD);
+        LeaseSource.CloudStepHint = BuildStepHint(LeaseRecord, Lease);
         RefreshConsent();
         ApplyCollectReports();
-        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(jN, ala.atx.Sd(), KD.Tier, KD.Issuer, remaining);
-        this.A(Kc, remaining);
+        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(Logger, ala.atx.Sd(), Lease.Tier, Lease.Issuer, remaining);
+        InstallPayload(LeaseToken, remaining);
     }
 
     private System.Nullable<LeaseInstallResult> ApplyServerLease(string token, CloudAnswer answer, System.DateTime now)
     {
-        asc closure = new asc();
-        closure.zD = this;
-        closure.zd = token;
-        LeasePayload leasePayload = LeasePayload.TryRead(closure.zd);
+        LeasePayload leasePayload = LeasePayload.TryRead(token);
         if (leasePayload == null)
         {
             return default(System.Nullable<LeaseInstallResult>);
@@ -90,13 +87,13 @@ public sealed partial class CloudLeaseClient : IDisposable
         int remaining = LeaseTiming.RemainingFromServer(leasePayload.Expires, answer.Date, leasePayload.IssuedAt);
         // The high water never moves backward, even when the local clock is earlier than the
         // stored value.
-        System.DateTime highWater = (Kd?.HighWaterUtc is System.DateTime previous && previous > now) ? previous : now;
-        LeaseStateRecord leaseStateRecord = Kd;
+        System.DateTime highWater = (LeaseRecord?.HighWaterUtc is System.DateTime previous && previous > now) ? previous : now;
+        LeaseStateRecord leaseStateRecord = LeaseRecord;
         System.Nullable<bool> verified = answer.Bool(ala.atx.SE());
         // An answer without the verified flag keeps the previous account fields. LegalBaseUrl and
         // the step totals fall back on their own, whatever this flag says.
         bool keepPrevious = !verified.HasValue;
-        Kd = new LeaseStateRecord
+        LeaseRecord = new LeaseStateRecord
         {
             ReceivedUtc = now,
             RemainingAtReceipt = remaining,
@@ -104,8 +101,8 @@ public sealed partial class CloudLeaseClient : IDisposable
             ServedBy = leasePayload.Issuer,
             LastSyncUtc = now,
             LastSyncOk = true,
-            StepsTotalAtReceipt = (answer.Long(ala.atx.Se()) ?? KC?.StepsTotal),
-            FeedbackStepsTotalAtReceipt = (answer.Long(ala.atx.SF()) ?? KC?.FeedbackStepsTotal),
+            StepsTotalAtReceipt = (answer.Long(ala.atx.Se()) ?? Chain?.StepsTotal),
+            FeedbackStepsTotalAtReceipt = (answer.Long(ala.atx.SF()) ?? Chain?.FeedbackStepsTotal),
             FeedbackTokenIssuedAt = leasePayload?.IssuedAt,
             TokenIssuedAt = leasePayload.IssuedAt,
             Verified = (keepPrevious ? leaseStateRecord?.Verified : answer.Bool(ala.atx.SE())),
@@ -115,16 +112,16 @@ public sealed partial class CloudLeaseClient : IDisposable
             TermsVersion = (keepPrevious ? leaseStateRecord?.TermsVersion : answer.String(ala.atx.RR())),
             TermsAcceptedVersion = (keepPrevious ? leaseStateRecord?.TermsAcceptedVersion : answer.String(ala.atx.SH())),
             AnalyticsOptIn = (keepPrevious ? leaseStateRecord?.AnalyticsOptIn : answer.Bool(ala.atx.RS())),
-            LegalBaseUrl = (answer.String(ala.atx.Rr()) ?? leaseStateRecord?.LegalBaseUrl ?? KS?.LegalBaseUrl),
+            LegalBaseUrl = (answer.String(ala.atx.Rr()) ?? leaseStateRecord?.LegalBaseUrl ?? ConsentCache?.LegalBaseUrl),
             Extra = leaseStateRecord?.Extra
         };
-        Kc = closure.zd;
-        KD = leasePayload;
-        LeaseSource.CloudStepHint = BuildStepHint(Kd, leasePayload);
+        LeaseToken = token;
+        Lease = leasePayload;
+        LeaseSource.CloudStepHint = BuildStepHint(LeaseRecord, leasePayload);
         ApplyCollectReports();
-        LeaseInstallResult result = this.A(closure.zd, remaining);
-        this.A(closure.A, ala.atx.rG());
-        this.A(closure.a, ala.atx.rf());
+        LeaseInstallResult result = InstallPayload(token, remaining);
+        TryWrite(WriteLeaseState, ala.atx.rG());
+        TryWrite(() => CloudFiles.WriteText(LeaseFile, token, Logger), ala.atx.rf());
         return result;
     }
 
@@ -137,24 +134,24 @@ public sealed partial class CloudLeaseClient : IDisposable
     /// </summary>
     private void RecordSync(bool ok, string error, System.DateTime now)
     {
-        Kf = now;
-        KG = ok;
-        Ke = (ok ? null : error);
-        KF = (ok ? ((System.DateTime?)null) : new System.DateTime?(now));
-        if (Kd == null)
+        LastSyncUtc = now;
+        LastSyncOk = ok;
+        StateError = (ok ? null : error);
+        StateErrorUtc = (ok ? ((System.DateTime?)null) : new System.DateTime?(now));
+        if (LeaseRecord == null)
         {
             return;
         }
         // Like the lease, the high water only moves forward.
-        if (now > Kd.HighWaterUtc)
+        if (now > LeaseRecord.HighWaterUtc)
         {
-            Kd.HighWaterUtc = now;
+            LeaseRecord.HighWaterUtc = now;
         }
-        Kd.LastSyncUtc = now;
-        Kd.LastSyncOk = ok;
-        Kd.LastError = ok ? null : error;
-        Kd.LastErrorUtc = ((!ok) ? new System.DateTime?(now) : null);
-        this.A(aD, ala.atx.rG());
+        LeaseRecord.LastSyncUtc = now;
+        LeaseRecord.LastSyncOk = ok;
+        LeaseRecord.LastError = ok ? null : error;
+        LeaseRecord.LastErrorUtc = ((!ok) ? new System.DateTime?(now) : null);
+        TryWrite(WriteLeaseState, ala.atx.rG());
     }
 
 #endregion
@@ -166,16 +163,16 @@ public sealed partial class CloudLeaseClient : IDisposable
     /// </summary>
     private void AdvanceHighWater()
     {
-        if (Kd == null)
+        if (LeaseRecord == null)
         {
             return;
         }
-        System.DateTime now = jo();
-        if (now > Kd.HighWaterUtc)
+        System.DateTime now = Now();
+        if (now > LeaseRecord.HighWaterUtc)
         {
-            Kd.HighWaterUtc = now;
+            LeaseRecord.HighWaterUtc = now;
         }
-        this.A(ad, ala.atx.Sh());
+        TryWrite(WriteLeaseState, ala.atx.Sh());
     }
 
 #endregion
@@ -189,7 +186,7 @@ public sealed partial class CloudLeaseClient : IDisposable
     /// <param name="cancellationToken">取消令牌。</param>
     private System.IO.FileStream TakeUsageLock(System.TimeSpan timeout, System.Threading.CancellationToken cancellationToken)
     {
-        return UsageLock.Take(d(), timeout, cancellationToken);
+        return UsageLock.Take(Path.Combine(DataDirectory, UsageLockFileName), timeout, cancellationToken);
     }
 
 #endregion
@@ -213,7 +210,7 @@ public sealed partial class CloudLeaseClient : IDisposable
 
     private UsageQueueRecord ReadUsageQueue()
     {
-        UsageQueueRecord queue = CloudFiles.ReadJson<UsageQueueRecord>(c(), jN) ?? new UsageQueueRecord();
+        UsageQueueRecord queue = CloudFiles.ReadJson<UsageQueueRecord>(UsageQueueFile, Logger) ?? new UsageQueueRecord();
         if (queue.Reports == null)
         {
             queue.Reports = new List<UsageReportDraft>();
@@ -226,11 +223,11 @@ public sealed partial class CloudLeaseClient : IDisposable
     private UsageQueueRecord LoadUsageQueue()
     {
         UsageQueueRecord queue = ReadUsageQueue();
-        // When KY is set, queued reports are discarded on load, since the last request asked to
+        // When UsageQueueDirty is set, queued reports are discarded on load, since the last request asked to
         // drop them but that write failed.
-        if (KY && queue.Reports.Count > 0)
+        if (UsageQueueDirty && queue.Reports.Count > 0)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(jN, ala.atx.SI(), queue.Reports.Count);
+            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(Logger, ala.atx.SI(), queue.Reports.Count);
             queue.Reports = new List<UsageReportDraft>();
         }
         return queue;
@@ -249,7 +246,7 @@ public sealed partial class CloudLeaseClient : IDisposable
         if (excess > 0)
         {
             queue.Reports.RemoveRange(0, excess);
-            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(jN, ala.atx.Si(), 200, excess);
+            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(Logger, ala.atx.Si(), 200, excess);
         }
         return reports.Count;
     }
@@ -263,19 +260,15 @@ public sealed partial class CloudLeaseClient : IDisposable
     /// </summary>
     private CloudUsageFlushReport FlushUsageCore(bool force, bool requestEarlySync, System.TimeSpan timeout, System.Threading.CancellationToken cancellationToken)
     {
-        asd closure = new asd();
-        closure.zE = this;
-        closure.ze = timeout;
-        closure.zF = cancellationToken;
         CloudUsageFlushReport cloudUsageFlushReport = new CloudUsageFlushReport();
-        if (KX && KC != null)
+        if (ChainWritePending && Chain != null)
         {
-            this.A(closure.A, ala.atx.Rv());
+            ChainWritePending = !TryWrite(() => WriteChain(false, timeout, cancellationToken), ala.atx.Rv());
         }
-        ConsentRecord consentRecord = KS;
+        ConsentRecord consentRecord = ConsentCache;
         RefreshConsent();
         // The lease state is reread only when the consent record was replaced by the refresh.
-        if (!Kb && Ko && !ReferenceEquals(consentRecord, KS))
+        if (!Holder && InSessionFlag && !ReferenceEquals(consentRecord, ConsentCache))
         {
             ReloadLeaseState();
         }
@@ -285,7 +278,7 @@ public sealed partial class CloudLeaseClient : IDisposable
         // catches up from disk.
         if (usagePending != null && (usagePending.Steps > 0 || usagePending.FeedbackSteps > 0 || usagePending.Closed?.Count > 0))
         {
-            CommitPending(usagePending, cloudUsageFlushReport, closure.ze, closure.zF);
+            CommitPending(usagePending, cloudUsageFlushReport, timeout, cancellationToken);
         }
         else
         {
@@ -332,7 +325,7 @@ public sealed partial class CloudLeaseClient : IDisposable
             // A locked or unreadable file defers the flush rather than failing it. Baseline totals
             // still catch up from whatever is on disk.
             report.Deferred = true;
-            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(jN, ala.atx.SJ(), ex.Message, steps, closed.Count);
+            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(Logger, ala.atx.SJ(), ex.Message, steps, closed.Count);
             CatchUpChainTotals();
             return;
         }
@@ -342,22 +335,22 @@ public sealed partial class CloudLeaseClient : IDisposable
         {
             try
             {
-                System.Nullable<System.DateTime> stampBefore = CloudFiles.Stamp(this.a());
-                ChainRecord onDisk = CloudFiles.ReadJson<ChainRecord>(this.a(), jN);
-                ChainRecord baseline = KC;
+                System.Nullable<System.DateTime> stampBefore = CloudFiles.Stamp(ChainFile);
+                ChainRecord onDisk = CloudFiles.ReadJson<ChainRecord>(ChainFile, Logger);
+                ChainRecord baseline = Chain;
                 // With no chain file and no usable baseline, this returns without reopening the
                 // pending usage. The warning is logged once until a later commit gets past this
                 // point.
-                if (onDisk == null && (!Kb || baseline == null))
+                if (onDisk == null && (!Holder || baseline == null))
                 {
-                    if (!Kv)
+                    if (!Stuck)
                     {
-                        Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(jN, ala.atx.Sj(), steps, closed.Count);
+                        Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(Logger, ala.atx.Sj(), steps, closed.Count);
                     }
-                    Kv = true;
+                    Stuck = true;
                     return;
                 }
-                Kv = false;
+                Stuck = false;
                 if (onDisk == null)
                 {
                     baseline.StepsTotal += steps;
@@ -369,12 +362,12 @@ public sealed partial class CloudLeaseClient : IDisposable
                     {
                         onDisk.StepsTotal += steps;
                         onDisk.FeedbackStepsTotal += feedbackSteps;
-                        CloudFiles.WriteJson(this.a(), onDisk, jN);
-                        // The stamp is refreshed only if it matched KQ before the write. A change
+                        CloudFiles.WriteJson(ChainFile, onDisk, Logger);
+                        // The stamp is refreshed only if it matched ChainStamp before the write. A change
                         // made by someone else since then stays visible as a stamp mismatch.
-                        if (stampBefore == KQ)
+                        if (stampBefore == ChainStamp)
                         {
-                            KQ = CloudFiles.Stamp(this.a());
+                            ChainStamp = CloudFiles.Stamp(ChainFile);
                         }
                     }
                     // The baseline only ever rises, and only from a file on the same chain. A
@@ -397,7 +390,7 @@ public sealed partial class CloudLeaseClient : IDisposable
                     RefreshConsent();
                     if (!AnalyticsEnabled)
                     {
-                        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(jN, ala.atx.SK(), closed.Count);
+                        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(Logger, ala.atx.SK(), closed.Count);
                         closed = new List<UsageReportDraft>();
                     }
                 }
@@ -405,9 +398,9 @@ public sealed partial class CloudLeaseClient : IDisposable
                 {
                     UsageQueueRecord usageQueueRecord = LoadUsageQueue();
                     int queued = AppendReports(usageQueueRecord, closed);
-                    CloudFiles.WriteJson(c(), usageQueueRecord, jN);
+                    CloudFiles.WriteJson(UsageQueueFile, usageQueueRecord, Logger);
                     report.ReportsQueued = queued;
-                    KY = false;
+                    UsageQueueDirty = false;
                 }
             }
             catch (System.Exception ex) when (ex is System.IO.IOException || ex is System.UnauthorizedAccessException)
@@ -421,7 +414,7 @@ public sealed partial class CloudLeaseClient : IDisposable
                     Closed = closed
                 };
                 report.Deferred = true;
-                Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(jN, ala.atx.Sk(), ex.Message);
+                Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(Logger, ala.atx.Sk(), ex.Message);
             }
         }
         if (retry != null)
@@ -439,17 +432,17 @@ public sealed partial class CloudLeaseClient : IDisposable
     /// </summary>
     private void CatchUpChainTotals()
     {
-        ChainRecord baseline = KC;
-        if (Kb && baseline != null)
+        ChainRecord baseline = Chain;
+        if (Holder && baseline != null)
         {
             ChainRecord onDisk;
             try
             {
-                onDisk = CloudFiles.ReadJson<ChainRecord>(this.a(), jN);
+                onDisk = CloudFiles.ReadJson<ChainRecord>(ChainFile, Logger);
             }
             catch (System.Exception ex) when (ex is System.IO.IOException || ex is System.UnauthorizedAccessException)
             {
-                Microsoft.Extensions.Logging.LoggerExtensions.LogDebug(jN, ala.atx.SL(), ex.Message);
+                Microsoft.Extensions.Logging.LoggerExtensions.LogDebug(Logger, ala.atx.SL(), ex.Message);
                 return;
             }
             if (IsSameChain(baseline, onDisk) && onDisk.StepsTotal > baseline.StepsTotal)
@@ -469,13 +462,13 @@ public sealed partial class CloudLeaseClient : IDisposable
 
     private void TightenFeedbackGrant()
     {
-        if (KD?.FeedbackGrant is long grant && Kd?.FeedbackStepsTotalAtReceipt is long totalAtReceipt)
+        if (Lease?.FeedbackGrant is long grant && LeaseRecord?.FeedbackStepsTotalAtReceipt is long totalAtReceipt)
         {
-            ChainRecord chain = KC;
+            ChainRecord chain = Chain;
             if (chain != null)
             {
-                System.Nullable<long> feedbackTokenIssuedAt = Kd.FeedbackTokenIssuedAt;
-                long issuedAt = KD.IssuedAt;
+                System.Nullable<long> feedbackTokenIssuedAt = LeaseRecord.FeedbackTokenIssuedAt;
+                long issuedAt = Lease.IssuedAt;
                 // Tightening happens only when the feedback record was taken for this very token.
                 // A missing FeedbackTokenIssuedAt skips it, unlike the step path below.
                 if (feedbackTokenIssuedAt.GetValueOrDefault() == issuedAt && feedbackTokenIssuedAt.HasValue)
@@ -485,7 +478,7 @@ public sealed partial class CloudLeaseClient : IDisposable
                     // total below the receipt total counts as zero used. For example, grant 1000,
                     // chain total 1350, total at receipt 1000 and 50 pending gives 1000 - 350 - 50
                     // = 600.
-                    jn.TightenFeedbackSteps(System.Math.Max(0L, grant - System.Math.Max(0L, chain.FeedbackStepsTotal - totalAtReceipt) - UsageMeter.PendingFeedbackSteps));
+                    Installer.TightenFeedbackSteps(System.Math.Max(0L, grant - System.Math.Max(0L, chain.FeedbackStepsTotal - totalAtReceipt) - UsageMeter.PendingFeedbackSteps));
                 }
             }
         }
@@ -494,17 +487,17 @@ public sealed partial class CloudLeaseClient : IDisposable
     private void TightenGrants()
     {
         TightenFeedbackGrant();
-        ChainRecord chain = KC;
-        if (KD?.StepGrant is long grant && Kd?.StepsTotalAtReceipt is long totalAtReceipt && chain != null)
+        ChainRecord chain = Chain;
+        if (Lease?.StepGrant is long grant && LeaseRecord?.StepsTotalAtReceipt is long totalAtReceipt && chain != null)
         {
-            long? tokenIssuedAt = Kd.TokenIssuedAt;
+            long? tokenIssuedAt = LeaseRecord.TokenIssuedAt;
             if (tokenIssuedAt.HasValue)
             {
                 long valueOrDefault = tokenIssuedAt.GetValueOrDefault();
                 // The receipt totals belong to the token they were stored with, so a record from
                 // another token must not tighten this grant. A missing TokenIssuedAt still lets it
                 // proceed.
-                if (valueOrDefault != KD.IssuedAt)
+                if (valueOrDefault != Lease.IssuedAt)
                 {
                     return;
                 }
@@ -512,7 +505,7 @@ public sealed partial class CloudLeaseClient : IDisposable
             // The used amount has no inner floor here. For example, grant 500, chain total 1200
             // and total at receipt 1000 gives 500 - 200 = 300. If the chain total were 900, the
             // result would be 600, which is more than the grant.
-            jn.TightenLeaseSteps(System.Math.Max(0L, grant - (chain.StepsTotal - totalAtReceipt)));
+            Installer.TightenLeaseSteps(System.Math.Max(0L, grant - (chain.StepsTotal - totalAtReceipt)));
         }
     }
 
@@ -520,19 +513,19 @@ public sealed partial class CloudLeaseClient : IDisposable
     {
         long leftover;
         System.DateTime now;
-        if (!Kb || KD?.StepGrant is not long grant || grant <= 0)
+        if (!Holder || Lease?.StepGrant is not long grant || grant <= 0)
         {
             return false;
         }
         // Early renewal needs the last sync to have succeeded, and steps left must be non-negative
         // and under a fifth of the grant. With a grant of 1000, 199 left triggers it and 200 does
         // not. A negative value never triggers.
-        if (!KG || (leftover = jn.LeaseStepsLeft) < 0 || leftover >= grant / 5)
+        if (!LastSyncOk || (leftover = Installer.LeaseStepsLeft) < 0 || leftover >= grant / 5)
         {
             return false;
         }
-        now = jo();
-        System.Nullable<System.DateTime> lastRequest = Ku;
+        now = Now();
+        System.Nullable<System.DateTime> lastRequest = LastPull;
         if (lastRequest.HasValue)
         {
             System.TimeSpan timeSpan = now - lastRequest.GetValueOrDefault();
@@ -543,8 +536,8 @@ public sealed partial class CloudLeaseClient : IDisposable
                 return false;
             }
         }
-        Ku = now;
-        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(jN, ala.atx.Sl(), leftover, grant);
+        LastPull = now;
+        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(Logger, ala.atx.Sl(), leftover, grant);
         SyncNow();
         return true;
     }
@@ -552,7 +545,7 @@ public sealed partial class CloudLeaseClient : IDisposable
     private arw BuildUsagePayload(long stepsTotal, long feedbackStepsTotal, bool includeReports)
     {
         List<UsageReportDraft> reports = null;
-        if (includeReports && !KY)
+        if (includeReports && !UsageQueueDirty)
         {
             List<UsageReportDraft> queued = ReadUsageQueue().Reports;
             if (queued.Count > 0)
@@ -567,14 +560,14 @@ public sealed partial class CloudLeaseClient : IDisposable
 
     private System.ValueTuple<long, long, string, ChainRecord> ReadChainBaseline()
     {
-        ChainRecord chain = CloudFiles.ReadJson<ChainRecord>(this.a(), jN);
+        ChainRecord chain = CloudFiles.ReadJson<ChainRecord>(ChainFile, Logger);
         if (chain != null)
         {
             return new System.ValueTuple<long, long, string, ChainRecord>(chain.StepsTotal, chain.FeedbackStepsTotal, chain.Login, chain);
         }
-        string login = KT;
-        long? stepsTotal = Ks;
-        long feedbackStepsTotal = Kt;
+        string login = RetiredLogin;
+        long? stepsTotal = RetiredStepsTotal;
+        long feedbackStepsTotal = RetiredFeedbackStepsTotal;
         if (!stepsTotal.HasValue)
         {
             UsageQueueRecord usageQueueRecord = ReadUsageQueue();
@@ -590,7 +583,7 @@ public sealed partial class CloudLeaseClient : IDisposable
             return new System.ValueTuple<long, long, string, ChainRecord>(0L, 0L, null, null);
         }
         long steps = stepsTotal.Value;
-        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(jN, ala.atx.SM(), login, steps);
+        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(Logger, ala.atx.SM(), login, steps);
         return new System.ValueTuple<long, long, string, ChainRecord>(steps, feedbackStepsTotal, login, null);
     }
 
@@ -644,20 +637,20 @@ public sealed partial class CloudLeaseClient : IDisposable
         // A missing count reads as 0, and values are clamped into int range before the cast.
         cloudUsageSent.ReportsStored = ((int)System.Math.Clamp(answer.Long(ala.atx.Sm()) ?? 0, 0L, 2147483647L));
         cloudUsageSent.ReportsRejected = ((int)System.Math.Clamp(answer.Long(ala.atx.SN()) ?? 0, 0L, 2147483647L));
-        sent = (KU = cloudUsageSent);
+        sent = (UsageSent = cloudUsageSent);
         if (sent.ReportsStored > 0 || sent.ReportsRejected > 0)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(jN, ala.atx.Sn(), path, sent.ReportsStored, sent.ReportsRejected, answer.Server?.Key);
+            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(Logger, ala.atx.Sn(), path, sent.ReportsStored, sent.ReportsRejected, answer.Server?.Key);
         }
         if (resetChain)
         {
-            Ks = null;
-            Kt = 0L;
-            KT = null;
+            RetiredStepsTotal = null;
+            RetiredFeedbackStepsTotal = 0L;
+            RetiredLogin = null;
         }
         try
         {
-            using (TakeUsageLock(jx, System.Threading.CancellationToken.None))
+            using (TakeUsageLock(UsageLockWait, System.Threading.CancellationToken.None))
             {
                 UsageQueueRecord usageQueueRecord = LoadUsageQueue();
                 if (delivered)
@@ -680,7 +673,7 @@ public sealed partial class CloudLeaseClient : IDisposable
                 }
                 if (dropQueue && usageQueueRecord.Reports.Count > 0)
                 {
-                    Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(jN, ala.atx.SO(), path, usageQueueRecord.Reports.Count);
+                    Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(Logger, ala.atx.SO(), path, usageQueueRecord.Reports.Count);
                     usageQueueRecord.Reports = new List<UsageReportDraft>();
                 }
                 if (resetChain)
@@ -692,17 +685,17 @@ public sealed partial class CloudLeaseClient : IDisposable
                     usageQueueRecord.LastChainFeedbackNonceB64u = null;
                 }
                 usageQueueRecord.LastSent = sent;
-                CloudFiles.WriteJson(c(), usageQueueRecord, jN);
-                KY = false;
+                CloudFiles.WriteJson(UsageQueueFile, usageQueueRecord, Logger);
+                UsageQueueDirty = false;
             }
         }
         catch (System.Exception ex) when (ex is System.IO.IOException || ex is System.UnauthorizedAccessException)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(jN, ala.atx.So(), path, ex.Message);
-            // The drop could not be written, so KY makes the next load discard the queue instead.
+            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(Logger, ala.atx.So(), path, ex.Message);
+            // The drop could not be written, so UsageQueueDirty makes the next load discard the queue instead.
             if (dropQueue)
             {
-                KY = true;
+                UsageQueueDirty = true;
             }
         }
     }
@@ -714,39 +707,39 @@ public sealed partial class CloudLeaseClient : IDisposable
     private ConsentRecord ReloadConsent()
     {
         ConsentRecord result;
-        lock (jY)
+        lock (SignalGate)
         {
-            Kw = System.DateTime.UtcNow;
-            KW = CloudFiles.Stamp(D());
-            result = (KS = ReadConsent());
+            ConsentReadUtc = System.DateTime.UtcNow;
+            ConsentStamp = CloudFiles.Stamp(ConsentFile);
+            result = (ConsentCache = ReadConsent());
         }
         return result;
     }
 
     private ConsentRecord RefreshConsent()
     {
-        lock (jY)
+        lock (SignalGate)
         {
             System.DateTime utcNow = System.DateTime.UtcNow;
-            System.Nullable<System.DateTime> stamp = CloudFiles.Stamp(D());
-            ConsentRecord current = KS;
+            System.Nullable<System.DateTime> stamp = CloudFiles.Stamp(ConsentFile);
+            ConsentRecord current = ConsentCache;
             // The file is reread when nothing is cached, when the stamp changed, or when the stamp
             // lies within 3 seconds before the last read. A write that close to a read may share
             // one timestamp. For example, a read at 10:00:02 of a file stamped 10:00:00 is treated
             // as possibly stale.
-            if (current == null || stamp != KW || (stamp.HasValue && (Kw - stamp.GetValueOrDefault()).TotalSeconds <= 3.0))
+            if (current == null || stamp != ConsentStamp || (stamp.HasValue && (ConsentReadUtc - stamp.GetValueOrDefault()).TotalSeconds <= 3.0))
             {
                 ConsentRecord result;
                 try
                 {
                     ConsentRecord loaded = ReadConsent();
-                    KW = stamp;
-                    Kw = utcNow;
-                    result = (KS = loaded);
+                    ConsentStamp = stamp;
+                    ConsentReadUtc = utcNow;
+                    result = (ConsentCache = loaded);
                 }
                 catch (System.Exception ex) when (ex is System.IO.IOException || ex is System.UnauthorizedAccessException)
                 {
-                    Microsoft.Extensions.Logging.LoggerExtensions.LogDebug(jN, ala.atx.SP(), ex.Message);
+                    Microsoft.Extensions.Logging.LoggerExtensions.LogDebug(Logger, ala.atx.SP(), ex.Message);
                     // If the read fails, the cached record is kept (or an empty one is used), and
                     // the stamp and time are left alone so the next call tries again.
                     result = (current ?? new ConsentRecord());
@@ -759,24 +752,22 @@ public sealed partial class CloudLeaseClient : IDisposable
 
     private ConsentRecord ReadConsent()
     {
-        return CloudFiles.ReadJson<ConsentRecord>(D(), jN) ?? new ConsentRecord();
+        return CloudFiles.ReadJson<ConsentRecord>(ConsentFile, Logger) ?? new ConsentRecord();
     }
 
     private ConsentRecord UpdateConsent(System.Func<ConsentRecord, bool> change)
     {
-        asf closure = new asf();
-        closure.zG = this;
-        lock (jY)
+        lock (SignalGate)
         {
-            Kw = System.DateTime.UtcNow;
-            KW = CloudFiles.Stamp(D());
-            closure.zg = ReadConsent();
-            if (change(closure.zg))
+            ConsentReadUtc = System.DateTime.UtcNow;
+            ConsentStamp = CloudFiles.Stamp(ConsentFile);
+            ConsentRecord record = ReadConsent();
+            if (change(record))
             {
-                this.A(closure.A, ala.atx.rh());
+                TryWrite(() => CloudFiles.WriteJson(ConsentFile, record, Logger), ala.atx.rh());
             }
-            KS = closure.zg;
-            return closure.zg;
+            ConsentCache = record;
+            return record;
         }
     }
 
@@ -791,11 +782,11 @@ public sealed partial class CloudLeaseClient : IDisposable
     {
         get
         {
-            ConsentRecord consent = KS;
-            bool? pending = PendingAnalyticsFor(consent, KC);
+            ConsentRecord consent = ConsentCache;
+            bool? pending = PendingAnalyticsFor(consent, Chain);
             if (!pending.HasValue)
             {
-                bool? optIn = Kd?.AnalyticsOptIn;
+                bool? optIn = LeaseRecord?.AnalyticsOptIn;
                 if (!optIn.HasValue)
                 {
                     return consent?.AnalyticsChoice;
@@ -823,7 +814,7 @@ public sealed partial class CloudLeaseClient : IDisposable
     {
         get
         {
-            ConsentRecord consent = KS;
+            ConsentRecord consent = ConsentCache;
             // Analytics is confirmed only when no choice is pending for any login.
             return (consent == null || !consent.AnalyticsPending.HasValue) && AnalyticsEnabled;
         }
@@ -846,11 +837,13 @@ public sealed partial class CloudLeaseClient : IDisposable
 
     private ConsentRecord ChangeConsent(string first, string second, System.DateTime now)
     {
-        asg closure = new asg();
-        closure.zH = first;
-        closure.zh = second;
-        closure.zI = now;
-        return UpdateConsent(closure.A);
+        return UpdateConsent(record =>
+        {
+            record.TermsVersionSeen = first;
+            record.LegalBaseUrl = second;
+            record.SeenUtc = now;
+            return true;
+        });
     }
 
 #endregion

@@ -12,54 +12,54 @@ public sealed partial class CloudLeaseClient : IDisposable
     {
         // The state and steps left are captured before installing so a resume from Stopped, or a
         // lift from zero steps, can be detected once the install succeeds.
-        var beforeState = jn.State;
-        var beforeLeft = jn.LeaseStepsLeft;
-        var r = jn.Install(payloadJson, remaining, jy!.MidB64u);
+        var beforeState = Installer.State;
+        var beforeLeft = Installer.LeaseStepsLeft;
+        var r = Installer.Install(payloadJson, remaining, Device?.MidB64u);
         // Counters may race mid-record: retried once after a short beat.
-        if (r == LeaseInstallResult.HitsDidNotMatch && !Kb && WaitForRecordedCounters())
+        if (r == LeaseInstallResult.HitsDidNotMatch && !Holder && WaitForRecordedCounters())
         {
-            r = jn.Install(payloadJson, remaining, jy!.MidB64u);
+            r = Installer.Install(payloadJson, remaining, Device?.MidB64u);
         }
         // An expired valid period still applies the payload and counts as installed, so the plan,
         // flush and announcements run for both outcomes.
         if (r is LeaseInstallResult.Ok or LeaseInstallResult.ValidPeriodOver)
         {
-            ApplyPayload(KD);
-            Kr++;
-            DrainFlushBuffer();
+            ApplyPayload(Lease);
+            Generation++;
+            FlushPendingMerge();
             PersistLease();
             ApplyAnnouncements();
         }
         switch (r)
         {
             case LeaseInstallResult.Ok:
-                KE = CloudLeaseState.Valid;
-                jn.StopReason = null;
+                State = CloudLeaseState.Valid;
+                Installer.StopReason = null;
                 // A return from a stopped state, or a lift of the zero-step shutoff, is
                 // announced so the owner can resume.
                 var wasStopped = beforeState == LeaseState.Stopped;
-                if (wasStopped || (beforeLeft == 0 && jn.LeaseStepsLeft != 0))
+                if (wasStopped || (beforeLeft == 0 && Installer.LeaseStepsLeft != 0))
                 {
                     if (wasStopped)
                     {
-                        jN.LogInformation("cloud.lease.resumed");
+                        Logger.LogInformation("cloud.lease.resumed");
                     }
                     else
                     {
-                        jN.LogInformation("cloud.lease.recovered");
+                        Logger.LogInformation("cloud.lease.recovered");
                     }
 
-                    var notifyRestore = jn.RaiseLeaseRestored();
+                    var notifyRestore = Installer.RaiseLeaseRestored();
                     if (notifyRestore != null)
                     {
-                        jN.LogError(notifyRestore, "cloud.lease.restored.notify.failed {N}",
+                        Logger.LogError(notifyRestore, "cloud.lease.restored.notify.failed {N}",
                             notifyRestore.Message);
                     }
                 }
                 WakePrefetch();
                 break;
             case LeaseInstallResult.ValidPeriodOver:
-                KE = CloudLeaseState.Expired;
+                State = CloudLeaseState.Expired;
                 break;
             default:
                 // Step or block mismatches are shown as a server-state error instead of the
@@ -67,9 +67,9 @@ public sealed partial class CloudLeaseClient : IDisposable
                 var reason = r is LeaseInstallResult.StepsDidNotMatch or LeaseInstallResult.NoBlocksLeft
                     ? "cloud.error.server.state"
                     : LeaseSource.Message(r);
-                Ke = reason;
-                KF = jo();
-                jN.LogWarning("cloud.lease.install.failed {Result} {Kid} {Error}", r, KD?.Kid, reason);
+                StateError = reason;
+                StateErrorUtc = Now();
+                Logger.LogWarning("cloud.lease.install.failed {Result} {Kid} {Error}", r, Lease?.Kid, reason);
                 break;
         }
 
@@ -86,14 +86,14 @@ public sealed partial class CloudLeaseClient : IDisposable
         var feedback = plan?.FeedbackMode == true;
         if (!feedback)
         {
-            jn.NoteFeedbackModeInPlan(false);
+            Installer.NoteFeedbackModeInPlan(false);
         }
 
-        jn.NoteFeedbackGrant(feedback ? plan!.FeedbackGrant : (long?)null,
-            Kd?.FeedbackQuota?.ResetUtc);
+        Installer.NoteFeedbackGrant(feedback ? plan!.FeedbackGrant : (long?)null,
+            LeaseRecord?.FeedbackQuota?.ResetUtc);
         if (feedback)
         {
-            jn.NoteFeedbackModeInPlan(true);
+            Installer.NoteFeedbackModeInPlan(true);
         }
     }
 
@@ -103,25 +103,25 @@ public sealed partial class CloudLeaseClient : IDisposable
     /// </summary>
     private void ApplyAnnouncements()
     {
-        var current = KD;
-        var prior = KV;
+        var current = Lease;
+        var prior = PriorPlan;
         // The prior plan is replaced before the comparison, so each tier change is announced once;
         // a first plan or a null one only sets the baseline.
-        KV = current;
+        PriorPlan = current;
         if (current == null || prior == null || string.Equals(prior.Tier, current.Tier, StringComparison.Ordinal))
         {
             return;
         }
 
         // The prior licence's expiry is passed only when it has already been reached.
-        var until = prior.LicenseExpiresUtc is { } expires && expires <= jo() ? expires : (DateTime?)null;
-        jN.LogInformation("cloud.tier.changed {From} {To}", prior.Tier, current.Tier);
+        var until = prior.LicenseExpiresUtc is { } expires && expires <= Now() ? expires : (DateTime?)null;
+        Logger.LogInformation("cloud.tier.changed {From} {To}", prior.Tier, current.Tier);
         var notify = LeaseSource.RaiseTierChanged(new LeaseTierChange(
             prior.Tier, current.Tier, current.ResolutionCapRatio, current.StepCap,
-            Kd?.StepQuota?.Cap, until));
+            LeaseRecord?.StepQuota?.Cap, until));
         if (notify != null)
         {
-            jN.LogError(notify, "cloud.tier.changed.notify.failed {N}", notify.Message);
+            Logger.LogError(notify, "cloud.tier.changed.notify.failed {N}", notify.Message);
         }
     }
 
@@ -132,28 +132,28 @@ public sealed partial class CloudLeaseClient : IDisposable
     private void StopLease(string reason)
     {
         // The reason travels with the stopped engine so the owner can surface it.
-        jn.StopReason = reason;
+        Installer.StopReason = reason;
         // The remainder is zeroed before reinstalling so the stored lease matches the zero-step
         // install.
-        Kd?.RemainingAtReceipt = 0;
-        var payload = Kc;
-        if (payload != null && jy != null)
+        LeaseRecord?.RemainingAtReceipt = 0;
+        var payload = LeaseToken;
+        if (payload != null && Device != null)
         {
-            var r = jn.Install(payload, 0, jy.MidB64u);
+            var r = Installer.Install(payload, 0, Device.MidB64u);
             if (r is LeaseInstallResult.Ok or LeaseInstallResult.ValidPeriodOver)
             {
-                ApplyPayload(KD);
+                ApplyPayload(Lease);
                 PersistLease();
-                jN.LogInformation("cloud.lease.stopped {Reason}", reason);
+                Logger.LogInformation("cloud.lease.stopped {Reason}", reason);
             }
             else
             {
-                jN.LogWarning("cloud.lease.stop.install.failed {Reason} {Result}", reason, r);
+                Logger.LogWarning("cloud.lease.stop.install.failed {Reason} {Result}", reason, r);
             }
         }
 
         // The chain cache is invalidated whether or not the reinstall succeeded.
-        InvalidateChainCache();
+        ResetCache();
     }
 
     private static CloudLoginResult LoginFailure(int status, string? error, string? message)
@@ -165,7 +165,7 @@ public sealed partial class CloudLeaseClient : IDisposable
             TermsVersion = record.TermsVersionSeen,
             LegalBaseUrl = record.TermsVersionSeen != null ? record.LegalBaseUrl : null,
             AgreedTermsVersion = record.AgreedTermsVersion,
-            AnalyticsChoice = EffectiveAnalyticsChoice(),
+            AnalyticsChoice = EffectiveAnalytics,
             FromCache = fromCache,
         };
 
@@ -183,7 +183,7 @@ public sealed partial class CloudLeaseClient : IDisposable
             return true;
         });
         UsageMeter.CollectReports = optIn;
-        jN.LogInformation("cloud.consent.analytics.optin", optIn ? "cloud.word.on" : "cloud.word.off");
+        Logger.LogInformation("cloud.consent.analytics.optin", optIn ? "cloud.word.on" : "cloud.word.off");
         if (optIn)
         {
             return;
@@ -194,30 +194,30 @@ public sealed partial class CloudLeaseClient : IDisposable
         try
         {
             // The state lock is held while the usage queue is read, cleared and rewritten.
-            using var stateLock = OpenStateLock(jx, CancellationToken.None);
+            using var stateLock = TakeUsageLock(UsageLockWait, CancellationToken.None);
             var queue = ReadUsageQueue();
             var cleared = queue.Reports.Count;
             // An empty queue still resets the flag without rewriting the file.
             if (cleared == 0)
             {
-                KY = false;
+                UsageQueueDirty = false;
                 return;
             }
 
             queue.Reports.Clear();
-            CloudFiles.WriteJson(StateDirectory(), queue, jN);
-            KY = false;
-            jN.LogInformation("cloud.consent.analytics.cleared", cleared);
+            CloudFiles.WriteJson(UsageQueueFile, queue, Logger);
+            UsageQueueDirty = false;
+            Logger.LogInformation("cloud.consent.analytics.cleared", cleared);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            jN.LogWarning("cloud.consent.analytics.clear.failed", e.Message);
+            Logger.LogWarning("cloud.consent.analytics.clear.failed", e.Message);
         }
     }
 
     private IReadOnlyDictionary<string, object> DeactivateRequest(string login, PlanIdentity identity)
-        => CloudJson.Object(
-            ("midB64u", (object)jy!.MidB64u),
+        => CloudJson.Fields(
+            ("midB64u", (object)Device!.MidB64u),
             ("login", login),
             ("kid", identity.Kid),
             ("nonce", identity.Nonce),
@@ -229,11 +229,11 @@ public sealed partial class CloudLeaseClient : IDisposable
         {
             // This blocks the caller until the asynchronous fetch completes; any failure becomes
             // an unavailable token instead of an exception.
-            return GetStickConvexTokenAsync(apt, CancellationToken.None).GetAwaiter().GetResult();
+            return GetConvexTokenAsync(apt, CancellationToken.None).GetAwaiter().GetResult();
         }
         catch (Exception e)
         {
-            jN.LogError(e, "cloud.token.provide.failed {N}", e.Message);
+            Logger.LogError(e, "cloud.token.provide.failed {N}", e.Message);
             return new CloudStickConvexToken
             {
                 Unavailable = "cloud.token.unavailable: " + e.GetType().Name + ": " + e.Message,
@@ -250,21 +250,21 @@ public sealed partial class CloudLeaseClient : IDisposable
     private bool TryCachedToken(string key, string aptKey, DeviceIdentity device, out StickTokenResult? result)
     {
         result = null;
-        if (jt.TryGetValue(key, out var denial))
+        if (PrefetchNegative.TryGetValue(key, out var denial))
         {
             // A held refusal answers only until it expires; an expired one is removed only if it
             // is still the same entry, so a newer refusal stored meanwhile is kept.
-            if (denial.ExpiresUtc > jo())
+            if (denial.ExpiresUtc > Now())
             {
                 result = Immediate(Unavailable(aptKey, device, denial.Reason));
                 return true;
             }
 
-            jt.TryRemove(new KeyValuePair<string, PolicyDenial>(key, denial));
+            PrefetchNegative.TryRemove(new KeyValuePair<string, PolicyDenial>(key, denial));
         }
 
         // A stored refusal outranks a cached token file.
-        var refusal = CloudFiles.ReadText(RefusalFilePath(key));
+        var refusal = CloudFiles.ReadText(PrefetchCellPath(key));
         if (refusal != null)
         {
             result = new StickTokenResult(Unavailable(aptKey, device, "cloud.token.refused: " + refusal),
@@ -272,7 +272,7 @@ public sealed partial class CloudLeaseClient : IDisposable
             return true;
         }
 
-        var token = CloudFiles.ReadText(TokenFilePath(key));
+        var token = CloudFiles.ReadText(HeldCachePath(key));
         if (token == null)
         {
             return false;
@@ -295,8 +295,8 @@ public sealed partial class CloudLeaseClient : IDisposable
     /// <summary>Remembers a refusal for 30 seconds so repeated requests do not hit the server.</summary>
     private CloudStickConvexToken HoldDenial(string key, string aptKey, DeviceIdentity device, string reason)
     {
-        jt[key] = new PolicyDenial(jo().AddSeconds(30d), reason);
-        jN.LogWarning("cloud.token.denied {Apt} {Seconds} {Reason}", aptKey, 30, reason);
+        PrefetchNegative[key] = new PolicyDenial(Now().AddSeconds(30d), reason);
+        Logger.LogWarning("cloud.token.denied {Apt} {Seconds} {Reason}", aptKey, 30, reason);
         return Unavailable(aptKey, device, reason);
     }
 
@@ -312,24 +312,24 @@ public sealed partial class CloudLeaseClient : IDisposable
         }
 
         // A failed import deletes the token file so it is not served again.
-        CloudFiles.TryDelete(TokenFilePath(key), jN);
+        CloudFiles.TryDelete(HeldCachePath(key), Logger);
         // A failed cached token is only dropped; a failed fresh token is also held as a refusal
         // for 30 seconds.
         if (fromCache)
         {
-            jN.LogWarning("cloud.token.import.cached.failed {Key} {Status}", key, status);
+            Logger.LogWarning("cloud.token.import.cached.failed {Key} {Status}", key, status);
             return;
         }
 
         var reason = $"cloud.token.import.failed ({status})";
-        jt[key] = new PolicyDenial(jo().AddSeconds(30d), reason);
-        jN.LogWarning("cloud.token.import.denied {Reason} {Seconds}", reason, 30);
+        PrefetchNegative[key] = new PolicyDenial(Now().AddSeconds(30d), reason);
+        Logger.LogWarning("cloud.token.import.denied {Reason} {Seconds}", reason, 30);
     }
 
     public Func<IReadOnlyList<GeneralApt>>? ShapesToPrefetch
     {
-        get => Ki;
-        set => Ki = value;
+        get => Snapshot;
+        set => Snapshot = value;
     }
 
     public void PrefetchNow()
@@ -340,58 +340,58 @@ public sealed partial class CloudLeaseClient : IDisposable
     private void WakePrefetch()
     {
         // The counter is raised before the signal so a waiter woken by it sees the new request.
-        Interlocked.Increment(ref Kj);
-        KJ.TrySetResult();
+        Interlocked.Increment(ref PrefetchRequests);
+        HoursSemaphoreChanged.TrySetResult();
     }
 
     private void StartBackgroundLoop()
     {
-        if (!jO.RunBackgroundLoop || IsShutDown)
+        if (!Options.RunBackgroundLoop || IsShutDown)
         {
             return;
         }
 
         var cts = new CancellationTokenSource();
-        Kk = cts;
-        KL = Task.Run(() => LoopAsync(cts.Token));
+        PrefetchStop = cts;
+        PrefetchTask = Task.Run(() => RunPrefetchLoopAsync(cts.Token));
     }
 
-    private bool HasValidLease => Kc != null && State == CloudLeaseState.Valid;
+    private bool HasValidLease => LeaseToken != null && State == CloudLeaseState.Valid;
 
     private static TaskCompletionSource CreateWakeSignal()
         => new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     private void ResumeBackgroundWork()
     {
-        if (!jO.RunBackgroundLoop || IsShutDown)
+        if (!Options.RunBackgroundLoop || IsShutDown)
         {
             return;
         }
 
         // Once cold start has finished, a refresh is scheduled only for a valid or expired lease,
         // with the delay chosen by the last sync outcome; before that a cold start runs.
-        if (Kb)
+        if (Holder)
         {
-            if (KE is CloudLeaseState.Valid or CloudLeaseState.Expired)
+            if (State is CloudLeaseState.Valid or CloudLeaseState.Expired)
             {
-                ScheduleRefresh(DelayAfter(KG ? CloudSyncOutcome.Ok : CloudSyncOutcome.NetworkError, true));
+                ScheduleRefresh(DelayAfter(LastSyncOk ? CloudSyncOutcome.Ok : CloudSyncOutcome.NetworkError, true));
             }
         }
         else
         {
-            RunBackground(ColdStartAsync);
+            RunBackground(FollowHolderAsync);
         }
     }
 
     private void RequestBackgroundResync(TimeSpan delay)
     {
-        if (!jO.RunBackgroundLoop || !Kb || IsShutDown)
+        if (!Options.RunBackgroundLoop || !Holder || IsShutDown)
         {
             return;
         }
 
         // A refresh still running is left alone rather than started twice.
-        if (Kh != null && !Kh.IsCompleted)
+        if (RefreshTask != null && !RefreshTask.IsCompleted)
         {
             return;
         }
@@ -403,15 +403,15 @@ public sealed partial class CloudLeaseClient : IDisposable
     {
         var deadline = DeadlineAfter(delay);
         // The deadline is published before the work starts so readers on other threads see it.
-        Volatile.Write(ref KR, deadline);
-        RunBackground(ct => RefreshAfterAsync(delay, deadline, ct));
+        Volatile.Write(ref NextAt, deadline);
+        RunBackground(ct => RunRenewLoopAsync(delay, deadline, ct));
     }
 
     private void RunBackground(Func<CancellationToken, Task> work)
     {
         var cts = new CancellationTokenSource();
-        KH = cts;
-        Kh = Task.Run(() => work(cts.Token));
+        RefreshStop = cts;
+        RefreshTask = Task.Run(() => work(cts.Token));
     }
 
     private void StopBackgroundRefresh()
@@ -422,26 +422,26 @@ public sealed partial class CloudLeaseClient : IDisposable
     /// <summary>Cancels the background refresh and waits for it, bounded by the timeout.</summary>
     private void CancelBackgroundRefresh(TimeSpan timeout)
     {
-        var cts = KH;
-        var task = Kh;
+        var cts = RefreshStop;
+        var task = RefreshTask;
         // The fields are cleared before waiting so new work can be started while the old work
         // winds down.
-        KH = null;
-        Kh = null;
+        RefreshStop = null;
+        RefreshTask = null;
         CancelAndWait(timeout, (cts, task));
     }
 
     /// <summary>Cancels both the background refresh and the loop, bounded by the timeout.</summary>
     private void CancelAllBackground(TimeSpan timeout)
     {
-        var refreshCts = KH;
-        var loopCts = Kk;
-        var refreshTask = Kh;
-        var loopTask = KL;
-        KH = null;
-        Kh = null;
-        Kk = null;
-        KL = null;
+        var refreshCts = RefreshStop;
+        var loopCts = PrefetchStop;
+        var refreshTask = RefreshTask;
+        var loopTask = PrefetchTask;
+        RefreshStop = null;
+        RefreshTask = null;
+        PrefetchStop = null;
+        PrefetchTask = null;
         CancelAndWait(timeout, (refreshCts, refreshTask), (loopCts, loopTask));
     }
 
@@ -485,26 +485,26 @@ public sealed partial class CloudLeaseClient : IDisposable
     {
         if (outcome == CloudSyncOutcome.Ok)
         {
-            Kl = 0;
+            OfflineRetries = 0;
             double spread;
-            if (jP != null)
+            if (Jitter != null)
             {
-                spread = jP();
+                spread = Jitter();
             }
             else
             {
-                lock (jW)
+                lock (JitterRandom)
                 {
-                    spread = jW.NextDouble();
+                    spread = JitterRandom.NextDouble();
                 }
             }
 
             // The jitter factor runs from 0.9 to 1.1, so the delay is 540 to 660 seconds; a spread
             // of 0.5 gives exactly 600.
             var seconds = 600d * (0.9 + 0.2 * spread);
-            if (fromStart && Kd != null)
+            if (fromStart && LeaseRecord != null)
             {
-                var age = (jo() - Kd.ReceivedUtc).TotalSeconds;
+                var age = (Now() - LeaseRecord.ReceivedUtc).TotalSeconds;
                 // On a resume the lease's age is subtracted, so a lease received 200 seconds ago
                 // with a 600-second delay is next synced after 400; an age outside that range
                 // leaves the full delay.
@@ -517,7 +517,7 @@ public sealed partial class CloudLeaseClient : IDisposable
             return TimeSpan.FromSeconds(seconds);
         }
 
-        var secondsLeft = jn.SecondsLeft;
+        var secondsLeft = Installer.SecondsLeft;
         // With no lease time left the backoff counter is not advanced and a flat minute is used.
         if (secondsLeft <= 0)
         {
@@ -525,12 +525,12 @@ public sealed partial class CloudLeaseClient : IDisposable
         }
 
         // Backoff runs 30, 60, 120, 240, 480, then stays at 600; a success resets it to zero.
-        Kl = Kl <= 0 ? 30 : Math.Min(Kl * 2, 600);
+        OfflineRetries = OfflineRetries <= 0 ? 30 : Math.Min(OfflineRetries * 2, 600);
         // The cap keeps a retry inside the lease's remaining time: with 300 seconds left it is
         // 150, so a 240-second backoff waits 150; the floor of 1 keeps it positive when one second
         // is left.
         var cap = Math.Min(600, Math.Max(1, secondsLeft / 2));
-        return TimeSpan.FromSeconds((long)Math.Min(Kl, cap));
+        return TimeSpan.FromSeconds((long)Math.Min(OfflineRetries, cap));
     }
 
     private static bool IsServerVerdict(CloudSyncOutcome outcome)
@@ -538,7 +538,7 @@ public sealed partial class CloudLeaseClient : IDisposable
 
     public void SyncNow()
     {
-        KI.TrySetResult();
+        LoopWake.TrySetResult();
     }
 
     private static long NowTicks => Environment.TickCount64;
@@ -552,11 +552,11 @@ public sealed partial class CloudLeaseClient : IDisposable
     {
         try
         {
-            RecordTermsState(false, version, jo());
+            RecordTermsState(false, version, Now());
         }
         catch (Exception e)
         {
-            jN.LogDebug("cloud.consent.record.failed {N}", e.Message);
+            Logger.LogDebug("cloud.consent.record.failed {N}", e.Message);
         }
     }
 }

@@ -14,171 +14,170 @@ public sealed partial class CloudLeaseClient : IDisposable
     /// </summary>
     public async Task<bool> ReleaseAsync(CancellationToken cancellationToken)
     {
-        aB();
-        await js.WaitAsync(cancellationToken).ConfigureAwait(false);
+        StopBackgroundRefresh();
+        await SyncSemaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            A(false, false, jx, cancellationToken);
-            if (!Kb)
+            FlushUsageCore(false, false, UsageLockWait, cancellationToken);
+            if (!Holder)
             {
                 // When this instance does not own the chain, the stored chain record is reread so
                 // the totals sent are the latest written to disk.
-                KC = CloudFiles.ReadJson<ChainRecord>(a(), jN);
+                Chain = CloudFiles.ReadJson<ChainRecord>(ChainFile, Logger);
             }
             bool ok = true;
-            if (KC != null && jy != null)
+            if (Chain != null && Device != null)
             {
-                arw request = A(KC.StepsTotal, KC.FeedbackStepsTotal, X());
-                (CloudAnswer answer, bool nonceUsed) = await A(ala.atx.xn(), request, cancellationToken).ConfigureAwait(false);
+                arw request = BuildUsagePayload(Chain.StepsTotal, Chain.FeedbackStepsTotal, AnalyticsConfirmed);
+                (CloudAnswer answer, bool nonceUsed) = await _PostLoginRetryOnceAsync(ala.atx.xn(), request, cancellationToken).ConfigureAwait(false);
                 // A 401 still counts as a successful release, so a lease the server already
                 // dropped does not report failure.
                 ok = answer.IsAnswer && (answer.Status == 200 || answer.Status == 401);
-                bool accepted = A(answer, request);
-                A(ala.atx.xn(), request, answer, accepted, jo(), false, false);
+                bool accepted = AnswerMatches(answer, request);
+                RecordUsageSent(ala.atx.xn(), request, answer, accepted, Now(), false, false);
                 if (accepted)
                 {
                     long? steps = answer.Long(ala.atx.Se());
                     // Server totals only ever raise the local counters; a lower or missing value
                     // leaves them unchanged, so totals never move backwards.
-                    if (steps.HasValue && steps.Value > KC.StepsTotal)
+                    if (steps.HasValue && steps.Value > Chain.StepsTotal)
                     {
-                        KC.StepsTotal = steps.Value;
+                        Chain.StepsTotal = steps.Value;
                     }
                     long? feedbackSteps = answer.Long(ala.atx.SF());
-                    if (feedbackSteps.HasValue && feedbackSteps.Value > KC.FeedbackStepsTotal)
+                    if (feedbackSteps.HasValue && feedbackSteps.Value > Chain.FeedbackStepsTotal)
                     {
-                        KC.FeedbackStepsTotal = feedbackSteps.Value;
+                        Chain.FeedbackStepsTotal = feedbackSteps.Value;
                     }
                 }
                 // The nonce chain advances only on a 200 that used the nonce; otherwise the
                 // current nonce and request id are kept for a later attempt.
                 if (nonceUsed && answer.IsAnswer && answer.Status == 200)
                 {
-                    KC.NonceB64u = KC.NextNonceB64u;
-                    KC.NextNonceB64u = null;
-                    KC.ReqIdB64u = null;
+                    Chain.NonceB64u = Chain.NextNonceB64u;
+                    Chain.NextNonceB64u = null;
+                    Chain.ReqIdB64u = null;
                 }
                 if (ok)
                 {
-                    jN.LogInformation(ala.atx.xO(), answer.Server.Key, answer.Status);
+                    Logger.LogInformation(ala.atx.xO(), answer.Server.Key, answer.Status);
                 }
                 else
                 {
-                    jN.LogWarning(ala.atx.xo(), answer.IsAnswer ? string.Concat(answer.Error, ala.atx.Ff(), answer.Message) : answer.Failure);
+                    Logger.LogWarning(ala.atx.xo(), answer.IsAnswer ? string.Concat(answer.Error, ala.atx.Ff(), answer.Message) : answer.Failure);
                 }
             }
             // A surviving chain record is written back with its updated totals; without one the
             // stored lease files are cleared instead.
-            if (KC != null)
+            if (Chain != null)
             {
-                a(KC);
+                RetireChain(Chain);
             }
             else
             {
-                O();
+                ClearChain();
             }
-            o();
-            KE = CloudLeaseState.None;
-            K();
+            ClearLease();
+            State = CloudLeaseState.None;
+            RestampFiles();
             return ok;
         }
         finally
         {
-            js.Release();
+            SyncSemaphore.Release();
         }
     }
 
     public async Task<CloudSyncOutcome?> LoadPersistedAsync(CancellationToken cancellationToken)
     {
-        ChainRecord record = CloudFiles.ReadJson<ChainRecord>(a(), jN);
-        string token = CloudFiles.ReadText(B());
+        ChainRecord record = CloudFiles.ReadJson<ChainRecord>(ChainFile, Logger);
+        string token = CloudFiles.ReadText(LeaseFile);
         // Nothing stored at all yields the outcome for an empty lease rather than null.
         if (record == null && token == null)
         {
-            return a(false);
+            return DropChain(false);
         }
         // A lease without a record or without Remember set is reloaded only as far as consent
         // allows; with consent true it falls through and loads normally.
         if (record == null || !record.Remember)
         {
             string reason = record == null ? ala.atx.xp() : ala.atx.xP();
-            if (Kb && record == null)
+            if (Holder && record == null)
             {
-                jN.LogInformation(ala.atx.xQ());
-                O();
-                o();
-                return a(false);
+                Logger.LogInformation(ala.atx.xQ());
+                ClearChain();
+                ClearLease();
+                return DropChain(false);
             }
-            if (KO && record != null)
+            if (HandedOverFlag && record != null)
             {
-                jN.LogInformation(ala.atx.xq(), reason);
+                Logger.LogInformation(ala.atx.xq(), reason);
             }
             else
             {
-                bool? consent = L();
+                bool? consent = SessionStillInUse();
                 // Unknown consent means no decision can be made yet, so nothing is loaded and the
                 // result depends on ownership.
                 if (!consent.HasValue)
                 {
-                    if (!KP)
+                    if (!LoadPending)
                     {
-                        jN.LogWarning(ala.atx.xR(), reason);
+                        Logger.LogWarning(ala.atx.xR(), reason);
                     }
-                    return a(!Kb);
+                    return DropChain(!Holder);
                 }
-                if (consent == false && Kb)
+                if (consent == false && Holder)
                 {
-                    jN.LogInformation(ala.atx.xr());
-                    a(record);
-                    o();
-                    return a(false);
+                    Logger.LogInformation(ala.atx.xr());
+                    RetireChain(record);
+                    ClearLease();
+                    return DropChain(false);
                 }
                 if (consent == false)
                 {
-                    if (!KP)
+                    if (!LoadPending)
                     {
-                        jN.LogInformation(ala.atx.xS(), reason);
+                        Logger.LogInformation(ala.atx.xS(), reason);
                     }
-                    return a(true);
+                    return DropChain(true);
                 }
-                jN.LogInformation(ala.atx.xs(), Kb ? ala.atx.xt() : ala.atx.xT(), reason);
+                Logger.LogInformation(ala.atx.xs(), Holder ? ala.atx.xt() : ala.atx.xT(), reason);
             }
         }
-        // Only reached when the lease is kept: clears KP and adopts the stored record and token
+        // Only reached when the lease is kept: clears LoadPending and adopts the stored record and token
         // together.
-        KP = false;
-        KC = record;
-        Kc = token;
-        if (Kc != null)
+        LoadPending = false;
+        Chain = record;
+        LeaseToken = token;
+        if (LeaseToken != null)
         {
-            Q();
+            LoadCachedLease();
         }
-        if (!Kb)
+        if (!Holder)
         {
             // Instances that do not own the chain return null and leave renewal to the owner.
             return null;
         }
         // A cached result that G accepts is reused instead of contacting the server, and its age
         // in seconds is logged.
-        if (G())
+        if (IsJustIssued())
         {
-            jN.LogInformation(ala.atx.xU(), (jo() - Kd.ReceivedUtc).TotalSeconds);
-            return KG ? CloudSyncOutcome.Success : CloudSyncOutcome.Refused;
+            Logger.LogInformation(ala.atx.xU(), (Now() - LeaseRecord.ReceivedUtc).TotalSeconds);
+            return LastSyncOk ? CloudSyncOutcome.Ok : CloudSyncOutcome.Refused;
         }
-        return await B(cancellationToken).ConfigureAwait(false);
+        return await SyncCoreAsync(cancellationToken).ConfigureAwait(false);
     }
 
-    private async Task<ary> RequestStickAsync(string aptId, string aptKey, double[] mask, DeviceIdentity identity, bool retried, bool renewal, TimeSpan timeout, CancellationToken cancellationToken)
+    private async Task<StickTokenResult> RequestStickAsync(string aptId, string aptKey, double[] mask, DeviceIdentity identity, bool retried, bool renewal, TimeSpan timeout, CancellationToken cancellationToken)
     {
-        asn importReporter = new asn { zR = this, zr = aptId };
-        string token = Kc;
+                string token = LeaseToken;
         // Without a lease token no request is sent; a fallback result is built with the reason.
         if (token == null)
         {
-            return A(aptId, aptKey, identity, renewal, ala.atx.xu(), null);
+            return RefusalResult(aptId, aptKey, identity, renewal, ala.atx.xu(), null);
         }
         // The body carries the first seven mask entries, so mask must hold at least seven values.
-        IReadOnlyDictionary<string, object> body = CloudJson.A(new (string, object)[]
+        IReadOnlyDictionary<string, object> body = CloudJson.Fields(new (string, object)[]
         {
             (ala.atx.xV(), mask[0]),
             (ala.atx.xv(), mask[1]),
@@ -188,10 +187,10 @@ public sealed partial class CloudLeaseClient : IDisposable
             (ala.atx.xx(), mask[5]),
             (ala.atx.xY(), mask[6])
         });
-        CloudAnswer answer = await jQ.PostAsync(ala.atx.xy(), body, token, timeout, cancellationToken).ConfigureAwait(false);
+        CloudAnswer answer = await Http.PostAsync(ala.atx.xy(), body, token, timeout, cancellationToken).ConfigureAwait(false);
         if (!answer.IsAnswer)
         {
-            return A(aptId, aptKey, identity, renewal, string.Concat(ala.atx.xZ(), answer.Failure), null);
+            return RefusalResult(aptId, aptKey, identity, renewal, string.Concat(ala.atx.xZ(), answer.Failure), null);
         }
         if (answer.Ok)
         {
@@ -199,111 +198,111 @@ public sealed partial class CloudLeaseClient : IDisposable
             // A successful answer with no token is handled like a failure rather than stored.
             if (string.IsNullOrEmpty(stick))
             {
-                return A(aptId, aptKey, identity, renewal, ala.atx.YA(), null);
+                return RefusalResult(aptId, aptKey, identity, renewal, ala.atx.YA(), null);
             }
-            CloudFiles.WriteText(A(aptId), stick, jN);
-            jN.LogInformation(ala.atx.Ya(), aptKey, answer.Server.Key, renewal ? ala.atx.YB() : ala.atx.Cb(), answer.Long(ala.atx.Yb()), answer.Long(ala.atx.YC()));
-            return new ary(new Hi.Cbtr.CloudStickConvexToken
+            CloudFiles.WriteText(HeldCachePath(aptId), stick, Logger);
+            Logger.LogInformation(ala.atx.Ya(), aptKey, answer.Server.Key, renewal ? ala.atx.YB() : ala.atx.Cb(), answer.Long(ala.atx.Yb()), answer.Long(ala.atx.YC()));
+            return new StickTokenResult(new Hi.Cbtr.CloudStickConvexToken
             {
                 Token = stick,
                 MidB64u = identity.MidB64u,
                 AptKey = aptKey,
                 FromCache = false,
-                ReportImportStatus = importReporter.A
-            }, arx.Zv, null);
+                ReportImportStatus = status => ReportTokenImportStatus(aptId, status, false)
+            }, StickTokenSource.Fetched, null);
         }
         // 400 and 422 are treated as a definite refusal: the reason is stored per apt id and
         // returned with the error code.
         if (answer.Status == 400 || answer.Status == 422)
         {
             string reason = answer.Message ?? answer.Error;
-            CloudFiles.WriteText(a(aptId), reason, jN);
-            jN.LogWarning(ala.atx.Yc(), aptKey, answer.Server.Key, reason);
-            return new ary(A(aptKey, identity, string.Concat(ala.atx.Sz(), reason)), arx.ZW, answer.Error);
+            CloudFiles.WriteText(PrefetchCellPath(aptId), reason, Logger);
+            Logger.LogWarning(ala.atx.Yc(), aptKey, answer.Server.Key, reason);
+            return new StickTokenResult(Unavailable(aptKey, identity, string.Concat(ala.atx.Sz(), reason)), StickTokenSource.Refused, answer.Error);
         }
         // An expired lease is renewed at most once: the recursive call passes retried as true, so
         // a second 401 falls to the generic failure.
         if (answer.Status == 401 && answer.Error == ala.atx.YD() && !retried)
         {
             // Only the chain owner may renew; other instances report the error without renewing.
-            if (!Kb)
+            if (!Holder)
             {
-                return A(aptId, aptKey, identity, renewal, string.Concat(ala.atx.Yd(), answer.Message, ala.atx.YE()), answer.Error);
+                return RefusalResult(aptId, aptKey, identity, renewal, string.Concat(ala.atx.Yd(), answer.Message, ala.atx.YE()), answer.Error);
             }
-            jN.LogInformation(ala.atx.Ye(), answer.Message);
+            Logger.LogInformation(ala.atx.Ye(), answer.Message);
             CloudSyncOutcome outcome = await RenewAsync(cancellationToken).ConfigureAwait(false);
-            if (outcome == CloudSyncOutcome.Success)
+            if (outcome == CloudSyncOutcome.Ok)
             {
                 return await RequestStickAsync(aptId, aptKey, mask, identity, true, renewal, timeout, cancellationToken).ConfigureAwait(false);
             }
-            return A(aptId, aptKey, identity, renewal, $"{ala.atx.Yd()}{answer.Message}{ala.atx.YF()}{outcome}", answer.Error);
+            return RefusalResult(aptId, aptKey, identity, renewal, $"{ala.atx.Yd()}{answer.Message}{ala.atx.YF()}{outcome}", answer.Error);
         }
-        return A(aptId, aptKey, identity, renewal, string.Concat(answer.Error, ala.atx.Ff(), answer.Message), answer.Error);
+        return RefusalResult(aptId, aptKey, identity, renewal, string.Concat(answer.Error, ala.atx.Ff(), answer.Message), answer.Error);
     }
 
     public async Task<CloudUsageFlushReport> FlushUsageAsync(CancellationToken cancellationToken)
     {
-        await js.WaitAsync(cancellationToken).ConfigureAwait(false);
+        await SyncSemaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            return A(false, true, jx, cancellationToken);
+            return FlushUsageCore(false, true, UsageLockWait, cancellationToken);
         }
         finally
         {
-            js.Release();
+            SyncSemaphore.Release();
         }
     }
 
     public async Task<bool> RefreshIfChangedAsync(CancellationToken cancellationToken)
     {
-        if (Kb || IsShutDown)
+        if (Holder || IsShutDown)
         {
             return false;
         }
-        if (jy == null && !i())
+        if (Device == null && !TryOpenIdentity())
         {
             return false;
         }
-        DateTime? tokenStamp = CloudFiles.Stamp(B());
-        DateTime? chainStamp = CloudFiles.Stamp(a());
-        DateTime? consentStamp = CloudFiles.Stamp(b());
-        bool leaseChanged = tokenStamp != Kp || chainStamp != KQ;
-        bool consentChanged = Ko && consentStamp != Kq;
-        // A pending KP forces a reload even when no file stamp changed.
-        if (!KP && !leaseChanged && !consentChanged)
+        DateTime? tokenStamp = CloudFiles.Stamp(LeaseFile);
+        DateTime? chainStamp = CloudFiles.Stamp(ChainFile);
+        DateTime? consentStamp = CloudFiles.Stamp(LeaseStateFile);
+        bool leaseChanged = tokenStamp != LeaseStamp || chainStamp != ChainStamp;
+        bool consentChanged = InSessionFlag && consentStamp != LeaseStateStamp;
+        // A pending LoadPending forces a reload even when no file stamp changed.
+        if (!LoadPending && !leaseChanged && !consentChanged)
         {
             return false;
         }
         // Stamps are recorded before reloading so the same change is not picked up twice.
-        Kp = tokenStamp;
-        KQ = chainStamp;
-        Kq = consentStamp;
-        int generation = Kr;
-        await a(cancellationToken).ConfigureAwait(false);
+        LeaseStamp = tokenStamp;
+        ChainStamp = chainStamp;
+        LeaseStateStamp = consentStamp;
+        int generation = Generation;
+        await RefreshAsync(cancellationToken).ConfigureAwait(false);
         // True only when the reload bumped the generation counter, not merely because files
         // changed.
-        return Kr != generation;
+        return Generation != generation;
     }
 
     public async Task<CloudConsent> GetConsentAsync(CancellationToken cancellationToken)
     {
-        DateTime now = jo();
-        ConsentRecord record = u();
+        DateTime now = Now();
+        ConsentRecord record = RefreshConsent();
         // A consent status seen under 60 seconds ago is reused; a stamp in the future is ignored
         // so a clock change cannot pin the cache.
         if (IsShutDown || (record.SeenUtc is DateTime seen && now >= seen && (now - seen).TotalSeconds < 60d))
         {
-            return A(record, true);
+            return ReadConsent(record, true);
         }
-        CloudAnswer answer = await jQ.GetAsync(ala.atx.Yf(), F(), cancellationToken).ConfigureAwait(false);
+        CloudAnswer answer = await Http.GetAsync(ala.atx.Yf(), RequestTimeout, cancellationToken).ConfigureAwait(false);
         // A failed fetch falls back to the stored record, marked as cached, instead of failing the
         // call.
         if (!answer.Ok)
         {
-            jN.LogInformation(ala.atx.YG(), answer.IsAnswer ? string.Concat(answer.Error, ala.atx.Ff(), answer.Message) : answer.Failure);
-            return A(record, true);
+            Logger.LogInformation(ala.atx.YG(), answer.IsAnswer ? string.Concat(answer.Error, ala.atx.Ff(), answer.Message) : answer.Failure);
+            return ReadConsent(record, true);
         }
-        ConsentRecord fresh = A(answer.String(ala.atx.RR()), answer.String(ala.atx.Rr()), now);
-        return A(fresh, false);
+        ConsentRecord fresh = ChangeConsent(answer.String(ala.atx.RR()), answer.String(ala.atx.Rr()), now);
+        return ReadConsent(fresh, false);
     }
 }

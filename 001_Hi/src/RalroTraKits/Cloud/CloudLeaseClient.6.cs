@@ -3,7 +3,6 @@ using System.Runtime.Versioning;
 using System.Text.Json;
 using Hi.Milling.Apts;
 using Microsoft.Extensions.Logging;
-using Hi.Diag;
 
 namespace Hi.RalroTraKits.Cloud;
 
@@ -15,7 +14,7 @@ public sealed partial class CloudLeaseClient : IDisposable
     public async Task<CloudPrefetchReport> PrefetchStickConvexAsync(CancellationToken cancellationToken)
     {
         // Only one prefetch pass runs at a time; a second caller waits here for the one in flight.
-        await jU.WaitAsync(cancellationToken).ConfigureAwait(false);
+        await PrefetchGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
             return await PrefetchVisibleAptsAsync(cancellationToken).ConfigureAwait(false);
@@ -24,7 +23,7 @@ public sealed partial class CloudLeaseClient : IDisposable
         {
             // Released in finally so a cancelled or throwing pass cannot leave later passes
             // blocked.
-            jU.Release();
+            PrefetchGate.Release();
         }
     }
 
@@ -35,8 +34,8 @@ public sealed partial class CloudLeaseClient : IDisposable
 
         var report = new CloudPrefetchReport();
         // Read into a local once so the null check and the call below see the same delegate.
-        var getVisibleApts = Ki;
-        if (getVisibleApts == null || IsShutDown || jy == null || !z())
+        var getVisibleApts = Snapshot;
+        if (getVisibleApts == null || IsShutDown || Device == null || !HasValidLease)
             return report;
 
         IReadOnlyList<GeneralApt> visible;
@@ -47,28 +46,28 @@ public sealed partial class CloudLeaseClient : IDisposable
         }
         catch (Exception ex)
         {
-            jN.LogWarning(ex, ala.atx.Ys(), ex.Message);
+            Logger.LogWarning(ex, ala.atx.Ys(), ex.Message);
             return report;
         }
 
         // Ordinal set so two visible apts with the same cache key are queued only once.
         var seen = new HashSet<string>(StringComparer.Ordinal);
         var pending = new List<(GeneralApt Apt, string ShapeKey)>();
-        var now = jo();
+        var now = Now();
         foreach (var apt in visible)
         {
             if (apt is null)
                 continue;
             if (!AptShapeKey.TryGet(apt, out var shapeKey, out _, out var reason))
             {
-                jN.LogDebug(ala.atx.YT(), reason);
+                Logger.LogDebug(ala.atx.YT(), reason);
                 continue;
             }
             var cacheKey = AptShapeKey.CacheKey(shapeKey);
-            if (!seen.Add(cacheKey) || CloudFiles.Exists(A(cacheKey)) || CloudFiles.Exists(a(cacheKey)))
+            if (!seen.Add(cacheKey) || CloudFiles.Exists(HeldCachePath(cacheKey)) || CloudFiles.Exists(PrefetchCellPath(cacheKey)))
                 continue;
             // A key still inside its retry delay is skipped until that time passes.
-            if (jt.TryGetValue(cacheKey, out var backoff) && backoff.A() > now)
+            if (PrefetchNegative.TryGetValue(cacheKey, out var backoff) && backoff.ExpiresUtc > now)
                 continue;
             pending.Add((apt, shapeKey));
         }
@@ -84,62 +83,62 @@ public sealed partial class CloudLeaseClient : IDisposable
             if (report.Asked >= MaxAsked)
             {
                 report.Left = remaining;
-                jN.LogInformation(ala.atx.Yt(), MaxAsked, remaining);
+                Logger.LogInformation(ala.atx.Yt(), MaxAsked, remaining);
                 break;
             }
-            if (IsShutDown || !z())
+            if (IsShutDown || !HasValidLease)
             {
                 report.Left = remaining;
                 report.StoppedBy = IsShutDown ? ala.atx.Yu() : ala.atx.YU();
                 break;
             }
-            // Checked on every item so a pass stops as soon as KK turns positive, without waiting
+            // Checked on every item so a pass stops as soon as PrefetchBlocked turns positive, without waiting
             // for the next request to fail.
-            if (Volatile.Read(ref KK) > 0)
+            if (Volatile.Read(ref PrefetchBlocked) > 0)
             {
                 report.Left = remaining;
                 report.StoppedBy = ala.atx.YV();
-                jN.LogInformation(ala.atx.Yv(), remaining);
+                Logger.LogInformation(ala.atx.Yv(), remaining);
                 break;
             }
 
-            ary result;
+            StickTokenResult result;
             try
             {
-                result = await A(apt, true, cancellationToken).ConfigureAwait(false);
+                result = await RequestTokenAsync(apt, true, cancellationToken).ConfigureAwait(false);
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
                 report.Left = remaining;
                 report.StoppedBy = ala.atx.YW() + ex.Message;
-                jN.LogWarning(ala.atx.Yw(), shapeKey, report.StoppedBy, remaining);
+                Logger.LogWarning(ala.atx.Yw(), shapeKey, report.StoppedBy, remaining);
                 break;
             }
 
             // A success served from the cache was never sent to the server, so it does not count
             // toward Asked or the cap.
-            if (result.a() == default(arx) && result.A().FromCache)
+            if (result.Source == default(StickTokenSource) && result.Token.FromCache)
                 continue;
 
             report.Asked++;
-            if (result.a() == default(arx))
+            if (result.Source == default(StickTokenSource))
             {
                 report.Fetched++;
             }
-            else if (result.a() == arx.ZW)
+            else if (result.Source == StickTokenSource.Refused)
             {
                 report.Refused++;
             }
             else
             {
                 report.Left = remaining;
-                report.StoppedBy = result.A().Unavailable;
+                report.StoppedBy = result.Token.Unavailable;
                 // RetrySoon is set only when the stop reason matches this one value, and that is
-                // what makes the loop below retry after ju.
-                report.RetrySoon = result.B() == ala.atx.xf();
-                jN.LogWarning(ala.atx.YX(), shapeKey, result.A().Unavailable, remaining,
+                // what makes the loop below retry after PrefetchRetry.
+                report.RetrySoon = result.Detail == ala.atx.xf();
+                Logger.LogWarning(ala.atx.YX(), shapeKey, result.Token.Unavailable, remaining,
                     report.RetrySoon
-                        ? $"{ala.atx.YY()}{ju.TotalSeconds.ToString(ala.atx.aB())}{ala.atx.fr()}"
+                        ? $"{ala.atx.YY()}{PrefetchRetry.TotalSeconds.ToString(ala.atx.aB())}{ala.atx.fr()}"
                         : ala.atx.Yx());
                 break;
             }
@@ -148,13 +147,13 @@ public sealed partial class CloudLeaseClient : IDisposable
         // The summary is logged only for a pass that sent requests and ran to the end.
         if (report.Asked > 0 && report.StoppedBy == null)
         {
-            jN.LogInformation(ala.atx.Yy(), report.Fetched, report.Refused,
+            Logger.LogInformation(ala.atx.Yy(), report.Fetched, report.Refused,
                 report.Left <= 0 ? ala.atx.Cb() : $"{ala.atx.EZ()}{report.Left}{ala.atx.YZ()}");
         }
         return report;
     }
 
-    /// <summary>背景迴圈：有新的預取請求才跑一次；若停在「等一陣就會恢復」，就等 <c>ju</c> 或下一個請求再來一次。</summary>
+    /// <summary>背景迴圈：有新的預取請求才跑一次；若停在「等一陣就會恢復」，就等 <c>PrefetchRetry</c> 或下一個請求再來一次。</summary>
     private async Task RunPrefetchLoopAsync(CancellationToken cancellationToken)
     {
         long handledRequest = 0;
@@ -163,82 +162,82 @@ public sealed partial class CloudLeaseClient : IDisposable
         {
             try
             {
-                // When no new request has arrived and no retry is due, the loop sleeps until KJ is
+                // When no new request has arrived and no retry is due, the loop sleeps until HoursSemaphoreChanged is
                 // signalled.
-                if (Volatile.Read(ref Kj) == handledRequest && !waitedForRetry)
+                if (Volatile.Read(ref PrefetchRequests) == handledRequest && !waitedForRetry)
                 {
-                    await KJ.Task.WaitAsync(cancellationToken).ConfigureAwait(false);
-                    KJ = aA();
+                    await HoursSemaphoreChanged.Task.WaitAsync(cancellationToken).ConfigureAwait(false);
+                    HoursSemaphoreChanged = CreateWakeSignal();
                     continue;
                 }
 
-                handledRequest = Volatile.Read(ref Kj);
+                handledRequest = Volatile.Read(ref PrefetchRequests);
                 waitedForRetry = false;
                 var report = await PrefetchStickConvexAsync(cancellationToken).ConfigureAwait(false);
                 if (!report.RetrySoon)
                     continue;
 
-                // A fresh KJ is installed before waiting, so a request made during the delay wakes
+                // A fresh HoursSemaphoreChanged is installed before waiting, so a request made during the delay wakes
                 // the loop early.
-                var wake = KJ = aA();
+                var wake = HoursSemaphoreChanged = CreateWakeSignal();
                 using (var delayCancel = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
                 {
-                    await Task.WhenAny(wake.Task, Task.Delay(ju, delayCancel.Token)).ConfigureAwait(false);
+                    await Task.WhenAny(wake.Task, Task.Delay(PrefetchRetry, delayCancel.Token)).ConfigureAwait(false);
                     // Cancels the pending delay so its timer does not outlive the wait when a
                     // request wakes the loop first.
                     delayCancel.Cancel();
                 }
                 cancellationToken.ThrowIfCancellationRequested();
-                // KJ is replaced only if it fired, so a signal that has not been consumed is kept.
+                // HoursSemaphoreChanged is replaced only if it fired, so a signal that has not been consumed is kept.
                 if (wake.Task.IsCompleted)
-                    KJ = aA();
+                    HoursSemaphoreChanged = CreateWakeSignal();
                 // Forces one more pass after the delay even if no new request came in.
                 waitedForRetry = true;
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { break; }
             catch (ObjectDisposedException) when (cancellationToken.IsCancellationRequested) { break; }
-            catch (Exception ex) { jN.LogError(ex, ala.atx.Yz(), ex.Message); }
+            catch (Exception ex) { Logger.LogError(ex, ala.atx.Yz(), ex.Message); }
         }
     }
 
     private async Task RefreshAsync(CancellationToken cancellationToken)
     {
-        await js.WaitAsync(cancellationToken).ConfigureAwait(false);
+        await SyncSemaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            if (!Ko)
+            if (!InSessionFlag)
             {
-                await A(cancellationToken).ConfigureAwait(false);
+                await LoadPersistedAsync(cancellationToken).ConfigureAwait(false);
                 return;
             }
 
-            KC = CloudFiles.ReadJson<ChainRecord>(a(), jN);
-            var text = CloudFiles.ReadText(B());
-            if (text != null && text != Kc)
+            Chain = CloudFiles.ReadJson<ChainRecord>(ChainFile, Logger);
+            var text = CloudFiles.ReadText(LeaseFile);
+            if (text != null && text != LeaseToken)
             {
-                Kc = text;
-                Q();
+                LeaseToken = text;
+                LoadCachedLease();
                 return;
             }
-            p();
-            T();
+            ReloadLeaseState();
+            RestampFiles();
         }
         finally
         {
-            js.Release();
+            SyncSemaphore.Release();
         }
     }
 
     private async Task<CloudSyncOutcome> SyncAsync(CancellationToken cancellationToken)
     {
-        await js.WaitAsync(cancellationToken).ConfigureAwait(false);
+        await SyncSemaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            return await B(cancellationToken).ConfigureAwait(false);
+            return await SyncCoreAsync(cancellationToken).ConfigureAwait(false);
         }
         finally
         {
-            js.Release();
+            SyncSemaphore.Release();
         }
     }
 }

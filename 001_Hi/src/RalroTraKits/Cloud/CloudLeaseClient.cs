@@ -116,7 +116,7 @@ public sealed partial class CloudLeaseClient : IDisposable {
 
     private string? ProblemDetail;
 
-    private readonly ConcurrentDictionary<string, PrefetchCell> PrefetchNegative = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, PolicyDenial> PrefetchNegative = new(StringComparer.Ordinal);
 
     private readonly SemaphoreSlim PrefetchGate = new(1, 1);
 
@@ -246,9 +246,9 @@ public sealed partial class CloudLeaseClient : IDisposable {
 
     private readonly object SignalGate = new();
 
-    private volatile TaskCompletionSource LoopWake = CreateWake();
+    private volatile TaskCompletionSource LoopWake = CreateWakeSignal();
 
-    private volatile TaskCompletionSource HoursSemaphoreChanged = CreateWake();
+    private volatile TaskCompletionSource HoursSemaphoreChanged = CreateWakeSignal();
 
     /// <summary>
     ///   The shared cache under the local application data folder — where the chain, the lease
@@ -302,14 +302,14 @@ public sealed partial class CloudLeaseClient : IDisposable {
             if (next != 0L) {
                 // NextAt holds tick milliseconds, and 0 means nothing is scheduled. A sync time
                 // that has already passed is shown as zero and never as a negative value.
-                return TimeSpan.FromMilliseconds(Math.Max(0L, next - TickMilliseconds()));
+                return TimeSpan.FromMilliseconds(Math.Max(0L, next - NowTicks));
             }
 
             return null;
         }
     }
 
-    public CloudUsageSent LastUsageSent => UsageSent ?? ReadUsageStatus().LastSent;
+    public CloudUsageSent LastUsageSent => UsageSent ?? ReadUsageQueue().LastSent;
 
     public string? MidB64u => Device?.MidB64u;
 
@@ -435,7 +435,7 @@ public sealed partial class CloudLeaseClient : IDisposable {
             } else {
                 OpenIdentityAsUser();
             }
-        } catch (Exception exception) when (exception is CryptographicException or IOException or UnauthorizedAccessException) {
+        } catch (Exception exception) when (exception is CryptographicException or IOException or UnauthorizedAccessException or PlatformNotSupportedException) {
             Device = null;
             DeviceKeyNote = "the cloud licensing device key could not be opened: " + exception.Message;
             StateError = DeviceKeyNote;
@@ -672,7 +672,7 @@ public sealed partial class CloudLeaseClient : IDisposable {
         // Every read, merge and write of the chain and usage queue files is done under the
         // cross-process usage lock, so two processes cannot each read the old total and both write
         // over it.
-        using (LockUsage(wait, token)) {
+        using (TakeUsageLock(wait, token)) {
             ChainRecord? chain = Chain;
             if (chain == null) {
                 CloudFiles.TryDelete(ChainFile, Logger);
@@ -693,7 +693,7 @@ public sealed partial class CloudLeaseClient : IDisposable {
                     CloudFiles.WriteJson(UsageQueueFile, queue, Logger);
                     UsageQueueDirty = false;
                 }
-            } else if (SameChain(chain, onDisk)) {
+            } else if (IsSameChain(chain, onDisk)) {
                 // For the same chain the larger total wins, so a write from this process never
                 // rolls back steps that another process already saved.
                 if (onDisk!.StepsTotal > chain.StepsTotal) {
@@ -795,7 +795,7 @@ public sealed partial class CloudLeaseClient : IDisposable {
     }
 
     private void RetireChain(ChainRecord? retiring) {
-        bool reportClosed = ReportsUsage();
+        bool reportClosed = AnalyticsEnabled;
         Chain = null;
         ChainMergePending = false;
         ChainBaseline = null;
@@ -808,16 +808,16 @@ public sealed partial class CloudLeaseClient : IDisposable {
         long feedbackTotal = (retiring?.FeedbackStepsTotal ?? 0L) + pendingFeedback;
         bool queued = false;
         try {
-            using (FileStream? usageLock = LockUsage(UsageLockWait, CancellationToken.None)) {
+            using (FileStream? usageLock = TakeUsageLock(UsageLockWait, CancellationToken.None)) {
                 if (retiring != null) {
                     ChainRecord? onDisk = CloudFiles.ReadJson<ChainRecord>(ChainFile, Logger);
                     // If another process saved a higher total for the same chain, that total is
                     // used as the base, with the pending steps still added on top.
-                    if (SameChain(retiring, onDisk) && onDisk!.StepsTotal > retiring.StepsTotal) {
+                    if (IsSameChain(retiring, onDisk) && onDisk!.StepsTotal > retiring.StepsTotal) {
                         stepsTotal = onDisk.StepsTotal + pendingSteps;
                     }
 
-                    if (SameChain(retiring, onDisk) && onDisk!.FeedbackStepsTotal > retiring.FeedbackStepsTotal) {
+                    if (IsSameChain(retiring, onDisk) && onDisk!.FeedbackStepsTotal > retiring.FeedbackStepsTotal) {
                         feedbackTotal = onDisk.FeedbackStepsTotal + pendingFeedback;
                     }
 
@@ -843,7 +843,7 @@ public sealed partial class CloudLeaseClient : IDisposable {
                     queue.LastChainFeedbackNonceB64u = retiring.NonceB64u;
                     // Closed reports are queued only if usage reporting was on before the chain
                     // was dropped. ReportsUsage is read at entry, before Chain is cleared.
-                    QueueClosedReports(queue, reportClosed ? pending?.Closed : null);
+                    AppendReports(queue, reportClosed ? pending?.Closed : null);
                     CloudFiles.WriteJson(UsageQueueFile, queue, Logger);
                     UsageQueueDirty = false;
                     queued = true;

@@ -36,6 +36,9 @@ public static class CloudWire
 public static class ServerPaths
 {
     public const string Portal = "/portal";
+
+    /// <summary>The lease renewal the client posts on every sync.</summary>
+    public const string Renew = "/api/lease/renew";
 }
 
 /// <summary>The JSON member names of a licence server's error envelope.</summary>

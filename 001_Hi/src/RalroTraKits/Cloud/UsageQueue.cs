@@ -114,6 +114,10 @@ public sealed class ConsentRecord
 
     public string? AnalyticsPendingLogin { get; set; }
 
+    /// <summary>The terms version the analytics choice was made under.</summary>
+
+    public string? AnalyticsChoiceVersion { get; set; }
+
 
 
     /// <summary>Unknown members, preserved verbatim across a load-save cycle.</summary>
