@@ -35,11 +35,12 @@ namespace Hi.RalroTraKits
         private static readonly Lazy<UserEnv> UserEnvLazy = new Lazy<UserEnv>(() =>
         {
             UserEnv userEnv = new UserEnv();
+            UserConfig.Reg();
             // With no user config file, the environment keeps the UserConfig it was constructed
             // with.
             if (AppPath.GetApp().UserConfigPath.FileExists())
             {
-                userEnv.UserConfig = XFactory.GenByFile<UserConfig>(App.Host, AppPath.GetApp().UserConfigPath);
+                userEnv.UserConfig = XFactory.GenByFile<UserConfig>(AppPath.Host, AppPath.GetApp().UserConfigPath);
             }
 
             return userEnv;
@@ -77,8 +78,9 @@ namespace Hi.RalroTraKits
         {
             // The host config has to load before MongoServer.Run, since it supplies the Mongo
             // port.
+            HostConfig.Reg();
             if (AppPath.GetApp().HostConfigPath.FileExists())
-                HostConfig = XFactory.GenByFile<HostConfig>(App.Host, AppPath.GetApp().HostConfigPath);
+                HostConfig = XFactory.GenByFile<HostConfig>(AppPath.Host, AppPath.GetApp().HostConfigPath);
             License.LogInAll();
 
             DispEngine.Init();

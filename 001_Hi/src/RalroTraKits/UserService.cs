@@ -72,7 +72,7 @@ public class UserService
     try
     {
       if (UserConfigPath != null)
-        XmlUtil.MakeXmlSourceToFile(UserConfig, UserConfigPath, false);
+        XmlUtil.MakeXmlSourceFile(UserConfig, UserConfigPath, false);
     }
     catch (Exception ee)
     {
