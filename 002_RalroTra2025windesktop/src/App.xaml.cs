@@ -24,7 +24,7 @@ namespace RalroTra_2025_win_desktop {
         protected override void OnStartup(StartupEventArgs e) {
             base.OnStartup(e);
 
-            Hi.RalroTraKits.LocalApp.AppBegin();
+            Hi.RalroTraKits.SingleUserApp.AppBegin();
 
             _host = Host.CreateDefaultBuilder()
                 .ConfigureAppConfiguration((context, config) => {
@@ -51,12 +51,12 @@ namespace RalroTra_2025_win_desktop {
             mainWindow.Show();
 
             // Shutdown runs in reverse of startup: the host and its singletons are stopped and
-            // disposed before LocalApp.AppEnd, pairing with AppBegin.
+            // disposed before SingleUserApp.AppEnd, pairing with AppBegin.
             this.Exit += async (s, args) => {
                 await _host.StopAsync();
                 _host.Dispose();
 
-                Hi.RalroTraKits.LocalApp.AppEnd();
+                Hi.RalroTraKits.SingleUserApp.AppEnd();
             };
         }
 
@@ -66,15 +66,16 @@ namespace RalroTra_2025_win_desktop {
 
             services.AddSingleton<LocalProjectService>();
 
-            services.AddSingleton<AppService>((serviceProvider) => {
-                AppService appService = new AppService();
+            services.AddSingleton<UserService>((serviceProvider) => {
+                UserService appService = new UserService(
+                    serviceProvider.GetRequiredService<Microsoft.Extensions.Logging.ILogger<UserService>>());
 
                 // A relative path, so it is also looked up in the current directory; when absent,
                 // AppConfigPath and AppConfig keep their defaults.
                 string appConfigPath = "AppConfig.xml";
                 if (File.Exists(appConfigPath)) {
-                    appService.AppConfigPath = appConfigPath;
-                    appService.AppConfig = XmlUtils.XFactory.GenByFile<AppConfig>(".", appConfigPath);
+                    appService.UserConfigPath = appConfigPath;
+                    appService.UserConfig = XmlUtils.XFactory.GenByFile<UserConfig>(".", appConfigPath);
                 }
 
                 return appService;

@@ -87,12 +87,12 @@ public partial class MainWindow : Window, IDisposable, INotifyPropertyChanged
     public bool IsShowPhysicsOptions
     {
         // The property reads and writes the app config directly, so it has no field of its own.
-        get => AppService.AppConfig.ShowPhysicsOptions;
+        get => AppService.UserConfig.ShowPhysicsOptions;
         set
         {
-            if (AppService.AppConfig.ShowPhysicsOptions != value)
+            if (AppService.UserConfig.ShowPhysicsOptions != value)
             {
-                AppService.AppConfig.ShowPhysicsOptions = value;
+                AppService.UserConfig.ShowPhysicsOptions = value;
                 // Every change is saved at once, so the choice survives a restart.
                 AppService.LooseSaveUserConfig();
                 OnPropertyChanged();
@@ -124,7 +124,7 @@ public partial class MainWindow : Window, IDisposable, INotifyPropertyChanged
     /// <summary>
     /// Application service for configuration management
     /// </summary>
-    private AppService AppService { get; }
+    private UserService AppService { get; }
 
     /// <summary>
     /// Language manager for localization
@@ -157,7 +157,7 @@ public partial class MainWindow : Window, IDisposable, INotifyPropertyChanged
     /// <param name="languageManager">Language manager for localization</param>
     public MainWindow(
         LocalProjectService machiningProjectService,
-        AppService appService,
+        UserService appService,
         LanguageManager languageManager)
     {
         LocalProjectService = machiningProjectService;
@@ -304,16 +304,16 @@ public partial class MainWindow : Window, IDisposable, INotifyPropertyChanged
         }
 
         // Initialize cache settings from AppConfig
-        GraphicCacheLowerLimitTextBox.Text = AppService.AppConfig.GraphicCacheLowerLimitMb.ToString("F0");
-        GraphicCacheUpperLimitTextBox.Text = AppService.AppConfig.GraphicCacheUpperLimitMb.ToString("F0");
-        GraphicCacheValueTextBox.Text = AppService.AppConfig.GraphicCacheMb.ToString("F0");
+        GraphicCacheLowerLimitTextBox.Text = AppService.UserConfig.GraphicCacheLowerLimitMb.ToString("F0");
+        GraphicCacheUpperLimitTextBox.Text = AppService.UserConfig.GraphicCacheUpperLimitMb.ToString("F0");
+        GraphicCacheValueTextBox.Text = AppService.UserConfig.GraphicCacheMb.ToString("F0");
         
         // Initialize slider range based on configured limits
-        GraphicCacheSlider.Minimum = AppService.AppConfig.GraphicCacheLowerLimitMb;
-        GraphicCacheSlider.Maximum = AppService.AppConfig.GraphicCacheUpperLimitMb;
+        GraphicCacheSlider.Minimum = AppService.UserConfig.GraphicCacheLowerLimitMb;
+        GraphicCacheSlider.Maximum = AppService.UserConfig.GraphicCacheUpperLimitMb;
         // The value is set after Minimum and Maximum because the slider clamps it to the range in
         // force at that moment.
-        GraphicCacheSlider.Value = AppService.AppConfig.GraphicCacheMb;
+        GraphicCacheSlider.Value = AppService.UserConfig.GraphicCacheMb;
         GraphicCacheSlider.SmallChange = 10;
         GraphicCacheSlider.LargeChange = 100;
         // Ticks start at Minimum and step by TickFrequency, so with a lower limit of 5 the slider
@@ -372,7 +372,7 @@ public partial class MainWindow : Window, IDisposable, INotifyPropertyChanged
                     textBox.Text = "0";
                 }
                 
-                AppService.AppConfig.GraphicCacheLowerLimitMb = value;
+                AppService.UserConfig.GraphicCacheLowerLimitMb = value;
                 // The slider coerces its Value into the new range, and the check below keeps the
                 // config in step with it.
                 GraphicCacheSlider.Minimum = value;
@@ -389,15 +389,15 @@ public partial class MainWindow : Window, IDisposable, INotifyPropertyChanged
             else if (textBox == GraphicCacheUpperLimitTextBox)
             {
                 // Ensure upper limit is not less than lower limit
-                if (value < AppService.AppConfig.GraphicCacheLowerLimitMb)
+                if (value < AppService.UserConfig.GraphicCacheLowerLimitMb)
                 {
                     // The upper limit is held at or above the stored lower limit, e.g. typing 50
                     // while the lower limit is 100 shows and stores 100.
-                    value = AppService.AppConfig.GraphicCacheLowerLimitMb;
+                    value = AppService.UserConfig.GraphicCacheLowerLimitMb;
                     textBox.Text = value.ToString();
                 }
                 
-                AppService.AppConfig.GraphicCacheUpperLimitMb = value;
+                AppService.UserConfig.GraphicCacheUpperLimitMb = value;
                 GraphicCacheSlider.Maximum = value;
                 
                 // Adjust current cache value if it's above new maximum
@@ -428,19 +428,19 @@ public partial class MainWindow : Window, IDisposable, INotifyPropertyChanged
             cacheValue = Math.Round(cacheValue);
             
             // Validate range
-            if (cacheValue < AppService.AppConfig.GraphicCacheLowerLimitMb)
+            if (cacheValue < AppService.UserConfig.GraphicCacheLowerLimitMb)
             {
-                cacheValue = AppService.AppConfig.GraphicCacheLowerLimitMb;
+                cacheValue = AppService.UserConfig.GraphicCacheLowerLimitMb;
                 GraphicCacheValueTextBox.Text = cacheValue.ToString("F0");
             }
-            else if (cacheValue > AppService.AppConfig.GraphicCacheUpperLimitMb)
+            else if (cacheValue > AppService.UserConfig.GraphicCacheUpperLimitMb)
             {
-                cacheValue = AppService.AppConfig.GraphicCacheUpperLimitMb;
+                cacheValue = AppService.UserConfig.GraphicCacheUpperLimitMb;
                 GraphicCacheValueTextBox.Text = cacheValue.ToString("F0");
             }
             
             // Update slider to match the text
-            AppService.AppConfig.GraphicCacheMb = (int)cacheValue;
+            AppService.UserConfig.GraphicCacheMb = (int)cacheValue;
             // Setting the slider raises OnGraphicCacheSliderChanged, which rewrites this text and
             // saves the config again. Snapping to ticks can move the value, e.g. typing 255 with a
             // lower limit of 0 ends up as 260 in both the slider and the config.
@@ -457,10 +457,10 @@ public partial class MainWindow : Window, IDisposable, INotifyPropertyChanged
         // Round to integer and update both value and text
         var roundedValue = Math.Round(e.NewValue);
         // Math.Round rounds halves to even, so 12.5 becomes 12 and 13.5 becomes 14.
-        AppService.AppConfig.GraphicCacheMb = (int)roundedValue;
+        AppService.UserConfig.GraphicCacheMb = (int)roundedValue;
         // This text change re-enters OnGraphicCacheValueChanged, which sees text equal to the
         // slider value and returns without saving again.
-        GraphicCacheValueTextBox.Text = AppService.AppConfig.GraphicCacheMb.ToString("F0");
+        GraphicCacheValueTextBox.Text = AppService.UserConfig.GraphicCacheMb.ToString("F0");
         AppService.LooseSaveUserConfig();
     }
 

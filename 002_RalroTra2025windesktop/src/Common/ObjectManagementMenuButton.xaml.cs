@@ -154,7 +154,7 @@ namespace RalroTra_2025_win_desktop.Common
         public event Action<object> ObjectLoaded;
         public event Action<object> ObjectPasted;
 
-        public AppService AppService { get; }
+        public UserService AppService { get; }
 
         public ObjectManagementMenuButton()
         {
@@ -163,7 +163,7 @@ namespace RalroTra_2025_win_desktop.Common
             // reachable from bindings.
             DataContext = this;
 
-            AppService = App.ServiceProvider.GetRequiredService<AppService>();
+            AppService = App.ServiceProvider.GetRequiredService<UserService>();
             CopyCommand = new RelayCommand(ExecuteCopy, CanExecuteCopy);
             PasteCommand = new RelayCommand(ExecutePaste, CanExecutePaste);
             InitializeXmlEditor();

@@ -17,7 +17,7 @@ namespace RalroTra_2025_win_desktop.Mission
     {
         public LocalProjectService MachiningProjectService { get; }
         public MachiningProject? MachiningProject => MachiningProjectService?.MachiningProject;
-        public AppService AppService { get; }
+        public UserService AppService { get; }
 
         public NcOptOptionPanel()
         {
@@ -25,7 +25,7 @@ namespace RalroTra_2025_win_desktop.Mission
             // the panel can be created from XAML with a parameterless constructor; the provider
             // must be built before any panel is constructed.
             MachiningProjectService = App.ServiceProvider.GetRequiredService<LocalProjectService>();
-            AppService = App.ServiceProvider.GetRequiredService<AppService>();
+            AppService = App.ServiceProvider.GetRequiredService<UserService>();
             InitializeComponent();
         }
     }

@@ -18,7 +18,7 @@ namespace RalroTra_2025_win_desktop.Mission
         #region プロパティ
         public LocalProjectService MachiningProjectService { get; }
         public MachiningProject? MachiningProject => MachiningProjectService?.MachiningProject;
-        public AppService AppService { get; }
+        public UserService AppService { get; }
 
         /// <summary>
         /// プロジェクトのベースディレクトリを取得します。
@@ -30,7 +30,7 @@ namespace RalroTra_2025_win_desktop.Mission
         public PostExecutionCommandPanel()
         {
             MachiningProjectService = App.ServiceProvider.GetRequiredService<LocalProjectService>();
-            AppService = App.ServiceProvider.GetRequiredService<AppService>();
+            AppService = App.ServiceProvider.GetRequiredService<UserService>();
             InitializeComponent();
 
             // Visibility is set once, when the panel is built, so toggling physics later does not

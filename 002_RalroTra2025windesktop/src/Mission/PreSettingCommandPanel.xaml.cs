@@ -19,7 +19,7 @@ namespace RalroTra_2025_win_desktop.Mission
         #region プロパティ
         public LocalProjectService MachiningProjectService { get; }
         public MachiningProject? MachiningProject => MachiningProjectService?.MachiningProject;
-        public AppService AppService { get; }
+        public UserService AppService { get; }
         public string? BaseDirectory => MachiningProject?.BaseDirectory;
         #endregion
 
@@ -27,7 +27,7 @@ namespace RalroTra_2025_win_desktop.Mission
         public PreSettingCommandPanel()
         {
             MachiningProjectService = App.ServiceProvider.GetRequiredService<LocalProjectService>();
-            AppService = App.ServiceProvider.GetRequiredService<AppService>();
+            AppService = App.ServiceProvider.GetRequiredService<UserService>();
             InitializeComponent();
 
             this.Loaded += PreSettingCommandPanel_Loaded;

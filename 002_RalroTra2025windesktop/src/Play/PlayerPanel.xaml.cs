@@ -15,7 +15,7 @@ namespace RalroTra_2025_win_desktop.Play;
 /// </summary>
 public partial class PlayerPanel : UserControl
 {
-    public AppService AppService { get; }
+    public UserService AppService { get; }
 
     public LocalProjectService LocalProjectService { get; }
 
@@ -26,7 +26,7 @@ public partial class PlayerPanel : UserControl
 
     public PlayerPanel()
     {
-        this.AppService = App.ServiceProvider.GetRequiredService<AppService>();
+        this.AppService = App.ServiceProvider.GetRequiredService<UserService>();
         this.LocalProjectService = App.ServiceProvider.GetRequiredService<LocalProjectService>();
 
         // MainCanvas, and with it DispEngine, only exists after InitializeComponent, so the

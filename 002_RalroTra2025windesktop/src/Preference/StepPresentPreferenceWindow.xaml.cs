@@ -15,7 +15,7 @@ namespace RalroTra_2025_win_desktop.Preference;
 
 public partial class StepPresentPreferenceWindow : Window
 {
-    public AppService AppService { get; }
+    public UserService AppService { get; }
 
     /// <summary>
     /// The order of _displayedKeys is the display order that Save writes back, and it matches the
@@ -37,7 +37,7 @@ public partial class StepPresentPreferenceWindow : Window
         {
             InitializeComponent();
 
-            AppService = App.ServiceProvider.GetRequiredService<AppService>();
+            AppService = App.ServiceProvider.GetRequiredService<UserService>();
 
             // 初始化ResourceManager用于本地化
             try
@@ -60,9 +60,9 @@ public partial class StepPresentPreferenceWindow : Window
                     _candidateKeys.AddRange(AppService.CandidateStepPresentKeyList);
                 }
 
-                if (AppService.AppConfig != null && AppService.AppConfig.DisplayedStepPresentKeyList != null)
+                if (AppService.UserConfig != null && AppService.UserConfig.DisplayedStepPresentKeyList != null)
                 {
-                    _displayedKeys.AddRange(AppService.AppConfig.DisplayedStepPresentKeyList);
+                    _displayedKeys.AddRange(AppService.UserConfig.DisplayedStepPresentKeyList);
                 }
             }
 
@@ -397,12 +397,12 @@ public partial class StepPresentPreferenceWindow : Window
         try
         {
             // 更新应用程序配置
-            if (AppService != null && AppService.AppConfig != null && AppService.AppConfig.DisplayedStepPresentKeyList != null)
+            if (AppService != null && AppService.UserConfig != null && AppService.UserConfig.DisplayedStepPresentKeyList != null)
             {
                 // Changes the config list in place instead of replacing it, so other holders of
                 // the same list see the new order.
-                AppService.AppConfig.DisplayedStepPresentKeyList.Clear();
-                AppService.AppConfig.DisplayedStepPresentKeyList.AddRange(_displayedKeys);
+                AppService.UserConfig.DisplayedStepPresentKeyList.Clear();
+                AppService.UserConfig.DisplayedStepPresentKeyList.AddRange(_displayedKeys);
 
                 // 保存配置到文件
                 AppService.SaveUserConfig();

@@ -87,12 +87,12 @@ public partial class FixturePage : UserControl, IDisposable
 
     public FixturePage(
         LocalProjectService projectService,
-        AppService appService)
+        UserService appService)
     {
         InitializeComponent();
 
         MachiningProjectService = projectService;
-        _config = appService.AppConfig.FixtureSetupDisplayeeConfig;
+        _config = appService.UserConfig.FixtureSetupDisplayeeConfig;
 
         // A failure while wiring the panels is shown to the user instead of escaping the
         // constructor, so the page still appears, possibly only partly wired.

@@ -11,7 +11,7 @@ namespace RalroTra_2025_win_desktop.Mech.Fixtures;
 /// </summary>
 public partial class FixtureWindow : Window
 {
-    private AppService AppService { get; }
+    private UserService AppService { get; }
 
     /// <summary>
     /// The project which we'd like to inspect.
@@ -25,7 +25,7 @@ public partial class FixtureWindow : Window
 
     private readonly FixturePage _fixturePage;
 
-    public FixtureWindow(LocalProjectService projectService, AppService appService)
+    public FixtureWindow(LocalProjectService projectService, UserService appService)
     {
         InitializeComponent();
 

@@ -43,7 +43,7 @@ namespace RalroTra_2025_win_desktop.Mech.ToolHouse
         /// <summary>
         /// AppService服务
         /// </summary>
-        private AppService AppService { get; set; } = null!;
+        private UserService AppService { get; set; } = null!;
 
         /// <summary>
         /// 当前FreeformRemover对象，支持数据绑定
@@ -68,7 +68,7 @@ namespace RalroTra_2025_win_desktop.Mech.ToolHouse
         {
             // The service is resolved before InitializeComponent. GetRequiredService throws if
             // AppService is not registered, so the panel cannot be built without it.
-            AppService = App.ServiceProvider.GetRequiredService<AppService>();
+            AppService = App.ServiceProvider.GetRequiredService<UserService>();
             InitializeComponent();
             InitializeComponents();
         }

@@ -44,7 +44,7 @@ public partial class ToolHousePage : UserControl, INotifyPropertyChanged
         }
     }
     
-    private AppService AppService { get; }
+    private UserService AppService { get; }
     
     public Hi.Machining.MachiningToolHouse ToolHouse
     {

@@ -37,9 +37,9 @@ namespace RalroTra_2025_win_desktop.Mech.Workpieces
         private bool _disposed;
         private readonly WorkpieceEditorDisplayeeConfig _config;
 
-        private AppService AppService { get; }
+        private UserService AppService { get; }
 
-        public WorkpiecePage(LocalProjectService projectService, AppService appService)
+        public WorkpiecePage(LocalProjectService projectService, UserService appService)
         {
             InitializeComponent();
             _looseRunner = new LooseRunner();
@@ -48,7 +48,7 @@ namespace RalroTra_2025_win_desktop.Mech.Workpieces
             // The display config comes from the application config, so display choices made on
             // this page are written into that shared config object rather than into a per-page
             // copy.
-            _config = appService.AppConfig.EquipmentWorkpieceSetupDisplayeeConfig;
+            _config = appService.UserConfig.EquipmentWorkpieceSetupDisplayeeConfig;
             // Failures while wiring the controls are shown to the user instead of thrown, so the
             // page still constructs even when the project or workpiece cannot be read.
             try

@@ -18,7 +18,7 @@ namespace RalroTra_2025_win_desktop.Resources.Localization
         public const string TraditionalChinese = "zh-Hant";
 
         private string _currentLanguage = English;
-        private readonly AppService _userService;
+        private readonly UserService _userService;
 
         public string CurrentLanguage
         {
@@ -28,7 +28,7 @@ namespace RalroTra_2025_win_desktop.Resources.Localization
                 if (_currentLanguage != value)
                 {
                     _currentLanguage = value;
-                    _userService.AppConfig.LanguageCode = _currentLanguage;
+                    _userService.UserConfig.LanguageCode = _currentLanguage;
                     LanguageChanged?.Invoke(this, EventArgs.Empty);
                 }
             }
@@ -47,11 +47,11 @@ namespace RalroTra_2025_win_desktop.Resources.Localization
 
         public event EventHandler LanguageChanged;
 
-        public LanguageManager(AppService appService)
+        public LanguageManager(UserService appService)
         {
             _userService = appService;
             // 使用构造函数注入的服务
-            var savedLanguage = _userService.AppConfig.LanguageCode;
+            var savedLanguage = _userService.UserConfig.LanguageCode;
             if (!string.IsNullOrEmpty(savedLanguage))
             {
                 InitializeLanguage(savedLanguage);
@@ -77,7 +77,7 @@ namespace RalroTra_2025_win_desktop.Resources.Localization
             // Sets the field directly instead of going through CurrentLanguage, so no
             // LanguageChanged event is raised during construction.
             _currentLanguage = languageCode;
-            _userService.AppConfig.LanguageCode = languageCode;
+            _userService.UserConfig.LanguageCode = languageCode;
             // Throws CultureNotFoundException for a code .NET does not know, which would escape
             // the constructor.
             var culture = new CultureInfo(languageCode);
