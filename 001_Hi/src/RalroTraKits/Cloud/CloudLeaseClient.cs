@@ -355,6 +355,7 @@ public sealed partial class CloudLeaseClient : IDisposable {
         // opens the same data directory and locks.
         Current?.Dispose();
         CloudLeaseClient client = new(config, logger, installer ?? new InMemoryLeaseInstaller(logger), options ?? new CloudClientOptions());
+        client.HandedOverFlag = handedOver;
         CloudStartResult result = await client.StartAsync(false).ConfigureAwait(false);
         result.HandedOver = handedOver;
         // Current is set only after start finishes, so a start that throws leaves no current
