@@ -8,6 +8,7 @@ using MathNet.Numerics.LinearAlgebra.Double;
 using Hi.Geom.UnitUtils;
 using Hi.Common.Messages;
 using Hi.MillingForces.Fittings;
+using Hi.MillingForces.Training;
 
 /// <summary>
 /// Per-step phase fitting: groups consecutive steps into regions, finds each region's
@@ -43,7 +44,7 @@ internal static class i
     /// </summary>
     internal static h A(
         IEnumerable<KeyValuePair<int, List<List<TrainingSample>>>> evals,
-        IReadOnlyDictionary<int, g> sset,
+        IReadOnlyDictionary<int, SampleContext> sset,
         SampleFlag flag,
         int divisions,
         IProgress<IMessage>? prog,
@@ -75,7 +76,7 @@ internal static class i
         if (a == SampleFlag.Prec &&
             (flag.HasFlag(SampleFlag.EHR) || flag.HasFlag(SampleFlag.EOHR)))
         {
-            if (sset.Values.Any(s => s.b() == 2))
+            if (sset.Values.Any(s => s.FluteNum == 2))
             {
                 result.A(ala.atx.fT());
                 return result;
@@ -87,7 +88,7 @@ internal static class i
         int multiLobeRejected = 0, syntheticRejected = 0;
         // Steps are processed in model a() order, with unknown keys last, so regions follow time
         // order.
-        foreach (var e in evals.OrderBy(e => sset.TryGetValue(e.Key, out var m) ? m.a() : TimeSpan.MaxValue))
+        foreach (var e in evals.OrderBy(e => sset.TryGetValue(e.Key, out var m) ? m.TimeSpan : TimeSpan.MaxValue))
         {
             ct.ThrowIfCancellationRequested();
 
@@ -96,11 +97,11 @@ internal static class i
                 result.C().Add(e.Key);
                 continue;
             }
-            if (s.b() is not 1 and not 2)
+            if (s.FluteNum is not 1 and not 2)
             {
                 result.A(
                     ala.atx.ft() + ala.atx.Bq() + e.Key
-                  + ala.atx.BJ() + s.b() + ala.atx.aL());
+                  + ala.atx.BJ() + s.FluteNum + ala.atx.aL());
                 return result;
             }
 
@@ -471,16 +472,16 @@ internal static class i
             // 0.1%) match, the gap from the previous step's end is at most 4 revolutions and the
             // region spans at most 512 revolutions.
             if (prev != null
-                && prev.Model.c() == fit.Model.c()
+                && prev.Model.MachiningTool == fit.Model.MachiningTool
                 && prev.Divisions == fit.Divisions
-                && prev.Model.b() == fit.Model.b()
-                && !(Math.Abs((prev.Model.B() - fit.Model.B()).TotalSeconds) > DurationTolerance * fit.Model.B().TotalSeconds)
-                && !(fit.Model.a() - RegionEnd(prev, divisions) > MaxGapRevolutions * fit.Model.B())
-                && !(fit.Model.a() - current![0].Model.a() > MaxRegionRevolutions * fit.Model.B()))
+                && prev.Model.FluteNum == fit.Model.FluteNum
+                && !(Math.Abs((prev.Model.CyclePeriod - fit.Model.CyclePeriod).TotalSeconds) > DurationTolerance * fit.Model.CyclePeriod.TotalSeconds)
+                && !(fit.Model.TimeSpan - RegionEnd(prev, divisions) > MaxGapRevolutions * fit.Model.CyclePeriod)
+                && !(fit.Model.TimeSpan - current![0].Model.TimeSpan > MaxRegionRevolutions * fit.Model.CyclePeriod))
             {
                 // Steps with and without a C() phase are never mixed, because offsets between them
                 // cannot use that phase.
-                split = double.IsNaN(prev.Model.C()) != double.IsNaN(fit.Model.C());
+                split = double.IsNaN(prev.Model._tangentialAngle_rad) != double.IsNaN(fit.Model._tangentialAngle_rad);
             }
             else
             {
@@ -507,14 +508,14 @@ internal static class i
                 {
                     // Elapsed time is counted in divisions; e.g. 2 s between steps with a 0.5 s
                     // revolution and 8 divisions is 32 divisions.
-                    elapsed += (fit.Model.a() - last.Model.a()).TotalSeconds / (fit.Model.B().TotalSeconds / divisions);
+                    elapsed += (fit.Model.TimeSpan - last.Model.TimeSpan).TotalSeconds / (fit.Model.CyclePeriod.TotalSeconds / divisions);
                 }
                 double phase = 0;
-                if (!double.IsNaN(fit.Model.C()) && !double.IsNaN(first.Model.C()))
+                if (!double.IsNaN(fit.Model._tangentialAngle_rad) && !double.IsNaN(first.Model._tangentialAngle_rad))
                 {
                     // C() is in radians; the difference from the first step is converted to
                     // divisions and added to elapsed.
-                    phase = (fit.Model.C() - first.Model.C()) / radPerDivision;
+                    phase = (fit.Model._tangentialAngle_rad - first.Model._tangentialAngle_rad) / radPerDivision;
                 }
                 fit.Offset = elapsed + phase;
                 last = fit;
@@ -524,7 +525,7 @@ internal static class i
     }
 
     private static TimeSpan RegionEnd(DivisionFit fit, int divisions)
-        => fit.Model.a() + (double)fit.DivisionSpan * (fit.Model.B() / (double)divisions);
+        => fit.Model.TimeSpan + (double)fit.DivisionSpan * (fit.Model.CyclePeriod / (double)divisions);
 
     // ------------------------------------------------------------------ Step assembly
 
@@ -540,7 +541,7 @@ internal static class i
         step.a(first.Period);
         step.A().AddRange(fits.Select(f => f.Model));
         // The flag holds only for b() == 2 steps whose period was halved.
-        step.a(first.Model.b() == 2 && step.B() < step.a());
+        step.a(first.Model.FluteNum == 2 && step.B() < step.a());
         step.C(Median(fits.Select(f => (double)f.BandCount / f.Divisions)));
 
         int period = step.B();
@@ -716,7 +717,7 @@ internal static class i
                 {
                     shift -= period;
                 }
-                drift.Add((shift, (fit.Model.a() - first.Model.a()).TotalSeconds));
+                drift.Add((shift, (fit.Model.TimeSpan - first.Model.TimeSpan).TotalSeconds));
             }
         }
         if (drift.Count >= 2)
@@ -1259,7 +1260,7 @@ internal static class i
     private sealed class DivisionFit
     {
         public int StepKey;
-        public g Model = null!;
+        public SampleContext Model = null!;
         public int Divisions;
         public int Period;
         public double[] Amplitudes = [];
@@ -1276,7 +1277,7 @@ internal static class i
         public static DivisionFit? Create(
             int key,
             List<List<TrainingSample>> divisions,
-            g model,
+            SampleContext model,
             SampleFlag first,
             SampleFlag second)
         {
@@ -1364,7 +1365,7 @@ internal static class i
                 DivisionSpan = span,
             };
             // Period is halved only for b() == 2 EHR fits with an even division count.
-            fit.Period = model.b() == 2 && first == SampleFlag.EHR && count % 2 == 0 ? count / 2 : count;
+            fit.Period = model.FluteNum == 2 && first == SampleFlag.EHR && count % 2 == 0 ? count / 2 : count;
             fit.Band = BandAmplitudes(inputs, count);
             fit.BandCount = fit.Band.Count(v => v > 0);
 

@@ -52,7 +52,7 @@ namespace Hi.MillingForces.Training
 
             // The source list is used unguarded below, so FilterSampleInstances must not return
             // null, even though the count above is read with ?..
-            var source = FilterSampleInstances(symmetricEngageFlags, toolPosition);
+            var source = BuildSamplesForFlags(symmetricEngageFlags, toolPosition);
             if (progress != null)
                 MessageUtil.SystemProgressFmt(progress,
                                               ResATx.ProgressHeader_Invalid,
@@ -63,7 +63,7 @@ namespace Hi.MillingForces.Training
                 MessageUtil.SystemProgress(progress,
                                            ResATx.ProgressHeader_GrammarCoefficientsM_1,
                                            ResATx.ProgressContent_GrammarCoefficientsM_1);
-            var symmetricInstances = SelectSymmetricInstances(source, realFillParameter, symmetricFactor,
+            var symmetricInstances = SelectTopInstancesForPara(source, realFillParameter, symmetricFactor,
                                                               progress, cancellationToken);
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -74,7 +74,7 @@ namespace Hi.MillingForces.Training
 
             // Fitting keeps only the source samples that were also selected as symmetric, in
             // source order.
-            var fitSamples = source.Where(e => symmetricInstances.Contains(e)).ToList();
+            var fitSamples = source.Where(e => symmetricInstances.Contains(e.Category.SampleInstance)).ToList();
             if (progress != null)
                 MessageUtil.SystemProgressFmt(progress,
                                               ResATx.ProgressHeader_FitSamples,
@@ -96,12 +96,12 @@ namespace Hi.MillingForces.Training
                                            ResATx.ProgressContent_RealFitting);
             // The real fit uses realFillParameter's element count, while the later symmetric fit
             // uses symmetricEngageFillParameter's. Both sets of results are kept separate.
-            MakeKMatrixM_1(fitSamples, null, null, realFillParameter.ElementNum,
+            SolveRegularizedSvd(fitSamples, null, null, realFillParameter.ElementNum,
                            progress, cancellationToken,
                            out var realKVector, out _, out _, out _, out _);
             cancellationToken.ThrowIfCancellationRequested();
 
-            var toothSamples = ToFittingPara(realFillParameter, realKVector);
+            var toothSamples = ApplyParaVector(realFillParameter, realKVector);
             if (progress != null)
                 MessageUtil.SystemMessageFmt(progress,
                                              ResATx.MessageTitle_AMPMethod_Result_Field,
@@ -116,13 +116,13 @@ namespace Hi.MillingForces.Training
             var symmetricStepIndices = symmetricInstances.Select(e => e.StepIndex).ToHashSet();
             // Only the steps that contributed a symmetric sample are sorted and marked, and the
             // same filter is reused for the angle positions.
-            var stepIndexMap = SortTrainSeqs(steps, toolPosition.Where(e => symmetricStepIndices.Contains(e.Key)), realKVector, elementNum);
-            if (SymmetricFlagForReady(symmetricEngageFlags))
+            var stepIndexMap = BuildStepIndexMap(steps, toolPosition.Where(e => symmetricStepIndices.Contains(e.Key)), realKVector, elementNum);
+            if (HasBothEdgeFlags(symmetricEngageFlags))
             {
-                MarkSymmetricPositions(anglePosition.Where(e => symmetricStepIndices.Contains(e.Key)), stepIndexMap, SymmetricMarkMode.Symmetric, progress);
+                ReportEnergyWarnings(anglePosition.Where(e => symmetricStepIndices.Contains(e.Key)), stepIndexMap, ValidationMode.Symmetric, progress);
             }
 
-            var source2 = CollectSymmetricSamples(anglePosition.Where(e => symmetricStepIndices.Contains(e.Key)), stepIndexMap, symmetricEngageFlags);
+            var source2 = FilterSamplesByFlag(anglePosition.Where(e => symmetricStepIndices.Contains(e.Key)), stepIndexMap, symmetricEngageFlags);
             cancellationToken.ThrowIfCancellationRequested();
 
             if (source2.Count == 0)
@@ -140,7 +140,7 @@ namespace Hi.MillingForces.Training
                                            ResATx.ProgressContent_GrammarCoefficients);
             // symmetricEngageFillParameter is dereferenced here and below even though it is
             // nullable, so callers must supply it whenever this point is reached.
-            MakeKMatrix(source2, symmetricEngageFillParameter.ElementNum, null, progress, cancellationToken, out var symmetricKVector,
+            SolveLeastSquares(source2, symmetricEngageFillParameter.ElementNum, null, progress, cancellationToken, out var symmetricKVector,
                         out _);
             cancellationToken.ThrowIfCancellationRequested();
             symmetricPara(steps, source2, symmetricKVector, progress, cancellationToken, out var symmetricPara0);
@@ -150,7 +150,7 @@ namespace Hi.MillingForces.Training
             realFitResidualRatio = symmetricPara0;
             symmetricFactorNum = source2?.Count ?? 0;
 
-            var para = ToFittingPara(symmetricEngageFillParameter, symmetricKVector);
+            var para = ApplyParaVector(symmetricEngageFillParameter, symmetricKVector);
             para.Note = $"{ResATx.Note_SymmetricEngageFillParaFactor}{symmetricEngageFlags}{ResATx.Note_CuttingPara_ResidualRatio}{PercentText.OfRatio(symmetricPara0)}{ResATx.Note_CuttingPara_SegmentCount}{source2?.Count ?? 0}";
             return para;
         }
@@ -179,7 +179,7 @@ namespace Hi.MillingForces.Training
                 MessageUtil.SystemProgress(progress,
                                            ResATx.ProgressHeader_AngularCompensation_Field,
                                            ResATx.ProgressContent_AngularCompensation_Field);
-            SumGoodness(sslist, para, out symmetricPara);
+            ComputeCorrelation(sslist, para, out symmetricPara);
             string note1 = $"{ResATx.Note_StrucInterp_Field}{Environment.NewLine}{ResATx.Note_PositionComplete_Field}{PercentText.OfRatio(symmetricPara)}";
             if (progress != null)
                 MessageUtil.SystemSuccess(progress,
@@ -190,7 +190,7 @@ namespace Hi.MillingForces.Training
             // 对找到的模式排序。
             if (steps != null)
             {
-                SortSymmetricSteps(steps, sslist, para);
+                WriteStepErrorVariables(steps, sslist, para);
                 if (progress != null)
                     MessageUtil.SystemSuccess(progress,
                                               ResATx.ProgressHeader_SortedSymmetricSteps,
@@ -224,7 +224,7 @@ namespace Hi.MillingForces.Training
                 SampleFlag paraflags,
                 bool stepBased,
                 ConcurrentDictionary<int, List<List<TrainingSample>>> filteredPositions,
-                ACETEngageFillPara? para,
+                BucketizeErrorModulateData? para,
                 bool useCoMask,
                 int elementNum,
                 IProgress<IMessage> progress,
@@ -261,10 +261,10 @@ namespace Hi.MillingForces.Training
             // Steps are processed in aligned segments, so layer engagements are read once per
             // segment rather than once per step. Cancellation is checked between segments and
             // inside Parallel.ForEach.
-            foreach (var segment in SegmentedReadUtil.AlignedSegments(stepCandidates.Keys, Ei))
+            foreach (var segment in SegmentedReadUtil.AlignedSegments(stepCandidates.Keys, SampleBufferSize))
             {
                 cancelToken.ThrowIfCancellationRequested();
-                var layerEngagements = ReadLayerEngagements(getLayerEngagement, segment.Item1, segment.Item2, progress);
+                var layerEngagements = FutureLlsp(getLayerEngagement, segment.Item1, segment.Item2, progress);
                 Parallel.ForEach(segment.Item3,
                                  new ParallelOptions { CancellationToken = cancelToken },
                                  stepIndex => TrainCutterStep(stepIndex, stepCandidates[stepIndex], steps, layerEngagements,
@@ -294,7 +294,7 @@ namespace Hi.MillingForces.Training
                 ICuttingPara? cutter,
                 SampleFlag flags,
                 ConcurrentDictionary<int, SetupAngleStepSamples> cutAngle,
-                ACETEngageFillPara? para,
+                BucketizeErrorModulateData? para,
                 bool useCoMask,
                 int elementNum,
                 IProgress<IMessage> progress,
@@ -325,10 +325,10 @@ namespace Hi.MillingForces.Training
                 return false;
 
             var filteredCount = 0;
-            foreach (var segment in SegmentedReadUtil.AlignedSegments(filteredCutter.Keys, Ei))
+            foreach (var segment in SegmentedReadUtil.AlignedSegments(filteredCutter.Keys, SampleBufferSize))
             {
                 cancelToken.ThrowIfCancellationRequested();
-                var layerEngagements = ReadLayerEngagements(getLayerEngagement, segment.Item1, segment.Item2, progress);
+                var layerEngagements = FutureLlsp(getLayerEngagement, segment.Item1, segment.Item2, progress);
                 Parallel.ForEach(segment.Item3,
                                  new ParallelOptions { CancellationToken = cancelToken },
                                  stepIndex => FilterAngleStep(stepIndex, filteredCutter[stepIndex], steps, layerEngagements,
@@ -383,7 +383,7 @@ namespace Hi.MillingForces.Training
 
             var sequenceOnTool = motionStep.GetToothSeqOnToolRunningCoordinate(tool);
 
-            CreateFilters(tool, motionStep, engagement, sequenceOnTool, new List<ICuttingPara> { cuttingPara }, elementNum, elementNum,
+            ComputeToothForces(tool, motionStep, engagement, sequenceOnTool, new List<ICuttingPara> { cuttingPara }, elementNum, elementNum,
                           out _, out _, out _, out var mxFilters, out var myFilters, out var mzFilters,
                           log);
 

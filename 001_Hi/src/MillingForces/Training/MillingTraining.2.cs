@@ -107,10 +107,10 @@ namespace Hi.MillingForces.Training {
                     var source = pair.Value.FirstOrDefault();
                     // The output comes only from the first group. NaN here, because the list is
                     // empty or the first group lacks this flag, skips the flag.
-                    var avgOut = source?.Where(it => it.Category.Flag == flag).Select(it => it.Output).DefaultIfEmpty(double.NaN).Average() ?? double.NaN;
+                    var avgOut = source?.Where(it => it.Category.SampleDataEnum == flag).Select(it => it.Output).DefaultIfEmpty(double.NaN).Average() ?? double.NaN;
                     if (double.IsNaN(avgOut)) continue;
                     // Every group must hold a sample with this flag, otherwise First throws.
-                    var inputArray = AverageArrays(pair.Value.Select(g => g.First(it => it.Category.Flag == flag).InputArray));
+                    var inputArray = AverageArrays(pair.Value.Select(g => g.First(it => it.Category.SampleDataEnum == flag).InputArray));
                     result.Add(new TrainingSample {
                         InputArray = inputArray,
                         Output = avgOut,
@@ -194,6 +194,8 @@ namespace Hi.MillingForces.Training {
             var result = blockSamples
                 .Select(g => (InstIdx: g.Key, Index: FindBestAngleIndex(g.Value, best, degree, out _, out _, out _)))
                 .ToDictionary(it => it.InstIdx, it => it.Index);
+            // Each step's best angle is written as its angle offset.
+            writes.AddRange(result.Where(it => it.Value >= 0).Select(it => new StepVariableWrite(it.Key, TextAngleOffset_deg, it.Value * 360.0 / degree)));
             WriteStepVariablesInBatches(steps, writes);
             return result;
         }
@@ -202,7 +204,7 @@ namespace Hi.MillingForces.Training {
             Dictionary<int, int> indexMap, SampleFlag flags) {
             // Every block key must be in indexMap with a valid index; an index of −1 throws here.
             return blockSamples.SelectMany(kv => kv.Value[indexMap[kv.Key]])
-                .Where(it => ((int)flags & (int)it.Category.Flag) != 0)
+                .Where(it => ((int)flags & (int)it.Category.SampleDataEnum) != 0)
                 .ToList();
         }
         /// <summary>

@@ -191,7 +191,7 @@ public static partial class MillingTraining
         state.Dimension = cuttingPara is RakeFaceCuttingPara3d ? 2 : cuttingPara is RakeFaceCuttingPara2d ? 1 : -1;
         state.ComponentNum = cuttingPara is RakeFaceCuttingPara3d ? 5 : cuttingPara is RakeFaceCuttingPara2d ? 3 : -1;
 
-        var grouping = SampleGroupingUtil.Group(
+        var grouping = global::A.i.A(
             state.SamplesBuckets, sampleContexts, state.SampleFlag, state.BucketNum, state.Progress, state.Token);
         if (grouping.Error != null)
         {
@@ -208,7 +208,7 @@ public static partial class MillingTraining
             // Regrouping runs at most three rounds after the first resample; each round
             // re-resamples with the statistics of the previous one, and the loop stops early once
             // Regroup reports no change.
-            if (!SampleGroupingUtil.Regroup(state.SamplesBuckets, grouping, state.Statistics, state.SampleFlag, state.Token))
+            if (!global::A.i.A(state.SamplesBuckets, grouping, state.Statistics, state.SampleFlag, state.Token))
             {
                 break;
             }
@@ -225,10 +225,10 @@ public static partial class MillingTraining
 
         // The variable-feed correction uses the final shifts, so it must run after the regrouping
         // loop; running it earlier would align buckets with superseded shifts.
-        if (IsVariableBasicFeedCorrectionEnabled(state.SampleFlag))
+        if (HasBothEdgeFlags(state.SampleFlag))
         {
-            CorrectVariableBasicFeed(
-                state.SamplesBuckets, shifts, VariableBasicFeedCorrection.ValidBasicFeed, state.Progress);
+            ReportEnergyWarnings(
+                state.SamplesBuckets, shifts, ValidationMode.ValidBasicFeed, state.Progress);
         }
 
         if (state.Statistics.Warning != null)
@@ -279,7 +279,7 @@ public static partial class MillingTraining
 
         // Step variables are written only when resampling left at least one sample; a failed
         // resample leaves the steps untouched.
-        WriteStepVariables(steps, shifts.Select(state.ToStepVariableWrite).ToList());
+        WriteStepVariablesInBatches(steps, shifts.Select(state.ToStepVariableWrite).ToList());
         bucketShifts = shifts;
         samples = resampled;
         return true;
@@ -302,13 +302,13 @@ public static partial class MillingTraining
                 MillingTrainingStrings.FrequencyCoefficientTrainingProgress, null);
         }
 
-        GetFrequenciesCoefficients(samples, toothNum, null, progress, token, out var frequenciesCoefficients,
+        SolveLeastSquares(samples, toothNum, null, progress, token, out var frequenciesCoefficients,
             out var vector);
         token.ThrowIfCancellationRequested();
 
         // The first fit uses every sample only to classify validity; the coefficients that are
         // kept come from the second fit over the valid samples alone.
-        validity.ValidInstances = GetValidSampleInstances(samples, frequenciesCoefficients, cuttingInhibitCosine);
+        validity.ValidInstances = SelectTopInstances(samples, frequenciesCoefficients, cuttingInhibitCosine);
         var validSamples = samples.Where(validity.IsValid).ToList();
         if (validSamples.Count == 0)
         {
@@ -324,18 +324,18 @@ public static partial class MillingTraining
 
         // Refitting on the valid subset keeps the invalid samples from biasing the final
         // coefficients and the error estimate.
-        GetFrequenciesCoefficients(validSamples, toothNum, null, progress, token, out var teachCoefficients,
+        SolveLeastSquares(validSamples, toothNum, null, progress, token, out var teachCoefficients,
             out vector);
         token.ThrowIfCancellationRequested();
 
         // The error is measured on the same valid samples used for fitting, so it is an in-sample
         // estimate.
-        GetPercentageError(steps, validSamples, teachCoefficients, progress, token, out var percentageError);
+        symmetricPara(steps, validSamples, teachCoefficients, progress, token, out var percentageError);
         error = percentageError;
 
         validSampleNum = validSamples.Count;
 
-        var result = SetCoefficients(cuttingPara, teachCoefficients);
+        var result = ApplyParaVector(cuttingPara, teachCoefficients);
         ((INameNote)result).Note =
             $"{MillingTrainingStrings.TrainingCompletedPrefix}{sampleFlag}{MillingTrainingStrings.NoteLineBreak}" +
             $"{MillingTrainingStrings.EstimatedErrorPrefix}{UnitUtils.PercentText.OfRatio(percentageError)}{MillingTrainingStrings.NoteLineBreak}" +
@@ -362,7 +362,7 @@ public static partial class MillingTraining
                 MillingTrainingStrings.GroupingSampleBuckets, null);
         }
 
-        var validBucketIndices = GetValidBucketIndices(steps, preciseSamplesBuckets.Keys, progress);
+        var validBucketIndices = CollectStepsByFlute(steps, preciseSamplesBuckets.Keys, progress);
         Dictionary<int, SampleContext>? preciseSampleContexts = null;
         // Contexts are built only when some but not all precise buckets are valid, which is the
         // only case that goes through the corrected-sample path.
@@ -446,7 +446,7 @@ public static partial class MillingTraining
             }
         }
 
-        return TrainByMergedSamples(
+        return Run(
             defaultPara, cuttingPara, sampleFlag, cuttingInhibitCosine, steps, samplesBuckets, preciseSamplesBuckets,
             bucketNum, progress, token, out error, out samples);
     }
@@ -512,7 +512,7 @@ public static partial class MillingTraining
 
         // When any base bucket exists, all sample buckets are flattened, not just the base
         // buckets; validity filtering below narrows them.
-        var baseSamples = baseBuckets.Count > 0 ? FlattenSamples(sampleFlag, samplesBuckets) : new List<TrainingSample>();
+        var baseSamples = baseBuckets.Count > 0 ? BuildSamplesForFlags(sampleFlag, samplesBuckets) : new List<TrainingSample>();
 
         if (progress != null)
         {
@@ -543,7 +543,7 @@ public static partial class MillingTraining
             // Base samples are validated against the default model because no trained coefficients
             // exist yet at this point.
             selection.Instances =
-                GetValidSampleInstances(baseSamples, defaultPara, cuttingInhibitCosine, progress, token);
+                SelectTopInstancesForPara(baseSamples, defaultPara, cuttingInhibitCosine, progress, token);
 
             token.ThrowIfCancellationRequested();
 
@@ -571,12 +571,12 @@ public static partial class MillingTraining
 
             // The base fit uses the default model's element count, so its coefficients match the
             // default model rather than the one being trained.
-            FitFrequenciesCoefficients(
+            SolveRegularizedSvd(
                 validBaseSamples, (DenseMatrix?)null, (Svd<double>?)null, defaultPara.ElementNum, progress, token,
                 out var frequenciesCoefficients, out _, out _, out _, out _);
 
             token.ThrowIfCancellationRequested();
-            var basePara = SetCoefficients(defaultPara, frequenciesCoefficients);
+            var basePara = ApplyParaVector(defaultPara, frequenciesCoefficients);
 
             if (progress != null)
             {
@@ -590,23 +590,23 @@ public static partial class MillingTraining
 
             // Only buckets that contributed at least one valid instance are eligible for shifts
             // and correction.
-            selection.BucketIndices = selection.Instances.Select(z => z.SegmentIndex).ToHashSet();
+            selection.BucketIndices = selection.Instances.Select(z => z.StepIndex).ToHashSet();
 
-            var baseShifts = GetBucketShifts(
+            var baseShifts = BuildStepIndexMap(
                 steps, baseBuckets.Where(selection.IsBaseBucket), frequenciesCoefficients, bucketNum);
 
-            if (IsVariableBasicFeedCorrectionEnabled(sampleFlag))
+            if (HasBothEdgeFlags(sampleFlag))
             {
                 // Correction reads the base shifts, so it must run before the samples are shifted
                 // below.
-                CorrectVariableBasicFeed(
+                ReportEnergyWarnings(
                     remainingPreciseBuckets.Where(selection.IsCorrectableBucket), baseShifts,
-                    VariableBasicFeedCorrection.ValidBasicFeed, progress);
+                    ValidationMode.ValidBasicFeed, progress);
             }
 
             // Only buckets with a base shift can be moved into alignment; the bucket count
             // reported as corrected is the number of shifts.
-            correctedSamples = ShiftSamples(
+            correctedSamples = FilterSamplesByFlag(
                 remainingPreciseBuckets.Where(selection.IsShiftableBucket), baseShifts, sampleFlag);
             correctedBucketNum = baseShifts.Count;
         }

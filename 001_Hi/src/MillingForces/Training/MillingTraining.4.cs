@@ -72,7 +72,7 @@ namespace Hi.MillingForces.Training
                     // The stored direction must point the same way as the measured accelerometer
                     // direction. NaN in either vector makes the dot product NaN, and the negated
                     // comparison then refuses the record.
-                    if (!(new vec3d_t(x, y, z).Dot(direction) >= Ej))
+                    if (!(new vec3d_t(x, y, z).Dot(direction) >= CosineLimit))
                         return refR.get_s18();
                 }
                 else
@@ -91,7 +91,7 @@ namespace Hi.MillingForces.Training
             }
             return null;
         }
-        static void GatherZeroUncutSpindle(List<SampleName> allCutters, List<MachiningStep> steps,
+        static void GatherZeroUncutSpindle(List<ValidatableSetupAngleEstimate> allCutters, List<MachiningStep> steps,
             ConcurrentDictionary<int, List<ITimeShot>> shotsById, ConcurrentDictionary<int, SetupAngleStepSamples> setupStepsByStep,
             IReadOnlyList<string> algorithmSelectorKeys, IProgress<IMessage> progress, CancellationToken ct)
         {
@@ -205,7 +205,7 @@ namespace Hi.MillingForces.Training
                             // The ??= keeps the first reason found.
                             if (step.SpindleForceSpeedRatio != 1.0)
                                 tool.GatherRefusal ??= refR.get_s19();
-                            GetAccelerometerDirection(step.MachineMotionStep, out var dir3);
+                            CalcBaseSpindleAngle(step.MachineMotionStep, out var dir3);
                             // The selector values read here follow the order of algorithmIndices.
                             // That order is the one later compared by CheckEstimateConsistency via
                             // algorithmKeys.
@@ -216,7 +216,7 @@ namespace Hi.MillingForces.Training
                             {
                                 direction3 = dir3; algoVals = dir;
                             }
-                            else if (!(dir3.Dot(direction3) >= Ej))
+                            else if (!(dir3.Dot(direction3) >= CosineLimit))
                             {
                                 tool.GatherRefusal ??= refR.get_s21();
                             }
@@ -226,7 +226,7 @@ namespace Hi.MillingForces.Training
                             }
                             if (timeSimIdx > 0)
                             {
-                                if (MotionLogLine(
+                                if (CalcAngularCompensatedCorrection(
                                         steps[timeSimIdx - 1]?.MachineMotionStep,
                                         step.MachineMotionStep,
                                         dir3, azimuthIndex, azimuthCorrectionIndex, out double prevAngle))
@@ -337,12 +337,19 @@ namespace Hi.MillingForces.Training
                 SetupAngleFourierFit.Fit(tg.Select(x => x.Item1).ToList(), progress, ct);
                 // All tools of a holder are checked against the first finite zero estimate in the
                 // group. When none is finite, NaN makes CheckEstimateConsistency refuse any
-                // hand-zero entry.
+                // hand-zero entry. An accepted estimate keeps the stand it was taken under; a
+                // refused one keeps the refusal instead.
                 var acceptedZero = tg.Select(x => x.Item5).FirstOrDefault(double.IsFinite, double.NaN);
                 foreach (var g in tg)
                     if (g.Item1.Estimate.AngleFromFourierFit && g.Item4 != null)
-                        g.Item1.Estimate.HolderZeroAzimuthStand = CheckEstimateConsistency(
+                    {
+                        var refusal = CheckEstimateConsistency(g.Item1.Estimate.HolderZeroAzimuthStand,
                             g.Item2, g.Item1.TransverseChannel, g.Item3, acceptedZero, algorithmKeys, g.Item4);
+                        g.Item1.Estimate.FourierFitRefusal ??= refusal;
+                        g.Item1.Estimate.HolderZeroAzimuthStand = refusal == null
+                            ? FormatSampleFeatureText(g.Item2, g.Item1.TransverseChannel, g.Item3, acceptedZero, algorithmKeys, g.Item4)
+                            : null;
+                    }
             }
         }
 

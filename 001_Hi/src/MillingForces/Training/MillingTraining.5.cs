@@ -43,27 +43,27 @@ namespace Hi.MillingForces.Training
             sampleNum = 0;
             if (messageProgress != null)
             {
-                messageProgress.SystemProgress($"Aggregating reference set ...");
+                messageProgress.SystemProgress(nameof(MillingTraining), $"Aggregating reference set ...");
             }
 
             // The reference set is built before the null check, so it must tolerate a null or
             // empty sample list.
-            var referenceSet = GetReferenceSet(trainingSamples, anchorPara, anchorWeightPerBucket);
+            var referenceSet = SelectTopInstances(trainingSamples, anchorPara, anchorWeightPerBucket);
             cancellationToken.ThrowIfCancellationRequested();
 
             if (messageProgress != null)
             {
-                messageProgress.SystemProgressFmt($"The dataset has {trainingSamples?.Count} total records, starting to filter ...");
+                messageProgress.SystemProgressFmt(nameof(MillingTraining), $"The dataset has {trainingSamples?.Count} total records, starting to filter ...");
             }
             if (trainingSamples == null || trainingSamples.Count == 0)
             {
                 if (messageProgress != null)
                 {
-                    messageProgress.SystemError($"There are no records in the dataset. Finish.");
+                    messageProgress.SystemError(nameof(MillingTraining), $"There are no records in the dataset. Finish.");
                 }
                 return null;
             }
-            var usefulTrainingSamples = trainingSamples.Where(x => referenceSet.Contains(x)).ToList();
+            var usefulTrainingSamples = trainingSamples.Where(x => referenceSet.Contains(x.Category.SampleInstance)).ToList();
             cancellationToken.ThrowIfCancellationRequested();
 
             // The anchor scale comes from ReTrainAnchorOutputScale, not from the
@@ -77,22 +77,22 @@ namespace Hi.MillingForces.Training
 
             if (messageProgress != null)
             {
-                messageProgress.SystemProgress($"Refitting the training data ...");
+                messageProgress.SystemProgress(nameof(MillingTraining), $"Refitting the training data ...");
             }
-            FitByTrainingSamples(usefulTrainingSamples.Concat(trainingSamplesWithTargetLabel).ToList(), srcPara.ElementNum,
+            SolveLeastSquares(usefulTrainingSamples.Concat(trainingSamplesWithTargetLabel).ToList(), srcPara.ElementNum,
                                     null,
                                     messageProgress, cancellationToken,
                                     out var newPara, out var residual);
             cancellationToken.ThrowIfCancellationRequested();
 
             double squareSum;
-            BucketizeErrorModulate(steps, usefulTrainingSamples, newPara, messageProgress, cancellationToken, out squareSum);
+            symmetricPara(steps, usefulTrainingSamples, newPara, messageProgress, cancellationToken, out squareSum);
             // squareRatio receives the modulated square sum of the new fit, which is also shown as
             // the mean accuracy in the note.
             squareRatio = squareSum;
             sampleNum = usefulTrainingSamples?.Count ?? 0;
 
-            var newParaEntity = src_GenNew(srcPara, newPara);
+            var newParaEntity = ApplyParaVector(srcPara, newPara);
             // Only when anchors were mixed in does the new entity keep the source physics model
             // version.
             if (anchorWeightPerBucketSafe != 0d)
@@ -144,11 +144,11 @@ namespace Hi.MillingForces.Training
             {
                 if (messageProgress != null)
                 {
-                    messageProgress.SystemError($"There are no machining timeshot records to use. Finish.");
+                    messageProgress.SystemError(nameof(MillingTraining), $"There are no machining timeshot records to use. Finish.");
                 }
                 return null;
             }
-            ReportOutlierRatio(outlierRatio, TrainingPurpose.CuttingForce, messageProgress);
+            ApplySamplingPolicy(outlierRatio, TrainSamplingPolicy.HaltAndWarn, messageProgress);
 
             try
             {
@@ -160,9 +160,9 @@ namespace Hi.MillingForces.Training
                 BucketizeErrorModulateData aggregated = new BucketizeErrorModulateData();
                 // The anchor is used both as the simulation parameter and as the source of unit
                 // parameters, with the same flags for sampling and training.
-                if (!GatherToStepSimDict(stepToTimeShotListDictionary,
+                if (!CutterFilter(stepToTimeShotListDictionary,
                                                 steps,
-                                                GetLayerMillingEngagement,
+                                                FindLayerMillingEngagements,
                                                 anchorPara_weighted,
                                                 anchorPara_weighted.GenUnitParas(),
                                                 sampleFlags, sampleFlags,
@@ -178,7 +178,7 @@ namespace Hi.MillingForces.Training
                 {
                     return null;
                 }
-                if (Report_GatherToStepSimDict(stepTrainingSetsDict, steps, TrainingPurpose.CuttingForce, messageProgress))
+                if (NoSamplesTrained(stepTrainingSetsDict, steps, TrainSamplingPolicy.HaltAndWarn, messageProgress))
                 {
                     return null;
                 }
@@ -188,18 +188,19 @@ namespace Hi.MillingForces.Training
                 {
                     return null;
                 }
-                // Burr or chipping steps are scored by trigger times only when some exist;
-                // otherwise the score map is null.
-                var excludeStepIndxSet = ExcludedStepIndxEntries_DueToBurrOrChipping(steps,
+                // Steps that pair phases get sample contexts from their shot times only when some
+                // exist; otherwise the context map is null.
+                var excludeStepIndxSet = CollectStepsByFlute(steps,
                                                             stepTrainingSetsDict.Keys, messageProgress);
+                var stepTimeSpans = ComputeTimeSpansByIndex(stepToTimeShotListDictionary);
                 var excludedStepImScoreByStep = excludeStepIndxSet.Count > 0
-                    ? GetExcludedStepImScores(steps, excludeStepIndxSet,
-                        GetStepTriggerTimesByHole(stepToTimeShotListDictionary), messageProgress)
+                    ? BuildSampleContexts(steps, excludeStepIndxSet,
+                        stepTimeSpans, messageProgress)
                     : null;
 
-                return UpdateByStepTrainingSets(anchorPara, sampleFlags, outlierRatio,
+                return TrainWithPreciseSamples(anchorPara, anchorPara, sampleFlags, outlierRatio,
                                                 steps, excludeStepIndxSet, excludedStepImScoreByStep,
-                                                stepTrainingSetsDict, cycleDivisionNum,
+                                                stepTrainingSetsDict, stepTrainingSetsDict, stepTimeSpans, cycleDivisionNum,
                                                 messageProgress, cancellationToken,
                                                 out error, out sampleCount);
             }
@@ -230,7 +231,7 @@ namespace Hi.MillingForces.Training
             {
                 if (messageProgress != null)
                 {
-                    messageProgress.SystemError($"There are no machining timeshot records to use. Finish.");
+                    messageProgress.SystemError(nameof(MillingTraining), $"There are no machining timeshot records to use. Finish.");
                 }
                 return estimateResult;
             }
@@ -238,7 +239,7 @@ namespace Hi.MillingForces.Training
             {
                 if (messageProgress != null)
                 {
-                    messageProgress.SystemError($"Setup angle estimation needs a fitted cutting force model. Skipping the estimate.");
+                    messageProgress.SystemError(nameof(MillingTraining), $"Setup angle estimation needs a fitted cutting force model. Skipping the estimate.");
                 }
                 return estimateResult;
             }
@@ -270,16 +271,16 @@ namespace Hi.MillingForces.Training
                 {
                     if (messageProgress != null)
                     {
-                        messageProgress.ConfigurationErrorFmt($"Setup angle estimation falls back to the end face. The requested sample flags ({sampleFlags}) does not contain a flute form feature.");
+                        messageProgress.ConfigurationErrorFmt(nameof(MillingTraining), $"Setup angle estimation falls back to the end face. The requested sample flags ({sampleFlags}) does not contain a flute form feature.");
                     }
                     return estimateResult;
                 }
                 // With tool-derived flags, sampling passes None so each tool later picks its own
                 // flags.
                 SampleFlag sampleFlagsForSampling = useToolSampleFlags ? SampleFlag.None : sampleFlagsUsed;
-                if (!GatherSetupAngleSamples(stepToTimeShotListDictionary,
+                if (!AngleFilter(stepToTimeShotListDictionary,
                                                 steps,
-                                                GetLayerMillingEngagement,
+                                                FindLayerMillingEngagements,
                                                 knownPara,
                                                 sampleFlagsForSampling,
                                                 stepSamplesDict, aggregated, true,
@@ -292,9 +293,9 @@ namespace Hi.MillingForces.Training
                 {
                     return estimateResult;
                 }
-                if (stepSamplesDict.Values.Sum(x => x.SampleCount) == 0)
+                if (stepSamplesDict.Values.Sum(x => x.Position?.Length ?? 0) == 0)
                 {
-                    if (Report_GatherToStepSimDict(new ConcurrentDictionary<int, List<List<TrainingSample>>>(), steps, TrainingPurpose.SetupAngle, messageProgress))
+                    if (NoSamplesTrained(new ConcurrentDictionary<int, List<List<TrainingSample>>>(), steps, TrainSamplingPolicy.Halt, messageProgress))
                     {
                         return estimateResult;
                     }
@@ -314,23 +315,23 @@ namespace Hi.MillingForces.Training
                 {
                     if (messageProgress != null)
                     {
-                        messageProgress.SystemWarningFmt($"{ccwStepNum} counter-clockwise steps are left out of the setup angle estimation.");
+                        messageProgress.SystemWarningFmt(nameof(MillingTraining), $"{ccwStepNum} counter-clockwise steps are left out of the setup angle estimation.");
                     }
                 }
                 if (stepSamplesDict.IsEmpty)
                 {
                     if (messageProgress != null)
                     {
-                        messageProgress.SystemError($"There is no space available for estimating setup angle from original data. Is the resolution set to an extremely small value?");
+                        messageProgress.SystemError(nameof(MillingTraining), $"There is no space available for estimating setup angle from original data. Is the resolution set to an extremely small value?");
                     }
                     return estimateResult;
                 }
-                // Steps are grouped by tool index and processed in tool order, so the estimate
+                // Steps are grouped by tool id and processed in tool order, so the estimate
                 // list follows that order.
-                var perTool = stepSamplesDict.GroupBy(k => steps[k.Key].MachiningTool.ToolIndex).OrderBy(g => g.Key);
+                var perTool = stepSamplesDict.GroupBy(k => steps[k.Key].ToolId).OrderBy(g => g.Key);
                 var validatableEstimates = new List<ValidatableSetupAngleEstimate>();
-                var bufferedEstimateMessages = new List<(SetupAngleEstimate Estimate, BufferedMessageProgress Messages)>();
-                var validationMessages = new BufferedMessageProgress();
+                var bufferedEstimateMessages = new List<(SetupAngleEstimate Estimate, MessageCollector Messages)>();
+                var validationMessages = new MessageCollector();
 
                 try
                 {
@@ -360,14 +361,14 @@ namespace Hi.MillingForces.Training
                         // Messages of validatable tools are buffered so they can be flushed
                         // together with validation results; the slot is reserved before estimating
                         // and filled afterwards.
-                        var agg = isNeckOrEndEstimable && messageProgress != null ? new BufferedMessageProgress() : null;
+                        var agg = isNeckOrEndEstimable && messageProgress != null ? new MessageCollector() : null;
                         int estimateMapIndex = bufferedEstimateMessages.Count;
                         if (agg != null)
                         {
                             bufferedEstimateMessages.Add((null, agg));
                         }
                         IProgress<IMessage> agg_reporter = agg ?? messageProgress;
-                        agg_reporter?.SystemProgressFmt($"Setup angle estimation for tool {group.Key}, {fluteNum} flutes, " +
+                        agg_reporter?.SystemProgressFmt(nameof(MillingTraining), $"Setup angle estimation for tool {group.Key}, {fluteNum} flutes, " +
                                                 $"{map.Count} samples. {sampleFlags_Entity} ...");
 
                         var estimate = SetupAngleEstimation.Estimate(
@@ -395,7 +396,7 @@ namespace Hi.MillingForces.Training
                                                                     accepted.AlignedBin * 360.0 / cycleDivisionNum));
                             }
                         }
-                        AttachLedgerInputsAndWriteMarks(steps, stepWrites);
+                        WriteStepVariablesInBatches(steps, stepWrites);
                         estimateResult.Add(estimate);
                         // Only successful estimates with a fixed scale are validated.
                         if (isNeckOrEndEstimable && estimate.Succeeded && estimate.ScaleFixed)
@@ -404,7 +405,7 @@ namespace Hi.MillingForces.Training
                                 fluteNum, passAngleSpan_deg, estimate));
                         }
                     }
-                    TryValidateNeckOrEndSetupAngleEstimates(validatableEstimates, steps,
+                    GatherZeroUncutSpindle(validatableEstimates, steps,
                         stepToTimeShotListDictionary, stepSamplesDict, mcCodes,
                         messageProgress == null ? null : validationMessages, cancellationToken);
                 }
@@ -553,21 +554,21 @@ namespace Hi.MillingForces.Training
                                         Ay_g = 0,
                                         Az_g = 0,
                                         SurviveProb = 1,
-                                        ActiveTime = st*((double)shotIndx/rotationDivisionNum),
+                                        Timecode = st*((double)shotIndx/rotationDivisionNum),
                                     }).ToList();
                 // The same simulated shots are gathered twice, once against an empty parameter and
                 // once against the result template; both sets are indexed by recipe k and are
                 // later passed to the fit together.
-                GatherToStepSimIntegral(k, trainingSampleNoCanceling, milltool, step, 1,
+                CollectShotSamples(k, trainingSampleNoCanceling, milltool, step, 1,
                             engagement, paraEmpty, paraEmpty.GenUnitParas(),
                             sampleFlags, false, rotationDivisionNum, stepTrainingSetsDict, null);
-                GatherToStepSimIntegral(k, trainingSampleNoCanceling, milltool, step, 1,
+                CollectShotSamples(k, trainingSampleNoCanceling, milltool, step, 1,
                             engagement, resultParaTemplate, resultParaTemplate.GenUnitParas(),
                             sampleFlags, false, rotationDivisionNum, stepTrainingSets_pedigreeDict, null);
             }
             // This factor is passed unchanged into the fit together with both gathered sets.
             double factor = 1.0e-3;
-            var para = Fit(paraEmpty, resultParaTemplate, sampleFlags, false, factor, null,
+            var para = TrainWithPreciseSamples(paraEmpty, resultParaTemplate, sampleFlags, false, factor, null,
                             stepTrainingSetsDict, stepTrainingSets_pedigreeDict, null,
                             rotationDivisionNum,
                             messageProgress, cancellationToken,

@@ -585,7 +585,7 @@ namespace Hi.MillingForces.Training
 
             var forceQuadraticParas = new (double[] Q, double[] p, double r, int vecN)[3];
             Parallel.ForEach(
-                samples.GroupBy(x => x.Category.SampleFlag),
+                samples.GroupBy(x => x.Category.SampleDataEnum),
                 signSubg =>
                 {
                     // The slot is the bit position of the flag, so ForceY (bit 1) goes to slot 1.
