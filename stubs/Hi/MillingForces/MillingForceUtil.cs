@@ -101,3 +101,17 @@ public static class MillingForceUtil
             .ToArray();
     }
 }
+
+/// <summary>Stand-in for the engine's tool-pose geometry of a motion step.</summary>
+public static class MachineMotionStepGeometry
+{
+    extension(MachineMotionStep step)
+    {
+        /// <summary>Transform from the workpiece geometry to the tool running coordinate; the stand-in takes the step's end pose.</summary>
+        public mat4d_t CdnTransformWorkpieceGeomToToolRunning => step.SeqOnWorkpieceGeomCoordinate?.cur ?? mat4d_t.Idt;
+    }
+
+    /// <summary>The tooth poses over the step on the tool running coordinate; the stand-in takes the step's poses.</summary>
+    public static SeqPair<mat4d_t> GetToothSeqOnToolRunningCoordinate(this MachineMotionStep step, IMachiningTool tool)
+        => step.SeqOnWorkpieceGeomCoordinate ?? new SeqPair<mat4d_t>(mat4d_t.Idt, mat4d_t.Idt);
+}

@@ -231,10 +231,10 @@ namespace Hi.MillingForces.Training {
             var gRemove = (g == SampleFlag.InPost ? SampleFlag.OutPost : SampleFlag.InPost);
             if (mode == ValidationMode.LowSignalPreferIn) {
                 pm?.SystemWarningFmt(StringTable.LowSignalPreferInTitle(),
-                    FormattableStringFactory.Create(StringTable.LowSignalRemovalFormat(), g, UnitUtils.PercentText.OfRatio(ratio), gRemove), null);
+                    FormattableStringFactory.Create(StringTable.LowSignalRemovalFormat(), g, Geom.UnitUtils.PercentText.OfRatio(ratio), gRemove), null);
             } else {
                 pm?.SystemWarningFmt(StringTable.LowSignalTitle(),
-                    FormattableStringFactory.Create(StringTable.LowSignalRemovalFormat(), g, UnitUtils.PercentText.OfRatio(ratio), gRemove), null);
+                    FormattableStringFactory.Create(StringTable.LowSignalRemovalFormat(), g, Geom.UnitUtils.PercentText.OfRatio(ratio), gRemove), null);
             }
         }
         internal static bool IsCwePhasePairingEnabled(MachiningStep? step) {

@@ -338,7 +338,7 @@ public static partial class MillingTraining
         var result = ApplyParaVector(cuttingPara, teachCoefficients);
         ((INameNote)result).Note =
             $"{MillingTrainingStrings.TrainingCompletedPrefix}{sampleFlag}{MillingTrainingStrings.NoteLineBreak}" +
-            $"{MillingTrainingStrings.EstimatedErrorPrefix}{UnitUtils.PercentText.OfRatio(percentageError)}{MillingTrainingStrings.NoteLineBreak}" +
+            $"{MillingTrainingStrings.EstimatedErrorPrefix}{Geom.UnitUtils.PercentText.OfRatio(percentageError)}{MillingTrainingStrings.NoteLineBreak}" +
             $"{MillingTrainingStrings.UsedSamplesPrefix}{validSamples.Count}{MillingTrainingStrings.SampleInfoPrefix}{sampleInfo}";
 
         return result;

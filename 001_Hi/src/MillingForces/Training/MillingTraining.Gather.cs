@@ -3,6 +3,7 @@ using Hi.Common.Messages;
 using Hi.Machining;
 using Hi.MachiningSteps;
 using Hi.Mapping;
+using Hi.Vibrations;
 using Hi.Milling.Cutters;
 using Hi.Milling.Engagements;
 using Hi.MillingForces.Fittings;
@@ -188,7 +189,7 @@ public static partial class MillingTraining
 /// <summary>Splits step indices into aligned blocks, so the engagements of a block are read at once.</summary>
 internal static class SegmentedReadUtil
 {
-    /// <summary>For each block of <paramref name="size"/> indices that holds any: its first index, its size and its indices.</summary>
+    /// <summary>For each block of <paramref name="size"/> indices that holds any: its first index, the index past its end, and its indices.</summary>
     public static IEnumerable<(int, int, List<int>)> AlignedSegments(IEnumerable<int> indices, int size)
-        => indices.OrderBy(i => i).GroupBy(i => i / size).Select(g => (g.Key * size, size, g.ToList()));
+        => indices.OrderBy(i => i).GroupBy(i => i / size).Select(g => (g.Key * size, (g.Key + 1) * size, g.ToList()));
 }

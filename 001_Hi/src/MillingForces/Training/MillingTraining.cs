@@ -193,7 +193,7 @@ namespace Hi.MillingForces.Training
             // downward plunge, meaning X and Y are within 1e-4 and Z is negative.
             bool needRejectCornerSample =
                 removeRefusalSamples &&
-                !(mpProgram.Z < 0 && Math.Abs(mpProgram.X) < 1E-4 && Math.Abs(mpProgram.Y) < 1E-4);
+                !(mpProgram.z < 0 && Math.Abs(mpProgram.x) < 1E-4 && Math.Abs(mpProgram.y) < 1E-4);
 
             double? sMy = null;
             if (EnableMzLeverWeighting && tool is MillingTool milling)
@@ -237,7 +237,7 @@ namespace Hi.MillingForces.Training
                             {
                                 Category = new SampleCategory(segmentNo, i, flag),
                                 InputArray = inputLists[k][angleIndex],
-                                Output = shot.Force_N.At(k)
+                                Output = k == 0 ? shot.Force_N.x : k == 1 ? shot.Force_N.y : shot.Force_N.z
                             };
                             if (EnableSampleNormalization) s.NormalizeByInput();
                             samplesThisAngle.Add(s);
@@ -253,7 +253,7 @@ namespace Hi.MillingForces.Training
                             {
                                 Category = new SampleCategory(segmentNo, i, flag),
                                 InputArray = inputLists6[k][angleIndex],
-                                Output = shot.Moment_Nm.At(k)
+                                Output = k == 0 ? shot.Moment_Nm.x : k == 1 ? shot.Moment_Nm.y : shot.Moment_Nm.z
                             };
 
                             // The Mz scaling must precede normalization so that normalization sees

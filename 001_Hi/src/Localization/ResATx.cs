@@ -1,4 +1,6 @@
-namespace Hi.MillingForces.Training;
+using Hi.MillingForces.Training;
+
+namespace Hi.Localization;
 
 /// <summary>
 /// Texts of the merged-sample training and the sample filters (messages, notes, the licence and

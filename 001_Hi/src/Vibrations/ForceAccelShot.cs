@@ -1,7 +1,8 @@
 using Hi.Geom;
+using Hi.Mapping;
 using Hi.MillingForces.Fittings;
 
-namespace Hi.Mapping;
+namespace Hi.Vibrations;
 
 /// <summary>
 /// One dynamometer and accelerometer shot: forces (N), moments (N·m) and accelerations (g) at
