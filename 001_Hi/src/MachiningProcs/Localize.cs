@@ -73,4 +73,16 @@ internal static class Localize
     public const string NcResultReview_NotFinalized_Fmt = "{0} is not finalized; its steps may be incomplete.";
     public const string NcResultReview_PlayIncomplete = "NC Result Play Incomplete";
     public const string NcResultReview_PlayIncomplete_Fmt = "{0} was recorded from a play that did not complete.";
+
+    public const string NoSession = "No session is open; begin a session first.";
+    public const string Canceled = "Canceled.";
+    public const string RunPending = "The player run ended with the work still pending.";
+    public const string RunTimedOut = "No pace point came in time.";
+    public const string SessionChanged = "The session changed before the work ran.";
+    public const string NcRunning = "NC lines are running.";
+    public const string HostTeardown = "The host is shutting down.";
+    public const string AppClosing = "The application is closing.";
+    public const string ShellClosing = "The session shell is closing.";
+    public const string ActPlayingOffPlayerThread = "An act is playing off the player thread.";
+    public const string PlayerUnavailable = "The player found no pace point and could not start.";
 }
