@@ -52,7 +52,7 @@ namespace Hi.SessionCommands
         {
             // `Element` returns null for a missing child, so a source without `MainActionEnum` or
             // `RelFile` throws. An unrecognised enum name also throws.
-            MainActionEnum = Enum.Parse<RecordMeshedGeomActionEnum>(src.Element(nameof(MainActionEnum)).Value);
+            MainActionEnum = Enum.Parse<RecordRuntimeGeomActionEnum>(src.Element(nameof(MainActionEnum)).Value);
             RelFile = src.Element(nameof(RelFile)).Value;
         }
         public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly)
@@ -62,8 +62,8 @@ namespace Hi.SessionCommands
                 new XElement(nameof(MainActionEnum), MainActionEnum),
                 new XElement(nameof(RelFile), RelFile));
         }
-        RecordMeshedGeomActionEnum _mainActionEnum = RecordMeshedGeomActionEnum.ReadOnFirstOrWrite;
-        public RecordMeshedGeomActionEnum MainActionEnum
+        RecordRuntimeGeomActionEnum _mainActionEnum = RecordRuntimeGeomActionEnum.ReadOnFirstOrWrite;
+        public RecordRuntimeGeomActionEnum MainActionEnum
         {
             get { return _mainActionEnum; }
             set { _mainActionEnum = value; }
@@ -100,21 +100,21 @@ namespace Hi.SessionCommands
         {
             switch (MainActionEnum)
             {
-                case RecordMeshedGeomActionEnum.NoAction:
+                case RecordRuntimeGeomActionEnum.NoAction:
                     break;
-                case RecordMeshedGeomActionEnum.Read:
+                case RecordRuntimeGeomActionEnum.Read:
                     yield return () =>
                     {
                         sessionShell.ReadMeshedGeom(RelFile);
                     };
                     break;
-                case RecordMeshedGeomActionEnum.Write:
+                case RecordRuntimeGeomActionEnum.Write:
                     yield return () =>
                     {
                         sessionShell.WriteMeshedGeom(RelFile);
                     };
                     break;
-                case RecordMeshedGeomActionEnum.ReadOnFirstOrWrite:
+                case RecordRuntimeGeomActionEnum.ReadOnFirstOrWrite:
                     yield return () =>
                     {
                         var baseDirectory = sessionShell.NcWorkpiece.BaseDirectory;
@@ -177,10 +177,10 @@ namespace Hi.SessionCommands
         {
             var action = MainActionEnum switch
             {
-                RecordMeshedGeomActionEnum.NoAction => text[nameof(RecordMeshedGeomActionEnum.NoAction)],
-                RecordMeshedGeomActionEnum.Read => text[nameof(RecordMeshedGeomActionEnum.Read)],
-                RecordMeshedGeomActionEnum.Write => text[nameof(RecordMeshedGeomActionEnum.Write)],
-                RecordMeshedGeomActionEnum.ReadOnFirstOrWrite => text[nameof(RecordMeshedGeomActionEnum.ReadOnFirstOrWrite)],
+                RecordRuntimeGeomActionEnum.NoAction => text[nameof(RecordRuntimeGeomActionEnum.NoAction)],
+                RecordRuntimeGeomActionEnum.Read => text[nameof(RecordRuntimeGeomActionEnum.Read)],
+                RecordRuntimeGeomActionEnum.Write => text[nameof(RecordRuntimeGeomActionEnum.Write)],
+                RecordRuntimeGeomActionEnum.ReadOnFirstOrWrite => text[nameof(RecordRuntimeGeomActionEnum.ReadOnFirstOrWrite)],
                 _ => nameof(RecordMeshedGeomCommand),
             };
             // A blank `RelFile` shows only the action. Otherwise the title reads, for example,
