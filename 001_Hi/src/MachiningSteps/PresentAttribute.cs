@@ -1,3 +1,5 @@
+using Hi.Geom.UnitUtils;
+
 namespace Hi.MachiningSteps;
 
 /// <summary>
@@ -6,7 +8,7 @@ namespace Hi.MachiningSteps;
 [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field, AllowMultiple = false)]
 public class PresentAttribute : Attribute
 {
-    public PresentAttribute(string name = null, string displayName = null, string unit = null, string format = null)
+    public PresentAttribute(string name = null, string displayName = null, PhysicsUnit unit = PhysicsUnit.None, string format = null)
     {
         Name = name;
         DisplayName = displayName ?? name;
@@ -18,8 +20,8 @@ public class PresentAttribute : Attribute
     public string Name { get; set; }
     /// <summary>Name shown to the user.</summary>
     public string DisplayName { get; set; }
-    /// <summary>Unit of the value; null for none.</summary>
-    public string Unit { get; set; }
+    /// <summary>Unit of the value.</summary>
+    public PhysicsUnit Unit { get; set; }
     /// <summary>Format string of the value.</summary>
     public string Format { get; set; }
     /// <summary>True when the value is a category id rather than a quantity.</summary>
