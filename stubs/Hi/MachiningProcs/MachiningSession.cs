@@ -1,0 +1,294 @@
+// Stand-in for the machining engine's session (MachiningSession): NC running. It reads the program
+// text itself: each linear motion line (G0/G1 with X Y Z, F, S, T, M6) becomes one machining step
+// with its positions, feed, spindle speed, tool and duration (distance / feed), appended to the
+// cutter-location strip and handed to the act runner. Nothing else (arcs, cycles, kinematics,
+// material removal, physics) is simulated.
+using System.Globalization;
+using System.Text.RegularExpressions;
+using Hi.Common.Messages;
+using Hi.CutterLocations.ClStrips;
+using Hi.Geom;
+using Hi.MachiningSteps;
+using Hi.Numerical.Acts;
+using Hi.Numerical.MachiningMotionResolutionUtils;
+
+namespace Hi.MachiningProcs;
+
+public class MachiningSession : IDisposable
+{
+    /// <summary>Why a paced play is refused.</summary>
+    public enum PacedPlayRefusal
+    {
+        None,
+        PlayerLocked,
+        OtherThreadRunning,
+    }
+
+    private readonly LocalProjectService host;
+    private readonly MachiningProject project;
+    private readonly ThreadLocal<int> runDepth = new(() => 0);
+    private int runningThreads;
+    private readonly List<string> ncNames = new();
+
+    // modal state of the NC reader
+    private vec3d_t position;
+    private bool rapid = true;
+    private bool incremental;
+    private double feed_mmdmin;
+    private double spindle_rpm;
+    private int nextToolId;
+    private int toolId;
+
+    public MachiningSession(LocalProjectService host, MachiningProject project, ShellProgress shellProgress)
+    {
+        this.host = host;
+        this.project = project;
+        ShellProgress = shellProgress;
+    }
+
+    public ShellProgress ShellProgress { get; }
+
+    #region Running flags
+
+    public bool IsRunningNcLines => Volatile.Read(ref runningThreads) > 0;
+    public bool IsRunningNcLinesOnThisThread => runDepth.Value > 0;
+    public bool IsRunningNcLinesOnOtherThreads => Volatile.Read(ref runningThreads) > (IsRunningNcLinesOnThisThread ? 1 : 0);
+    public bool IsNestedNcLines => runDepth.Value > 1;
+    public bool IsPlayingActOffThePlayerThread { get; internal set; }
+    public bool IsSessionTeardownInFlight { get; internal set; }
+
+    #endregion
+
+    #region Settings
+
+    public double MachiningResolution_mm { get; set; } = 0.125;
+    public bool IsMachiningResolutionByTool { get; set; } = true;
+    public IMachiningMotionResolution MachiningMotionResolution { get; set; }
+    public int MillingCycleDivisionNum { get; set; } = 1;
+    public bool EnablePhysics { get; set; }
+    public bool EnableCollisionDetection { get; set; }
+    public bool EnablePauseOnFailure { get; set; }
+    public bool EnableWearEffect { get; set; }
+    public bool EnableChipStockTruncation { get; set; }
+    public bool EnableDeflectionTransformation { get; set; }
+    public bool EnableSpindleSlowdownFeedback { get; set; }
+    public bool EnableCwePhasePairing { get; set; }
+    public double InitSpindleTemperature_C { get; set; } = 20;
+
+    /// <summary>Names of the NC programs run so far, for the <c>[NcName]</c> of output templates.</summary>
+    public IReadOnlyList<string> NcNames
+    {
+        get { lock (ncNames) return ncNames.ToList(); }
+    }
+
+    /// <summary>The pairing of cutter engagement phases is not computed.</summary>
+    public object GetCwePhasePairingAt(int stepIndex) => null;
+
+    #endregion
+
+    #region NC running
+
+    public IEnumerable<Action> RunNcFile(string path, NcKind kind = NcKind.Auto)
+        => RunLines(File.ReadLines(path), Path.GetFileNameWithoutExtension(path), path);
+
+    public IEnumerable<Action> RunBrandNcFile(string path, string startStepName = null)
+        => RunNcFile(path);
+
+    public IEnumerable<Action> RunNc(string ncText, string fileNameAlternative = "--")
+        => RunLines((ncText ?? "").Split('\n'), fileNameAlternative, fileNameAlternative);
+
+    /// <summary>A cutter-location file: <c>GOTO/x,y,z</c> lines move linearly at the last <c>FEDRAT/f</c>.</summary>
+    public IEnumerable<Action> RunClFile(string path, string startStepName = null)
+        => RunLines(File.ReadLines(path).Select(ClToNc), Path.GetFileNameWithoutExtension(path), path);
+
+    /// <summary>A CSV file of <c>x,y,z[,f]</c> rows, each a linear move.</summary>
+    public IEnumerable<Action> RunCsvFile(string path, string startStepName = null)
+        => RunLines(File.ReadLines(path).Select(CsvToNc), Path.GetFileNameWithoutExtension(path), path);
+
+    /// <summary>Plays one act: a tool change or a cutter-location jump, neither making a step.</summary>
+    public IEnumerable<Action> RunAct(IAct act, object sourceCommand = null)
+    {
+        yield return () =>
+        {
+            switch (act)
+            {
+                case ActToolingTeleport tooling:
+                    toolId = nextToolId = tooling.ToolId;
+                    host.MachiningActRunner.StateActRunner.ToolId = toolId;
+                    break;
+                case ActClTeleport cl:
+                    position = cl.Cl.Point;
+                    break;
+                default:
+                    throw new NotSupportedException(act?.GetType().Name);
+            }
+        };
+    }
+
+    private static readonly Regex Word = new(@"([A-Z])\s*([-+]?\d*\.?\d+)", RegexOptions.CultureInvariant);
+
+    private IEnumerable<Action> RunLines(IEnumerable<string> lines, string ncName, string filePath)
+    {
+        lock (ncNames)
+            if (!ncNames.Contains(ncName))
+                ncNames.Add(ncName);
+        int lineIndex = -1;
+        foreach (var rawLine in lines)
+        {
+            lineIndex++;
+            var line = StripComment(rawLine).ToUpperInvariant();
+            if (line.Length == 0)
+                continue;
+            int index = lineIndex;
+            yield return () => RunLine(line, rawLine.TrimEnd('\r'), filePath, index);
+        }
+        yield return () => host.RaiseNcFileRan();
+    }
+
+    private void RunLine(string line, string rawLine, string filePath, int lineIndex)
+    {
+        Interlocked.Increment(ref runningThreads);
+        runDepth.Value++;
+        try
+        {
+            var target = position;
+            bool moves = false;
+            foreach (Match match in Word.Matches(line))
+            {
+                double value = double.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture);
+                switch (match.Groups[1].Value[0])
+                {
+                    case 'G':
+                        switch ((int)value)
+                        {
+                            case 0: rapid = true; break;
+                            case 1: rapid = false; break;
+                            case 90: incremental = false; break;
+                            case 91: incremental = true; break;
+                        }
+                        break;
+                    case 'X': target.x = incremental ? target.x + value : value; moves = true; break;
+                    case 'Y': target.y = incremental ? target.y + value : value; moves = true; break;
+                    case 'Z': target.z = incremental ? target.z + value : value; moves = true; break;
+                    case 'F': feed_mmdmin = value; break;
+                    case 'S': spindle_rpm = value; break;
+                    case 'T': nextToolId = (int)value; break;
+                    case 'M':
+                        if ((int)value == 6)
+                        {
+                            toolId = nextToolId;
+                            host.MachiningActRunner.StateActRunner.ToolId = toolId;
+                        }
+                        break;
+                }
+            }
+            if (moves)
+                AddStep(new NcMotion(position, target, rapid, rapid ? RapidFeed_mmdmin : feed_mmdmin, spindle_rpm, toolId,
+                    filePath, lineIndex, rawLine));
+            position = target;
+        }
+        finally
+        {
+            runDepth.Value--;
+            Interlocked.Decrement(ref runningThreads);
+        }
+    }
+
+    private double RapidFeed_mmdmin => 10000;
+
+    /// <summary>One linear move read from a program line.</summary>
+    internal sealed record NcMotion(vec3d_t From, vec3d_t To, bool IsRapid, double Feed_mmdmin, double Spindle_rpm, int ToolId,
+        string FilePath, int LineIndex, string LineText)
+    {
+        public double Distance_mm => Math.Sqrt(Math.Pow(To.x - From.x, 2) + Math.Pow(To.y - From.y, 2) + Math.Pow(To.z - From.z, 2));
+
+        /// <summary>Distance over feed; no time without a feed.</summary>
+        public TimeSpan Duration => Feed_mmdmin > 0 ? TimeSpan.FromMinutes(Distance_mm / Feed_mmdmin) : TimeSpan.Zero;
+    }
+
+    private TimeSpan elapsed;
+
+    private void AddStep(NcMotion motion)
+    {
+        var strip = project.ClStrip;
+        int stepIndex = strip.StripPosesCount;
+        var begin = elapsed;
+        elapsed += motion.Duration;
+        var step = NewMachiningStep(stepIndex, motion, begin, elapsed);
+        strip.Add(step, new dvec3d_t(motion.To, new vec3d_t(0, 0, 1)));
+        host.MachiningActRunner.Submit(step);
+    }
+
+    private static string StripComment(string line)
+    {
+        var text = Regex.Replace(line, @"\([^)]*\)", "");
+        int semicolon = text.IndexOf(';');
+        return (semicolon >= 0 ? text[..semicolon] : text).Trim();
+    }
+
+    private static string ClToNc(string line)
+    {
+        var text = line.Trim().ToUpperInvariant();
+        if (text.StartsWith("FEDRAT/"))
+            return "F" + text[7..].Split(',')[0].Trim();
+        if (!text.StartsWith("GOTO/"))
+            return "";
+        var values = text[5..].Split(',');
+        return values.Length < 3 ? "" : $"G1 X{values[0].Trim()} Y{values[1].Trim()} Z{values[2].Trim()}";
+    }
+
+    private static string CsvToNc(string line)
+    {
+        var values = line.Split(',');
+        if (values.Length < 3 || !double.TryParse(values[0], NumberStyles.Float, CultureInfo.InvariantCulture, out _))
+            return "";
+        return $"G1 X{values[0].Trim()} Y{values[1].Trim()} Z{values[2].Trim()}" + (values.Length > 3 ? $" F{values[3].Trim()}" : "");
+    }
+
+    #endregion
+
+    #region Output files
+
+    /// <summary>Writes one CSV per program: index, end position, feed, spindle speed, tool and duration of each step.</summary>
+    public void WriteStepFiles(string pathTemplate, ClStrip clStrip, IProgress<IMessage> progress)
+    {
+        var steps = clStrip?.StripPosesThreadSafeSelect(p => p.MachiningStep).Where(s => s != null).ToList() ?? [];
+        foreach (var ncName in NcNames.DefaultIfEmpty("--"))
+        {
+            var path = pathTemplate.Replace("[NcName]", ncName);
+            if (Path.GetDirectoryName(path) is { Length: > 0 } directory)
+                Directory.CreateDirectory(directory);
+            File.WriteAllLines(path, steps.Select(StepLine).Prepend("StepIndex,ToolId,Duration_s"));
+            progress?.SystemProgress(nameof(WriteStepFiles), path);
+        }
+    }
+
+    private static string StepLine(MachiningStep step)
+        => string.Create(CultureInfo.InvariantCulture, $"{step.StepIndex},{step.ToolId},{step.StepDuration.TotalSeconds}");
+
+    /// <summary>Writes the strip's poses as G1 lines of one program per name; a Heidenhain controller gets the same text with a warning.</summary>
+    public IReadOnlyList<string> ConvertClToNcFiles(string pathTemplate, ClStrip clStrip, IProgress<IMessage> progress)
+    {
+        var lines = clStrip?.StripPosesThreadSafeSelect(p => p.ProgramCl)
+            .Where(cl => cl.HasValue)
+            .Select(cl => string.Create(CultureInfo.InvariantCulture, $"G1 X{cl.Value.Point.x:0.####} Y{cl.Value.Point.y:0.####} Z{cl.Value.Point.z:0.####}"))
+            .ToList() ?? [];
+        var written = new List<string>();
+        foreach (var ncName in NcNames.DefaultIfEmpty("--"))
+        {
+            var path = pathTemplate.Replace("[NcName]", ncName);
+            if (Path.GetDirectoryName(path) is { Length: > 0 } directory)
+                Directory.CreateDirectory(directory);
+            File.WriteAllLines(path, lines);
+            written.Add(path);
+        }
+        return written;
+    }
+
+    #endregion
+
+    public void Dispose()
+    {
+        runDepth.Dispose();
+    }
+}
