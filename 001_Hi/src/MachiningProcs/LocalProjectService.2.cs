@@ -226,7 +226,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
             MachiningActRunner.WaitAll();
           }
           var before = LastNcResultCompletion;
-          FinishNcResultRecording();
+          FinishNcResultRecording(false, false, true, true, PlayerCancellationToken);
           var after = LastNcResultCompletion;
           // A completion counts as new only if finishing produced a different object. An unchanged
           // reference means this call finalized nothing, so nothing is reported for it.
@@ -236,7 +236,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
         aeo = directory;
         // The path is resolved before the current review is closed. A path rejected by the policy
         // throws here and leaves the open review intact.
-        PathPolicy.Current.Resolve(directory, Localize.NcResultReview_DbFileName, PathAccess.Read);
+        PathPolicy.Current.Resolve(directory, NcResultRecorder.DatabaseFileName, PathAccess.Read);
         // The previous directory is captured before closing, because closing clears the review.
         var previousDirectory = aeO?.Directory;
         CloseNcResultReviewCore(messageProgress);
@@ -267,10 +267,10 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
         }
         var stopwatch = Stopwatch.StartNew();
         try {
-          var dbPath = PathPolicy.Current.Resolve(directory, Localize.NcResultReview_DbFileName, PathAccess.Read);
+          var dbPath = PathPolicy.Current.Resolve(directory, NcResultRecorder.DatabaseFileName, PathAccess.Read);
           // Migration can rewrite the legacy database, so the path is resolved again afterwards.
           if (NcResultFolders.MigrateIfLegacy(dbPath)) {
-            dbPath = PathPolicy.Current.Resolve(directory, Localize.NcResultReview_DbFileName, PathAccess.Read);
+            dbPath = PathPolicy.Current.Resolve(directory, NcResultRecorder.DatabaseFileName, PathAccess.Read);
           }
           var review = new NcResultReview(directory, SqliteNcResultStorage.OpenRead(dbPath));
           // The review is published before the remaining steps. If a later step fails or is
@@ -363,7 +363,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
     if (session?.IsRunningNcLinesOnThisThread == true) {
       if (progress != null) {
         MessageUtil.SystemError(
-          progress, Localize.Open_NcResultReview,
+          progress, Localize.Close_NcResultReview,
           Localize.OpenNcResultReview_Refused_MultipleThread);
       }
       return false;
@@ -508,14 +508,14 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
   /// its result database to exist.
   /// </summary>
   private string ResolveNcResultRoot(string relResultDirectory) {
-    var directory = NormalizeDirectory(ResolveProjectPath(relResultDirectory, PathAccess.Read));
+    var directory = NormalizeDirectory(ResolvePath(relResultDirectory, PathAccess.Read));
     // A rejected path and a missing database file both end in the same FileNotFoundException.
-    if (!PathPolicy.Current.TryResolve(directory, Localize.NcResultReview_DbFileName,
+    if (!PathPolicy.Current.TryResolve(directory, NcResultRecorder.DatabaseFileName,
           PathAccess.Read, out var dbPath, out _)
         || !File.Exists(dbPath)) {
       throw new FileNotFoundException(
-        $"{Localize.NcResultReview_NotFound_Prefix}{directory}{Localize.NcResultReview_NotFound_Middle}{Localize.NcResultReview_DbFileName}{Localize.NcResultReview_NotFound_Suffix}",
-        Path.Combine(directory, Localize.NcResultReview_DbFileName));
+        $"{Localize.NcResultReview_NotFound_Prefix}{directory}{Localize.NcResultReview_NotFound_Middle}{NcResultRecorder.DatabaseFileName}{Localize.NcResultReview_NotFound_Suffix}",
+        Path.Combine(directory, NcResultRecorder.DatabaseFileName));
     }
     return directory;
   }
@@ -529,14 +529,14 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
     if (completion != null && completion.IsFinalized) {
       var directory = completion.ResultDirectory;
       if (directory != null
-          && File.Exists(Path.Combine(directory, Localize.NcResultReview_DbFileName))) {
+          && File.Exists(Path.Combine(directory, NcResultRecorder.DatabaseFileName))) {
         return NormalizeDirectory(directory);
       }
     }
     // The first listed result that has a database is used. When none has one, this throws instead
     // of returning null.
     var entry = ListNcResults(null).FirstOrDefault(
-      candidate => File.Exists(Path.Combine(candidate.Directory, Localize.NcResultReview_DbFileName)));
+      candidate => File.Exists(Path.Combine(candidate.Directory, NcResultRecorder.DatabaseFileName)));
     if (entry is null) {
       throw new InvalidOperationException(Localize.NcResultReview_NoResult);
     }

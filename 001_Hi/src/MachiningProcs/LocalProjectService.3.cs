@@ -34,7 +34,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
     /// 并把各步的简报写入物理通道。
     /// </summary>
     private void ReplayNcResultSteps(NcResultReview review, CancellationToken cancellationToken, IProgress<IMessage> progress) {
-        SqliteNcResultReader reader = review.A();
+        SqliteNcResultReader reader = review.Reader;
         ClStrip strip = ClStrip ?? throw new InvalidOperationException(ala.atx.adw());
         StepPhysicsChannels channels = MachiningActRunner.StepPhysicsChannels;
         StepPhysicsChannelReader channelReader = MachiningActRunner.StepPhysicsChannelReader;
@@ -156,7 +156,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
                             }
                         }
                         if (batchRows.TryGetValue(stepIndex, out NcResultStepRow? stepRow)) {
-                            review.A(stepRow.PieceId, stepIndex);
+                            review.AddPieceStep(stepRow.PieceId, stepIndex);
                         }
                         review.StepCount++;
                         if (stepBrief != null) {
@@ -229,7 +229,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
                 // A corrupt or unreadable attachment table does not stop the load. The mesh is
                 // read without rebinding, and the separate "no attachments" notice is skipped
                 // because a warning has already been issued.
-                attachments = review.A().ReadNodeAttachments();
+                attachments = review.Reader.ReadNodeAttachments();
             } catch (Exception ex) when (ex is InvalidDataException or Microsoft.Data.Sqlite.SqliteException) {
                 attachments = null;
                 attachmentsFailed = true;
@@ -344,8 +344,8 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
     /// 结果记入 <see cref="NcResultReview.LuggageState"/>。
     /// </summary>
     private void LoadNcLuggage(NcResultReview review, IProgress<IMessage>? progress) {
-        string luggagePath = Path.Combine(review.Directory, ala.atx.mE());
-        if (!PathPolicy.Current.TryResolve(review.Directory, ala.atx.mE(), PathAccess.Read, progress, out string? resolvedPath) || !File.Exists(resolvedPath)) {
+        string luggagePath = Path.Combine(review.Directory, NcResultRecorder.LuggageFileName);
+        if (!PathPolicy.Current.TryResolve(review.Directory, NcResultRecorder.LuggageFileName, PathAccess.Read, progress, out string? resolvedPath) || !File.Exists(resolvedPath)) {
             A(review, progress);
             return;
         }
@@ -359,9 +359,9 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
                 // When a pending file exists it is handled first, and the path is resolved again
                 // before opening. If resolution then fails, the same path as a missing file is
                 // taken.
-                if (NcResultFolders.A(resolvedPath, out string? pendingPath)) {
-                    SqliteNcLuggageStorage.A(pendingPath);
-                    if (!PathPolicy.Current.TryResolve(review.Directory, ala.atx.mE(), PathAccess.Read, progress, out resolvedPath)) {
+                if (NcResultFolders.TryResolveHotJournalTarget(resolvedPath, out string? pendingPath)) {
+                    SqliteNcLuggageStorage.SettleSidecar(pendingPath);
+                    if (!PathPolicy.Current.TryResolve(review.Directory, NcResultRecorder.LuggageFileName, PathAccess.Read, progress, out resolvedPath)) {
                         A(review, progress);
                         return;
                     }
@@ -388,7 +388,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
                             FormattableStringFactory.Create(ala.atx.aEM(), luggagePath, meta.ResultCreatedUtc.Value, review.Meta.CreatedUtc), null);
                     }
                 } else {
-                    review.A(luggageReader);
+                    review.LuggageReader = luggageReader;
                     // Ownership passes to the review, so clearing the local stops the finally from
                     // disposing a reader that is still in use.
                     luggageReader = null;

@@ -125,7 +125,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
             {
                 // Travel time adds up every step in range, touched or not. The leaf counters below
                 // only see touched steps.
-                travelSeconds += step.StepDuration;
+                travelSeconds += step.StepDuration.TotalSeconds;
                 if (!touched)
                 {
                     return;
@@ -150,14 +150,14 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
                 // Steps that resolve to no leaf, or to a leaf id that is not among the compiled
                 // leaves, add to the touched totals but to no leaf slot. For that reason the leaf
                 // counts can sum to less than touchedStepNum.
-                int? leafId = compiled.Resolve(values, [], out _);
+                int? leafId = compiled.Classify(values, out _);
                 if (leafId is null || !observers.TryGetValue(leafId.Value, out int slot))
                 {
                     return;
                 }
 
                 leafValues[slot]++;
-                leafSteps[slot] += step.StepDuration;
+                leafSteps[slot] += step.StepDuration.TotalSeconds;
                 if (leafFirstIndices[slot] == -1)
                 {
                     leafFirstIndices[slot] = step.StepIndex;
@@ -175,8 +175,10 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
 
         StepColorTreeScan BuildScan(int reachedIndex, int poses, int touchedSteps, double seconds, int firstTouched, int lastTouched, double elapsedSeconds, int propertyReads, bool complete)
         {
+            // The record takes the leaves as rows; steps and seconds that reached no leaf are the remainder.
+            var scanLeaves = leaves.Select((leaf, idx) => new StepColorTreeScanLeaf(leaf.Id, leafValues[idx], leafSteps[idx], leafFirstIndices[idx])).ToList();
             return new(
-                reachedIndex, poses, touchedSteps, seconds, leafValues, leafSteps, firstTouched, lastTouched, leafFirstIndices, elapsedSeconds, propertyReads, complete);
+                begin, reachedIndex, touchedSteps, scanLeaves, touchedSteps - leafValues.Sum(), seconds - leafSteps.Sum(), 0, poses - touchedSteps, elapsedSeconds, propertyReads, complete);
         }
     }
 
@@ -219,7 +221,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
             }
 
             int? selected = compiled
-                .Resolve(leafSinceWalk, walk, out double touchedStepNum);
+                .Classify(leafSinceWalk, walk, out double touchedStepNum);
             return new(selected, touchedStepNum, leafSinceWalk, walk, null);
         }
         catch (Exception ex)
@@ -282,7 +284,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
         {
             // Results are matched back to variables by position, so the compiler must return
             // exactly one result per expression, in the same order.
-            results = StepVariableCompiler.Compile(unique.Select(static v => v.Expression).ToList(), ScriptOptions, ScriptingPolicy.StepFormula);
+            results = StepVariableCompiler.Compile(unique.Select(static v => v.Body).ToList(), ScriptOptions, ScriptingPolicy.Current.StepFormula);
         }
         catch (Exception ex)
         {
@@ -290,7 +292,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
             var error = new StepVariableCompiler.Error(0, 0, "", $"식 파악에 실패했습니다: {ex.Message}");
             // If compilation throws as a whole, every variable gets the same error. This keeps the
             // one-to-one index pairing used below.
-            results = unique.Select(_ => new StepVariableCompiler.Result(null, [error])).ToList();
+            results = unique.Select(v => new StepVariableCompiler.Result(v.Body, null, [error])).ToList();
         }
 
         var computed = new List<UserStepVariable>();
@@ -576,8 +578,9 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
         }
 
         // None is allowed. Any other flag set must include Force or Torque.
-        if (request.SampleFlags != SetupAngleSampleFlags.None
-            && (request.SampleFlags & (SetupAngleSampleFlags.Force | SetupAngleSampleFlags.Torque)) == 0)
+        if (request.SampleFlags != Hi.MillingForces.Fittings.SampleFlag.None
+            && (request.SampleFlags & (Hi.MillingForces.Fittings.SampleFlag.ForceX | Hi.MillingForces.Fittings.SampleFlag.ForceY
+                | Hi.MillingForces.Fittings.SampleFlag.ForceZ | Hi.MillingForces.Fittings.SampleFlag.MomentZ)) == 0)
         {
             if (messageProgress != null)
             {
@@ -722,7 +725,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
     {
         var result = new SetupAngleOnlineResult { Request = request };
         LastSetupAngleOnlineResult = result;
-        return FailSetupAngle(result, reason);
+        return Done(result, reason);
     }
 
     private SetupAngleOnlineResult EstimateSetupAngle(SetupAngleOnlineRequest request, int toolId, int fromStepIndex, IProgress<IMessage>? messageProgress, CancellationToken cancellationToken)
@@ -745,16 +748,16 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
             throw;
         }
 
-        return CompleteSetupAngle(result, recompute.Outcome, messageProgress);
+        return OverlayAndDiagnose(result, recompute.Outcome, messageProgress);
     }
 
     private void MarkRecomputeFailed(SetupAngleOnlineResult result, Exception ex)
     {
-        result.Recompute = NewRecomputeSummary(StepPhysicsRecomputeOutcome.Failed);
-        FailSetupAngle(result, Catalog.RecomputeFailedPrefix + result.AppliedDelta_deg.ToString(Catalog.AngleFormat) + Catalog.RecomputeFailedMiddle + ex.Message + Catalog.RecomputeFailedSuffix);
+        result.Recompute = Recompute(StepPhysicsRecomputeOutcome.Failed);
+        Done(result, Catalog.RecomputeFailedPrefix + result.AppliedDelta_deg.ToString(Catalog.AngleFormat) + Catalog.RecomputeFailedMiddle + ex.Message + Catalog.RecomputeFailedSuffix);
     }
 
-    private SetupAngleOnlineResult EstimateSetupAngle(SetupAngleOnlineRequest request, int toolId, int fromStepIndex, IProgress<IMessage>? messageProgress, CancellationToken cancellationToken, out SetupAngleRecompute? recompute)
+    private SetupAngleOnlineResult EstimateSetupAngle(SetupAngleOnlineRequest request, int toolId, int fromStepIndex, IProgress<IMessage>? messageProgress, CancellationToken cancellationToken, out PendingStepPhysicsRecompute? recompute)
     {
         recompute = null;
         ArgumentNullException.ThrowIfNull(request, Catalog.RequestParamName);
@@ -764,11 +767,11 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
         LastSetupAngleOnlineResult = result;
         try
         {
-            return EstimateSetupAngle(result, toolId, fromStepIndex, messageProgress, cancellationToken, out recompute);
+            return RunSetupAngleOnline(result, toolId, fromStepIndex, messageProgress, cancellationToken, out recompute);
         }
         catch (Exception ex) when (!result.Applied && IsCancellation(ex))
         {
-            FailSetupAngle(result, Catalog.SetupAngleCanceledReason);
+            Done(result, Catalog.SetupAngleCanceledReason);
             throw;
         }
     }

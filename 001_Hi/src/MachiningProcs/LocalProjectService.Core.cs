@@ -342,8 +342,6 @@ public partial class LocalProjectService
     private string ResolveIn(string baseDirectory, string relPath)
         => PathPolicy.Current.Resolve(baseDirectory ?? MachiningProject?.BaseDirectory, relPath.Replace('\\', '/'), PathAccess.Read);
 
-    private string ResolveProjectPath(string relPath, PathAccess access) => ResolvePath(relPath, access);
-
     /// <summary>
     /// Plays the actions that <paramref name="steps"/> gives on the player thread, to the end;
     /// refused without a session or while something else runs.

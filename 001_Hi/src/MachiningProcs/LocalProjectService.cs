@@ -45,7 +45,7 @@ namespace Hi.MachiningProcs
             if (progress != null)
                 MessageUtil.SystemErrorFmt(progress, ala.atx.act(), FormattableStringFactory.Create(ala.atx.acU(), operation), null);
             else
-                A(ala.atx.act(), operation, false);
+                ReportSystemError(ala.atx.act(), operation, false);
             return false;
         }
 
@@ -53,7 +53,7 @@ namespace Hi.MachiningProcs
             if (progress != null)
                 MessageUtil.SystemErrorFmt(progress, ala.atx.acu(), FormattableStringFactory.Create(ala.atx.acV(), operation), null);
             else
-                A(ala.atx.acu(), operation, false);
+                ReportSystemError(ala.atx.acu(), operation, false);
             return false;
         }
 
@@ -61,7 +61,7 @@ namespace Hi.MachiningProcs
             if (progress != null)
                 MessageUtil.SystemErrorFmt(progress, ala.atx.acv(), FormattableStringFactory.Create(ala.atx.acW(), operation), null);
             else
-                A(ala.atx.acv(), operation, false);
+                ReportSystemError(ala.atx.acv(), operation, false);
             return false;
         }
 
@@ -69,7 +69,7 @@ namespace Hi.MachiningProcs
             if (progress != null)
                 MessageUtil.SystemErrorFmt(progress, ala.atx.acw(), FormattableStringFactory.Create(ala.atx.acX(), operation), null);
             else
-                A(ala.atx.acw(), operation, false);
+                ReportSystemError(ala.atx.acw(), operation, false);
             return false;
         }
 
@@ -77,7 +77,7 @@ namespace Hi.MachiningProcs
             if (progress != null)
                 MessageUtil.SystemWarningFmt(progress, ala.atx.acx(), FormattableStringFactory.Create(ala.atx.acY(), operation), null);
             else
-                A(ala.atx.acx(), operation, true);
+                ReportSystemError(ala.atx.acx(), operation, true);
             return false;
         }
 
@@ -87,7 +87,7 @@ namespace Hi.MachiningProcs
             if (progress == null) {
                 // Order of causes: a stored failure text first, then a nonzero aEm, then the plain
                 // timeout.
-                A(failure != null ? ala.atx.acz() : Volatile.Read(ref aEm) != 0 ? ala.atx.acZ() : ala.atx.acy(), operation, false);
+                ReportSystemError(failure != null ? ala.atx.acz() : Volatile.Read(ref aEm) != 0 ? ala.atx.acZ() : ala.atx.acy(), operation, false);
                 return false;
             }
             if (failure != null)
@@ -249,7 +249,7 @@ namespace Hi.MachiningProcs
 
         private void InvokeOnPlayerThread(string operation, Action action) {
             // Blocks the caller until the action has run.
-            A(operation, progress => { action(); return true; }, (IProgress<IMessage>)null, false).GetAwaiter().GetResult();
+            RunOnPlayerAsync(operation, progress => { action(); return true; }, (IProgress<IMessage>)null, false).GetAwaiter().GetResult();
         }
 
         public IReadOnlyList<NcResultEntry> ListNcResults(string relResultsDirectory = null) {
@@ -283,17 +283,17 @@ namespace Hi.MachiningProcs
             if (relResultDirectory == null)
                 throw new ArgumentNullException(ala.atx.aDg());
             string directory = ResolvePath(relResultDirectory, PathAccess.Write).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            string databasePath = Path.Combine(directory, ala.atx.Mw());
+            string databasePath = Path.Combine(directory, NcResultRecorder.DatabaseFileName);
             string resolvedDatabasePath = null;
             PathRefusal refusal = default;
             // Checked and deleted under aee so a recording cannot start on this folder between the
             // check and the delete.
             lock (aee) {
                 string recordingDirectory = aeF?.ResultDirectory;
-                if (recordingDirectory != null && string.Equals(Path.GetFullPath(recordingDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), directory, NcResultFolders.HD))
+                if (recordingDirectory != null && string.Equals(Path.GetFullPath(recordingDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), directory, NcResultFolders.PathComparison))
                     throw new InvalidOperationException(string.Concat(ala.atx.mD(), directory, ala.atx.aDH()));
                 string reviewingDirectory = aeO?.Directory;
-                if (reviewingDirectory != null && string.Equals(Path.GetFullPath(reviewingDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), directory, NcResultFolders.HD))
+                if (reviewingDirectory != null && string.Equals(Path.GetFullPath(reviewingDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), directory, NcResultFolders.PathComparison))
                     throw new InvalidOperationException(string.Concat(ala.atx.mD(), directory, ala.atx.aDh()));
                 try {
                     bool deleted = NcResultFolders.Delete(directory);
@@ -302,7 +302,7 @@ namespace Hi.MachiningProcs
                 } catch {
                     // After a failed delete, the queued amends are dropped only if the database
                     // file can no longer be resolved or found. If it still exists, they are kept.
-                    if (!PathPolicy.Current.TryResolve(directory, ala.atx.Mw(), PathAccess.Read, ref resolvedDatabasePath, ref refusal) || !File.Exists(resolvedDatabasePath))
+                    if (!PathPolicy.Current.TryResolve(directory, NcResultRecorder.DatabaseFileName, PathAccess.Read, out resolvedDatabasePath, out refusal) || !File.Exists(resolvedDatabasePath))
                         ForgetPendingAmends(databasePath);
                     throw;
                 }
@@ -313,7 +313,7 @@ namespace Hi.MachiningProcs
             string fullPath = Path.GetFullPath(databasePath);
             // Matched by full path with the folder comparison, so differently written paths to the
             // same database are both removed.
-            aeL.RemoveAll(pending => string.Equals(Path.GetFullPath(pending.aHx), fullPath, NcResultFolders.HD));
+            aeL.RemoveAll(pending => string.Equals(Path.GetFullPath(pending.aHx), fullPath, NcResultFolders.PathComparison));
         }
 
         public int DeleteOrphanNcResults(string relResultsDirectory = null) {
@@ -509,7 +509,7 @@ namespace Hi.MachiningProcs
             if (clStrip != null) {
                 // The handlers are kept in aeG and aeg so the same delegate instances can be
                 // unsubscribed in DetachRecorder.
-                aeG = pos => recorder.NoteStripPosAdded(pos);
+                aeG = pos => recorder.NotePosAdded(pos);
                 clStrip.PosAdded += aeG;
             }
             OnSyntaxPieceRan += recorder.NoteSyntaxPieceRan;
@@ -681,9 +681,9 @@ namespace Hi.MachiningProcs
                         bool luggageCancelled = false;
                         Exception luggageError = null;
                         if (pending.ahA.Count > 0 && !cancellationToken.IsCancellationRequested) {
-                            string luggagePath = Path.Combine(Path.GetDirectoryName(pending.aHx) ?? ala.atx.Cb(), ala.atx.mE());
+                            string luggagePath = Path.Combine(Path.GetDirectoryName(pending.aHx) ?? ala.atx.Cb(), NcResultRecorder.LuggageFileName);
                             try {
-                                DateTime createdUtc = SqliteNcResultStorage.a(PathPolicy.Current.Resolve(null, pending.aHx, PathAccess.Read)).CreatedUtc;
+                                DateTime createdUtc = SqliteNcResultStorage.ReadMeta(PathPolicy.Current.Resolve(null, pending.aHx, PathAccess.Read)).CreatedUtc;
                                 NcLuggageAmendResult luggageResult = SqliteNcLuggageStorage.Amend(PathPolicy.Current.Resolve(null, luggagePath, PathAccess.Write), b().DatabasePath, createdUtc, pending.ahA, cancellationToken, null);
                                 // When the luggage is not found, nothing is left to amend and the
                                 // ranges are dropped. Otherwise only the ranges finished so far

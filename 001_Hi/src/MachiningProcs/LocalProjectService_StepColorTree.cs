@@ -616,7 +616,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
         }
 
         // 葉の値が数量を持たないプロパティアクセスを参照している時は警告する。
-        foreach (var (node, path) in tree.EnumerateNodes())
+        foreach (var (node, path) in tree.VisitNodes())
         {
             // Leaf values must be quantities; a property with no quantity getter, such as another
             // colour tree, cannot give a numeric leaf value.

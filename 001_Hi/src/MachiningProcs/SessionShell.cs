@@ -352,7 +352,7 @@ public class SessionShell
             OutlierRatio = outlierRatio,
             SampleFlags = sampleFlags,
             KnownPara = knownParaRelFile == null ? null
-                : XFactory.GenByFile<ICuttingPara>(BaseDirectory, knownParaRelFile, GenMode.Default, ShellProgress),
+                : XFactory.GenByFile<ICuttingPara>(BaseDirectory, knownParaRelFile),
         };
 
     public void ArmSetupAngleEstimation(int toolId, double contactSeconds, string shotRelFile, bool applyToTool,

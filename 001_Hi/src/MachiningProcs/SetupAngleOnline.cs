@@ -41,7 +41,7 @@ public sealed class SetupAngleOnlineRequest
     {
         // The closing parenthesis is not emitted; only tool, contact, shot, flags and apply are
         // shown.
-        return $"SetupAngleOnlineRequest(Tool={ToolId}, Contact={ContactSeconds:s}, Shot={ShotRelFile}, Flags={SampleFlags}, Apply={ApplyToTool}";
+        return $"SetupAngleOnlineRequest(Tool={ToolId}, Contact={ContactSeconds}, Shot={ShotRelFile}, Flags={SampleFlags}, Apply={ApplyToTool}";
     }
 }
 

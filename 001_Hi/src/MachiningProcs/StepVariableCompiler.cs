@@ -390,6 +390,12 @@ public static class StepVariableCompiler
 	{
 		public string? Subject { get; init; }
 
+		/// <summary>True for a rejection of the Normal check: the formula reaches something unsafe.</summary>
+		public bool IsUnsafe => Subject != null;
+
+		/// <summary>True when a resource limit was exceeded; the compiler sets no limits.</summary>
+		public bool IsResourceExceeded => false;
+
 		public override string ToString()
 		{
 			// Errors without a position, Line 0, print just the id and message.

@@ -16,8 +16,8 @@ namespace Hi.SessionCommands
     [CultureText("vi", "Độ phân giải gia công")]
     [CultureText("ja", "加工分解能")]
     [CommandCatalog(CommandCategory.Setup)]
-    public class MachiningResolutionCommand : Hi.Common.MacroCommands.ITitleCommand,
-                                              Hi.MachiningProcs.SessionShell.ISessionCommand, 
+    public class MachiningResolutionCommand : ITitleCommand,
+                                              ISessionCommand,
                                               Hi.Common.XmlUtils.IMakeXmlSource
     {
         public static void Reg(Hi.Common.XmlUtils.XFactory factory = null)

@@ -35,10 +35,9 @@ public class OptimizeToFilesCommand : ISessionCommand, IMakeXmlSource
         ['[', 'D', 'r', 'i', 'v', 'e', 'T', 'e', 'x', 't', ']', '\\', 'N', 'C', '\\', '[', 'N', 'c', 'N', 'a', 'm', 'e', ']', '[', 'T', 'i', 'm', 'e', 'S', 't', 'a', 'm', 'p', ']', '.', 'n', 'c']);
 
     [CommandField(
-        Label = new string(
-        ['O', 'p', 't', 'i', 'm', 'i', 'z', 'a', 't', 'i', 'o', 'n', ' ', 'F', 'i', 'l', 'e', ' ', 'T', 'e', 'm', 'p', 'l', 'a', 't', 'e']),
+        Label = "Optimization File Template",
         Path = CommandPathKind.OutputFile,
-        Tokens = [new string(['[', 'N', 'c', 'N', 'a', 'm', 'e', ']'])])]
+        Tokens = ["[NcName]"])]
     [CultureText("zh-Hant", "優化檔案範本", Key = "Optimization File Template")]
     [CultureText("zh-Hans", "优化文件模板", Key = "Optimization File Template")]
     [CultureText("vi", "Mẫu tên tệp tối ưu hóa", Key = "Optimization File Template")]

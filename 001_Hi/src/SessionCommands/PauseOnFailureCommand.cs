@@ -53,8 +53,7 @@ public class PauseOnFailureCommand : ITitleCommand, ISessionCommand, IMakeXmlSou
 
     public PauseOnFailureCommand() { }
 
-    [CommandField(Label = new string(
-        ['E', 'n', 'a', 'b', 'l', 'e', ' ', 'P', 'a', 'u', 's', 'e', ' ', 'o', 'n', ' ', 'F', 'a', 'i', 'l', 'u', 'r', 'e']))]
+    [CommandField(Label = "Enable Pause on Failure")]
     [CultureText("zh-Hant", "啟用失敗時暫停", Key = "Enable Pause on Failure")]
     [CultureText("zh-Hans", "启用失败时暂停", Key = "Enable Pause on Failure")]
     [CultureText("vi", "Bật tạm dừng khi lỗi", Key = "Enable Pause on Failure")]

@@ -59,8 +59,7 @@ public class PhysicsCommand : ITitleCommand, ISessionCommand, IMakeXmlSource
 
     public PhysicsCommand() { }
 
-    [CommandField(Label = new string(
-        ['E', 'n', 'a', 'b', 'l', 'e', ' ', 'P', 'h', 'y', 's', 'i', 'c', 's']),
+    [CommandField(Label = "Enable Physics",
         PhysicsLicenseGated = true)]
     [CultureText("zh-Hant", "啟用物理模擬", Key = "Enable Physics")]
     [CultureText("zh-Hans", "启用物理模拟", Key = "Enable Physics")]
@@ -68,8 +67,7 @@ public class PhysicsCommand : ITitleCommand, ISessionCommand, IMakeXmlSource
     [CultureText("ja", "物理計算を有効化", Key = "Enable Physics")]
     public bool Enable { get => _Enable; set => _Enable = value; }
 
-    [CommandField(Label = new string(
-        ['F', 'e', 'e', 'd', 'b', 'a', 'c', 'k', ' ', 'M', 'o', 'd', 'e']),
+    [CommandField(Label = "Feedback Mode",
         PhysicsLicenseGated = true)]
     [CultureText("zh-Hant", "回饋模式", Key = "Feedback Mode")]
     [CultureText("zh-Hans", "回馈模式", Key = "Feedback Mode")]
