@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using System;
+using System.Windows;
 
 namespace RalroTra_2025_win_desktop.Common;
 
@@ -19,5 +20,23 @@ public static class ServiceHelper
     {
         return App.ServiceProvider?.GetRequiredService<T>()
             ?? throw new InvalidOperationException($"Service of type {typeof(T).Name} is not registered.");
+    }
+
+    /// <summary>
+    /// Shows one window of type <typeparamref name="T"/> per holder field: an open window is
+    /// activated, otherwise a new one is resolved, stored in <paramref name="current"/>, owned by
+    /// <paramref name="owner"/> and shown. The caller clears the field when the window closes.
+    /// </summary>
+    public static (T window, bool isNewWindow) ShowOrActivateWindow<T>(this IServiceProvider? serviceProvider, ref T? current, Window owner) where T : Window
+    {
+        if (current != null)
+        {
+            current.Activate();
+            return (current, false);
+        }
+        current = serviceProvider!.GetRequiredService<T>();
+        current.Owner = owner;
+        current.Show();
+        return (current, true);
     }
 }
