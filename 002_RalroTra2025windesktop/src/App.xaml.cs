@@ -74,7 +74,7 @@ namespace RalroTra_2025_win_desktop {
                 string appConfigPath = "AppConfig.xml";
                 if (File.Exists(appConfigPath)) {
                     appService.AppConfigPath = appConfigPath;
-                    appService.AppConfig = XmlUtils.XFactory.GenByFile<AppConfig>(".", appConfigPath);
+                    appService.AppConfig = Hi.Common.XmlUtils.XFactory.GenByFile<AppConfig>(".", appConfigPath);
                 }
 
                 return appService;
@@ -85,12 +85,12 @@ namespace RalroTra_2025_win_desktop {
             // 窗口/页面
             services.AddSingleton<MainWindow>();
 
-            services.AddSingleton<Preference.StepPresentPreferenceWindow>();
+            services.AddTransient<Preference.StepPresentPreferenceWindow>();
 
-            services.AddSingleton<Mech.MachiningChains.MachiningChainWindow>();
+            services.AddTransient<Mech.MachiningChains.MachiningChainWindow>();
 
-            // Transient windows get a new instance on every resolve, while singleton windows are
-            // reused and must not be closed and shown again.
+            // Windows are transient: a closed window cannot be shown again, so every resolve
+            // gives a new instance.
             services.AddTransient<Mech.ToolHouse.ToolHouseWindow>();
 
             services.AddTransient<Mech.Fixtures.FixtureWindow>();
@@ -98,11 +98,11 @@ namespace RalroTra_2025_win_desktop {
             services.AddTransient<Mech.Workpieces.WorkpieceWindow>();
 
 
-            services.AddSingleton<Numerical.Controller.ControllerWindow>();
+            services.AddTransient<Numerical.Controller.ControllerWindow>();
 
             services.AddTransient<Geom.GeometryManagementWindow>();
 
-            services.AddSingleton<Mech.Topo.TransformerDemoWindow>();
+            services.AddTransient<Mech.Topo.TransformerDemoWindow>();
 
 
             services.AddTransient<Mission.MissionWindow>();

@@ -474,19 +474,32 @@ namespace RalroTra_2025_win_desktop.Common
             }
         }
 
-        private bool ValidateAndSetObject(object obj)
+        private bool IsOfLoadType(object obj)
         {
             // With no LoadType set, the current object's runtime type is the contract. If both are
             // null, any loaded object is accepted.
             var loadType = LoadType ?? TargetObject?.GetType();
-
-            // An object that fails the type check is dropped before TargetObject is assigned, so
-            // the host's setter never sees it.
             if (loadType != null && !loadType.IsAssignableFrom(obj.GetType()))
             {
                 MessageKit.AddMessage($"類型不符: 預期 {loadType.Name} 但載入的是 {obj.GetType().Name}");
                 return false;
             }
+            return true;
+        }
+
+        /// <summary>
+        /// A host that handles ObjectPasted takes the pasted object in itself (the tool house
+        /// merges it), so the target is not replaced first.
+        /// </summary>
+        private bool AcceptPasted(object obj) =>
+            ObjectPasted != null ? IsOfLoadType(obj) : ValidateAndSetObject(obj);
+
+        private bool ValidateAndSetObject(object obj)
+        {
+            // An object that fails the type check is dropped before TargetObject is assigned, so
+            // the host's setter never sees it.
+            if (!IsOfLoadType(obj))
+                return false;
 
             // The host setter runs before ObjectLoaded, so event handlers can read the new object
             // back through TargetObject.
@@ -595,7 +608,7 @@ namespace RalroTra_2025_win_desktop.Common
                 if (AppService.SelectedItem != null)
                 {
                     object obj = AppService.SelectedItem;
-                    if (ValidateAndSetObject(obj))
+                    if (AcceptPasted(obj))
                     {
                         ObjectPasted?.Invoke(obj);
                         MessageKit.AddMessage($"已貼上 {obj.GetType().Name}");
@@ -614,7 +627,7 @@ namespace RalroTra_2025_win_desktop.Common
                             object obj = XFactory.Gen<object>(elem, BaseDirectory, SetFileDelegate,
                                 GenMode.FileNameIsResource, LoadResources ?? Array.Empty<object>());
 
-                            if (obj != null && ValidateAndSetObject(obj))
+                            if (obj != null && AcceptPasted(obj))
                             {
                                 ObjectPasted?.Invoke(obj);
                                 MessageKit.AddMessage($"已從剪貼簿 XML 貼上 {obj.GetType().Name}");

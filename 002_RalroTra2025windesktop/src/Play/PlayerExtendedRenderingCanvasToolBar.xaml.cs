@@ -19,13 +19,13 @@ public partial class PlayerExtendedRenderingCanvasToolBar : ToolBar
 
     private bool IsShowClStrip
     {
-        get => MachiningProjectDisplayee?.RenderingFlagBitArray[CsiMachiningRenderingFlag.ClStrip] ?? false;
+        get => MachiningProjectDisplayee?.RenderingFlagBitArray[(int)RenderingFlag.ClStrip] ?? false;
         set
         {
             var mpj = MachiningProjectDisplayee;
             if (mpj != null)
             {
-                mpj.RenderingFlagBitArray[CsiMachiningRenderingFlag.ClStrip] = value;
+                mpj.RenderingFlagBitArray[(int)RenderingFlag.ClStrip] = value;
             }
         }
     }
@@ -106,14 +106,16 @@ public partial class PlayerExtendedRenderingCanvasToolBar : ToolBar
     {
         var mpj = MachiningProjectDisplayee;
         var mp = MachiningProject;
-        if (mpj != null && mp != null)
+        var cls = ClStrip;
+        // With no strip there is nothing to fit, so the view is left as it is.
+        if (mpj != null && mp != null && cls != null)
         {
             var me = mp.MachiningEquipment;
             if (_dispEngine != null)
             {
                 // Fits the view in the frame given by the matrix from the workpiece program zero
                 // to the displayee anchor; when there is no equipment the matrix argument is null.
-                _dispEngine.SketchView = mp.ClStrip.GetFittingView(_dispEngine.SketchView,
+                _dispEngine.SketchView = cls.GetFittingView(_dispEngine.SketchView,
                     me?.GetAsmb()?.GetMat4d(mp.Workpiece?.ProgramZeroAnchor!, mpj.GetAnchor()));
             }
         }

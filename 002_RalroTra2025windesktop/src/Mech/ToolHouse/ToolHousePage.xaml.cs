@@ -198,16 +198,15 @@ public partial class ToolHousePage : UserControl, INotifyPropertyChanged
         if (obj is Hi.Machining.MachiningToolHouse pastedToolHouse)
         {
             // 合并工具，为粘贴的工具分配新ID
+            // The pasted IDs are taken before any write, so pasting a house into itself copies
+            // each tool once instead of reaching the IDs it has just written.
             int newToolId = GetNextAvailableToolId();
-            for (int toolId = 1; toolId <= 1000; toolId++)
+            foreach (int toolId in Enumerable.Range(1, 1000).Where(pastedToolHouse.ContainsKey).ToList())
             {
-                if (pastedToolHouse.ContainsKey(toolId))
-                {
-                    // Tools are assigned by reference from the pasted library, without being
-                    // duplicated.
-                    _toolHouse[newToolId] = pastedToolHouse[toolId];
-                    newToolId++;
-                }
+                // Tools are assigned by reference from the pasted library, without being
+                // duplicated.
+                _toolHouse[newToolId] = pastedToolHouse[toolId];
+                newToolId++;
             }
             RefreshToolList();
         }

@@ -29,6 +29,10 @@ namespace RalroTra_2025_win_desktop.Numerical.Controller
         {
             InitializeComponent();
 
+            // One item per brand; each Tag spells the CncBrand member that the handlers parse.
+            foreach (CncBrand brand in Enum.GetValues<CncBrand>())
+                BrandComboBox.Items.Add(new ComboBoxItem { Content = brand.ToString(), Tag = brand.ToString() });
+
             // 获取服务
             MachiningProjectService = App.ServiceProvider.GetRequiredService<LocalProjectService>();
 

@@ -74,10 +74,10 @@ namespace RalroTra_2025_win_desktop.Numerical.Controller
             try
             {
                 // The displayee is created once; later project changes reuse it, and it reads the
-                // project through its getter lambda.
+                // service's current project through its getter lambda.
                 if (MainCanvas.DispEngine.Displayee is not MachiningProjectDisplayee)
                 {
-                    var displayee = new MachiningProjectDisplayee(() => project);
+                    var displayee = new MachiningProjectDisplayee(() => MachiningProject);
                     displayee.RenderingFlagBitArray[5] = true;
                     displayee.RenderingFlagBitArray[7] = true;
                     MainCanvas.DispEngine.Displayee = displayee;

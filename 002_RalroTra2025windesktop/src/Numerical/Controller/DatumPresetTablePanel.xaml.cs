@@ -152,7 +152,7 @@ namespace RalroTra_2025_win_desktop.Numerical.Controller
             }
         }
         /// <summary>
-        /// Resets the row's preset to the origin, writing the table first and then the row.
+        /// Sets the row's preset to the program zero, writing the table first and then the row.
         /// </summary>
         private void SetDatumPosition_Click(object sender, RoutedEventArgs e)
         {
@@ -163,11 +163,13 @@ namespace RalroTra_2025_win_desktop.Numerical.Controller
                 {
                     if (MachiningProject?.MachiningEquipment == null) return;
                     if (NcEnv?.HeidenhainDatumPresetTable == null) return;
-                    // A preset set this way is always moved to the origin.
-                    Vec3d newPosition = Vec3d.Zero;
+                    // The program zero in machine coordinates, as the ISO table's program-zero
+                    // button takes it.
+                    Vec3d newPosition = MachiningProject.MachiningEquipment.GetMcXyz_AttacherAtProgramZero();
+                    if (newPosition == null) return;
                     NcEnv.HeidenhainDatumPresetTable[entry.Index] = newPosition;
                     // Each of these setters also writes the row back to the table; with the values
-                    // already zero the result is unchanged.
+                    // already stored the result is unchanged.
                     entry.X = newPosition.X;
                     entry.Y = newPosition.Y;
                     entry.Z = newPosition.Z;

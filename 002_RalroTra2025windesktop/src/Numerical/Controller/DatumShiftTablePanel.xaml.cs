@@ -332,8 +332,6 @@ public partial class DatumShiftTablePanel : UserControl
             if (sender is not FrameworkElement element || element.DataContext is not DatumShiftEntry entry)
                 return;
 
-            // Without equipment nothing happens, even though the zero vector below does not depend
-            // on it.
             if (MachiningProject?.MachiningEquipment == null)
                 return;
 
@@ -341,16 +339,16 @@ public partial class DatumShiftTablePanel : UserControl
             if (NcEnv?.HeidenhainDatumShiftTable == null)
                 return;
 
-            // P0参考点取原点坐标
-            var p0Position = Vec3d.Zero;
+            // P0程序原点在机床坐标系下的坐标, as the ISO table's program-zero button takes it
+            var p0Position = MachiningProject.MachiningEquipment.GetMcXyz_AttacherAtProgramZero();
+            if (p0Position == null)
+                return;
 
             // 更新Datum Shift表中对应行的数据
             NcEnv.HeidenhainDatumShiftTable[entry.Index] = p0Position;
 
             // 更新界面显示
             entry.X = p0Position.X;
-            // The table already holds zero; these setters write it again only for axes whose shown
-            // value actually changes.
             entry.Y = p0Position.Y;
             entry.Z = p0Position.Z;
 
@@ -380,7 +378,7 @@ public partial class DatumShiftTablePanel : UserControl
                 heidenhainEntry.HeidenhainCycleDef7Arg.DatumTableId = entry.Index;
 
                 // The confirmation appears only when a displayee exists; otherwise the row is
-                // still zeroed but no message is shown.
+                // still set but no message is shown.
                 MessageKit.AddMessage($"已将Datum Shift #{entry.Index}设置为P0参考点");
             }
         }

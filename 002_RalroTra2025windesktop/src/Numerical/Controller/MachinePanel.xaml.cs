@@ -11,6 +11,12 @@ namespace RalroTra_2025_win_desktop.Numerical.Controller
     {
         LooseRunner _looseRunner;
 
+        /// <summary>
+        /// True while the boxes are filled from NcEnv, so their change handlers do not write the
+        /// formatted (rounded) text back.
+        /// </summary>
+        bool _isFilling;
+
         Hi.Numerical.NcEnv NcEnv => MachiningProject?.NcRunner?.NcEnv;
 
         public LocalProjectService MachiningProjectService { get; }
@@ -64,6 +70,7 @@ namespace RalroTra_2025_win_desktop.Numerical.Controller
                 // Every loader and handler returns early while no project, runner or environment
                 // is present, so the panel stays blank or unchanged instead of throwing.
                 if (NcEnv == null) return;
+                _isFilling = true;
 
                 // Rapid Feedrate (mm/min)
                 RapidFeedrateTextBox.Text = NcEnv.RapidFeedrate_mmdmin.ToString("G6");
@@ -125,6 +132,10 @@ namespace RalroTra_2025_win_desktop.Numerical.Controller
                 // Any failure while filling the controls is reported against this panel, and the
                 // controls that were already filled keep their new text.
                 ex.ShowException(this);
+            }
+            finally
+            {
+                _isFilling = false;
             }
         }
 
@@ -204,7 +215,7 @@ namespace RalroTra_2025_win_desktop.Numerical.Controller
         {
             try
             {
-                if (NcEnv == null) return;
+                if (NcEnv == null || _isFilling) return;
                 
                 // Parsing uses the current culture. Text that does not parse, such as an empty box
                 // or a lone "-", writes nothing, so NcEnv keeps its last valid value while the
@@ -230,7 +241,7 @@ namespace RalroTra_2025_win_desktop.Numerical.Controller
         {
             try
             {
-                if (NcEnv == null) return;
+                if (NcEnv == null || _isFilling) return;
                 
                 if (double.TryParse(ToolingTimeTextBox.Text, out double seconds))
                 {
@@ -251,7 +262,7 @@ namespace RalroTra_2025_win_desktop.Numerical.Controller
         {
             try
             {
-                if (NcEnv == null) return;
+                if (NcEnv == null || _isFilling) return;
                 
                 if (double.TryParse(StrokeMinXTextBox.Text, out double value))
                 {
@@ -270,7 +281,7 @@ namespace RalroTra_2025_win_desktop.Numerical.Controller
         {
             try
             {
-                if (NcEnv == null) return;
+                if (NcEnv == null || _isFilling) return;
                 
                 if (double.TryParse(StrokeMinYTextBox.Text, out double value))
                 {
@@ -289,7 +300,7 @@ namespace RalroTra_2025_win_desktop.Numerical.Controller
         {
             try
             {
-                if (NcEnv == null) return;
+                if (NcEnv == null || _isFilling) return;
                 
                 if (double.TryParse(StrokeMinZTextBox.Text, out double value))
                 {
@@ -308,7 +319,7 @@ namespace RalroTra_2025_win_desktop.Numerical.Controller
         {
             try
             {
-                if (NcEnv == null) return;
+                if (NcEnv == null || _isFilling) return;
                 
                 if (double.TryParse(StrokeMaxXTextBox.Text, out double value))
                 {
@@ -327,7 +338,7 @@ namespace RalroTra_2025_win_desktop.Numerical.Controller
         {
             try
             {
-                if (NcEnv == null) return;
+                if (NcEnv == null || _isFilling) return;
                 
                 if (double.TryParse(StrokeMaxYTextBox.Text, out double value))
                 {
@@ -346,7 +357,7 @@ namespace RalroTra_2025_win_desktop.Numerical.Controller
         {
             try
             {
-                if (NcEnv == null) return;
+                if (NcEnv == null || _isFilling) return;
                 
                 if (double.TryParse(StrokeMaxZTextBox.Text, out double value))
                 {
@@ -407,7 +418,7 @@ namespace RalroTra_2025_win_desktop.Numerical.Controller
         {
             try
             {
-                if (NcEnv == null) return;
+                if (NcEnv == null || _isFilling) return;
                 if (double.TryParse(RotaryMinATextBox.Text, out double value))
                 {
                     _looseRunner.TryRun(ct =>  {
@@ -427,7 +438,7 @@ namespace RalroTra_2025_win_desktop.Numerical.Controller
         {
             try
             {
-                if (NcEnv == null) return;
+                if (NcEnv == null || _isFilling) return;
                 if (double.TryParse(RotaryMinBTextBox.Text, out double value))
                 {
                     _looseRunner.TryRun(ct =>  {
@@ -445,7 +456,7 @@ namespace RalroTra_2025_win_desktop.Numerical.Controller
         {
             try
             {
-                if (NcEnv == null) return;
+                if (NcEnv == null || _isFilling) return;
                 if (double.TryParse(RotaryMinCTextBox.Text, out double value))
                 {
                     _looseRunner.TryRun(ct =>  {
@@ -463,7 +474,7 @@ namespace RalroTra_2025_win_desktop.Numerical.Controller
         {
             try
             {
-                if (NcEnv == null) return;
+                if (NcEnv == null || _isFilling) return;
                 if (double.TryParse(RotaryMaxATextBox.Text, out double value))
                 {
                     _looseRunner.TryRun(ct =>  {
@@ -481,7 +492,7 @@ namespace RalroTra_2025_win_desktop.Numerical.Controller
         {
             try
             {
-                if (NcEnv == null) return;
+                if (NcEnv == null || _isFilling) return;
                 if (double.TryParse(RotaryMaxBTextBox.Text, out double value))
                 {
                     _looseRunner.TryRun(ct =>  {
@@ -499,7 +510,7 @@ namespace RalroTra_2025_win_desktop.Numerical.Controller
         {
             try
             {
-                if (NcEnv == null) return;
+                if (NcEnv == null || _isFilling) return;
                 if (double.TryParse(RotaryMaxCTextBox.Text, out double value))
                 {
                     _looseRunner.TryRun(ct =>  {
@@ -517,7 +528,7 @@ namespace RalroTra_2025_win_desktop.Numerical.Controller
         {
             try
             {
-                if (NcEnv == null) return;
+                if (NcEnv == null || _isFilling) return;
                 if (double.TryParse(RotaryMaxSpeedATextBox.Text, out double value))
                 {
                     _looseRunner.TryRun(ct =>  {
@@ -536,7 +547,7 @@ namespace RalroTra_2025_win_desktop.Numerical.Controller
         {
             try
             {
-                if (NcEnv == null) return;
+                if (NcEnv == null || _isFilling) return;
                 if (double.TryParse(RotaryMaxSpeedBTextBox.Text, out double value))
                 {
                     _looseRunner.TryRun(ct =>  {
@@ -554,7 +565,7 @@ namespace RalroTra_2025_win_desktop.Numerical.Controller
         {
             try
             {
-                if (NcEnv == null) return;
+                if (NcEnv == null || _isFilling) return;
                 if (double.TryParse(RotaryMaxSpeedCTextBox.Text, out double value))
                 {
                     _looseRunner.TryRun(ct =>  {
