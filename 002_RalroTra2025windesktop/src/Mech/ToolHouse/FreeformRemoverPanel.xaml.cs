@@ -8,7 +8,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Hi.Geom;
 using Hi.Mech.Topo;
 using RalroTra_2025_win_desktop.Common;
-using RalroTra_2025_win_desktop.Common.Dialogs;
 using Hi.Mech;
 using RalroTra_2025_win_desktop.Geom;
 using Hi.MyTrace;

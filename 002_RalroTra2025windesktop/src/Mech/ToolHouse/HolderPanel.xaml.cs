@@ -5,7 +5,6 @@ using Hi.Mech.Topo;
 using Hi.MyTrace;
 using Hi.NcMech.Holders;
 using RalroTra_2025_win_desktop.Common;
-using RalroTra_2025_win_desktop.Common.Dialogs;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Win32;
 using System;
@@ -236,10 +235,13 @@ namespace RalroTra_2025_win_desktop.Mech.ToolHouse
                 }
 
                 // OnHolderChanged fires only when a different holder object was assigned. A
-                // matching selection just records the type name.
+                // matching selection just records the type name. The CurrentHolder setter's
+                // UpdateUI returns at once while _isUpdating is set, so the sub panel for the new
+                // holder is built here.
                 if (holderChanged)
                 {
                     _currentHolderType = selectedType;
+                    UpdateHolderSubPanel(selectedType);
                     OnHolderChanged?.Invoke();
                 }                
                 else if (_currentHolderType != selectedType)
