@@ -58,12 +58,22 @@ namespace RalroTra_2025_win_desktop.Resources.Localization
             }
             else
             {
-                // With nothing saved, this takes the full OS culture name, for example "zh-CN"
-                // rather than "zh-Hans", so RefreshResources looks for a Strings file under that
-                // name.
-                var systemLanguage = CultureInfo.CurrentUICulture.Name;
+                // With nothing saved, the OS culture is taken. Its full name, for example "zh-CN",
+                // names no Strings file, so the nearest shipped parent ("zh-Hans") is used, and
+                // English when there is none.
+                var systemLanguage = GetShippedLanguage(CultureInfo.CurrentUICulture);
                 InitializeLanguage(systemLanguage);
             }
+        }
+
+        private static string GetShippedLanguage(CultureInfo culture)
+        {
+            for (; !string.IsNullOrEmpty(culture.Name); culture = culture.Parent)
+            {
+                if (culture.Name is English or SimplifiedChinese or TraditionalChinese or "ja")
+                    return culture.Name;
+            }
+            return English;
         }
 
         /// <summary>
