@@ -1,29 +1,32 @@
 using System.Windows.Controls;
+using Hi.Machining;
+using Hi.Milling.Cutters;
 using Hi.Milling.MillingTools;
 
 namespace RalroTra_2025_win_desktop.Mech.ToolHouse;
 
 /// <summary>
-/// Edits one milling tool of the tool house: its note, its holder (HolderPanel) and its cutter's
-/// materials (MaterialTabPanel). Every edit is written into the tool and reported through
-/// <see cref="OnToolChanged"/>.
+/// Edits one milling tool of the tool house: its note, its cutter (a milling cutter's materials in
+/// MaterialTabPanel, a freeform remover in FreeformRemoverPanel) and its holder (HolderPanel).
+/// Every edit is written into the tool and reported through <see cref="OnToolChanged"/>.
 /// </summary>
 public partial class StickToolPanel : UserControl
 {
     private MillingTool? _millingTool;
     private bool _isUpdating;
-    private string? _baseDirectory;
+    private readonly MaterialTabPanel _materialTabPanel = new();
+    private readonly FreeformRemoverPanel _freeformRemoverPanel = new();
 
     public event Action? OnToolChanged;
 
     public string? BaseDirectory
     {
-        get => _baseDirectory;
+        get => _materialTabPanel.BaseDirectory;
         set
         {
-            _baseDirectory = value;
             HolderPanel.BaseDirectory = value;
-            MaterialTabPanel.BaseDirectory = value;
+            _materialTabPanel.BaseDirectory = value;
+            _freeformRemoverPanel.BaseDirectory = value;
         }
     }
 
@@ -46,11 +49,14 @@ public partial class StickToolPanel : UserControl
             _millingTool.Holder = HolderPanel.CurrentHolder;
             OnToolChanged?.Invoke();
         };
-        MaterialTabPanel.OnMaterialChanged += () =>
-        {
-            if (!_isUpdating && _millingTool != null)
-                OnToolChanged?.Invoke();
-        };
+        _materialTabPanel.OnMaterialChanged += NotifyToolChanged;
+        _freeformRemoverPanel.OnRemoverChanged += NotifyToolChanged;
+    }
+
+    private void NotifyToolChanged()
+    {
+        if (!_isUpdating && _millingTool != null)
+            OnToolChanged?.Invoke();
     }
 
     private void UpdateUI()
@@ -60,7 +66,20 @@ public partial class StickToolPanel : UserControl
         {
             NoteTextBox.Text = _millingTool?.Note ?? "";
             HolderPanel.CurrentHolder = _millingTool?.Holder;
-            MaterialTabPanel.MillingCutter = _millingTool?.Cutter;
+            switch (_millingTool?.Cutter)
+            {
+                case MillingCutter millingCutter:
+                    _materialTabPanel.MillingCutter = millingCutter;
+                    CutterPresenter.Content = _materialTabPanel;
+                    break;
+                case FreeformRemover freeformRemover:
+                    _freeformRemoverPanel.FreeformRemover = freeformRemover;
+                    CutterPresenter.Content = _freeformRemoverPanel;
+                    break;
+                default:
+                    CutterPresenter.Content = null;
+                    break;
+            }
         }
         finally
         {

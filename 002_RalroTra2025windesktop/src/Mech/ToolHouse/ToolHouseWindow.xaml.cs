@@ -22,12 +22,12 @@ public partial class ToolHouseWindow : Window
         var equipment = MachiningProject?.MachiningEquipment;
         ToolHousePage.MachiningProjectService = projectService;
         ToolHousePage.BaseDirectory = MachiningProject?.BaseDirectory;
-        if (equipment?.ToolHouse != null)
-            ToolHousePage.ToolHouse = equipment.ToolHouse;
+        if (equipment?.MachiningToolHouse != null)
+            ToolHousePage.ToolHouse = equipment.MachiningToolHouse;
         ToolHousePage.PropertyChanged += (s, e) =>
         {
             if (e.PropertyName == nameof(ToolHousePage.ToolHouse) && equipment != null)
-                equipment.ToolHouse = ToolHousePage.ToolHouse;
+                equipment.MachiningToolHouse = ToolHousePage.ToolHouse;
         };
     }
 }
