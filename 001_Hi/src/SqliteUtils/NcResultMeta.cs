@@ -40,7 +40,7 @@ public sealed record NcResultMeta(
 
 		using (SqliteCommand k = c.CreateCommand())
 		{
-			k.CommandText = $"select {pOf_serialize_deserialize_DESERIALIZE.mB.mD}, {pOf_serialize_deserialize_DESERIALIZE.mB.mE} from {PP.appmeta._}";
+			k.CommandText = $"select Key, Value from {SqliteNcResultStorage.MetaTableName}";
 			using SqliteDataReader r = k.ExecuteReader();
 
 			// A duplicate key overwrites the earlier one, so the last row read wins. GetString
@@ -52,22 +52,22 @@ public sealed record NcResultMeta(
 		// Only SchemaVersion, CreatedUtc and Finalized get defaults here. A missing creation time
 		// becomes DateTime.MinValue, and a missing finalized flag reads as false.
 		return new NcResultMeta(
-			SchemaVersion: GetInt(pOf_serialize_deserialize_DESERIALIZE.mB.mF, m) ?? fallbackSchemaVersion,
-			AppVersion: GetString(pOf_serialize_deserialize_DESERIALIZE.mB.mG, m),
-			NcName: GetString(pOf_serialize_deserialize_DESERIALIZE.mB.mH, m),
-			CreatedUtc: GetDateTime(pOf_serialize_deserialize_DESERIALIZE.mB.mI, m) ?? default,
-			Finalized: GetBool(pOf_serialize_deserialize_DESERIALIZE.mB.mJ, m) ?? false,
-			FinalizedUtc: GetDateTime(pOf_serialize_deserialize_DESERIALIZE.mB.mK, m),
-			PlayCompleted: GetBool(pOf_serialize_deserialize_DESERIALIZE.mB.mL, m),
-			StepCount: GetInt(pOf_serialize_deserialize_DESERIALIZE.mB.mM, m),
-			PositionCount: GetInt(pOf_serialize_deserialize_DESERIALIZE.mB.mN, m),
-			PieceCount: GetInt(pOf_serialize_deserialize_DESERIALIZE.mB.mO, m),
-			BriefCount: GetInt(pOf_serialize_deserialize_DESERIALIZE.mB.mP, m),
-			WctRelPath: GetString(pOf_serialize_deserialize_DESERIALIZE.mB.mQ, m),
-			WctSha256: GetString(pOf_serialize_deserialize_DESERIALIZE.mB.mR, m),
-			ActualTimesAmendedUtc: GetDateTime(pOf_serialize_deserialize_DESERIALIZE.mB.mS, m),
-			BriefsAmendedUtc: GetDateTime(pOf_serialize_deserialize_DESERIALIZE.mB.mT, m),
-			NodeAttachCount: GetInt(pOf_serialize_deserialize_DESERIALIZE.mB.mU, m));
+			SchemaVersion: GetInt(SqliteNcResultStorage.SchemaVersionKey, m) ?? fallbackSchemaVersion,
+			AppVersion: GetString(SqliteNcResultStorage.AppVersionKey, m),
+			NcName: GetString(SqliteNcResultStorage.NcNameKey, m),
+			CreatedUtc: GetDateTime(SqliteNcResultStorage.CreatedUtcKey, m) ?? default,
+			Finalized: GetBool(SqliteNcResultStorage.FinalizedKey, m) ?? false,
+			FinalizedUtc: GetDateTime(SqliteNcResultStorage.FinalizedUtcKey, m),
+			PlayCompleted: GetBool(SqliteNcResultStorage.PlayCompletedKey, m),
+			StepCount: GetInt(SqliteNcResultStorage.StepCountKey, m),
+			PositionCount: GetInt(SqliteNcResultStorage.PositionCountKey, m),
+			PieceCount: GetInt(SqliteNcResultStorage.PieceCountKey, m),
+			BriefCount: GetInt(SqliteNcResultStorage.BriefCountKey, m),
+			WctRelPath: GetString(SqliteNcResultStorage.WctRelPathKey, m),
+			WctSha256: GetString(SqliteNcResultStorage.WctSha256Key, m),
+			ActualTimesAmendedUtc: GetDateTime(SqliteNcResultStorage.ActualTimesAmendedUtcKey, m),
+			BriefsAmendedUtc: GetDateTime(SqliteNcResultStorage.BriefsAmendedUtcKey, m),
+			NodeAttachCount: GetInt(SqliteNcResultStorage.NodeAttachCountKey, m));
 	}
 
 	static string? GetString(string k, Dictionary<string, string> m) =>
@@ -87,8 +87,8 @@ public sealed record NcResultMeta(
 	static bool? GetBool(string k, Dictionary<string, string> m) =>
 		GetString(k, m) switch
 		{
-			var s when s == pOf_serialize_deserialize_DESERIALIZE.mZ => true,
-			var s when s == pOf_serialize_deserialize_DESERIALIZE.mA => false,
+			var s when s == bool.TrueString => true,
+			var s when s == bool.FalseString => false,
 			_ => null
 		};
 
