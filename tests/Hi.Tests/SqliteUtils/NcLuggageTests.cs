@@ -98,6 +98,7 @@ public class NcLuggageTests : IDisposable
         Assert.Equal(NcLuggageArchiveOutcome.Skipped, skipped.Outcome);
         Assert.True(skipped.NeededBytes > 10);
         Assert.False(File.Exists(destination));
+        Assert.False(SqliteNcLuggageStorage.Amend(destination, source, DateTime.UtcNow, [(0, 3)], default).Found);
         File.WriteAllText(destination, "x");
         Assert.Throws<IOException>(() => SqliteNcLuggageStorage.Archive(source, destination, 0, 2, DateTime.UtcNow, null));
     }

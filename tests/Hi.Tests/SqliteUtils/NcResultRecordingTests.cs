@@ -201,6 +201,20 @@ public class NcResultRecordingTests : IDisposable
     }
 
     [Fact]
+    public void ARowThatCannotBeBoundIsCountedAndTheRunGoesOn()
+    {
+        var recorder = new NcResultRecorder(_root, "r", "a.nc", null);
+        recorder.AddMachiningStep(Step(0, null, false));
+        recorder.AddStepBrief(new StepBrief(0, null, null));
+
+        var completion = recorder.Complete(true, null);
+
+        Assert.Equal((NcResultCompletionOutcome.WctAbsent, 1L, 1L), (completion.Outcome, completion.Counts.Steps, completion.Counts.Refused));
+        using var c = Open(completion.DatabasePath);
+        Assert.Equal((1, 0), (NcResultMeta.Of(c, 0).StepCount, NcResultMeta.Of(c, 0).BriefCount));
+    }
+
+    [Fact]
     public void RecorderWithoutRecordsIsEmptyAndKeepsItsFirstDecision()
     {
         var recorder = new NcResultRecorder(_root, null, null, null);
