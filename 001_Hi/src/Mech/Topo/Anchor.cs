@@ -1,7 +1,7 @@
 namespace Hi.Mech.Topo;
 
 /// <summary>A named frame of the machine's topology (for example a workpiece's program zero).</summary>
-public class Anchor
+public partial class Anchor
 {
     public Anchor() { }
 
