@@ -25,7 +25,7 @@ public class UserConfig
       .Generators.TryAdd(XName, Generate);
 
     object? Generate(
-      XElement src, string baseUri, string relFile, IProgress<object> progress, object[] options
+      XElement src, string baseUri, string relFile, IProgress<Hi.Common.Messages.IMessage> progress, object[] options
       )
     {
       return new UserConfig(src, baseUri);

@@ -1,17 +1,12 @@
 using Hi.Common;
 using Hi.Cbtr;
 using Hi.Common.XmlUtils;
-using Hi.CylindricalCutter;
-using Hi.DimensionalProfile;
 using Hi.Geom;
 using Hi.MachiningSteps;
 using Hi.Mech;
 using Hi.NcMech.Fixtures;
-using Hi.NcMech.Machines;
 using Hi.NcMech.Workpieces;
-using Hi.Preview;
 using Hi.SessionCommands;
-using Hi.TextGeometry;
 using MathNet.Numerics.LinearAlgebra;
 using Microsoft.Extensions.Logging;
 using System.Reflection;

@@ -9,7 +9,7 @@ namespace RalroTra_2025_win_desktop.Mech.Workpieces;
 /// </summary>
 public partial class WorkpieceWindow : Window
 {
-    private AppService AppService { get; }
+    private UserService AppService { get; }
 
     public LocalProjectService MachiningProjectService { get; }
 
@@ -17,7 +17,7 @@ public partial class WorkpieceWindow : Window
 
     private readonly WorkpiecePage _workpiecePage;
 
-    public WorkpieceWindow(LocalProjectService projectService, AppService appService)
+    public WorkpieceWindow(LocalProjectService projectService, UserService appService)
     {
         InitializeComponent();
 
