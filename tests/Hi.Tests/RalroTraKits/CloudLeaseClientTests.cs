@@ -70,5 +70,14 @@ public class CloudLeaseClientTests : IDisposable
         Assert.False(start.HasLease);
         Assert.NotEqual(CloudLeaseState.Valid, start.State);
         Assert.Equal(0, Hi.Licenses.LicenseCaps.LeaseStepsLeft);
+
+        // Releasing retires the chain: its total is queued for the next login, and the chain and
+        // lease files are gone.
+        Assert.True(await CloudLeaseClient.Current.ReleaseAsync(default));
+        Assert.False(File.Exists(Path.Combine(Dir, CloudPaths.ChainFileName)));
+        Assert.False(File.Exists(Path.Combine(Dir, CloudPaths.LeaseFileName)));
+        var queue = CloudFiles.ReadJson<UsageQueueRecord>(Path.Combine(Dir, CloudPaths.UsageQueueFileName), null);
+        Assert.Equal(5, queue.LastChainStepsTotal);
+        Assert.Equal("ada@example.org", queue.LastChainLogin);
     }
 }
