@@ -5,7 +5,7 @@ using Hi.Geom;
 namespace Hi.MachiningSteps
 {
     /// <summary>The machine motion of one step. Its binary core is <see cref="BinSize"/> bytes.</summary>
-    public class MachineMotionStep
+    public partial class MachineMotionStep
     {
         /// <summary>Bytes written by <see cref="WriteBin"/>.</summary>
         public const int BinSize = 117;
