@@ -3,7 +3,7 @@ using Hi.Common.Messages;
 using Hi.Common.PathUtils;
 using Hi.Common.XmlUtils;
 using Hi.MachiningProcs;
-using HiUniNc;
+using Hi.ShellCommands;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
