@@ -8,15 +8,6 @@ public abstract class CbtrPickable
     public long NativeAttachmentHandle { get; set; }
 }
 
-/// <summary>Counts of a rebinding of geometry nodes to pickables.</summary>
-public struct CubeTreeRebindStats
-{
-    public long Nodes;
-    public long Rebound;
-    public long Unknown;
-    public long Nulls;
-}
-
 /// <summary>What the head of a meshed-geometry file says.</summary>
 public enum CubeTreeFileHeadCheck
 {
