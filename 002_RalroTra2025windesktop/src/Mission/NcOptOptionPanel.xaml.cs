@@ -1,8 +1,6 @@
 using Hi.Common;
 using Hi.MachiningProcs;
 using Hi.ShellCommands;
-using Hi.Controls.MissionMenu;
-using Hi.Wpf.PropertyTabbedBrowsing;
 using Microsoft.Extensions.DependencyInjection;
 using System.Windows;
 using System.Windows.Controls;
@@ -17,7 +15,7 @@ namespace RalroTra_2025_win_desktop.Mission
     {
         public LocalProjectService MachiningProjectService { get; }
         public MachiningProject? MachiningProject => MachiningProjectService?.MachiningProject;
-        public AppService AppService { get; }
+        public UserService AppService { get; }
 
         public NcOptOptionPanel()
         {
@@ -25,7 +23,7 @@ namespace RalroTra_2025_win_desktop.Mission
             // the panel can be created from XAML with a parameterless constructor; the provider
             // must be built before any panel is constructed.
             MachiningProjectService = App.ServiceProvider.GetRequiredService<LocalProjectService>();
-            AppService = App.ServiceProvider.GetRequiredService<AppService>();
+            AppService = App.ServiceProvider.GetRequiredService<UserService>();
             InitializeComponent();
         }
     }

@@ -2,7 +2,7 @@ using Hi.Common;
 using Hi.RalroTraKits;
 using Hi.MachiningProcs;
 using Hi.Numerical;
-using Hi.ShellCommands;
+using Hi.SessionCommands;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
 using System.IO;
@@ -19,7 +19,7 @@ namespace RalroTra_2025_win_desktop.Mission
         #region プロパティ
         public LocalProjectService MachiningProjectService { get; }
         public MachiningProject? MachiningProject => MachiningProjectService?.MachiningProject;
-        public AppService AppService { get; }
+        public UserService AppService { get; }
         public string? BaseDirectory => MachiningProject?.BaseDirectory;
         #endregion
 
@@ -27,7 +27,7 @@ namespace RalroTra_2025_win_desktop.Mission
         public PreSettingCommandPanel()
         {
             MachiningProjectService = App.ServiceProvider.GetRequiredService<LocalProjectService>();
-            AppService = App.ServiceProvider.GetRequiredService<AppService>();
+            AppService = App.ServiceProvider.GetRequiredService<UserService>();
             InitializeComponent();
 
             this.Loaded += PreSettingCommandPanel_Loaded;
@@ -102,11 +102,11 @@ namespace RalroTra_2025_win_desktop.Mission
                         if (!string.IsNullOrEmpty(BaseDirectory) && selectedPath.StartsWith(BaseDirectory, StringComparison.OrdinalIgnoreCase))
                         {
                             string relativePath = Path.GetRelativePath(BaseDirectory, selectedPath);
-                            command.RuntimeGeomFile = relativePath;
+                            command.MeshedGeomFile = relativePath;
                         }
                         else
                         {
-                            command.RuntimeGeomFile = selectedPath;
+                            command.MeshedGeomFile = selectedPath;
                         }
                     }
                 }
