@@ -10,7 +10,6 @@ using Hi.Mech.Topo;
 using RalroTra_2025_win_desktop.Common;
 using Hi.Mech;
 using RalroTra_2025_win_desktop.Geom;
-using Hi.MyTrace;
 using Hi.Common;
 using Hi.NcMech.Holders;
 using Hi.RalroTraKits;
