@@ -155,7 +155,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
                                 pin.Dispose();
                             }
                         }
-                        if (batchRows.TryGetValue(stepIndex, out NcResultStepRow? stepRow)) {
+                        if (batchRows.TryGetValue(stepIndex, out NcResultStepRow stepRow)) {
                             review.AddPieceStep(stepRow.PieceId, stepIndex);
                         }
                         review.StepCount++;

@@ -284,7 +284,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
         {
             // Results are matched back to variables by position, so the compiler must return
             // exactly one result per expression, in the same order.
-            results = StepVariableCompiler.Compile(unique.Select(static v => v.Body).ToList(), ScriptOptions, ScriptingPolicy.Current.StepFormula);
+            results = StepVariableCompiler.Compile(unique.Select(static v => v.Body).ToList(), ScriptOptions, Hi.Scripting.ScriptingPolicy.Current.StepFormula);
         }
         catch (Exception ex)
         {

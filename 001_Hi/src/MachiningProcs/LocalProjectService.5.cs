@@ -2,7 +2,6 @@ using Hi.Common;
 using Hi.Common.Messages;
 using Hi.CutterLocations.ClStrips;
 using Hi.Mapping;
-using Hi.Mappings;
 using Hi.Milling.Cutters;
 using Hi.Milling.MillingTools;
 using Hi.MachiningSteps;

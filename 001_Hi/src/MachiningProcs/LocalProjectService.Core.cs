@@ -527,6 +527,9 @@ public partial class LocalProjectService
 
     #endregion
 
+    /// <summary>Ends one admitted project edit (see <see cref="ProjectEditAdmission"/>).</summary>
+    internal void ReleaseProjectChangeLock() => ReleaseProjectEditUse();
+
     /// <summary>Ends the session and the player; called once by the host.</summary>
     public void Dispose()
     {

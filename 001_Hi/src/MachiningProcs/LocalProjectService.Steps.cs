@@ -42,6 +42,13 @@ public partial class LocalProjectService
     /// <summary>Raised after the user's step definitions (variables, trees) were reloaded.</summary>
     public event Action StepDefinitionChanged;
 
+    /// <summary>The colour guides of the drawing, by step-property key; null while nothing draws.</summary>
+    public Hi.Coloring.DictionaryColorGuide DictionaryColorGuide { get; set; }
+
+    /// <summary>The category of a step under a colour-tree key: the id of its leaf.</summary>
+    private Func<MachiningStep, string, int?> cGetStepColorTreeCategory()
+        => (step, key) => ReadStepValue(StepPropertyAccessDictionary, key, step) is var value && !double.IsNaN(value) ? (int)value : null;
+
     /// <summary>The key of the step property being inspected by the user.</summary>
     public string InspectingKey { get; set; }
 
@@ -301,13 +308,14 @@ internal static class StepPropertyKeyRules
 }
 
 /// <summary>
-/// The problem codes that the step colour tree check names: those the tree produces under their
-/// own names, and codes of parts the tree format does not have (never produced).
+/// The problem codes that the step colour tree check names. The tree's problem codes are its
+/// message texts: two of the names are those texts, the others name parts the tree format does not
+/// have (never produced).
 /// </summary>
 internal static class StepColorTreeProblemCode
 {
-    public const string IdOverflow = StepColorTreeProblem.NextIdOutOfRange;
-    public const string ThresholdsAbove = StepColorTreeProblem.ThresholdMissing;
+    public const string IdOverflow = XmlProblemMessages.IdExhausted;
+    public const string ThresholdsAbove = XmlProblemMessages.ThresholdMissing;
     public const string PartsBase64Missing = nameof(PartsBase64Missing);
     public const string PartsBase64DetailMissing = nameof(PartsBase64DetailMissing);
     public const string ThresholdsCount = nameof(ThresholdsCount);

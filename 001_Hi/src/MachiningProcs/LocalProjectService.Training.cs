@@ -4,6 +4,7 @@ using Hi.Common.PathUtils;
 using Hi.MachiningSteps;
 using Hi.Mapping;
 using Hi.Milling.Cutters;
+using Hi.Milling.FluteContours;
 using Hi.Milling.MillingTools;
 using Hi.MillingForces.Fittings;
 using Hi.MillingForces.Training;
@@ -91,12 +92,12 @@ public partial class LocalProjectService
     public void SetToolSetupAngle_deg(int toolId, double angle_deg) => MillingToolOf(toolId).SetupAngle_deg = angle_deg;
 
     public double GetUniformFlutingOffsetAngle_deg(int toolId)
-        => MillingToolOf(toolId).Cutter is MillingCutter { Fluting: UniformFluting fluting } ? fluting.OffsetAngle_deg : double.NaN;
+        => MillingToolOf(toolId).Cutter is MillingCutter { Fluting: UniformFluting fluting } ? fluting.BaselineOneContour.FluteOffsetAngle_deg : double.NaN;
 
     public void SetUniformFlutingOffsetAngle_deg(int toolId, double angle_deg)
     {
         if (MillingToolOf(toolId).Cutter is MillingCutter { Fluting: UniformFluting fluting })
-            fluting.OffsetAngle_deg = angle_deg;
+            fluting.BaselineOneContour.FluteOffsetAngle_deg = angle_deg;
     }
 
     public double GetStickMachiningToolObservationHeight_mm(int toolId) => MillingToolOf(toolId).ObservationHeightFromToolTip;

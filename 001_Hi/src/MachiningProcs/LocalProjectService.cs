@@ -513,7 +513,7 @@ namespace Hi.MachiningProcs
                 clStrip.PosAdded += aeG;
             }
             OnSyntaxPieceRan += recorder.NoteSyntaxPieceRan;
-            aeg = () => recorder.NoteNcFileRan();
+            aeg = () => recorder.NotePlayEnded();
             OnNcFileRan += aeg;
             if (MachiningActRunner != null)
                 MachiningActRunner.ResultSink = recorder;
@@ -569,7 +569,7 @@ namespace Hi.MachiningProcs
                 if (entries.Count > 0) {
                     ShellProgress shellProgress = ShellProgress;
                     if (shellProgress != null)
-                        MessageUtil.SystemProgressFmt(shellProgress, ala.atx.aDo(), FormattableStringFactory.Create(ala.atx.aDP(), entries.Count, relDirectory, string.Join(ala.atx.EZ(), entries.Select(entry => entry.Name))), null);
+                        MessageUtil.SystemProgressFmt(shellProgress, ala.atx.aDo(), FormattableStringFactory.Create(ala.atx.aDP(), entries.Count, relDirectory, string.Join(ala.atx.EZ(), entries.Select(entry => entry.NcName))), null);
                 }
             } catch (Exception ex) {
                 ShellProgress shellProgress = ShellProgress;

@@ -12,6 +12,10 @@ using Microsoft.Data.Sqlite;
 /// <summary>NC 加工結果ストレージフォルダを列挙・削除するヘルパー群。</summary>
 public static class NcResultFolders
 {
+    /// <summary>Rewrites a result database of an older format in place; true when it did. No older
+    /// format is known, so nothing is rewritten.</summary>
+    public static bool MigrateIfLegacy(string databasePath) => false;
+
   /// <summary>ディレクトリ比較で使う <see cref="StringComparison" /> (OS の大文字小文字規約)。</summary>
   internal static readonly StringComparison PathComparison =
     OperatingSystem.IsWindows() ?

@@ -2,17 +2,13 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Hi.Common.Messages;
 using Hi.Geom;
-using Hi.Machinable;
 using Hi.MachiningSteps;
 using Hi.Mapping;
-using Hi.Mappings;
 using Hi.MillingForces.Fittings;
 using Hi.NcOpt;
 using Hi.NcParsers;
 using Hi.Numerical.Acts;
-using Hi.Numerical.MachiningControlUtils;
 using Hi.Numerical.MachiningMotionResolutionUtils;
-using Hi.Numerical.ToolingUtils;
 using Hi.Numerical.StepSelectionUtils;
 using Hi.SessionShellUtils;
 

@@ -23,10 +23,14 @@ namespace Hi.NcParsers
         public int LineIndex { get; }
         public string BlockText { get; }
 
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<SyntaxPiece, SentenceSnapshot> OfPiece = new();
+
+        /// <summary>The snapshot of <paramref name="piece"/>: the same instance for the same piece, so a
+        /// step that carries it and the recorder that anchors steps by it agree.</summary>
         public static SentenceSnapshot Of(SyntaxPiece piece)
         {
             ArgumentNullException.ThrowIfNull(piece);
-            return new SentenceSnapshot(piece.SentenceIndex, piece.FilePath, piece.FileIndex, piece.LineIndex, piece.BlockText);
+            return OfPiece.GetValue(piece, p => new SentenceSnapshot(p.SentenceIndex, p.FilePath, p.FileIndex, p.LineIndex, p.BlockText));
         }
 
         public bool TryGetFileLineIndex(out int fileIndex, out int lineIndex)

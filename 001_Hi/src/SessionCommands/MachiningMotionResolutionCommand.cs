@@ -1,4 +1,3 @@
-using Hi.Common.Cancellations;
 using Hi.Common.Messages;
 using Hi.Common.PathUtils;
 using Hi.Common.XmlUtils;

@@ -103,7 +103,7 @@ namespace Hi.SessionCommands
             
             // A file name set while reading is off is still kept, as a disabled entry.
             if (EnableReadMeshedGeom || !string.IsNullOrWhiteSpace(MeshedGeomFile))
-                entries.Add(new EnablingWrapper(new RecordMeshedGeomCommand { MainActionEnum = RecordMeshedGeomActionEnum.Read, RelFile = MeshedGeomFile ?? string.Empty }) { IsEnabled = isEnabled && EnableReadMeshedGeom });
+                entries.Add(new EnablingWrapper(new RecordMeshedGeomCommand { MainActionEnum = RecordRuntimeGeomActionEnum.Read, RelFile = MeshedGeomFile ?? string.Empty }) { IsEnabled = isEnabled && EnableReadMeshedGeom });
             entries.Add(new EnablingWrapper(new MachiningResolutionCommand() { MachiningResolution_mm = MachiningResolution_mm }) { IsEnabled = isEnabled });
             entries.Add(new EnablingWrapper(new MachiningMotionResolutionCommand { MachiningMotionResolution = MachiningMotionResolution }) { IsEnabled = isEnabled });
             entries.Add(new EnablingWrapper(new CollisionDetectionCommand { Enable = EnableCollisionDetection }) { IsEnabled = isEnabled });

@@ -129,7 +129,7 @@ namespace Hi.SessionCommands
                         string outputPath = null;
                         var allowed = isStripNull
                             && PathPolicy.Current.TryResolve(baseDirectory, RelFile,
-                                PathAccess.ReadWrite, out outputPath, out var outputRefusal);
+                                PathAccess.Write, out outputPath, out var outputRefusal);
                         // The head is read only once the relative path has resolved under the
                         // workpiece base directory with read-write access.
                         var head1 = allowed ? CubeTreeFile.CheckHead(outputPath) : CubeTreeFileHeadCheck.None;

@@ -6,10 +6,8 @@ using System.Xml.Linq;
 using Hi.Common;
 using Hi.Common.Messages;
 using Hi.Common.XmlUtils;
-using Hi.MachiningCenterService.XmlQueries;
 using Hi.MachiningProcs;
 using Hi.MillingForces.Fittings;
-using HiUniNc.Params;
 
 namespace Hi.SessionCommands;
 

@@ -1,34 +1,10 @@
 // Stand-in for the machining engine's cutter-location strip (Hi.CutterLocations.ClStrips): the list
 // of cutter-location poses that playing appends, one per machining step, each carrying its step.
 // Drawing is not done; the drawing flags are kept only.
-using Hi.Cbtr;
 using Hi.Geom;
 using Hi.MachiningSteps;
 
 namespace Hi.CutterLocations.ClStrips;
-
-/// <summary>One pose of the strip: its index (the step index) and the state the step left.</summary>
-public class ClStripPos : CbtrPickable
-{
-    public ClStripPos(int index, object state, dvec3d_t? programCl)
-    {
-        Index = index;
-        State = state;
-        ProgramCl = programCl;
-    }
-
-    public int Index { get; }
-
-    public int StepIndex => Index;
-
-    /// <summary>The cutter location in program coordinates; null when none was recorded.</summary>
-    public dvec3d_t? ProgramCl { get; }
-
-    /// <summary>What the pose carries: its <see cref="MachiningSteps.MachiningStep"/> once the step ran.</summary>
-    public object State { get; set; }
-
-    public MachiningStep MachiningStep => State as MachiningStep;
-}
 
 public class ClStrip
 {

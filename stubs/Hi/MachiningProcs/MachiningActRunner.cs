@@ -46,7 +46,7 @@ public class MachiningActRunner : IDisposable
     }
 
     /// <summary>Hands a step that ran to the result sink.</summary>
-    public void Submit(MachiningStep step) => ResultSink?.AddMachiningStep(MachiningStepRecord.Of(step));
+    public void Submit(MachiningStep step) => ResultSink?.AddMachiningStep(step.ToRecord());
 
     public bool TryGetStepBrief(int stepIndex, out StepBrief brief) => briefs.TryGetValue(stepIndex, out brief);
 

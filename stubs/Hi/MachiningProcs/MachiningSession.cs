@@ -1,14 +1,17 @@
 // Stand-in for the machining engine's session (MachiningSession): NC running. It reads the program
 // text itself: each linear motion line (G0/G1 with X Y Z, F, S, T, M6) becomes one machining step
 // with its positions, feed, spindle speed, tool and duration (distance / feed), appended to the
-// cutter-location strip and handed to the act runner. Nothing else (arcs, cycles, kinematics,
-// material removal, physics) is simulated.
+// cutter-location strip and handed to the act runner; each line is reported as a syntax piece. A
+// feed move with the spindle turning counts as touching the workpiece. Nothing else (arcs, cycles,
+// kinematics, material removal, physics) is simulated.
 using System.Globalization;
 using System.Text.RegularExpressions;
 using Hi.Common.Messages;
 using Hi.CutterLocations.ClStrips;
 using Hi.Geom;
 using Hi.MachiningSteps;
+using Hi.NcParsers;
+using Hi.NcParsers.Syntaxs;
 using Hi.Numerical.Acts;
 using Hi.Numerical.MachiningMotionResolutionUtils;
 
@@ -127,11 +130,17 @@ public class MachiningSession : IDisposable
 
     private static readonly Regex Word = new(@"([A-Z])\s*([-+]?\d*\.?\d+)", RegexOptions.CultureInvariant);
 
+    private int sentenceIndex;
+
     private IEnumerable<Action> RunLines(IEnumerable<string> lines, string ncName, string filePath)
     {
+        int fileIndex;
         lock (ncNames)
+        {
             if (!ncNames.Contains(ncName))
                 ncNames.Add(ncName);
+            fileIndex = ncNames.IndexOf(ncName);
+        }
         int lineIndex = -1;
         foreach (var rawLine in lines)
         {
@@ -140,12 +149,20 @@ public class MachiningSession : IDisposable
             if (line.Length == 0)
                 continue;
             int index = lineIndex;
-            yield return () => RunLine(line, rawLine.TrimEnd('\r'), filePath, index);
+            yield return () => RunLine(line, new SyntaxPiece
+            {
+                SentenceIndex = sentenceIndex++,
+                FilePath = filePath,
+                FileIndex = fileIndex,
+                LineIndex = index,
+                BlockText = rawLine.TrimEnd('\r'),
+                IsFrozen = true,
+            });
         }
         yield return () => host.RaiseNcFileRan();
     }
 
-    private void RunLine(string line, string rawLine, string filePath, int lineIndex)
+    private void RunLine(string line, SyntaxPiece piece)
     {
         Interlocked.Increment(ref runningThreads);
         runDepth.Value++;
@@ -183,9 +200,10 @@ public class MachiningSession : IDisposable
                 }
             }
             if (moves)
-                AddStep(new NcMotion(position, target, rapid, rapid ? RapidFeed_mmdmin : feed_mmdmin, spindle_rpm, toolId,
-                    filePath, lineIndex, rawLine));
+                AddStep(new NcMotion(position, target, rapid, rapid ? RapidFeed_mmdmin : feed_mmdmin, spindle_rpm, toolId),
+                    SentenceSnapshot.Of(piece));
             position = target;
+            host.RaiseSyntaxPieceRan(piece);
         }
         finally
         {
@@ -197,10 +215,9 @@ public class MachiningSession : IDisposable
     private double RapidFeed_mmdmin => 10000;
 
     /// <summary>One linear move read from a program line.</summary>
-    internal sealed record NcMotion(vec3d_t From, vec3d_t To, bool IsRapid, double Feed_mmdmin, double Spindle_rpm, int ToolId,
-        string FilePath, int LineIndex, string LineText)
+    internal sealed record NcMotion(vec3d_t From, vec3d_t To, bool IsRapid, double Feed_mmdmin, double Spindle_rpm, int ToolId)
     {
-        public double Distance_mm => Math.Sqrt(Math.Pow(To.x - From.x, 2) + Math.Pow(To.y - From.y, 2) + Math.Pow(To.z - From.z, 2));
+        public double Distance_mm => (To - From).Length;
 
         /// <summary>Distance over feed; no time without a feed.</summary>
         public TimeSpan Duration => Feed_mmdmin > 0 ? TimeSpan.FromMinutes(Distance_mm / Feed_mmdmin) : TimeSpan.Zero;
@@ -208,13 +225,26 @@ public class MachiningSession : IDisposable
 
     private TimeSpan elapsed;
 
-    private void AddStep(NcMotion motion)
+    private void AddStep(NcMotion motion, SentenceSnapshot sentence)
     {
         var strip = project.ClStrip;
         int stepIndex = strip.StripPosesCount;
         var begin = elapsed;
         elapsed += motion.Duration;
-        var step = NewMachiningStep(stepIndex, motion, begin, elapsed);
+        var machineMotion = new MachineMotionStep
+        {
+            ToolId = motion.ToolId,
+            IsRapid = motion.IsRapid,
+            BeginTimecode = begin,
+            EndTimecode = elapsed,
+            Feedrate_mmdmin = motion.Feed_mmdmin,
+            SpindleSpeed_rpm = motion.Spindle_rpm,
+            PreProgramXyz = motion.From,
+            ProgramXyz = motion.To,
+            Distance_mm = motion.Distance_mm,
+        };
+        var substraction = new SubstractionBrief { IsTouched = !motion.IsRapid && motion.Spindle_rpm > 0 };
+        var step = new MachiningStep(host, stepIndex, sentence, machineMotion, ref substraction, null);
         strip.Add(step, new dvec3d_t(motion.To, new vec3d_t(0, 0, 1)));
         host.MachiningActRunner.Submit(step);
     }
@@ -270,8 +300,8 @@ public class MachiningSession : IDisposable
     public IReadOnlyList<string> ConvertClToNcFiles(string pathTemplate, ClStrip clStrip, IProgress<IMessage> progress)
     {
         var lines = clStrip?.StripPosesThreadSafeSelect(p => p.ProgramCl)
-            .Where(cl => cl.HasValue)
-            .Select(cl => string.Create(CultureInfo.InvariantCulture, $"G1 X{cl.Value.Point.x:0.####} Y{cl.Value.Point.y:0.####} Z{cl.Value.Point.z:0.####}"))
+            .Where(cl => !double.IsNaN(cl.Point.x))
+            .Select(cl => string.Create(CultureInfo.InvariantCulture, $"G1 X{cl.Point.x:0.####} Y{cl.Point.y:0.####} Z{cl.Point.z:0.####}"))
             .ToList() ?? [];
         var written = new List<string>();
         foreach (var ncName in NcNames.DefaultIfEmpty("--"))

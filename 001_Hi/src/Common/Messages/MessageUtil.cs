@@ -52,4 +52,13 @@ public static class MessageUtil
 
     public static void ConfigurationWarningFmt(this IProgress<IMessage> progress, string id, FormattableString text, Exception ex = null)
         => Put(progress, MessageSeverity.Warning, MessageCategory.Configuration, id, text?.ToString(), ex);
+
+    // The Fmt forms also take text already formatted (an interpolated string joined with others).
+    public static void SystemErrorFmt(this IProgress<IMessage> progress, string id, string text, Exception ex = null) => SystemError(progress, id, text, ex);
+    public static void SystemWarningFmt(this IProgress<IMessage> progress, string id, string text, Exception ex = null) => SystemWarning(progress, id, text, ex);
+    public static void SystemProgressFmt(this IProgress<IMessage> progress, string id, string text, Exception ex = null) => SystemProgress(progress, id, text, ex);
+    public static void SystemSuccessFmt(this IProgress<IMessage> progress, string id, string text, Exception ex = null) => SystemSuccess(progress, id, text, ex);
+    public static void SystemMessageFmt(this IProgress<IMessage> progress, string id, string text, Exception ex = null) => SystemMessage(progress, id, text, ex);
+    public static void ConfigurationErrorFmt(this IProgress<IMessage> progress, string id, string text, Exception ex = null) => ConfigurationError(progress, id, text, ex);
+    public static void ConfigurationWarningFmt(this IProgress<IMessage> progress, string id, string text, Exception ex = null) => ConfigurationWarning(progress, id, text, ex);
 }
