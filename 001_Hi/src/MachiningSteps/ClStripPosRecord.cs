@@ -1,4 +1,3 @@
-using System;
 using Hi.CutterLocations.ClStrips;
 using Hi.Geom;
 
@@ -7,6 +6,6 @@ namespace Hi.MachiningSteps
     /// <summary>The stored form of one cutter-location strip position.</summary>
     public readonly record struct ClStripPosRecord(int StepIndex, dvec3d_t ProgramCl)
     {
-        public static ClStripPosRecord Of(ClStripPos pos) => new(pos.Index, pos.ProgramCl ?? throw new ArgumentException($"ClStripPos[{pos.Index}] has no cutter location.", nameof(pos)));
+        public static ClStripPosRecord Of(ClStripPos pos) => new(pos.Index, pos.ProgramCl);
     }
 }
