@@ -78,6 +78,7 @@ public partial class LocalProjectService
     public LocalProjectService(ILogger<LocalProjectService> logger = null)
     {
         Logger = logger;
+        ShellProgress.Reported += message => MachiningProject?.SessionMessageHost.Add(message);
         PacePlayer.IsFinishedChangedEvent += finished =>
         {
             if (finished)

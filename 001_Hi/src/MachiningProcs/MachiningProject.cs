@@ -84,6 +84,8 @@ public class MachiningProject : Hi.Common.XmlUtils.IMakeXmlSource
 
     /// <summary>The cutter-location strip that played programs fill, one pose per step.</summary>
     public Hi.CutterLocations.ClStrips.ClStrip ClStrip { get; } = new();
+    /// <summary>The session messages reported while this project is the service's project.</summary>
+    public SessionMessageHost SessionMessageHost { get; } = new();
 
     /// <summary>Runs NC lines of the project's programs.</summary>
     public Hi.Numerical.NcRunner NcRunner { get; internal set; }

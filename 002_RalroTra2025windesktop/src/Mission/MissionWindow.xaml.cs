@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using Hi.Common;
 using Hi.MachiningProcs;
 using Hi.SessionCommands;
+using Hi.ShellCommands;
 using RalroTra_2025_win_desktop.Common;
 
 namespace RalroTra_2025_win_desktop.Mission;

@@ -1,5 +1,5 @@
 using Hi.MachiningProcs;
-using Hi.SessionCommands;
+using Hi.ShellCommands;
 using Microsoft.Extensions.DependencyInjection;
 using System.Windows;
 using System.Windows.Controls;

@@ -17,7 +17,7 @@ public enum CubeTreeFileHeadCheck
 }
 
 /// <summary>The meshed-geometry (<c>.wct</c>) file of the stand-in: a head line and nothing else.</summary>
-public static class CubeTreeFile
+public partial class CubeTreeFile
 {
     public const string Head = "HiCbtr meshed geometry (stand-in, no geometry)";
 

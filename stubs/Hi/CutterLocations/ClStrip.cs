@@ -99,4 +99,13 @@ public class ClStrip
 
     /// <summary>Marks the drawing as refreshed; the stand-in draws nothing.</summary>
     public void RefreshDrawingInRendering(bool forced) => CallRefreshDrawing = false;
+
+    /// <summary>Whether the poses are drawn as dots (a drawing flag, kept only).</summary>
+    public bool IsShowDot { get; set; } = true;
+
+    /// <summary>
+    /// The view framing the strip, whose poses are in program-zero coordinates and reach the view
+    /// through <paramref name="programZeroToView"/>; nothing is drawn, so the given view is kept.
+    /// </summary>
+    public Hi.Disp.SketchView GetFittingView(Hi.Disp.SketchView view, mat4d_t? programZeroToView) => view;
 }

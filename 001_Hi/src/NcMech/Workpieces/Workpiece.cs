@@ -24,6 +24,7 @@ public partial class Workpiece : IMakeXmlSource
         factory ??= XFactory.Default;
         StlFile.Reg(factory);
         Box3d.Reg(factory);
+        Hi.Cbtr.CubeTreeFile.Reg(factory);
         StaticTranslation.Reg(factory);
         StaticRotation.Reg(factory);
         WorkpieceMaterial.Reg(factory);

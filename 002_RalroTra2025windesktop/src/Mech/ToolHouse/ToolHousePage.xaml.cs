@@ -9,7 +9,6 @@ using Hi.Common.Messages;
 using Hi.Disp;
 using Hi.RalroTraKits;
 using Hi.Machining;
-using Hi.Maths;
 using Hi.MachiningProcs;
 using Hi.Milling.Cutters;
 using Hi.Milling.Holders;
@@ -84,7 +83,7 @@ public partial class ToolHousePage : UserControl, INotifyPropertyChanged
     {
         // The AppService is resolved before the visual tree exists, because the physics check at
         // the end of the constructor depends on it.
-        AppService = App.ServiceProvider.GetRequiredService<Hi.RalroTraKits.AppService>();
+        AppService = App.ServiceProvider.GetRequiredService<Hi.RalroTraKits.UserService>();
         
         // InitializeComponent must run before InitializeComponents, which wires up named controls
         // declared in the markup.

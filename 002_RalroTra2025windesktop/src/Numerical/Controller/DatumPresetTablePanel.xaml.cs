@@ -1,4 +1,5 @@
 using Hi.Common;
+using Hi.Common.Messages;
 using Hi.Geom;
 using Hi.MachiningProcs;
 using Hi.Numerical;
