@@ -71,10 +71,10 @@ namespace RalroTra_2025_win_desktop {
                     serviceProvider.GetRequiredService<Microsoft.Extensions.Logging.ILogger<UserService>>());
 
                 // A relative path, so it is also looked up in the current directory; when absent,
-                // AppConfigPath and AppConfig keep their defaults.
+                // the config keeps its defaults and the first save writes the file.
                 string appConfigPath = "AppConfig.xml";
+                appService.UserConfigPath = appConfigPath;
                 if (File.Exists(appConfigPath)) {
-                    appService.UserConfigPath = appConfigPath;
                     appService.UserConfig = Hi.Common.XmlUtils.XFactory.GenByFile<UserConfig>(".", appConfigPath);
                 }
 

@@ -208,9 +208,13 @@ public partial class PlayerToolBar : ToolBar
             return;
 
         // An unlocked player starts fresh. A locked player is resumed only when it is neither
-        // running nor finished; in every other case nothing happens.
+        // running nor finished; in every other case nothing happens. The player plays the mission
+        // of the open session, so a session is begun first (an open one is kept).
         if (!w.PacePlayer.IsLocked)
+        {
+            this.MachiningProjectService.BeginSession();
             w.PacePlayer.Start();
+        }
         else if (!w.PacePlayer.IsRunning && !w.PacePlayer.IsFinished)
             w.PacePlayer.Resume();
     }
