@@ -85,7 +85,7 @@ public class MachiningSession : IDisposable
     }
 
     /// <summary>The pairing of cutter engagement phases is not computed.</summary>
-    public object GetCwePhasePairingAt(int stepIndex) => null;
+    public bool? GetCwePhasePairingAt(int stepIndex) => null;
 
     #endregion
 

@@ -1,0 +1,113 @@
+using System.Collections.Concurrent;
+using Hi.Geom;
+using Hi.MachiningSteps;
+using Hi.Mapping;
+using Hi.Milling.Engagements;
+using Hi.Milling.MillingTools;
+using Hi.MillingForces.Fittings;
+using Hi.MillingForces.RakeFaceCuttingParas;
+using Hi.MillingForces.Training;
+using Hi.Vibrations;
+using Xunit;
+
+namespace Hi.Tests.MillingForces;
+
+public class MillingTrainingTests
+{
+    const int BucketNum = 8, TrueBucket = 3;
+    static readonly SampleFlag[] Forces = [SampleFlag.Fx, SampleFlag.Fy, SampleFlag.Fz];
+
+    /// <summary>
+    /// Angle buckets of <paramref name="stepNum"/> steps whose outputs come from
+    /// <paramref name="coefficients"/> on the inputs of bucket 3; the other buckets hold inputs
+    /// moved off by amounts that cancel over the buckets.
+    /// </summary>
+    static ConcurrentDictionary<int, List<List<TrainingSample>>> Buckets(double[] coefficients, int stepNum)
+    {
+        var random = new Random(7);
+        double[] Vector() => coefficients.Select(_ => random.NextDouble() * 2 - 1).ToArray();
+        var buckets = new ConcurrentDictionary<int, List<List<TrainingSample>>>();
+        for (int step = 0; step < stepNum; step++)
+        {
+            var lists = Enumerable.Range(0, BucketNum).Select(_ => new List<TrainingSample>()).ToList();
+            foreach (var flag in Forces)
+            {
+                var input = Vector();
+                double output = input.Zip(coefficients, (x, k) => x * k).Sum();
+                var offsets = Enumerable.Range(0, BucketNum).Select(j => j == TrueBucket ? new double[input.Length] : Vector()).ToList();
+                for (int i = 0; i < input.Length; i++)
+                {
+                    double mean = offsets.Sum(o => o[i]) / (BucketNum - 1);
+                    for (int j = 0; j < BucketNum; j++)
+                        if (j != TrueBucket)
+                            offsets[j][i] -= mean;
+                }
+                for (int j = 0; j < BucketNum; j++)
+                    lists[j].Add(new TrainingSample
+                    {
+                        Category = new SampleCategory(step, 0, flag),
+                        InputArray = input.Zip(offsets[j], (x, o) => x + o).ToArray(),
+                        Output = output,
+                    });
+            }
+            buckets[step] = lists;
+        }
+        return buckets;
+    }
+
+    [Fact]
+    public void TrainingOnSamplesMadeFromKnownCoefficientsRecoversThem()
+    {
+        var template = new RakeFaceCuttingPara2d();
+        var known = Enumerable.Range(0, template.ElementNum).Select(i => 100.0 * (i + 1) * (i % 2 == 0 ? 1 : -0.5)).ToArray();
+        var buckets = Buckets(known, 2 * known.Length);
+
+        var trained = MillingTraining.TrainWithPreciseSamples(template, template, SampleFlag.Fx | SampleFlag.Fy | SampleFlag.Fz, 1,
+            null, new HashSet<int>(), null, buckets, buckets, null, BucketNum, null, CancellationToken.None,
+            out double correlation, out int sampleNum);
+
+        Assert.NotNull(trained);
+        for (int i = 0; i < known.Length; i++)
+            Assert.Equal(known[i], trained.GetElementByIndex(i), 6);
+        Assert.Equal(1, correlation, 9);
+        Assert.Equal(3 * 2 * known.Length, sampleNum);
+    }
+
+    static MachiningStep TouchedStep()
+    {
+        var brief = new SubstractionBrief { IsTouched = true };
+        return new MachiningStep(null, 0, null, new MachineMotionStep { ToolId = 1, SpindleSpeed_rpm = 6000, Feedrate_mmdmin = 600 }, ref brief, null);
+    }
+
+    [Fact]
+    public void SamplingIsRefusedWithoutALicence()
+    {
+        var step = TouchedStep();
+        step.MachiningTool = new MillingTool();
+        var shots = new ConcurrentDictionary<int, List<ITimeShot>>
+        {
+            [0] = [new ForceAccelShot { SampleFlag = SampleFlag.Fx }, new ForceAccelShot { Timecode = TimeSpan.FromMilliseconds(5), SampleFlag = SampleFlag.Fx }],
+        };
+        var engagement = new LayerMillingEngagement([0.1], [0], [Math.PI]);
+        var para = new RakeFaceCuttingPara2d();
+
+        var refusal = Assert.Throws<AggregateException>(() => MillingTraining.CutterFilter(shots, [step], (_, _) => new() { [0] = engagement },
+            para, para.GenUnitParas(), SampleFlag.Fx, SampleFlag.Fx, false, new(), new BucketizeErrorModulateData(), true, 36, null, CancellationToken.None));
+        Assert.IsType<UnauthorizedAccessException>(refusal.InnerException);
+    }
+
+    [Fact]
+    public void HolderStandIsAcceptedOnlyUnderTheSameConditions()
+    {
+        string[] keys = ["A", "B"];
+        double[] values = [0.1, 0.2];
+        var up = new vec3d_t(0, 0, 1);
+        var stand = MillingTraining.FormatSampleFeatureText("H1", SampleFlag.YRipple, up, 12.5, keys, values);
+
+        Assert.Null(MillingTraining.CheckEstimateConsistency(stand, "H1", SampleFlag.YRipple, up, 12.75, keys, values));
+        Assert.NotNull(MillingTraining.CheckEstimateConsistency(stand, "H2", SampleFlag.YRipple, up, 12.5, keys, values));
+        Assert.NotNull(MillingTraining.CheckEstimateConsistency(stand, "H1", SampleFlag.YRipple, up, 13.5, keys, values));
+        Assert.NotNull(MillingTraining.CheckEstimateConsistency(stand, "H1", SampleFlag.YRipple, new vec3d_t(1, 0, 0), 12.5, keys, values));
+        Assert.NotNull(MillingTraining.CheckEstimateConsistency(stand, "H1", SampleFlag.YRipple, up, 12.5, keys, [0.1, 0.3]));
+    }
+}
