@@ -38,8 +38,14 @@ public partial class LocalProjectService
     {
         var shots = new ConcurrentDictionary<int, List<ITimeShot>>(
             TimeMapping.StepToTimeShotListDictionary.Where(entry => strideSet == null || strideSet.Contains(entry.Key)));
-        return MillingTraining.GatherAndEstimateSetupAngle(shots, ClStrip, knownPara ?? MachiningProject?.Workpiece?.CuttingPara,
+        knownPara ??= MachiningProject?.Workpiece?.CuttingPara;
+        var estimates = MillingTraining.GatherAndEstimateSetupAngle(shots, ClStrip, knownPara,
             sampleFlags, outlierRatio, MachiningSession?.MillingCycleDivisionNum ?? 1, markDemands.Progress, cancellationToken);
+        // The report of the estimates goes to the destination file when one is given.
+        if (!string.IsNullOrEmpty(dstRelFile))
+            File.WriteAllText(ResolvePath(dstRelFile, PathAccess.Write),
+                SetupAngleReport.ToJson(estimates.Select(e => SetupAngleReport.From(e, knownPara?.Name, sampleFlags, outlierRatio))));
+        return estimates;
     }
 
     /// <summary>Reports what the mark-ingress demands of an estimate left queued.</summary>
