@@ -84,8 +84,8 @@ public class MachiningSession : IDisposable
         get { lock (ncNames) return ncNames.ToList(); }
     }
 
-    /// <summary>The pairing of cutter engagement phases is not computed.</summary>
-    public bool? GetCwePhasePairingAt(int stepIndex) => null;
+    /// <summary>Whether the cutter engagement phases of a step are paired: the session's setting for every step.</summary>
+    public bool? GetCwePhasePairingAt(int stepIndex) => EnableCwePhasePairing;
 
     #endregion
 
