@@ -73,6 +73,50 @@ public class MillingTrainingTests
         Assert.Equal(3 * 2 * known.Length, sampleNum);
     }
 
+    [Fact]
+    public void PhaseGroupedTrainingFindsEachStepsBucketAndRecoversTheCoefficients()
+    {
+        const int divisionNum = 24, trueShift = 7, stepNum = 3;
+        var template = new RakeFaceCuttingPara2d();
+        var known = Enumerable.Range(0, template.ElementNum).Select(i => 50.0 + 20 * i).ToArray();
+        var random = new Random(11);
+        // The cutter is engaged over two thirds of the turn, with an uneven load along it.
+        double Load(int angle) => angle < 16 ? 1 + Math.Sin(2 * Math.PI * angle / 16) + 0.05 * angle : 0;
+        var inputs = new[] { SampleFlag.Fx, SampleFlag.Fy }.ToDictionary(f => f, f =>
+        {
+            var direction = known.Select(_ => random.NextDouble()).ToArray();
+            return Enumerable.Range(0, divisionNum)
+                .Select(a => direction.Select(d => Load(a) * (d + 0.3 * random.NextDouble())).ToArray()).ToArray();
+        });
+        var buckets = new ConcurrentDictionary<int, List<List<TrainingSample>>>();
+        var contexts = new Dictionary<int, SampleContext>();
+        var tool = new MillingTool();
+        for (int step = 0; step < stepNum; step++)
+        {
+            buckets[step] = Enumerable.Range(0, divisionNum).Select(j => inputs.SelectMany(flag => Enumerable.Range(0, divisionNum)
+                .Select(i => new TrainingSample
+                {
+                    Category = new SampleCategory(step, i, flag.Key),
+                    InputArray = flag.Value[(j + i) % divisionNum],
+                    Output = flag.Value[(trueShift + i) % divisionNum].Zip(known, (x, k) => x * k).Sum(),
+                })).ToList()).ToList();
+            contexts[step] = new SampleContext
+            {
+                SampleBucketIndex = step, TimeSpan = TimeSpan.FromSeconds(step), CyclePeriod = TimeSpan.FromSeconds(1),
+                FluteNum = 1, MachiningTool = tool,
+            };
+        }
+
+        var trained = MillingTraining.TrainBySampleContexts(template, SampleFlag.Fx | SampleFlag.Fy, 1, [], contexts,
+            buckets, divisionNum, null, CancellationToken.None, out double correlation, out int sampleNum, out string refusal);
+
+        Assert.Null(refusal);
+        Assert.NotNull(trained);
+        for (int i = 0; i < known.Length; i++)
+            Assert.Equal(known[i], trained.GetElementByIndex(i), 6);
+        Assert.Equal(1, correlation, 9);
+    }
+
     static MachiningStep TouchedStep()
     {
         var brief = new SubstractionBrief { IsTouched = true };
