@@ -1133,7 +1133,7 @@ public partial class SessionShellController : ControllerBase
     [HttpPost]
     public async Task Map(
         string key,
-        IFileTimeSection? fileTimeSection = null,
+        FileTimecodeSection? fileTimeSection = null,
         StepTimeShotUtil.CycleSamplingMode? cycleSamplingMode = null)
     {
         // A missing sampling mode falls back to UnevenDensists. A null fileTimeSection is passed
