@@ -78,6 +78,7 @@ public partial class LocalProjectService
     public LocalProjectService(ILogger<LocalProjectService> logger = null)
     {
         Logger = logger;
+        WorkpieceService = new(() => MachiningProject?.BaseDirectory);
         PacePlayer.IsFinishedChangedEvent += finished =>
         {
             if (finished)
@@ -99,7 +100,7 @@ public partial class LocalProjectService
 
     public MachiningActRunner MachiningActRunner { get; } = new();
 
-    public WorkpieceService WorkpieceService { get; } = new();
+    public WorkpieceService WorkpieceService { get; }
 
     public TimeMapping TimeMapping { get; } = new();
 
