@@ -45,8 +45,10 @@ public class CloudLeaseClientTests : IDisposable
         Assert.Null(login.InstallResult);
         Assert.NotEqual(CloudSyncOutcome.Ok, await client.RenewAsync(default));
 
+        client.SetAnalyticsOptIn(true);
         var consent = await client.GetConsentAsync(default);
         Assert.True(consent.FromCache);
+        Assert.True(consent.AnalyticsChoice);
         Assert.True(Server.Refusals > 0);
         Assert.Null(client.Info);
 
