@@ -27,7 +27,6 @@ public class CloudLeaseClientTests : IDisposable
         HttpHandler = Server,
         HardwareId = () => "HW-TEST",
         RunBackgroundLoop = false,
-        WatchSystemEvents = false,
     };
 
     [Fact]

@@ -2,6 +2,7 @@ using Hi.Cbtr;
 using Hi.Licenses;
 using Hi.Milling.Apts;
 using Microsoft.Extensions.Logging;
+using Microsoft.Win32;
 
 namespace Hi.RalroTraKits.Cloud;
 
@@ -60,6 +61,10 @@ public sealed partial class CloudLeaseClient : IDisposable
         }
 
         RestampFiles();
+        if (Options.WatchSystemEvents) {
+            WatchSystemEvents();
+        }
+
         StartBackgroundLoop();
         ResumeBackgroundWork();
         return CurrentResult();
@@ -239,6 +244,49 @@ public sealed partial class CloudLeaseClient : IDisposable
         }
     }
 
+    /// <summary>A resume from sleep syncs at once; the end of the user's session flushes the usage.</summary>
+    private void WatchSystemEvents() {
+        PowerHandler = (_, e) => {
+            if (e.Mode == PowerModes.Resume) {
+                SyncNow();
+            }
+        };
+        SessionEndingHandler = (_, _) => FlushAtSessionEnd();
+        SessionEndedHandler = (_, _) => FlushAtSessionEnd();
+        try {
+            SystemEvents.PowerModeChanged += PowerHandler;
+            SystemEvents.SessionEnding += SessionEndingHandler;
+            SystemEvents.SessionEnded += SessionEndedHandler;
+        } catch (Exception exception) when (exception is PlatformNotSupportedException or InvalidOperationException) {
+            Logger.LogInformation("system power and session events are not watched: {Message}", exception.Message);
+        }
+    }
+
+    private void UnwatchSystemEvents() {
+        if (PowerHandler == null) {
+            return;
+        }
+
+        try {
+            SystemEvents.PowerModeChanged -= PowerHandler;
+            SystemEvents.SessionEnding -= SessionEndingHandler;
+            SystemEvents.SessionEnded -= SessionEndedHandler;
+        } catch (Exception exception) when (exception is PlatformNotSupportedException or InvalidOperationException) {
+        }
+    }
+
+    private void FlushAtSessionEnd() {
+        if (Interlocked.Exchange(ref ShutdownFlushed, 1) != 0) {
+            return;
+        }
+
+        try {
+            FlushUsageCore(true, false, TimeSpan.FromSeconds(SessionEndBudgetSeconds), CancellationToken.None);
+        } catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or OperationCanceledException) {
+            Logger.LogWarning("could not flush usage at the end of the session: {Message}", exception.Message);
+        }
+    }
+
     public void Dispose() {
         lock (InSessionLock) {
             if (Disposed) {
@@ -248,6 +296,7 @@ public sealed partial class CloudLeaseClient : IDisposable
             Disposed = true;
         }
 
+        UnwatchSystemEvents();
         CancelAllBackground(TimeSpan.FromSeconds(ExitBudgetSeconds));
         try {
             FlushUsageCore(true, false, UsageLockWait, CancellationToken.None);
