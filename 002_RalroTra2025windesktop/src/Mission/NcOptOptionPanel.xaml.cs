@@ -1,8 +1,6 @@
 using Hi.Common;
 using Hi.MachiningProcs;
 using Hi.ShellCommands;
-using Hi.Controls.MissionMenu;
-using Hi.Wpf.PropertyTabbedBrowsing;
 using Microsoft.Extensions.DependencyInjection;
 using System.Windows;
 using System.Windows.Controls;

@@ -5,8 +5,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
 using System.Windows;
 using System.Windows.Controls;
-using Hi.Numerical.AxesRunAnalyzers;
-using Hi.Numerical.WavePostprocessor;
 
 namespace RalroTra_2025_win_desktop.Mission
 {

@@ -2,7 +2,7 @@ using Hi.Common;
 using Hi.RalroTraKits;
 using Hi.MachiningProcs;
 using Hi.Numerical;
-using Hi.ShellCommands;
+using Hi.SessionCommands;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
 using System.IO;
@@ -102,11 +102,11 @@ namespace RalroTra_2025_win_desktop.Mission
                         if (!string.IsNullOrEmpty(BaseDirectory) && selectedPath.StartsWith(BaseDirectory, StringComparison.OrdinalIgnoreCase))
                         {
                             string relativePath = Path.GetRelativePath(BaseDirectory, selectedPath);
-                            command.RuntimeGeomFile = relativePath;
+                            command.MeshedGeomFile = relativePath;
                         }
                         else
                         {
-                            command.RuntimeGeomFile = selectedPath;
+                            command.MeshedGeomFile = selectedPath;
                         }
                     }
                 }

@@ -2,7 +2,6 @@ using Hi.Common;
 using Hi.Geom;
 using Hi.Machining;
 using Hi.Mech.Topo;
-using Hi.MyTrace;
 using Hi.NcMech.Holders;
 using RalroTra_2025_win_desktop.Common;
 using Microsoft.Extensions.Hosting;
