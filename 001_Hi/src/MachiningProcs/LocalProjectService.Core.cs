@@ -78,6 +78,7 @@ public partial class LocalProjectService
     public LocalProjectService(ILogger<LocalProjectService> logger = null)
     {
         Logger = logger;
+        WorkpieceService = new(() => MachiningProject?.BaseDirectory);
         ShellProgress.Reported += message => MachiningProject?.SessionMessageHost.Add(message);
         PacePlayer.IsFinishedChangedEvent += finished =>
         {
@@ -100,7 +101,7 @@ public partial class LocalProjectService
 
     public MachiningActRunner MachiningActRunner { get; } = new();
 
-    public WorkpieceService WorkpieceService { get; } = new();
+    public WorkpieceService WorkpieceService { get; }
 
     public TimeMapping TimeMapping { get; } = new();
 
