@@ -19,7 +19,7 @@ public partial class MissionWindow : Window
     public MachiningProject? MachiningProject => MachiningProjectService?.MachiningProject;
 
     /// <summary>
-    /// The project's mission; a project without one gets an empty list.
+    /// The project's mission as a list; a mission of one command becomes the list's first entry.
     /// </summary>
     private ListCommand? Mission
     {
@@ -28,7 +28,12 @@ public partial class MissionWindow : Window
             if (MachiningProject == null)
                 return null;
             if (MachiningProject.PlayerCommand is not ListCommand listCommand)
-                MachiningProject.PlayerCommand = listCommand = new ListCommand();
+            {
+                listCommand = new ListCommand();
+                if (MachiningProject.PlayerCommand != null)
+                    listCommand.CommandEntryList.Add(new EnablingWrapper(MachiningProject.PlayerCommand));
+                MachiningProject.PlayerCommand = listCommand;
+            }
             return listCommand;
         }
     }
