@@ -106,7 +106,8 @@ public partial class LocalProjectService
         {
             var present = property.GetCustomAttribute<PresentAttribute>();
             var type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
-            dictionary[property.Name] = type.IsPrimitive && type != typeof(bool) && type != typeof(char)
+            // Numbers and flags are quantities (a flag is 1 or 0); other values are not.
+            dictionary[property.Name] = type.IsPrimitive && type != typeof(char)
                 ? new PropertyAccess<MachiningStep>(present,
                     step => property.GetValue(step) is { } v ? Convert.ToDouble(v, System.Globalization.CultureInfo.InvariantCulture) : null)
                 : new PropertyAccess<MachiningStep>(present, getNonQuantityFunc: step => property.GetValue(step));

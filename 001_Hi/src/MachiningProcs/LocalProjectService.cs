@@ -158,7 +158,7 @@ namespace Hi.MachiningProcs
             if (MachiningProject?.BaseDirectory == null)
                 throw new InvalidOperationException(ala.atx.aDC());
             E(ala.atx.aDc());
-            string template = string.IsNullOrWhiteSpace(relDirectoryTemplate) ? ala.atx.mQ() : relDirectoryTemplate.Trim();
+            string template = string.IsNullOrWhiteSpace(relDirectoryTemplate) ? NcResultRecorder.DefaultRelDirectoryTemplate : relDirectoryTemplate.Trim();
             // Called before any state changes, so an invalid template throws with the previous
             // recording untouched.
             string parent = ParentOfNcResultTemplate(template);
@@ -259,7 +259,7 @@ namespace Hi.MachiningProcs
             }
             // An unresolvable path gives an empty list, not an exception. The recording directory
             // is passed so Enumerate can tell the active folder apart.
-            if (!TryResolvePath(relResultsDirectory ?? ala.atx.aDf(), PathAccess.Read, ShellProgress, out string resultsDirectory))
+            if (!TryResolvePath(relResultsDirectory ?? ParentOfNcResultTemplate(NcResultRecorder.DefaultRelDirectoryTemplate), PathAccess.Read, ShellProgress, out string resultsDirectory))
                 return new List<NcResultEntry>();
             return NcResultFolders.Enumerate(resultsDirectory, recordingDirectory);
         }
@@ -323,7 +323,7 @@ namespace Hi.MachiningProcs
             }
             // Returns 0 when the path cannot be resolved. The recording directory is passed so the
             // active folder can be told apart.
-            if (!TryResolvePath(relResultsDirectory ?? ala.atx.aDf(), PathAccess.Write, ShellProgress, out string resultsDirectory))
+            if (!TryResolvePath(relResultsDirectory ?? ParentOfNcResultTemplate(NcResultRecorder.DefaultRelDirectoryTemplate), PathAccess.Write, ShellProgress, out string resultsDirectory))
                 return 0;
             return NcResultFolders.DeleteOrphans(resultsDirectory, ShellProgress, recordingDirectory);
         }
@@ -534,11 +534,11 @@ namespace Hi.MachiningProcs
 
         public static string ParentOfNcResultTemplate(string template) {
             // Backslashes are turned into slashes and trailing slashes dropped: "a\b/c/" gives
-            // parent "a/b". The parent is rejected if it contains either of two fixed strings.
+            // parent "a/b". The parent is rejected if it contains a token of the recorder's template.
             string normalized = template.Replace('\\', '/').TrimEnd('/');
             int slash = normalized.LastIndexOf('/');
             string parent = slash < 0 ? ala.atx.Cb() : normalized.Substring(0, slash);
-            if (parent.Contains(ala.atx.Fq(), StringComparison.Ordinal) || parent.Contains(ala.atx.NP(), StringComparison.Ordinal))
+            if (parent.Contains(NcResultRecorder.NcNameToken, StringComparison.Ordinal) || parent.Contains(NcResultRecorder.TimestampToken, StringComparison.Ordinal))
                 throw new ArgumentException(ala.atx.aDn() + template + ala.atx.aDO());
             return parent;
         }

@@ -199,11 +199,11 @@ public class MachiningSession : IDisposable
                         break;
                 }
             }
+            host.RaiseSyntaxPieceRan(piece);
             if (moves)
                 AddStep(new NcMotion(position, target, rapid, rapid ? RapidFeed_mmdmin : feed_mmdmin, spindle_rpm, toolId),
                     SentenceSnapshot.Of(piece));
             position = target;
-            host.RaiseSyntaxPieceRan(piece);
         }
         finally
         {
@@ -225,6 +225,9 @@ public class MachiningSession : IDisposable
 
     private TimeSpan elapsed;
 
+    /// <summary>Program coordinates are taken as the workpiece geometry coordinates.</summary>
+    private readonly ProgramZeroLegs programZeroLegs = new(mat4d_t.Idt, mat4d_t.Idt);
+
     private void AddStep(NcMotion motion, SentenceSnapshot sentence)
     {
         var strip = project.ClStrip;
@@ -242,6 +245,7 @@ public class MachiningSession : IDisposable
             PreProgramXyz = motion.From,
             ProgramXyz = motion.To,
             Distance_mm = motion.Distance_mm,
+            ProgramZeroLegs = programZeroLegs,
         };
         var substraction = new SubstractionBrief { IsTouched = !motion.IsRapid && motion.Spindle_rpm > 0 };
         var step = new MachiningStep(host, stepIndex, sentence, machineMotion, ref substraction, null);

@@ -1,0 +1,154 @@
+using Hi.Common.Messages;
+using Hi.MachiningProcs;
+using Hi.Milling.MillingTools;
+using Hi.SessionCommands;
+using Xunit;
+
+namespace Hi.Tests.Session;
+
+/// <summary>The session jobs through <see cref="LocalProjectService"/>, as the web API and the desktop app call them.</summary>
+public sealed class SessionJobTests : IDisposable
+{
+    const string Program = """
+        (three moves of tool 3)
+        T3 M6
+        G0 X0 Y0 Z10
+        G1 Z0 F600 S8000
+        G1 X30 F1200
+        G1 Y40
+        """;
+
+    readonly string folder = Directory.CreateTempSubdirectory("hi-session-").FullName;
+    readonly LocalProjectService service = new();
+    readonly MessageCollector messages = new();
+
+    string ProjectPath => Path.Combine(folder, "job.hincproj");
+
+    public void Dispose()
+    {
+        service.Dispose();
+        Directory.Delete(folder, true);
+    }
+
+    void NewProjectWithToolsAndMission()
+    {
+        service.NewProject(ProjectPath);
+        var house = service.MachiningProject.MachiningEquipment.MachiningToolHouse;
+        house[3] = new MillingTool { Note = "D10 end mill", SetupAngle_deg = 15 };
+        house[7] = new MillingTool { Note = "D6 ball mill" };
+        File.WriteAllText(Path.Combine(folder, "part.nc"), Program);
+        ((ListCommand)service.MachiningProject.PlayerCommand).CommandEntryList.Add(new EnablingWrapper(new NcFileCommand("part.nc")));
+        service.SaveProject();
+    }
+
+    bool PlayPart() => service.PlayNcFile(service.MachiningProject.BaseDirectory, "part.nc", NcKind.Auto, messages);
+
+    [Fact]
+    public async Task NewProjectWithToolsAndMissionIsSavedAndLoadedEqual()
+    {
+        NewProjectWithToolsAndMission();
+        var saved = File.ReadAllText(ProjectPath);
+
+        var loaded = new LocalProjectService();
+        await loaded.LoadProject(ProjectPath);
+
+        var house = loaded.MachiningProject.MachiningEquipment.MachiningToolHouse;
+        Assert.Equal([3, 7], house.Keys.Order());
+        Assert.Equal(15, ((MillingTool)house[3]).SetupAngle_deg);
+        var mission = Assert.IsType<ListCommand>(loaded.MachiningProject.PlayerCommand);
+        Assert.Equal("part.nc", Assert.IsType<NcFileCommand>(Assert.Single(mission.CommandEntryList).Command).NcFile);
+        loaded.SaveAsProject(Path.Combine(folder, "copy.hincproj"));
+        Assert.Equal(saved, File.ReadAllText(Path.Combine(folder, "copy.hincproj")));
+    }
+
+    [Fact]
+    public void PlayedNcFileBecomesOneStepPerLinearMove()
+    {
+        NewProjectWithToolsAndMission();
+        Assert.True(service.BeginSession(messages));
+
+        Assert.True(PlayPart(), string.Join("; ", messages.Messages.Select(m => m.GetNotification())));
+
+        var steps = service.ClStrip.StripPosesThreadSafeSelect(p => p.MachiningStep);
+        Assert.Equal(4, steps.Count);
+        Assert.All(steps, step => Assert.Equal(3, step.ToolId));
+        Assert.True(steps[0].IsRapid);
+        // G1 X30 F1200: 30 mm at 1200 mm/min is 1.5 s, cutting with the spindle on.
+        Assert.Equal(1.5, steps[2].StepDuration.TotalSeconds, 6);
+        Assert.True(steps[2].IsTouched);
+        Assert.Equal(30, steps[2].MachineMotionStep.ProgramXyz.x);
+        Assert.Equal("G1 Y40", steps[3].Sentence.BlockText.Trim());
+    }
+
+    [Fact]
+    public void RecordedPlayIsFinalizedAndReviewedBack()
+    {
+        NewProjectWithToolsAndMission();
+        service.BeginSession(messages);
+        service.BeginNcResultRecording("Output/results/[NcName]");
+        Assert.True(PlayPart());
+        service.EndNcResultRecording();
+
+        var completion = service.LastNcResultCompletion;
+        Assert.True(completion.IsFinalized, completion.Outcome + string.Join("\n", service.ShellProgress.Messages.Select(m => m.GetId() + ": " + m.GetNotification())));
+        var entry = Assert.Single(service.ListNcResults("Output/results"));
+        Assert.Equal(4, entry.StepCount);
+
+        Assert.True(service.OpenNcResultReview(Path.GetRelativePath(folder, entry.Directory), messages));
+        Assert.Equal(4, service.NcResultReview.StepCount);
+        var replayed = service.ClStrip.StripPosesThreadSafeSelect(p => p.MachiningStep);
+        Assert.Equal(1.5, replayed[2].StepDuration.TotalSeconds, 6);
+        Assert.True(service.CloseNcResultReview(messages));
+    }
+
+    [Fact]
+    public void RegisteredStepColorTreeReadsThePlayedSteps()
+    {
+        NewProjectWithToolsAndMission();
+        service.BeginSession(messages);
+        PlayPart();
+        var tree = new StepColorTree
+        {
+            Key = "Motion",
+            Nodes =
+            [
+                new StepColorLeaf { Name = "Rapid", When = StepColorCondition.All(new StepColorTerm("IsRapid", StepColorOp.Eq, 1)) },
+                new StepColorLeaf { Name = "Cutting" },
+            ],
+        };
+
+        service.RegisterStepColorTree(tree);
+
+        Assert.True(service.TryGetStepColorTree("Motion", out var compiled));
+        var motion = service.StepPropertyAccessDictionary["Motion"];
+        var leafIds = service.ClStrip.StripPosesThreadSafeSelect(p => motion.GetQuantityFunc(p.MachiningStep));
+        var rapidId = compiled.Leaves[0].Id;
+        Assert.Equal(rapidId, leafIds[0]);
+        Assert.All(leafIds.Skip(1), id => Assert.NotEqual(rapidId, id));
+    }
+
+    [Fact]
+    public void PlayingWithoutSessionIsRefused()
+    {
+        NewProjectWithToolsAndMission();
+
+        Assert.False(PlayPart());
+
+        Assert.Contains(messages.Messages, m => m.GetSeverity() == MessageSeverity.Error);
+        Assert.Equal(0, service.ClStrip.StripPosesCount);
+    }
+
+    [Fact]
+    public void ReviewOfTheFolderBeingRecordedIsRefusedAndItIsNotDeleted()
+    {
+        NewProjectWithToolsAndMission();
+        service.BeginSession(messages);
+        service.BeginNcResultRecording("Output/results/[NcName]");
+        PlayPart();
+        var recording = Path.GetRelativePath(folder, service.NcResultRecorder.ResultDirectory);
+
+        Assert.False(service.OpenNcResultReview(recording, messages));
+        Assert.Throws<InvalidOperationException>(() => service.DeleteNcResult(recording));
+        Assert.True(Directory.Exists(Path.Combine(folder, recording)));
+    }
+}
