@@ -2,7 +2,6 @@ using Hi.Common.Messages;
 using Hi.Common.PathUtils;
 using Hi.Common.XmlUtils;
 using Hi.MachiningProcs;
-using Hi.ShellCommands;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

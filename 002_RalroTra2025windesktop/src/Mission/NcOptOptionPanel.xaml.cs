@@ -1,6 +1,6 @@
 using Hi.Common;
 using Hi.MachiningProcs;
-using Hi.ShellCommands;
+using Hi.SessionCommands;
 using Microsoft.Extensions.DependencyInjection;
 using System.Windows;
 using System.Windows.Controls;

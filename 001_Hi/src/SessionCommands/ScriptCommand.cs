@@ -5,9 +5,8 @@ using Hi.Common.Messages;
 using Hi.Common.XmlUtils;
 using Hi.MachiningProcs;
 using Hi.Scripting;
-using Hi.SessionCommands;
 
-namespace Hi.ShellCommands;
+namespace Hi.SessionCommands;
 
 /// <summary>
 /// A C# script of the mission, run with the <see cref="SessionShell"/> as its globals. The script
