@@ -10,7 +10,7 @@ public interface IPathedMachiningProjectHost : IMachiningProjectHost { string? M
 /// mission that the player runs, and the user's step colour trees and step variables; plus the
 /// cutter-location strip and NC runner that playing fills.
 /// </summary>
-public class MachiningProject : Hi.Common.XmlUtils.IMakeXmlSource
+public partial class MachiningProject : Hi.Common.XmlUtils.IMakeXmlSource
 {
     public static string XName => nameof(MachiningProject);
 

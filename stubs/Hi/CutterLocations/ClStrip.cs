@@ -6,7 +6,7 @@ using Hi.MachiningSteps;
 
 namespace Hi.CutterLocations.ClStrips;
 
-public class ClStrip
+public class ClStrip : Hi.Disp.IDisplayee
 {
     private readonly List<ClStripPos> stripPoses = new();
 
@@ -99,4 +99,6 @@ public class ClStrip
 
     /// <summary>Marks the drawing as refreshed; the stand-in draws nothing.</summary>
     public void RefreshDrawingInRendering(bool forced) => CallRefreshDrawing = false;
+
+    public void Display(Hi.Disp.Bind bind) { }
 }
