@@ -3,7 +3,7 @@ using Hi.Common.XmlUtils;
 namespace Hi.Machining;
 
 /// <summary>A tool of the tool house.</summary>
-public interface IMachiningTool : IGetFluteNum, IMakeXmlSource
+public partial interface IMachiningTool : IGetFluteNum, IMakeXmlSource
 {
     ICutter Cutter { get; }
 
