@@ -10,6 +10,9 @@ public class ClStrip : Hi.Disp.IDisplayee
 {
     private readonly List<ClStripPos> stripPoses = new();
 
+    /// <summary>Draws the strip; the stand-in draws nothing.</summary>
+    public void Display(Hi.Disp.Bind bind) { }
+
     /// <summary>Held for reading while poses are read; taken for writing to clear the strip.</summary>
     public ReaderWriterLockSlim StripPosesClearLock { get; } = new(LockRecursionPolicy.SupportsRecursion);
 
@@ -99,6 +102,4 @@ public class ClStrip : Hi.Disp.IDisplayee
 
     /// <summary>Marks the drawing as refreshed; the stand-in draws nothing.</summary>
     public void RefreshDrawingInRendering(bool forced) => CallRefreshDrawing = false;
-
-    public void Display(Hi.Disp.Bind bind) { }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the display engine's part of a machining tool (Hi.Machining.IMachiningTool,
 // Hi.Milling.MillingTools.MillingTool): the anchor at the tool and its assembly; nothing is drawn.
 using Hi.Disp;
+using Hi.Mech;
 using Hi.Mech.Topo;
 
 namespace Hi.Machining

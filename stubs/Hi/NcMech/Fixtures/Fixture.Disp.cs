@@ -1,6 +1,7 @@
 // Stand-in for the display engine's part of the fixture (Hi.NcMech.Fixtures.Fixture): the anchor
 // of its geometry and its assembly; nothing is drawn.
 using Hi.Disp;
+using Hi.Mech;
 using Hi.Mech.Topo;
 
 namespace Hi.NcMech.Fixtures

@@ -2,6 +2,7 @@
 // assembly (the program zero) and the colour rule of a geometry difference, which the geometry
 // engine stand-in never computes.
 using Hi.Coloring;
+using Hi.Mech;
 using Hi.Mech.Topo;
 
 namespace Hi.NcMech.Workpieces
