@@ -79,6 +79,7 @@ public partial class LocalProjectService
     {
         Logger = logger;
         WorkpieceService = new(() => MachiningProject?.BaseDirectory);
+        ShellProgress.Reported += message => MachiningProject?.SessionMessageHost.Add(message);
         PacePlayer.IsFinishedChangedEvent += finished =>
         {
             if (finished)
