@@ -71,11 +71,11 @@ namespace RalroTra_2025_win_desktop {
                     serviceProvider.GetRequiredService<Microsoft.Extensions.Logging.ILogger<UserService>>());
 
                 // A relative path, so it is also looked up in the current directory; when absent,
-                // AppConfigPath and AppConfig keep their defaults.
+                // the config keeps its defaults and the first save writes the file.
                 string appConfigPath = "AppConfig.xml";
+                appService.UserConfigPath = appConfigPath;
                 if (File.Exists(appConfigPath)) {
-                    appService.UserConfigPath = appConfigPath;
-                    appService.UserConfig = XmlUtils.XFactory.GenByFile<UserConfig>(".", appConfigPath);
+                    appService.UserConfig = Hi.Common.XmlUtils.XFactory.GenByFile<UserConfig>(".", appConfigPath);
                 }
 
                 return appService;
@@ -86,12 +86,12 @@ namespace RalroTra_2025_win_desktop {
             // 窗口/页面
             services.AddSingleton<MainWindow>();
 
-            services.AddSingleton<Preference.StepPresentPreferenceWindow>();
+            services.AddTransient<Preference.StepPresentPreferenceWindow>();
 
-            services.AddSingleton<Mech.MachiningChains.MachiningChainWindow>();
+            services.AddTransient<Mech.MachiningChains.MachiningChainWindow>();
 
-            // Transient windows get a new instance on every resolve, while singleton windows are
-            // reused and must not be closed and shown again.
+            // Windows are transient: a closed window cannot be shown again, so every resolve
+            // gives a new instance.
             services.AddTransient<Mech.ToolHouse.ToolHouseWindow>();
 
             services.AddTransient<Mech.Fixtures.FixtureWindow>();
@@ -99,11 +99,11 @@ namespace RalroTra_2025_win_desktop {
             services.AddTransient<Mech.Workpieces.WorkpieceWindow>();
 
 
-            services.AddSingleton<Numerical.Controller.ControllerWindow>();
+            services.AddTransient<Numerical.Controller.ControllerWindow>();
 
             services.AddTransient<Geom.GeometryManagementWindow>();
 
-            services.AddSingleton<Mech.Topo.TransformerDemoWindow>();
+            services.AddTransient<Mech.Topo.TransformerDemoWindow>();
 
 
             services.AddTransient<Mission.MissionWindow>();

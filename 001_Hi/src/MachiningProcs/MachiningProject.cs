@@ -10,7 +10,7 @@ public interface IPathedMachiningProjectHost : IMachiningProjectHost { string? M
 /// mission that the player runs, and the user's step colour trees and step variables; plus the
 /// cutter-location strip and NC runner that playing fills.
 /// </summary>
-public class MachiningProject : Hi.Common.XmlUtils.IMakeXmlSource
+public partial class MachiningProject : Hi.Common.XmlUtils.IMakeXmlSource
 {
     public static string XName => nameof(MachiningProject);
 
@@ -84,6 +84,8 @@ public class MachiningProject : Hi.Common.XmlUtils.IMakeXmlSource
 
     /// <summary>The cutter-location strip that played programs fill, one pose per step.</summary>
     public Hi.CutterLocations.ClStrips.ClStrip ClStrip { get; } = new();
+    /// <summary>The session messages reported while this project is the service's project.</summary>
+    public SessionMessageHost SessionMessageHost { get; } = new();
 
     /// <summary>Runs NC lines of the project's programs.</summary>
     public Hi.Numerical.NcRunner NcRunner { get; internal set; }

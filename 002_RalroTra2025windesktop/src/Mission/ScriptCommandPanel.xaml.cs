@@ -1,6 +1,5 @@
 using Hi.MachiningProcs;
-using Hi.ShellCommands;
-using Hi.Wpf.PropertyTabbedBrowsing;
+using Hi.SessionCommands;
 using Microsoft.Extensions.DependencyInjection;
 using System.Windows;
 using System.Windows.Controls;

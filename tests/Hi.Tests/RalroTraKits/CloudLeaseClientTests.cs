@@ -27,7 +27,6 @@ public class CloudLeaseClientTests : IDisposable
         HttpHandler = Server,
         HardwareId = () => "HW-TEST",
         RunBackgroundLoop = false,
-        WatchSystemEvents = false,
     };
 
     [Fact]
@@ -45,8 +44,10 @@ public class CloudLeaseClientTests : IDisposable
         Assert.Null(login.InstallResult);
         Assert.NotEqual(CloudSyncOutcome.Ok, await client.RenewAsync(default));
 
+        client.SetAnalyticsOptIn(true);
         var consent = await client.GetConsentAsync(default);
         Assert.True(consent.FromCache);
+        Assert.True(consent.AnalyticsChoice);
         Assert.True(Server.Refusals > 0);
         Assert.Null(client.Info);
 
@@ -70,5 +71,14 @@ public class CloudLeaseClientTests : IDisposable
         Assert.False(start.HasLease);
         Assert.NotEqual(CloudLeaseState.Valid, start.State);
         Assert.Equal(0, Hi.Licenses.LicenseCaps.LeaseStepsLeft);
+
+        // Releasing retires the chain: its total is queued for the next login, and the chain and
+        // lease files are gone.
+        Assert.True(await CloudLeaseClient.Current.ReleaseAsync(default));
+        Assert.False(File.Exists(Path.Combine(Dir, CloudPaths.ChainFileName)));
+        Assert.False(File.Exists(Path.Combine(Dir, CloudPaths.LeaseFileName)));
+        var queue = CloudFiles.ReadJson<UsageQueueRecord>(Path.Combine(Dir, CloudPaths.UsageQueueFileName), null);
+        Assert.Equal(5, queue.LastChainStepsTotal);
+        Assert.Equal("ada@example.org", queue.LastChainLogin);
     }
 }
