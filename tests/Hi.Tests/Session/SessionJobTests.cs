@@ -151,4 +151,33 @@ public sealed class SessionJobTests : IDisposable
         Assert.Throws<InvalidOperationException>(() => service.DeleteNcResult(recording));
         Assert.True(Directory.Exists(Path.Combine(folder, recording)));
     }
+
+    [Fact]
+    public void StartedPlayerRunsTheMissionThroughTheShell()
+    {
+        NewProjectWithToolsAndMission();
+        service.BeginSession(messages);
+
+        Assert.True(service.PacePlayer.Start());
+
+        Assert.True(SpinWait.SpinUntil(() => service.PacePlayer.IsFinished, 10000));
+        Assert.Equal(4, service.ClStrip.StripPosesCount);
+    }
+
+    [Fact]
+    public void MissionScriptRunsWithTheShellAndOneReachingFilesIsRejected()
+    {
+        NewProjectWithToolsAndMission();
+        var mission = (ListCommand)service.MachiningProject.PlayerCommand;
+        mission.CommandEntryList.Clear();
+        mission.CommandEntryList.Add(new EnablingWrapper(new ScriptCommand { Title = "io", Script = "System.IO.File.ReadAllText(\"part.nc\")" }));
+        mission.CommandEntryList.Add(new EnablingWrapper(new ScriptCommand { Title = "nc", Script = "RunNcFile(\"part.nc\")" }));
+        service.BeginSession(messages);
+
+        service.PacePlayer.Start();
+
+        Assert.True(SpinWait.SpinUntil(() => service.PacePlayer.IsFinished, 60000));
+        Assert.Contains(service.ShellProgress.Messages, m => m.GetSeverity() == MessageSeverity.Error && m.GetNotification().Contains("io"));
+        Assert.Equal(4, service.ClStrip.StripPosesCount);
+    }
 }
