@@ -52,8 +52,9 @@ public class PacePlayer : IDisposable
             var source = PlayeeSource;
             thread = new Thread(() => Play(source?.Invoke() ?? [], false)) { IsBackground = true, Name = nameof(PacePlayer) };
             thread.Start();
-            return true;
         }
+        RaisePending();
+        return true;
     }
 
     public void Pause()
@@ -103,6 +104,7 @@ public class PacePlayer : IDisposable
             cancellation = new CancellationTokenSource();
             SetFinished(false);
         }
+        RaisePending();
     }
 
     /// <summary>
@@ -149,13 +151,16 @@ public class PacePlayer : IDisposable
                 finally { done.TrySetResult(); }
             }) { IsBackground = true, Name = nameof(PacePlayer) };
             thread.Start();
-            return true;
         }
+        RaisePending();
+        return true;
     }
 
     private void Play(IEnumerable<Action> actions, bool oneShot)
     {
-        SetRunning(true);
+        lock (gate)
+            SetRunning(true);
+        RaisePending();
         bool completed = false;
         try
         {
@@ -183,6 +188,7 @@ public class PacePlayer : IDisposable
                 SetLocked(false);
                 Monitor.PulseAll(gate);
             }
+            RaisePending();
             FailPendingJobs();
         }
     }
@@ -193,24 +199,31 @@ public class PacePlayer : IDisposable
         while (true)
         {
             RunPendingJobs();
+            bool? proceed = null;
             lock (gate)
             {
                 if (cancellation.IsCancellationRequested)
-                    return false;
-                if (stepOnce)
+                    proceed = false;
+                else if (stepOnce)
                 {
                     stepOnce = false;
-                    return true;
+                    proceed = true;
                 }
-                if (!pauseRequested)
+                else if (!pauseRequested)
                 {
                     SetRunning(true);
-                    return true;
+                    proceed = true;
                 }
-                SetRunning(false);
-                if (jobs.IsEmpty)
-                    Monitor.Wait(gate);
+                else
+                {
+                    SetRunning(false);
+                    if (jobs.IsEmpty && pendingEvents.Count == 0)
+                        Monitor.Wait(gate);
+                }
             }
+            RaisePending();
+            if (proceed.HasValue)
+                return proceed.Value;
         }
     }
 
@@ -245,25 +258,41 @@ public class PacePlayer : IDisposable
             item.Done.TrySetCanceled();
     }
 
+    private readonly List<Action> pendingEvents = new();
+
+    // The setters run under the gate and only queue their event; RaisePending raises the queued
+    // events after the gate is released, so a handler may call back into the player.
     private void SetLocked(bool value)
     {
         if (isLocked == value) return;
         isLocked = value;
-        IsLockedChangedEvent?.Invoke(value);
+        pendingEvents.Add(() => IsLockedChangedEvent?.Invoke(value));
     }
 
     private void SetRunning(bool value)
     {
         if (isRunning == value) return;
         isRunning = value;
-        IsRunningChangedEvent?.Invoke(value);
+        pendingEvents.Add(() => IsRunningChangedEvent?.Invoke(value));
     }
 
     private void SetFinished(bool value)
     {
         if (isFinished == value) return;
         isFinished = value;
-        IsFinishedChangedEvent?.Invoke(value);
+        pendingEvents.Add(() => IsFinishedChangedEvent?.Invoke(value));
+    }
+
+    private void RaisePending()
+    {
+        Action[] events;
+        lock (gate)
+        {
+            events = pendingEvents.ToArray();
+            pendingEvents.Clear();
+        }
+        foreach (var raise in events)
+            raise();
     }
 
     public void Dispose()
