@@ -477,8 +477,8 @@ public partial class LocalProjectService
     #region Recompute results
 
     /// <summary>
-    /// Recomputes the physics of the played steps (on the player thread) and queues the amends of
-    /// the recorded results that hold them.
+    /// Recomputes the physics of the played steps (on the player thread). Recorded results are
+    /// amended only for steps whose physics changed; the act runner changes none, so no amend follows.
     /// </summary>
     internal StepPhysicsRecomputeResult RecomputeStepPhysicsCore(MachiningSession session, int? criticalStepIndex,
         IProgress<IMessage> progress, CancellationToken cancellationToken, out Task followUp)
@@ -487,14 +487,7 @@ public partial class LocalProjectService
         if (MachiningProject == null)
             return OutcomeResult(StepPhysicsRecomputeOutcome.NoProject);
         MachiningActRunner.WaitAll();
-        var strip = ClStrip;
-        var result = MachiningActRunner.RecomputeStepPhysics(strip, session?.EnablePhysics ?? false, criticalStepIndex, progress, cancellationToken);
-        if (result.EndStepIndex >= result.BeginStepIndex && result.BeginStepIndex >= 0)
-        {
-            MarkStepsChanged(result.BeginStepIndex, result.EndStepIndex + 1);
-            followUp = Task.Run(() => AmendPendingResults(CancellationToken.None));
-        }
-        return result;
+        return MachiningActRunner.RecomputeStepPhysics(ClStrip, session?.EnablePhysics ?? false, criticalStepIndex, progress, cancellationToken);
     }
 
     /// <summary>Recomputes step physics for the web API; the tool id only narrows the report.</summary>
