@@ -22,23 +22,28 @@ public partial class MachiningProject : Hi.Common.XmlUtils.IMakeXmlSource
         Hi.SessionCommands.EnablingWrapper.Reg(factory);
         Hi.Machining.MachiningEquipment.Reg(factory);
         Hi.NcMech.Workpieces.Workpiece.Reg(factory);
+        Hi.Numerical.NcEnv.Reg(factory);
         factory.Generators.TryAdd(XName, (c, d, e, f, g) => new MachiningProject(c, d, e, f, g));
     }
 
     public MachiningProject()
     {
+        NcRunner = new Hi.Numerical.NcRunner(this);
     }
 
     public MachiningProject(System.Xml.Linq.XElement src, string baseDirectory, string relFile,
         IProgress<Hi.Common.Messages.IMessage> progress, object[] res)
     {
         BaseDirectory = baseDirectory;
+        NcRunner = new Hi.Numerical.NcRunner(this);
         var fileDir = Hi.Common.PathUtils.PathUtil.GetFileDirectory(baseDirectory, relFile);
         // Every child is optional; a missing one keeps its default.
         MachiningEquipment = Hi.Common.XmlUtils.XFactory.GenByChild<Hi.Machining.MachiningEquipment>(
             src.Element(nameof(MachiningEquipment)), fileDir, progress, true, res) ?? MachiningEquipment;
         Workpiece = Hi.Common.XmlUtils.XFactory.GenByChild<Hi.NcMech.Workpieces.Workpiece>(
             src.Element(nameof(Workpiece)), fileDir, progress, true, res);
+        NcRunner.NcEnv = Hi.Common.XmlUtils.XFactory.GenByChild<Hi.Numerical.NcEnv>(
+            src.Element(nameof(Hi.Numerical.NcEnv)), fileDir, progress, true, res) ?? NcRunner.NcEnv;
         PlayerCommand = Hi.Common.XmlUtils.XFactory.GenByChild<Hi.SessionCommands.ISessionCommand>(
             src.Element(nameof(PlayerCommand)), fileDir, progress, true, res) ?? PlayerCommand;
         if (src.Element(nameof(StepColorTreeList)) is { } trees)
@@ -55,6 +60,8 @@ public partial class MachiningProject : Hi.Common.XmlUtils.IMakeXmlSource
                 MachiningEquipment.MakeXmlSource(fileDir, null, exhibitionOnly)),
             Workpiece == null ? null : new System.Xml.Linq.XElement(nameof(Workpiece),
                 Workpiece.MakeXmlSource(fileDir, null, exhibitionOnly)),
+            NcRunner?.NcEnv == null ? null : new System.Xml.Linq.XElement(nameof(Hi.Numerical.NcEnv),
+                NcRunner.NcEnv.MakeXmlSource(fileDir, null, exhibitionOnly)),
             PlayerCommand == null ? null : new System.Xml.Linq.XElement(nameof(PlayerCommand),
                 PlayerCommand.MakeXmlSource(fileDir, null, exhibitionOnly)),
             new System.Xml.Linq.XElement(nameof(StepColorTreeList),
@@ -87,7 +94,7 @@ public partial class MachiningProject : Hi.Common.XmlUtils.IMakeXmlSource
     /// <summary>The session messages reported while this project is the service's project.</summary>
     public SessionMessageHost SessionMessageHost { get; } = new();
 
-    /// <summary>Runs NC lines of the project's programs.</summary>
+    /// <summary>Runs NC lines of the project's programs; its controller settings (<see cref="Hi.Numerical.NcEnv"/>) are saved with the project.</summary>
     public Hi.Numerical.NcRunner NcRunner { get; internal set; }
 
     /// <summary>The player of the project service that holds this project.</summary>
