@@ -212,8 +212,7 @@ public class MachiningSession : IDisposable
         }
     }
 
-    /// <summary>The controller's rapid feedrate; 10000 mm/min when the controller gives none.</summary>
-    private double RapidFeed_mmdmin => project.NcRunner?.NcEnv is { RapidFeedrate_mmdmin: > 0 } env ? env.RapidFeedrate_mmdmin : 10000;
+    private double RapidFeed_mmdmin => 10000;
 
     /// <summary>One linear move read from a program line.</summary>
     internal sealed record NcMotion(vec3d_t From, vec3d_t To, bool IsRapid, double Feed_mmdmin, double Spindle_rpm, int ToolId)
