@@ -6,9 +6,12 @@ using Hi.MachiningSteps;
 
 namespace Hi.CutterLocations.ClStrips;
 
-public class ClStrip
+public class ClStrip : Hi.Disp.IDisplayee
 {
     private readonly List<ClStripPos> stripPoses = new();
+
+    /// <summary>Draws the strip; the stand-in draws nothing.</summary>
+    public void Display(Hi.Disp.Bind bind) { }
 
     /// <summary>Held for reading while poses are read; taken for writing to clear the strip.</summary>
     public ReaderWriterLockSlim StripPosesClearLock { get; } = new(LockRecursionPolicy.SupportsRecursion);

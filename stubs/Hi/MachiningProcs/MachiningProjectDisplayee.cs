@@ -1,42 +1,23 @@
-// Stand-in for the display engine's drawing of a machining project
-// (Hi.MachiningProcs.MachiningProjectDisplayee): it reads the project through its getter and keeps
-// the rendering flags and the coordinate entries shown; nothing is drawn.
+// Stand-in for the display engine's project displayee (Hi.MachiningProcs.MachiningProjectDisplayee):
+// the project drawing of DynamicMachiningProjectDisplayee, with the anchor it is viewed from and the
+// coordinate entry displayees the controller panels edit.
 using System.Collections;
-using Hi.Disp;
 using Hi.Mech.Topo;
 using Hi.Numerical;
 
 namespace Hi.MachiningProcs
 {
-	public class MachiningProjectDisplayee : IDisplayee
+	public class MachiningProjectDisplayee(Func<MachiningProject?> machiningProjectHost)
+		: DynamicMachiningProjectDisplayee(machiningProjectHost)
 	{
-		static readonly Anchor RootAnchor = new(nameof(MachiningProjectDisplayee));
+		/// <summary>The anchor the project is viewed from: the machine's table buckle.</summary>
+		public static Anchor GetAnchor(MachiningProject? machiningProject, BitArray renderingFlagBitArray)
+			=> machiningProject?.MachiningEquipment?.GetMachiningChain().GetTableBuckle();
 
-		readonly Func<MachiningProject> machiningProjectHost;
+		public IsoCoordinateEntryDisplayee IsoCoordinateEntryDisplayee
+			=> MachiningProject?.CoordinateEntryDisplayee.IsoCoordinateEntryDisplayee;
 
-		public MachiningProjectDisplayee(Func<MachiningProject> machiningProjectHost)
-		{
-			this.machiningProjectHost = machiningProjectHost;
-		}
-
-		public MachiningProject MachiningProject => machiningProjectHost?.Invoke();
-
-		/// <summary>Indexed by <see cref="RenderingFlag"/>; the dimension bar and the workpiece are on at first.</summary>
-		public BitArray RenderingFlagBitArray { get; set; } = new(Enum.GetValues<RenderingFlag>().Length)
-		{
-			[(int)RenderingFlag.DimensionBarMm] = true,
-			[(int)RenderingFlag.Workpiece] = true
-		};
-
-		public IsoCoordinateEntryDisplayee IsoCoordinateEntryDisplayee { get; } = new();
-
-		public HeidenhainCoordinateEntryDisplayee HeidenhainCoordinateEntryDisplayee { get; } = new();
-
-		public Anchor GetAnchor() => GetAnchor(MachiningProject, RenderingFlagBitArray);
-
-		/// <summary>The frame the project is drawn in; one root frame here.</summary>
-		public static Anchor GetAnchor(MachiningProject machiningProject, BitArray renderingFlagBitArray) => RootAnchor;
-
-		public void Display(Bind bind) { }
+		public HeidenhainCoordinateEntryDisplayee HeidenhainCoordinateEntryDisplayee
+			=> MachiningProject?.CoordinateEntryDisplayee.HeidenhainCoordinateEntryDisplayee;
 	}
 }
