@@ -121,6 +121,11 @@ public sealed class SessionJobTests : IDisposable
         service.RegisterStepColorTree(tree);
 
         Assert.True(service.TryGetStepColorTree("Motion", out var compiled));
+        // The scan tallies touched steps only: the three feed moves, all cutting.
+        var scan = service.ScanStepColorTree(compiled, 0, 100, CancellationToken.None);
+        Assert.True(scan.Completed);
+        Assert.Equal((4, 3), (scan.End, scan.ScannedSteps));
+        Assert.Equal([0, 3], scan.Leaves.Select(leaf => leaf.Steps));
         var motion = service.StepPropertyAccessDictionary["Motion"];
         var leafIds = service.ClStrip.StripPosesThreadSafeSelect(p => motion.GetQuantityFunc(p.MachiningStep));
         var rapidId = compiled.Leaves[0].Id;
