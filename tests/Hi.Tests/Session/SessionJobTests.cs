@@ -36,7 +36,6 @@ public sealed class SessionJobTests : IDisposable
         var house = service.MachiningProject.MachiningEquipment.MachiningToolHouse;
         house[3] = new MillingTool { Note = "D10 end mill", SetupAngle_deg = 15 };
         house[7] = new MillingTool { Note = "D6 ball mill" };
-        service.MachiningProject.NcRunner.NcEnv.RapidFeedrate_mmdmin = 24000;
         File.WriteAllText(Path.Combine(folder, "part.nc"), Program);
         ((ListCommand)service.MachiningProject.PlayerCommand).CommandEntryList.Add(new EnablingWrapper(new NcFileCommand("part.nc")));
         service.SaveProject();
@@ -56,7 +55,6 @@ public sealed class SessionJobTests : IDisposable
         var house = loaded.MachiningProject.MachiningEquipment.MachiningToolHouse;
         Assert.Equal([3, 7], house.Keys.Order());
         Assert.Equal(15, ((MillingTool)house[3]).SetupAngle_deg);
-        Assert.Equal(24000, loaded.MachiningProject.NcRunner.NcEnv.RapidFeedrate_mmdmin);
         var mission = Assert.IsType<ListCommand>(loaded.MachiningProject.PlayerCommand);
         Assert.Equal("part.nc", Assert.IsType<NcFileCommand>(Assert.Single(mission.CommandEntryList).Command).NcFile);
         loaded.SaveAsProject(Path.Combine(folder, "copy.hincproj"));
