@@ -46,9 +46,6 @@ public partial class MachiningProject : Hi.Common.XmlUtils.IMakeXmlSource
             src.Element(nameof(Hi.Numerical.NcEnv)), fileDir, progress, true, res) ?? NcRunner.NcEnv;
         PlayerCommand = Hi.Common.XmlUtils.XFactory.GenByChild<Hi.SessionCommands.ISessionCommand>(
             src.Element(nameof(PlayerCommand)), fileDir, progress, true, res) ?? PlayerCommand;
-        // The controller settings the runner works with; a project without them gets the defaults.
-        NcRunner = new Hi.Numerical.NcRunner(this) { NcEnv = Hi.Common.XmlUtils.XFactory.GenByChild<Hi.Numerical.NcEnv>(
-            src.Element(nameof(Hi.Numerical.NcEnv)), fileDir, progress, true, res) ?? new() };
         if (src.Element(nameof(StepColorTreeList)) is { } trees)
             StepColorTreeList = trees.Elements().Select(e => new StepColorTree(e)).ToList();
         if (src.Element(nameof(StepVariableList)) is { } variables)
@@ -67,8 +64,6 @@ public partial class MachiningProject : Hi.Common.XmlUtils.IMakeXmlSource
                 NcRunner.NcEnv.MakeXmlSource(fileDir, null, exhibitionOnly)),
             PlayerCommand == null ? null : new System.Xml.Linq.XElement(nameof(PlayerCommand),
                 PlayerCommand.MakeXmlSource(fileDir, null, exhibitionOnly)),
-            NcRunner?.NcEnv == null ? null : new System.Xml.Linq.XElement(nameof(Hi.Numerical.NcEnv),
-                NcRunner.NcEnv.MakeXmlSource(fileDir, null, exhibitionOnly)),
             new System.Xml.Linq.XElement(nameof(StepColorTreeList),
                 StepColorTreeList?.Select(t => t.MakeXmlSource(fileDir, null, exhibitionOnly))),
             new System.Xml.Linq.XElement(nameof(StepVariableList),
