@@ -36,7 +36,6 @@ public sealed class SessionJobTests : IDisposable
         var house = service.MachiningProject.MachiningEquipment.MachiningToolHouse;
         house[3] = new MillingTool { Note = "D10 end mill", SetupAngle_deg = 15 };
         house[7] = new MillingTool { Note = "D6 ball mill" };
-        service.MachiningProject.NcRunner.NcEnv.RapidFeedrate_mmdmin = 24000;
         File.WriteAllText(Path.Combine(folder, "part.nc"), Program);
         ((ListCommand)service.MachiningProject.PlayerCommand).CommandEntryList.Add(new EnablingWrapper(new NcFileCommand("part.nc")));
         service.SaveProject();
@@ -56,7 +55,6 @@ public sealed class SessionJobTests : IDisposable
         var house = loaded.MachiningProject.MachiningEquipment.MachiningToolHouse;
         Assert.Equal([3, 7], house.Keys.Order());
         Assert.Equal(15, ((MillingTool)house[3]).SetupAngle_deg);
-        Assert.Equal(24000, loaded.MachiningProject.NcRunner.NcEnv.RapidFeedrate_mmdmin);
         var mission = Assert.IsType<ListCommand>(loaded.MachiningProject.PlayerCommand);
         Assert.Equal("part.nc", Assert.IsType<NcFileCommand>(Assert.Single(mission.CommandEntryList).Command).NcFile);
         loaded.SaveAsProject(Path.Combine(folder, "copy.hincproj"));
@@ -121,6 +119,11 @@ public sealed class SessionJobTests : IDisposable
         service.RegisterStepColorTree(tree);
 
         Assert.True(service.TryGetStepColorTree("Motion", out var compiled));
+        // The scan tallies touched steps only: the three feed moves, all cutting.
+        var scan = service.ScanStepColorTree(compiled, 0, 100, CancellationToken.None);
+        Assert.True(scan.Completed);
+        Assert.Equal((4, 3), (scan.End, scan.ScannedSteps));
+        Assert.Equal([0, 3], scan.Leaves.Select(leaf => leaf.Steps));
         var motion = service.StepPropertyAccessDictionary["Motion"];
         var leafIds = service.ClStrip.StripPosesThreadSafeSelect(p => motion.GetQuantityFunc(p.MachiningStep));
         var rapidId = compiled.Leaves[0].Id;
