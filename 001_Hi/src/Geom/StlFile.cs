@@ -21,12 +21,6 @@ public class StlFile : IStlSource
 
     public StlFile() { }
 
-    public StlFile(string sourceFile, string baseDirectory)
-    {
-        SourceFile = sourceFile;
-        BaseDirectory = baseDirectory;
-    }
-
     public StlFile(XElement src, string baseDirectory)
     {
         SourceFile = src.Element(nameof(SourceFile))?.Value;

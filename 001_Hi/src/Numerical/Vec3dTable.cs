@@ -10,8 +10,6 @@ public class Vec3dTable : Dictionary<int, Vec3d>
     const string RowElement = "Row";
     const string IdAttribute = "Id";
 
-    public Vec3dTable() { }
-
     /// <summary>A table with zero vectors under <paramref name="ids"/>.</summary>
     public Vec3dTable(IEnumerable<int> ids)
     {

@@ -18,11 +18,6 @@ public class StaticTranslation : ITransformer
 
     public StaticTranslation() { }
 
-    public StaticTranslation(Vec3d trans)
-    {
-        Trans = trans;
-    }
-
     public StaticTranslation(XElement src, string baseDirectory)
     {
         Trans = ModelXml.Vec(src, nameof(Trans), Trans);
