@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Runtime.ExceptionServices;
 using System.Text;
 using Hi.Common;
 using Hi.Common.PathUtils;
@@ -340,10 +339,7 @@ public static partial class ResourceSeeder
 
     private static void RemoveDirectoryConfirmedUnder(PathPolicy policy, string rootFull, string directoryPath)
     {
-        Exception? fault = null;
         RemoveTreeUnder(policy, rootFull, directoryPath, directoryPath);
-        if (fault is not null)
-            ExceptionDispatchInfo.Throw(fault);
     }
 
     private static void DeleteFile(string rootFull, string filePath)
