@@ -104,8 +104,6 @@ public sealed partial class CloudLeaseClient : IDisposable
         if (!answer.Ok) {
             string error = answer.Error + ": " + answer.Message;
             RecordSync(false, error, now);
-            StateError = error;
-            StateErrorUtc = now;
             Logger.LogWarning("cloud lease renewal refused by {Server}: {Status} {Error}", answer.Server?.Key, answer.Status, error);
             if (answer.Status == 401) {
                 return DropChain(true) ?? CloudSyncOutcome.SignInRequired;
