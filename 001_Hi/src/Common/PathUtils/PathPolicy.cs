@@ -127,7 +127,7 @@ public class PathPolicy
         refusal = PathRefusal.None;
         if (Roots == null)
             return true;
-        var holding = Roots.Where(r => r.Holds(fullPath)).ToList();
+        var holding = RootsHolding(fullPath);
         if (holding.Count == 0)
             return Refuse(PathRefusal.Undesignated, out refusal);
         if (access == PathAccess.Write && holding.All(r => r.ReadOnly))
