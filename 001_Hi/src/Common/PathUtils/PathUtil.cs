@@ -24,7 +24,7 @@ public static class PathUtil
             return false;
         var rel = Path.GetRelativePath(Path.GetFullPath(directory), Path.GetFullPath(path));
         return rel == "." || !Path.IsPathRooted(rel) && rel != ".." &&
-               !rel.StartsWith(".." + Path.DirectorySeparatorChar) && !rel.StartsWith("../");
+               !rel.StartsWith(".." + Path.DirectorySeparatorChar);
     }
 
     /// <summary><paramref name="path"/> relative to <paramref name="baseDirectory"/>; a null base gives the path.</summary>
