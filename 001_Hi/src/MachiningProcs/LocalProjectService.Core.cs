@@ -323,10 +323,7 @@ public partial class LocalProjectService
             return false;
         PacePlayer.Reset();
         ResetNcResultTracking();
-        MachiningActRunner.WaitAll();
-        WorkpieceService.ResetMeshedGeom();
-        MachiningActRunner.ResetStateAndClStrip(StepDiagnosticProgress, progress);
-        ClStrip?.Clear();
+        ClearPlayedRuntime(progress);
         RestartSetupAngleEstimation();
         return true;
     }

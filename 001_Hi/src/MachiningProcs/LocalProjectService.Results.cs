@@ -106,7 +106,10 @@ public partial class LocalProjectService
         => PacePlayer.IsOnPlayerThread ? PlayerCancellationToken : CancellationToken.None;
 
     /// <summary>Clears what playing produced, so the replay fills an empty strip.</summary>
-    private void PrepareNcResultReview(NcResultReview review, IProgress<IMessage> progress)
+    private void PrepareNcResultReview(NcResultReview review, IProgress<IMessage> progress) => ClearPlayedRuntime(progress);
+
+    /// <summary>Clears what playing produced: pending acts drain, then geometry, act state and strip are reset.</summary>
+    private void ClearPlayedRuntime(IProgress<IMessage> progress)
     {
         MachiningActRunner.WaitAll();
         WorkpieceService.ResetMeshedGeom();
@@ -131,10 +134,7 @@ public partial class LocalProjectService
         if (PeekOpenNcResultReview() == null)
             return;
         TeardownNcResultReviewCore();
-        MachiningActRunner.WaitAll();
-        WorkpieceService.ResetMeshedGeom();
-        MachiningActRunner.ResetStateAndClStrip(StepDiagnosticProgress, messageProgress);
-        ClStrip?.Clear();
+        ClearPlayedRuntime(messageProgress);
         ReportNcResultReviewClosed(messageProgress ?? ShellProgress);
     }
 
