@@ -578,7 +578,7 @@ namespace Hi.MachiningProcs
             }
         }
 
-        private string ResolvePath(string relPath, PathAccess access) {
+        internal string ResolvePath(string relPath, PathAccess access) {
             return PathPolicy.Current.Resolve(MachiningProject?.BaseDirectory, relPath.Replace('\\', '/'), access);
         }
 

@@ -67,8 +67,7 @@ public class SessionShell
 
     string BaseDirectory => ProjectService.MachiningProject?.BaseDirectory;
 
-    string Resolve(string relPath, PathAccess access)
-        => PathPolicy.Current.Resolve(BaseDirectory, relPath.Replace('\\', '/'), access);
+    string Resolve(string relPath, PathAccess access) => ProjectService.ResolvePath(relPath, access);
 
     #region Player
 
