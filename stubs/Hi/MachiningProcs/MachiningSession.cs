@@ -287,13 +287,20 @@ public class MachiningSession : IDisposable
     public void WriteStepFiles(string pathTemplate, ClStrip clStrip, IProgress<IMessage> progress)
     {
         var steps = clStrip?.StripPosesThreadSafeSelect(p => p.MachiningStep).Where(s => s != null).ToList() ?? [];
+        foreach (var path in WritePerNcName(pathTemplate, steps.Select(StepLine).Prepend("StepIndex,ToolId,Duration_s")))
+            progress?.SystemProgress(nameof(WriteStepFiles), path);
+    }
+
+    /// <summary>Writes <paramref name="lines"/> to the template's path of each program run so far, giving each path once written.</summary>
+    private IEnumerable<string> WritePerNcName(string pathTemplate, IEnumerable<string> lines)
+    {
         foreach (var ncName in NcNames.DefaultIfEmpty("--"))
         {
             var path = pathTemplate.Replace("[NcName]", ncName);
             if (Path.GetDirectoryName(path) is { Length: > 0 } directory)
                 Directory.CreateDirectory(directory);
-            File.WriteAllLines(path, steps.Select(StepLine).Prepend("StepIndex,ToolId,Duration_s"));
-            progress?.SystemProgress(nameof(WriteStepFiles), path);
+            File.WriteAllLines(path, lines);
+            yield return path;
         }
     }
 
@@ -307,16 +314,7 @@ public class MachiningSession : IDisposable
             .Where(cl => !double.IsNaN(cl.Point.x))
             .Select(cl => string.Create(CultureInfo.InvariantCulture, $"G1 X{cl.Point.x:0.####} Y{cl.Point.y:0.####} Z{cl.Point.z:0.####}"))
             .ToList() ?? [];
-        var written = new List<string>();
-        foreach (var ncName in NcNames.DefaultIfEmpty("--"))
-        {
-            var path = pathTemplate.Replace("[NcName]", ncName);
-            if (Path.GetDirectoryName(path) is { Length: > 0 } directory)
-                Directory.CreateDirectory(directory);
-            File.WriteAllLines(path, lines);
-            written.Add(path);
-        }
-        return written;
+        return WritePerNcName(pathTemplate, lines).ToList();
     }
 
     #endregion
