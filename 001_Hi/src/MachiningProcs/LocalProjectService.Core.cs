@@ -165,10 +165,7 @@ public partial class LocalProjectService
         {
             CloseNcResultReviewCore(null);
             if (project != null)
-            {
                 project.PacePlayer = PacePlayer;
-                project.NcRunner ??= new Hi.Numerical.NcRunner(project);
-            }
             Volatile.Write(ref machiningProject, project);
             machiningProjectPath = path;
             RefreshStepKeyAbsence();

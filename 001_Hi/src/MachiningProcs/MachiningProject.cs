@@ -95,7 +95,7 @@ public partial class MachiningProject : Hi.Common.XmlUtils.IMakeXmlSource
     public SessionMessageHost SessionMessageHost { get; } = new();
 
     /// <summary>Runs NC lines of the project's programs; its controller settings (<see cref="Hi.Numerical.NcEnv"/>) are saved with the project.</summary>
-    public Hi.Numerical.NcRunner NcRunner { get; internal set; }
+    public Hi.Numerical.NcRunner NcRunner { get; }
 
     /// <summary>The player of the project service that holds this project.</summary>
     public PacePlayer PacePlayer { get; internal set; }
