@@ -96,7 +96,7 @@ public partial class LocalProjectService
                 var awaited = await Task.WhenAny(completion.Task, observedTask!).ConfigureAwait(false);
                 if (!ReferenceEquals(awaited, completion.Task))
                 {
-                    completion.TrySetResult(OutcomeResult(
+                    completion.TrySetResult(Recompute(
                         StepPhysicsRecomputeOutcome.TimedOut));
                 }
                 else

@@ -479,7 +479,7 @@ public partial class LocalProjectService
     {
         followUp = null;
         if (MachiningProject == null)
-            return OutcomeResult(StepPhysicsRecomputeOutcome.NoProject);
+            return Recompute(StepPhysicsRecomputeOutcome.NoProject);
         MachiningActRunner.WaitAll();
         return MachiningActRunner.RecomputeStepPhysics(ClStrip, session?.EnablePhysics ?? false, criticalStepIndex, progress, cancellationToken);
     }
@@ -487,8 +487,6 @@ public partial class LocalProjectService
     /// <summary>Recomputes step physics for the web API; the tool id only narrows the report.</summary>
     public Task<StepPhysicsRecomputeResult> RecomputeStepPhysicsOnPlayerAsync(int? toolId, IProgress<IMessage> progress)
         => RecomputeStepPhysicsAsync(progress);
-
-    private static StepPhysicsRecomputeResult OutcomeResult(StepPhysicsRecomputeOutcome outcome) => new(outcome);
 
     private static StepPhysicsRecomputeResult Recompute(StepPhysicsRecomputeOutcome outcome) => new(outcome);
 
