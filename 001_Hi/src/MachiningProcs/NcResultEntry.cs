@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using Hi.SqliteUtils;
 
 namespace Hi.MachiningProcs;
 
@@ -23,7 +22,7 @@ public sealed record NcResultEntry(
     string? Error)
 {
     /// <summary>The record-store database path.</summary>
-    public string DatabasePath => Path.Combine(Directory, NcResultMeta.DatabaseName);
+    public string DatabasePath => Path.Combine(Directory, NcResultFolderLayout.StorageFileName);
 
     /// <summary>True when no error was recorded for the entry.</summary>
     public bool Opened => Error is null;

@@ -29,9 +29,6 @@ public sealed record NcResultMeta(
 	DateTime? BriefsAmendedUtc,
 	int? NodeAttachCount)
 {
-	/// <summary>結果フォルダ内の結果ストレージのファイル名。</summary>
-	public const string DatabaseName = Hi.MachiningProcs.NcResultRecorder.DatabaseFileName;
-
 	/// <summary><c>appmeta</c> を全行読む。</summary>
 	internal static NcResultMeta Of(SqliteConnection c, int fallbackSchemaVersion)
 	{
