@@ -88,18 +88,6 @@ internal sealed class BundleReader
     public byte[] ExportArray()
     {
         byte[][] records = _bundle.Records;
-        int total = 4 + 4 * records.Length;
-        foreach (byte[] record in records) total += record?.Length ?? 0;
-        byte[] raw = new byte[total];
-        BinaryPrimitives.WriteInt32LittleEndian(raw, records.Length);
-        int at = 4 + 4 * records.Length;
-        for (int slot = 0; slot < records.Length; slot++)
-        {
-            BinaryPrimitives.WriteInt32LittleEndian(raw.AsSpan(4 + 4 * slot), records[slot]?.Length ?? -1);
-            if (records[slot] == null) continue;
-            records[slot].CopyTo(raw, at);
-            at += records[slot].Length;
-        }
-        return raw;
+        return TableStreamBuffer.Pack(Array.ConvertAll(records, record => record?.Length ?? -1), (slot, destination) => records[slot].CopyTo(destination));
     }
 }

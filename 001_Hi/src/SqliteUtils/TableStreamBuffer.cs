@@ -7,6 +7,9 @@ namespace Hi.SqliteUtils;
 /// <summary>Receives one finished chunk: its key, first record index, record count and raw (uncompressed) bytes.</summary>
 internal delegate void ChunkSink(int chunkKey, int firstIndex, int recordCount, ReadOnlySpan<byte> raw);
 
+/// <summary>Copies the record of <paramref name="slot"/> into <paramref name="destination"/>, which is exactly its length.</summary>
+internal delegate void SlotCopy(int slot, Span<byte> destination);
+
 /// <summary>
 /// Collects the records of one table into chunks of <see cref="SqliteNcResultStorage.StepsPerChunk"/> slots;
 /// a record's index picks its chunk (index / slots) and slot (index % slots). Raw chunk layout:
@@ -67,30 +70,32 @@ internal sealed class TableStreamBuffer
         if (_chunkKey >= 0 && _count > 0)
         {
             byte[] data = _data.GetBuffer();
-            int total = 4 + 4 * Slots;
-            int first = -1;
-            for (int slot = 0; slot < Slots; slot++)
-            {
-                if (_lengths[slot] < 0) continue;
-                if (first < 0) first = _chunkKey * Slots + slot;
-                total += _lengths[slot];
-            }
-            byte[] raw = new byte[total];
-            BinaryPrimitives.WriteInt32LittleEndian(raw, Slots);
-            int at = 4 + 4 * Slots;
-            for (int slot = 0; slot < Slots; slot++)
-            {
-                BinaryPrimitives.WriteInt32LittleEndian(raw.AsSpan(4 + 4 * slot), _lengths[slot]);
-                if (_lengths[slot] <= 0) continue;
-                data.AsSpan(_offsets[slot], _lengths[slot]).CopyTo(raw.AsSpan(at));
-                at += _lengths[slot];
-            }
-            _sink(_chunkKey, first, _count, raw);
+            int first = _chunkKey * Slots + Array.FindIndex(_lengths, length => length >= 0);
+            _sink(_chunkKey, first, _count, Pack(_lengths, (slot, destination) => data.AsSpan(_offsets[slot], _lengths[slot]).CopyTo(destination)));
         }
         _data.SetLength(0);
         Array.Fill(_lengths, -1);
         _count = 0;
         _chunkKey = -1;
+    }
+
+    /// <summary>The raw chunk of the given slot lengths (-1 for an empty slot); <paramref name="copy"/> fills in each record.</summary>
+    internal static byte[] Pack(ReadOnlySpan<int> lengths, SlotCopy copy)
+    {
+        int total = 4 + 4 * lengths.Length;
+        foreach (int length in lengths)
+            if (length > 0) total += length;
+        byte[] raw = new byte[total];
+        BinaryPrimitives.WriteInt32LittleEndian(raw, lengths.Length);
+        int at = 4 + 4 * lengths.Length;
+        for (int slot = 0; slot < lengths.Length; slot++)
+        {
+            BinaryPrimitives.WriteInt32LittleEndian(raw.AsSpan(4 + 4 * slot), lengths[slot]);
+            if (lengths[slot] <= 0) continue;
+            copy(slot, raw.AsSpan(at, lengths[slot]));
+            at += lengths[slot];
+        }
+        return raw;
     }
 
     private void CloseSlot()
