@@ -168,7 +168,7 @@ public class NcResultRecordingTests : IDisposable
         Assert.Null(bundle.TryGet(3));
         Assert.False(bundle.AnyUpdated());
 
-        byte[] brief = BinIo(w => { MillingForceBrief.WriteBin(w, new MillingForceBrief(MillingForceBrief.NoCutTag, 0, 0)); });
+        byte[] brief = Hi.Common.BinIoUtil.GetBytes(w => { MillingForceBrief.WriteBin(w, new MillingForceBrief(MillingForceBrief.NoCutTag, 0, 0)); });
         Assert.Equal(MillingForceBrief.NoCutTag, brief[1]);
         record[^1] = 9;
         bundle.Replace(1, record);
@@ -176,8 +176,6 @@ public class NcResultRecordingTests : IDisposable
         Assert.Equal(9, again.TryGet(1)[^1]);
         Assert.Equal(bundle.TryGet(2), again.TryGet(2));
     }
-
-    static byte[] BinIo(Action<BinaryWriter> write) => Hi.Common.BinIoUtil.GetBytes(write);
 
     [Fact]
     public void AnExistingResultFileIsNeverOverwritten()
