@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Hi.Geom;
 
 namespace Hi.Common
 {
@@ -21,6 +22,16 @@ namespace Hi.Common
             using (var writer = new BinaryWriter(stream))
                 write(writer);
             return stream.ToArray();
+        }
+
+        /// <summary>Reads a vector written by <see cref="WriteVec3d"/>: x, y, z as doubles.</summary>
+        public static vec3d_t ReadVec3d(BinaryReader reader) => new(reader.ReadDouble(), reader.ReadDouble(), reader.ReadDouble());
+
+        public static void WriteVec3d(BinaryWriter writer, vec3d_t v)
+        {
+            writer.Write(v.x);
+            writer.Write(v.y);
+            writer.Write(v.z);
         }
     }
 }

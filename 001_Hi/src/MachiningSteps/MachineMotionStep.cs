@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Hi.Common;
 using Hi.Geom;
 
 namespace Hi.MachiningSteps
@@ -21,9 +22,9 @@ namespace Hi.MachiningSteps
             EndTimecode = new TimeSpan(reader.ReadInt64());
             Feedrate_mmdmin = reader.ReadDouble();
             SpindleSpeed_rpm = reader.ReadDouble();
-            PreProgramXyz = ReadVec(reader);
-            ProgramXyz = ReadVec(reader);
-            ProgramAbc_deg = ReadVec(reader);
+            PreProgramXyz = BinIoUtil.ReadVec3d(reader);
+            ProgramXyz = BinIoUtil.ReadVec3d(reader);
+            ProgramAbc_deg = BinIoUtil.ReadVec3d(reader);
             Distance_mm = reader.ReadDouble();
             ProgramZeroLegs = programZeroLegs;
             SeqOnWorkpieceGeomCoordinate = new SeqPair<mat4d_t>(preOnWorkpiece, curOnWorkpiece);
@@ -56,19 +57,10 @@ namespace Hi.MachiningSteps
             writer.Write(EndTimecode.Ticks);
             writer.Write(Feedrate_mmdmin);
             writer.Write(SpindleSpeed_rpm);
-            WriteVec(writer, PreProgramXyz);
-            WriteVec(writer, ProgramXyz);
-            WriteVec(writer, ProgramAbc_deg);
+            BinIoUtil.WriteVec3d(writer, PreProgramXyz);
+            BinIoUtil.WriteVec3d(writer, ProgramXyz);
+            BinIoUtil.WriteVec3d(writer, ProgramAbc_deg);
             writer.Write(Distance_mm);
-        }
-
-        static vec3d_t ReadVec(BinaryReader reader) => new vec3d_t(reader.ReadDouble(), reader.ReadDouble(), reader.ReadDouble());
-
-        static void WriteVec(BinaryWriter writer, vec3d_t v)
-        {
-            writer.Write(v.x);
-            writer.Write(v.y);
-            writer.Write(v.z);
         }
     }
 }

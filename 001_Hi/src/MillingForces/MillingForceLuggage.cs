@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Hi.Common;
 using Hi.Geom;
 
 namespace Hi.MillingForces
@@ -28,9 +29,9 @@ namespace Hi.MillingForces
             CuttingForcesToWorkpieceOnProgramCoordinate_N = new vec3d_t[count];
             for (int i = 0; i < count; i++)
             {
-                CuttingForcesToToolOnToolRunningCoordinate_N[i] = ReadVec(reader);
-                MomentsToToolOnToolRunningCoordinate_Nm[i] = ReadVec(reader);
-                CuttingForcesToWorkpieceOnProgramCoordinate_N[i] = ReadVec(reader);
+                CuttingForcesToToolOnToolRunningCoordinate_N[i] = BinIoUtil.ReadVec3d(reader);
+                MomentsToToolOnToolRunningCoordinate_Nm[i] = BinIoUtil.ReadVec3d(reader);
+                CuttingForcesToWorkpieceOnProgramCoordinate_N[i] = BinIoUtil.ReadVec3d(reader);
             }
         }
 
@@ -48,19 +49,10 @@ namespace Hi.MillingForces
             writer.Write(CuttingForcesToToolOnToolRunningCoordinate_N.Length);
             for (int i = 0; i < CuttingForcesToToolOnToolRunningCoordinate_N.Length; i++)
             {
-                WriteVec(writer, CuttingForcesToToolOnToolRunningCoordinate_N[i]);
-                WriteVec(writer, MomentsToToolOnToolRunningCoordinate_Nm[i]);
-                WriteVec(writer, CuttingForcesToWorkpieceOnProgramCoordinate_N[i]);
+                BinIoUtil.WriteVec3d(writer, CuttingForcesToToolOnToolRunningCoordinate_N[i]);
+                BinIoUtil.WriteVec3d(writer, MomentsToToolOnToolRunningCoordinate_Nm[i]);
+                BinIoUtil.WriteVec3d(writer, CuttingForcesToWorkpieceOnProgramCoordinate_N[i]);
             }
-        }
-
-        static vec3d_t ReadVec(BinaryReader reader) => new(reader.ReadDouble(), reader.ReadDouble(), reader.ReadDouble());
-
-        static void WriteVec(BinaryWriter writer, vec3d_t v)
-        {
-            writer.Write(v.x);
-            writer.Write(v.y);
-            writer.Write(v.z);
         }
     }
 }
