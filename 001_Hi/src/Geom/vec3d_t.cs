@@ -13,6 +13,9 @@ public struct vec3d_t(double x, double y, double z)
     public static vec3d_t NaN => new(double.NaN, double.NaN, double.NaN);
     public static vec3d_t Zero => default;
 
+    /// <summary>Component <paramref name="index"/>: 0 is x, 1 is y, 2 is z.</summary>
+    public readonly double At(int index) => index switch { 0 => x, 1 => y, 2 => z, _ => throw new ArgumentOutOfRangeException(nameof(index)) };
+
     public readonly double LengthSquare => x * x + y * y + z * z;
     public readonly double Length => Math.Sqrt(LengthSquare);
 

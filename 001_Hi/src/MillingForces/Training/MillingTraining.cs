@@ -237,7 +237,7 @@ namespace Hi.MillingForces.Training
                             {
                                 Category = new SampleCategory(segmentNo, i, flag),
                                 InputArray = inputLists[k][angleIndex],
-                                Output = k == 0 ? shot.Force_N.x : k == 1 ? shot.Force_N.y : shot.Force_N.z
+                                Output = shot.Force_N.At(k)
                             };
                             if (EnableSampleNormalization) s.NormalizeByInput();
                             samplesThisAngle.Add(s);
@@ -253,7 +253,7 @@ namespace Hi.MillingForces.Training
                             {
                                 Category = new SampleCategory(segmentNo, i, flag),
                                 InputArray = inputLists6[k][angleIndex],
-                                Output = k == 0 ? shot.Moment_Nm.x : k == 1 ? shot.Moment_Nm.y : shot.Moment_Nm.z
+                                Output = shot.Moment_Nm.At(k)
                             };
 
                             // The Mz scaling must precede normalization so that normalization sees
