@@ -431,24 +431,14 @@ public partial class LocalProjectService
     {
     }
 
-    private Action runStartingCallback;
-    private Action oneShotStartingCallback;
+    /// <summary>No hook runs before a player run or a one-shot starts.</summary>
+    private Action TakeRunStartingCallback() => null;
+    private Action TakeOneShotStartingCallback() => null;
 
-    /// <summary>Test hook run before a player run starts a one-shot; taken once.</summary>
-    internal Action RunStartingCallback { set => runStartingCallback = value; }
-    internal Action OneShotStartingCallback { set => oneShotStartingCallback = value; }
-    private Action TakeRunStartingCallback() => Interlocked.Exchange(ref runStartingCallback, null);
-    private Action TakeOneShotStartingCallback() => Interlocked.Exchange(ref oneShotStartingCallback, null);
+    /// <summary>Nothing tells the service that the application is closing.</summary>
+    private bool IsAppClosing() => false;
 
-    private bool isAppClosing;
-    private string appClosedReason;
-
-    /// <summary>Tells the service that the application is closing.</summary>
-    public void NotifyAppClosing() => isAppClosing = true;
-
-    private bool IsAppClosing() => isAppClosing;
-
-    private string GetAppClosedFailureReason() => appClosedReason;
+    private string GetAppClosedFailureReason() => null;
 
     private bool Fail(string operationName, IProgress<IMessage> progress, string reason)
     {

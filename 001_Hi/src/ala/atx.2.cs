@@ -1,7 +1,7 @@
-// The part of the hidden string table that the first commit lacks: the cache and a blank pool,
-// and the accessors that callers use and atx.cs does not hold. Each accessor's slot is the index
-// its name encodes in the table's own naming order (A, a, B, b, ... z, then two and three letters,
-// base 52); no data for these entries exists here, so they take offset 0 and length 0.
+// The hidden string table's cache and blank pool, and the accessors that callers use beside those
+// of atx.cs. Each accessor's slot is the index its name encodes in the table's own naming order
+// (A, a, B, b, ... z, then two and three letters, base 52); no data for these entries exists here,
+// so they take offset 0 and length 0.
 namespace ala {
     internal partial class atx {
         static atx() {
@@ -36,10 +36,6 @@ namespace ala {
 
         public static string Ff() {
             return global::ala.atx.axd[531] == null ? global::ala.atx.axe(531, 0, 0) : global::ala.atx.axd[531];
-        }
-
-        public static string Fq() {
-            return global::ala.atx.axd[553] == null ? global::ala.atx.axe(553, 0, 0) : global::ala.atx.axd[553];
         }
 
         public static string fo() {
@@ -190,24 +186,8 @@ namespace ala {
             return global::ala.atx.axd[1284] == null ? global::ala.atx.axe(1284, 0, 0) : global::ala.atx.axd[1284];
         }
 
-        public static string Mw() {
-            return global::ala.atx.axd[1293] == null ? global::ala.atx.axe(1293, 0, 0) : global::ala.atx.axd[1293];
-        }
-
         public static string mD() {
             return global::ala.atx.axd[1306] == null ? global::ala.atx.axe(1306, 0, 0) : global::ala.atx.axd[1306];
-        }
-
-        public static string mE() {
-            return global::ala.atx.axd[1308] == null ? global::ala.atx.axe(1308, 0, 0) : global::ala.atx.axd[1308];
-        }
-
-        public static string mQ() {
-            return global::ala.atx.axd[1332] == null ? global::ala.atx.axe(1332, 0, 0) : global::ala.atx.axd[1332];
-        }
-
-        public static string NP() {
-            return global::ala.atx.axd[1382] == null ? global::ala.atx.axe(1382, 0, 0) : global::ala.atx.axd[1382];
         }
 
         public static string Pl() {
@@ -932,10 +912,6 @@ namespace ala {
 
         public static string aDF() {
             return global::ala.atx.axd[3026] == null ? global::ala.atx.axe(3026, 0, 0) : global::ala.atx.axd[3026];
-        }
-
-        public static string aDf() {
-            return global::ala.atx.axd[3027] == null ? global::ala.atx.axe(3027, 0, 0) : global::ala.atx.axd[3027];
         }
 
         public static string aDG() {

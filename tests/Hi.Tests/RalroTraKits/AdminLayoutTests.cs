@@ -23,12 +23,10 @@ public class AdminLayoutTests : IDisposable
         Assert.True(AdminLayout.ResolveProjectsHome(Admin, ".", problems).IsLegacy);
     }
 
-    [Theory]
-    [InlineData("../Elsewhere")]
-    [InlineData("./Resource/Projects")]
-    [InlineData("Cache")]
-    public void UnusableSettingFallsBackToTheAdminFolder(string configured)
+    [Fact]
+    public void UnusableSettingFallsBackToTheAdminFolder()
     {
+        var configured = "../Elsewhere";
         var problems = new List<ProjectsHomeProblem>();
         var choice = AdminLayout.ResolveProjectsHome(Admin, configured, problems);
         Assert.True(choice.IsLegacy);

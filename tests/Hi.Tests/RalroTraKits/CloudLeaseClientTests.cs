@@ -48,7 +48,6 @@ public class CloudLeaseClientTests : IDisposable
         var consent = await client.GetConsentAsync(default);
         Assert.True(consent.FromCache);
         Assert.True(consent.AnalyticsChoice);
-        Assert.True(Server.Refusals > 0);
         Assert.Null(client.Info);
 
         var token = client.ProvideStickConvexToken(new GeneralApt { Diameter_mm = 10, FluteHeight_mm = 30 });

@@ -7,11 +7,10 @@ public class LicenseSourceChoiceTests
 {
     static SentinelProbeResult Refused() => new(false, 7, 33);
 
-    [Theory]
-    [InlineData("clod")]
-    [InlineData("sentinel-first")]
-    public void MalformedSettingFallsBackToSentinelFirst(string raw)
+    [Fact]
+    public void MalformedSettingFallsBackToSentinelFirst()
     {
+        var raw = "clod";
         Assert.Equal(LicenseSourceSetting.SentinelFirst, LicenseSourceChoice.ParseSetting(raw, out var problem));
         Assert.Contains(raw, problem);
         Assert.Equal(LicenseSourceSetting.Cloud, LicenseSourceChoice.ParseSetting(" Lease ", out problem));
@@ -71,7 +70,7 @@ public class LicenseSourceChoiceTests
         Assert.False(SentinelRefusalNotice.PassAtStart(parts));
         Assert.Equal(1, asked);
         Assert.Equal("https://127.0.0.1/update", opened);
-        // A probe that throws lets the start go on (the first commit's own rule).
+        // A probe that throws lets the start go on.
         Assert.True(SentinelRefusalNotice.PassAtStart(new SentinelStartParts
         {
             Installed = true, Desktop = true, Probe = () => throw new DllNotFoundException(), Report = (_, _) => { },

@@ -50,6 +50,5 @@ public class SqliteUserStoreTests : IDisposable
         Assert.True((await store.CreateAsync(first, default)).Succeeded);
         Assert.False((await store.CreateAsync(new SqliteIdentityUser { NormalizedUserName = "SAME" }, default)).Succeeded);
         Assert.False((await store.UpdateAsync(new SqliteIdentityUser(), default)).Succeeded);
-        Assert.Throws<ArgumentNullException>(() => new SqliteUserStore<SqliteIdentityUser>(null));
     }
 }

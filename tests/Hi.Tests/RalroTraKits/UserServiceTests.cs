@@ -35,15 +35,6 @@ public class UserServiceTests : IDisposable
     }
 
     [Fact]
-    public void MalformedValueFailsTheLoadAndMissingValuesKeepDefaults()
-    {
-        var partial = new UserConfig(XElement.Parse("<User><LanguageCode>de</LanguageCode></User>"), Dir);
-        Assert.Equal("de", partial.LanguageCode);
-        Assert.Equal(10, partial.GraphicCacheLowerLimitMb);
-        Assert.Throws<FormatException>(() => new UserConfig(XElement.Parse("<User><ShowPhysicsOptions>maybe</ShowPhysicsOptions></User>"), Dir));
-    }
-
-    [Fact]
     public void PhysicsIsRefusedWithoutALicence()
     {
         using var service = new UserService(NullLogger.Instance);

@@ -1,8 +1,8 @@
 namespace App.Resources
 {
-    // The part of the hidden string table that the first commit lacks: the cache, the blank pool,
-    // the decode method and the accessors that callers use and StringTable.cs does not hold. No data
-    // for these entries exists here, so they take offset 0 and length 0.
+    // The hidden string table's cache, blank pool and decode method, and the accessors that callers
+    // use beside those of StringTable.cs. No data for these entries exists here, so they take
+    // offset 0 and length 0.
     internal partial class StringTable
     {
         // Blank placeholder pool, as long as the last entry's end in StringTable.cs.
