@@ -240,8 +240,34 @@ public partial class LocalProjectService
         var shell = new SessionShell(this, session);
         Volatile.Write(ref machiningSession, session);
         Volatile.Write(ref sessionShell, shell);
-        PacePlayer.PlayeeSource = () => project.PlayerCommand?.Run(shell) ?? [];
+        PacePlayer.PlayeeSource = () => EndOnFailure(project.PlayerCommand?.Run(shell) ?? []);
         return true;
+    }
+
+    /// <summary>
+    /// The mission's actions as the player plays them: the first that fails, in its command or in
+    /// its action, reports its error to the session messages and ends the play.
+    /// </summary>
+    private IEnumerable<Action> EndOnFailure(IEnumerable<Action> actions)
+    {
+        using var mission = actions.GetEnumerator();
+        bool going = true;
+        while (going && ReportFailure(mission.MoveNext))
+            yield return () => going = ReportFailure(() => { mission.Current?.Invoke(); return true; });
+    }
+
+    /// <summary>Runs <paramref name="run"/>; a failure other than cancelling goes to the session messages as false.</summary>
+    private bool ReportFailure(Func<bool> run)
+    {
+        try
+        {
+            return run();
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            ShellProgress.SystemError(nameof(MachiningProject.PlayerCommand), ex.Message, ex);
+            return false;
+        }
     }
 
     /// <summary>Ends the open session: the player stops and the recording ends; none open is no fault.</summary>

@@ -185,4 +185,21 @@ public sealed class SessionJobTests : IDisposable
         Assert.Contains(service.ShellProgress.Messages, m => m.GetSeverity() == MessageSeverity.Error && m.GetNotification().Contains("io"));
         Assert.Equal(4, service.ClStrip.StripPosesCount);
     }
+
+    [Fact]
+    public void MissionWhoseFirstFileIsMissingEndsWithTheErrorAndThePlayingGoesOn()
+    {
+        NewProjectWithToolsAndMission();
+        ((ListCommand)service.MachiningProject.PlayerCommand).CommandEntryList.Insert(0, new EnablingWrapper(new NcFileCommand("missing.nc")));
+        service.BeginSession(messages);
+
+        service.PacePlayer.Start();
+
+        Assert.True(SpinWait.SpinUntil(() => service.PacePlayer.IsFinished, 10000));
+        Assert.Contains(service.ShellProgress.Messages, m => m.GetSeverity() == MessageSeverity.Error && m.GetNotification().Contains("missing.nc"));
+        // The play ended at the missing file: part.nc, the entry after it, did not run.
+        Assert.Equal(0, service.ClStrip.StripPosesCount);
+        Assert.True(PlayPart(), string.Join("; ", messages.Messages.Select(m => m.GetNotification())));
+        Assert.Equal(4, service.ClStrip.StripPosesCount);
+    }
 }
