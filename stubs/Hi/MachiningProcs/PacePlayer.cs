@@ -141,6 +141,7 @@ public class PacePlayer : IDisposable
                 return false;
             if (cancellation.IsCancellationRequested)
                 cancellation = new CancellationTokenSource();
+            pauseRequested = false;
             IsRunningOneShot = true;
             SetLocked(true);
             var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
