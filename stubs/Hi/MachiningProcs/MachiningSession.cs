@@ -212,7 +212,7 @@ public class MachiningSession : IDisposable
         }
     }
 
-    private double RapidFeed_mmdmin => 10000;
+    private double RapidFeed_mmdmin => project.NcRunner.NcEnv.RapidFeedrate_mmdmin;
 
     /// <summary>One linear move read from a program line.</summary>
     internal sealed record NcMotion(vec3d_t From, vec3d_t To, bool IsRapid, double Feed_mmdmin, double Spindle_rpm, int ToolId)

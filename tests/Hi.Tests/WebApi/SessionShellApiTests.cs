@@ -55,9 +55,10 @@ public class SessionShellApiTests : IDisposable
         Assert.Equal(HttpStatusCode.OK, (await Post(client, "BeginSession")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await Post(client, "PlayNcFile?relNcFilePath=part.nc")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await Post(client, "WriteStepFiles?relFileTemplate=Output/[NcName].step.csv")).StatusCode);
-        // Three motion lines, three steps; the last cuts 60 mm at 600 mm/min with tool 1.
+        // Three motion lines, three steps; the rapid moves 10 mm at the controller's 20000 mm/min,
+        // the last cuts 60 mm at 600 mm/min with tool 1.
         var rows = File.ReadAllLines(Path.Combine(dir, "Output", "part.step.csv"));
-        Assert.Equal(["StepIndex,ToolId,Duration_s", "0,1,0.06", "1,1,1", "2,1,6"], rows);
+        Assert.Equal(["StepIndex,ToolId,Duration_s", "0,1,0.03", "1,1,1", "2,1,6"], rows);
         Assert.Equal(HttpStatusCode.OK, (await Post(client, "EndSession")).StatusCode);
         Assert.Equal("current-session", (await Refused(await Post(client, "PlayNcFile?relNcFilePath=part.nc"))).Messages.Single().Id);
     }
