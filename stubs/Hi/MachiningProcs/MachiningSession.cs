@@ -283,23 +283,28 @@ public class MachiningSession : IDisposable
 
     #region Output files
 
-    /// <summary>Writes one CSV per program: index, end position, feed, spindle speed, tool and duration of each step.</summary>
+    /// <summary>Writes one CSV per program: index, end position, feed, spindle speed, tool and duration of each of its steps.</summary>
     public void WriteStepFiles(string pathTemplate, ClStrip clStrip, IProgress<IMessage> progress)
     {
         var steps = clStrip?.StripPosesThreadSafeSelect(p => p.MachiningStep).Where(s => s != null).ToList() ?? [];
-        foreach (var path in WritePerNcName(pathTemplate, steps.Select(StepLine).Prepend("StepIndex,ToolId,Duration_s")))
+        foreach (var path in WritePerNcName(pathTemplate,
+            fileIndex => steps.Where(s => s.Sentence.FileIndex == fileIndex).Select(StepLine).Prepend("StepIndex,ToolId,Duration_s")))
             progress?.SystemProgress(nameof(WriteStepFiles), path);
     }
 
-    /// <summary>Writes <paramref name="lines"/> to the template's path of each program run so far, giving each path once written.</summary>
-    private IEnumerable<string> WritePerNcName(string pathTemplate, IEnumerable<string> lines)
+    /// <summary>
+    /// Writes the lines that <paramref name="linesOf"/> gives for each program run so far (by its
+    /// file index) to the template's path of that program, giving each path once written.
+    /// </summary>
+    private IEnumerable<string> WritePerNcName(string pathTemplate, Func<int, IEnumerable<string>> linesOf)
     {
+        int fileIndex = 0;
         foreach (var ncName in NcNames.DefaultIfEmpty("--"))
         {
             var path = pathTemplate.Replace("[NcName]", ncName);
             if (Path.GetDirectoryName(path) is { Length: > 0 } directory)
                 Directory.CreateDirectory(directory);
-            File.WriteAllLines(path, lines);
+            File.WriteAllLines(path, linesOf(fileIndex++));
             yield return path;
         }
     }
@@ -307,14 +312,14 @@ public class MachiningSession : IDisposable
     private static string StepLine(MachiningStep step)
         => string.Create(CultureInfo.InvariantCulture, $"{step.StepIndex},{step.ToolId},{step.StepDuration.TotalSeconds}");
 
-    /// <summary>Writes the strip's poses as G1 lines of one program per name; a Heidenhain controller gets the same text with a warning.</summary>
+    /// <summary>Writes the strip's poses as G1 lines, each program's own into its file; a Heidenhain controller gets the same text with a warning.</summary>
     public IReadOnlyList<string> ConvertClToNcFiles(string pathTemplate, ClStrip clStrip, IProgress<IMessage> progress)
     {
-        var lines = clStrip?.StripPosesThreadSafeSelect(p => p.ProgramCl)
-            .Where(cl => !double.IsNaN(cl.Point.x))
-            .Select(cl => string.Create(CultureInfo.InvariantCulture, $"G1 X{cl.Point.x:0.####} Y{cl.Point.y:0.####} Z{cl.Point.z:0.####}"))
+        var poses = clStrip?.StripPosesThreadSafeSelect(p => (FileIndex: p.MachiningStep?.Sentence.FileIndex, Cl: p.ProgramCl))
+            .Where(pose => !double.IsNaN(pose.Cl.Point.x))
             .ToList() ?? [];
-        return WritePerNcName(pathTemplate, lines).ToList();
+        return WritePerNcName(pathTemplate, fileIndex => poses.Where(pose => pose.FileIndex == fileIndex)
+            .Select(pose => string.Create(CultureInfo.InvariantCulture, $"G1 X{pose.Cl.Point.x:0.####} Y{pose.Cl.Point.y:0.####} Z{pose.Cl.Point.z:0.####}"))).ToList();
     }
 
     #endregion
