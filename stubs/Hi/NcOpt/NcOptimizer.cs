@@ -13,6 +13,6 @@ public static class NcOptimizer
     {
         cancellationToken.ThrowIfCancellationRequested();
         progress?.SystemWarning(nameof(OptimizeToFiles), "Feedrates are not optimised (stand-in); the played path is written unchanged.");
-        return session.ConvertClToNcFiles(pathTemplate.Contains('.') ? pathTemplate : pathTemplate + ".nc", clStrip, progress);
+        return session.ConvertClToNcFiles(Path.HasExtension(pathTemplate) ? pathTemplate : pathTemplate + ".nc", clStrip, progress);
     }
 }
