@@ -238,6 +238,7 @@ public partial class PlayerToolBar : ToolBar
         if (this.MachiningProject is not { } w)
             return;
 
+        BeginSessionIfUnlocked(w);
         // Line stepping goes through NcRunner, while pace stepping goes through PacePlayer.
         w.NcRunner.RunToLineEnd();
     }
@@ -250,7 +251,18 @@ public partial class PlayerToolBar : ToolBar
         if (this.MachiningProject is not { } w)
             return;
 
+        BeginSessionIfUnlocked(w);
         w.PacePlayer.RunToNextPace();
+    }
+
+    /// <summary>
+    /// Run Line and Run Step start the mission when the player is not locked; as for Start, the
+    /// player plays the mission of the open session, so a session is begun first.
+    /// </summary>
+    private void BeginSessionIfUnlocked(MachiningProject w)
+    {
+        if (!w.PacePlayer.IsLocked)
+            this.MachiningProjectService.BeginSession();
     }
 
     /// <summary>
