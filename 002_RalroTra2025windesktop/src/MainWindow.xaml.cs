@@ -709,6 +709,7 @@ public partial class MainWindow : Window, IDisposable, INotifyPropertyChanged
             if (saveFileDialog.ShowDialog() == true)
             {
                 LocalProjectService.SaveAsProject(saveFileDialog.FileName);
+                UpdateProjectPath();
                 
                 // Show success message in brief message area
                 string successMsgTemplate = Application.Current.TryFindResource("Dialog_SaveProjectAs_Success") as string ?? "Project saved successfully to {0}";
