@@ -28,7 +28,7 @@ namespace RalroTra_2025_win_desktop.Numerical.Controller
         public event PropertyChangedEventHandler PropertyChanged;
         /// <summary>
         /// The project service is required: its event is subscribed right away and unsubscribed in
-        /// Dispose.
+        /// Dispose, which closing the window runs.
         /// </summary>
         public ControllerWindow(LocalProjectService projectService)
         {
@@ -37,6 +37,7 @@ namespace RalroTra_2025_win_desktop.Numerical.Controller
             LooseRunner = new LooseRunner();
             LocalProjectService = projectService;
             LocalProjectService.MachiningProjectChanged += OnServiceProjectChanged;
+            Closed += (s, e) => Dispose();
             // Runs the change handler once for the current project so the view and tabs start in
             // sync without waiting for an event.
             OnServiceProjectChanged(MachiningProject, LocalProjectService?.MachiningProjectPath);
