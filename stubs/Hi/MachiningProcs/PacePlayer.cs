@@ -37,7 +37,10 @@ public class PacePlayer : IDisposable
     public CancellationToken CancellationToken => cancellation.Token;
 
     /// <summary>Starts playing <see cref="PlayeeSource"/>; false when a play is already locked.</summary>
-    public bool Start()
+    public bool Start() => Start(false);
+
+    /// <summary>Starts the play, stepping to its first pace point and pausing there when <paramref name="stepping"/>.</summary>
+    private bool Start(bool stepping)
     {
         lock (gate)
         {
@@ -45,7 +48,7 @@ public class PacePlayer : IDisposable
                 return false;
             if (cancellation.IsCancellationRequested)
                 cancellation = new CancellationTokenSource();
-            pauseRequested = false;
+            pauseRequested = stepOnce = stepping;
             SetFinished(false);
             SetLocked(true);
             Interlocked.Increment(ref runCount);
@@ -77,7 +80,7 @@ public class PacePlayer : IDisposable
             Monitor.PulseAll(gate);
         }
         if (!isLocked && !isFinished)
-            Start();
+            Start(true);
     }
 
     /// <summary>Abandons the current play at its next pace point and waits for the thread.</summary>
