@@ -283,7 +283,7 @@ public class MachiningSession : IDisposable
 
     #region Output files
 
-    /// <summary>Writes one CSV per program: index, end position, feed, spindle speed, tool and duration of each of its steps.</summary>
+    /// <summary>Writes one CSV per program: index, tool and duration of each of its steps.</summary>
     public void WriteStepFiles(string pathTemplate, ClStrip clStrip, IProgress<IMessage> progress)
     {
         var steps = clStrip?.StripPosesThreadSafeSelect(p => p.MachiningStep).Where(s => s != null).ToList() ?? [];
@@ -312,7 +312,7 @@ public class MachiningSession : IDisposable
     private static string StepLine(MachiningStep step)
         => string.Create(CultureInfo.InvariantCulture, $"{step.StepIndex},{step.ToolId},{step.StepDuration.TotalSeconds}");
 
-    /// <summary>Writes the strip's poses as G1 lines, each program's own into its file; a Heidenhain controller gets the same text with a warning.</summary>
+    /// <summary>Writes the strip's poses as G1 lines, each program's own into its file.</summary>
     public IReadOnlyList<string> ConvertClToNcFiles(string pathTemplate, ClStrip clStrip, IProgress<IMessage> progress)
     {
         var poses = clStrip?.StripPosesThreadSafeSelect(p => (FileIndex: p.MachiningStep?.Sentence.FileIndex, Cl: p.ProgramCl))
