@@ -580,7 +580,8 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
         // None is allowed. Any other flag set must include Force or Torque.
         if (request.SampleFlags != Hi.MillingForces.Fittings.SampleFlag.None
             && (request.SampleFlags & (Hi.MillingForces.Fittings.SampleFlag.ForceX | Hi.MillingForces.Fittings.SampleFlag.ForceY
-                | Hi.MillingForces.Fittings.SampleFlag.ForceZ | Hi.MillingForces.Fittings.SampleFlag.MomentZ)) == 0)
+                | Hi.MillingForces.Fittings.SampleFlag.ForceZ | Hi.MillingForces.Fittings.SampleFlag.MomentX
+                | Hi.MillingForces.Fittings.SampleFlag.MomentY | Hi.MillingForces.Fittings.SampleFlag.MomentZ)) == 0)
         {
             if (messageProgress != null)
             {

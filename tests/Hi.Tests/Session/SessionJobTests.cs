@@ -169,6 +169,29 @@ public sealed class SessionJobTests : IDisposable
         Assert.Equal(4, service.ClStrip.StripPosesCount);
     }
 
+    /// <summary>Plays the mission with <paramref name="estimate"/> after the NC file until <paramref name="expected"/> is told.</summary>
+    List<string> PlayMissionWithEstimate(SetupAngleEstimationCommand estimate, string expected)
+    {
+        NewProjectWithToolsAndMission();
+        var mission = (ListCommand)service.MachiningProject.PlayerCommand;
+        mission.CommandEntryList.Insert(1, new EnablingWrapper(estimate));
+        service.BeginSession(messages);
+        service.PacePlayer.Start();
+        List<string> Notes() => service.ShellProgress.Messages.Select(m => m.GetNotification()).ToList();
+        Assert.True(SpinWait.SpinUntil(() => Notes().Any(n => n.Contains(expected)), 10000), string.Join("; ", Notes()));
+        return Notes();
+    }
+
+    [Fact]
+    public void EstimateWithTheDefaultChannelsRunsToTheShotMapping()
+    {
+        var notes = PlayMissionWithEstimate(new SetupAngleEstimationCommand { Timing = SetupAngleEstimationTiming.Immediate, ToolId = 3, ContactSeconds = 2, ShotRelFile = "shots.csv" },
+            "shots.csv: measured shots are not mapped");
+
+        Assert.DoesNotContain(notes, n => n.Contains("must include Force or Torque"));
+        Assert.Equal(0, service.LastSetupAngleOnlineResult.MappedStepNum);
+    }
+
     [Fact]
     public void MissionScriptRunsWithTheShellAndOneReachingFilesIsRejected()
     {
