@@ -593,6 +593,16 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
         return true;
     }
 
+    private void ObserveSetupAnglePos(ClStripPos pos) => ObserveSetupAngleStep(pos.MachiningStep);
+
+    private void ExpireSetupAngleAtRunEnd(bool finished)
+    {
+        if (finished)
+        {
+            ExpireSetupAngleEstimation(PacePlayer.RunCount);
+        }
+    }
+
     private void ObserveSetupAngleStep(MachiningStep step)
     {
         var armed = Volatile.Read(ref _setupAngleArming);

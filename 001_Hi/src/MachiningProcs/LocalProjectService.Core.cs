@@ -241,6 +241,8 @@ public partial class LocalProjectService
         Volatile.Write(ref machiningSession, session);
         Volatile.Write(ref sessionShell, shell);
         PacePlayer.PlayeeSource = () => project.PlayerCommand?.Run(shell) ?? [];
+        project.ClStrip.PosAdded += ObserveSetupAnglePos;
+        PacePlayer.IsFinishedChangedEvent += ExpireSetupAngleAtRunEnd;
         return true;
     }
 
@@ -260,6 +262,8 @@ public partial class LocalProjectService
         finally
         {
             PacePlayer.PlayeeSource = null;
+            ClStrip.PosAdded -= ObserveSetupAnglePos;
+            PacePlayer.IsFinishedChangedEvent -= ExpireSetupAngleAtRunEnd;
             Volatile.Write(ref sessionShell, null);
             Volatile.Write(ref machiningSession, null);
             session.Dispose();

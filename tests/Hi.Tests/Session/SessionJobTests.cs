@@ -169,12 +169,12 @@ public sealed class SessionJobTests : IDisposable
         Assert.Equal(4, service.ClStrip.StripPosesCount);
     }
 
-    /// <summary>Plays the mission with <paramref name="estimate"/> after the NC file until <paramref name="expected"/> is told.</summary>
+    /// <summary>Plays the mission with <paramref name="estimate"/> before or after the NC file until <paramref name="expected"/> is told.</summary>
     List<string> PlayMissionWithEstimate(SetupAngleEstimationCommand estimate, string expected)
     {
         NewProjectWithToolsAndMission();
         var mission = (ListCommand)service.MachiningProject.PlayerCommand;
-        mission.CommandEntryList.Insert(1, new EnablingWrapper(estimate));
+        mission.CommandEntryList.Insert(estimate.Timing == SetupAngleEstimationTiming.FirstContact ? 0 : 1, new EnablingWrapper(estimate));
         service.BeginSession(messages);
         service.PacePlayer.Start();
         List<string> Notes() => service.ShellProgress.Messages.Select(m => m.GetNotification()).ToList();
@@ -190,6 +190,17 @@ public sealed class SessionJobTests : IDisposable
 
         Assert.DoesNotContain(notes, n => n.Contains("must include Force or Torque"));
         Assert.Equal(0, service.LastSetupAngleOnlineResult.MappedStepNum);
+    }
+
+    // With 2 s of contact the estimate runs after steps 1-2 (1 s and 1.5 s of cutting); 100 s are never reached.
+    [Theory]
+    [InlineData(2, "shots.csv: measured shots are not mapped")]
+    [InlineData(100, "expired with its run")]
+    public void ArmedEstimateSeesThePlayedStepsAndExpiresWithTheRun(double contactSeconds, string expected)
+    {
+        PlayMissionWithEstimate(new SetupAngleEstimationCommand { ContactSeconds = contactSeconds, ShotRelFile = "shots.csv" }, expected);
+
+        Assert.False(service.IsSetupAngleEstimationArmed);
     }
 
     [Fact]
