@@ -141,6 +141,20 @@ public class MillingTrainingTests
     }
 
     [Fact]
+    public void TrainingWarnsOfTheStepItSkipsForWantOfEngagement()
+    {
+        var step = TouchedStep();
+        step.MachiningTool = new MillingTool();
+        var shots = new ConcurrentDictionary<int, List<ITimeShot>> { [0] = [new ForceAccelShot { SampleFlag = SampleFlag.Fx }] };
+        var para = new RakeFaceCuttingPara2d();
+        var messages = new Hi.Common.Messages.MessageCollector();
+
+        Assert.True(MillingTraining.CutterFilter(shots, [step], (_, _) => new(), para, para.GenUnitParas(), SampleFlag.Fx, SampleFlag.Fx,
+            false, new(), new BucketizeErrorModulateData(), true, 36, messages, CancellationToken.None));
+        Assert.Single(messages.Messages, m => m.GetSeverity() == Hi.Common.Messages.MessageSeverity.Warning);
+    }
+
+    [Fact]
     public void HolderStandIsAcceptedOnlyUnderTheSameConditions()
     {
         string[] keys = ["A", "B"];

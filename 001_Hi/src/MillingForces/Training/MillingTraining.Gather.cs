@@ -147,7 +147,8 @@ public static partial class MillingTraining
         bool removeRefusalSamples, IProgress<IMessage> progress, ref int trainedCount)
     {
         var step = steps[stepIndex];
-        if (layerEngagements == null || !layerEngagements.TryGetValue(stepIndex, out var engagement) || engagement == null)
+        var engagement = layerEngagements?.GetValueOrDefault(stepIndex);
+        if (!NoLlsp(stepIndex, layerEngagements != null, engagement, new TrainingReport(), true, progress))
             return;
         CollectShotSamples(stepIndex, shots, step.MachiningTool, step.MachineMotionStep, 1, engagement, cutter, basisParas,
             sampleFlags, removeRefusalSamples, elementNum, filteredPositions,
@@ -165,7 +166,8 @@ public static partial class MillingTraining
     {
         var step = steps[stepIndex];
         var motion = step.MachineMotionStep;
-        if (motion == null || layerEngagements == null || !layerEngagements.TryGetValue(stepIndex, out var engagement) || engagement == null)
+        var engagement = layerEngagements?.GetValueOrDefault(stepIndex);
+        if (motion == null || !NoLlsp(stepIndex, layerEngagements != null, engagement, new TrainingReport(), true, progress))
             return;
         var samples = GenerateAngleFilters(stepIndex, shots, step.MachiningTool, motion, motion.SpindleSpeed_radds,
             engagement, cutter, elementNum, text => progress?.SystemWarning(nameof(MillingTraining), text));
