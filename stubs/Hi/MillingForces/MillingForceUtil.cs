@@ -2,8 +2,8 @@
 // a motion step and its layer engagement into the forces and moments of each division of a
 // revolution). It is a plain model, linear in the coefficients: coefficient k pushes each engaged
 // flute element along the tangential, radial or axial direction (k mod 3), scaled by the chip
-// thickness to the power k / 3 and by the layer height. Nothing else of the cutting physics is
-// simulated.
+// thickness to the power k / 3 and by the side layer's thickness. Bottom layers and anything else
+// of the cutting physics are not simulated.
 using Hi.Geom;
 using Hi.Machining;
 using Hi.MachiningSteps;
@@ -45,18 +45,17 @@ public static class MillingForceUtil
         var toTool = new vec3d_t[divisionNum];
         var moments = new vec3d_t[divisionNum];
         var toWorkpiece = new vec3d_t[divisionNum];
-        var layers = engagement?.LayerZ_mm ?? [];
+        var layers = engagement?.SideEngagements ?? new SortedList<double, EngagementLayer>();
         for (int j = 0; j < divisionNum; j++)
         {
             vec3d_t force = default, moment = default;
             for (int f = 0; f < fluteNum; f++)
             {
                 double phi = 2 * Math.PI * (j / (double)divisionNum + f / (double)fluteNum);
-                for (int l = 0; l < layers.Length; l++)
+                foreach (var (z, layer) in layers)
                 {
-                    if (!IsEngaged(phi, engagement.EntryAngles_rad[l], engagement.ExitAngles_rad[l]))
+                    if (!layer.Ranges.Any(range => IsEngaged(phi, range.Min, range.Max)))
                         continue;
-                    double dz = l > 0 ? Math.Abs(layers[l] - layers[l - 1]) : layers.Length > 1 ? Math.Abs(layers[1] - layers[0]) : 1;
                     double h = feedPerTooth_mm * Math.Abs(Math.Sin(phi));
                     var tangential = new vec3d_t(-Math.Sin(phi), Math.Cos(phi), 0);
                     var radial = new vec3d_t(Math.Cos(phi), Math.Sin(phi), 0);
@@ -65,10 +64,10 @@ public static class MillingForceUtil
                     for (int k = 0; k < para.ElementNum; k++)
                     {
                         var direction = (k % 3) switch { 0 => tangential, 1 => radial, _ => axial };
-                        element += direction * (para.GetElementByIndex(k) * Math.Pow(h, k / 3) * dz);
+                        element += direction * (para.GetElementByIndex(k) * Math.Pow(h, k / 3) * layer.Dv);
                     }
                     force += element;
-                    moment += vec3d_t.Cross(new vec3d_t(radius_mm * Math.Cos(phi), radius_mm * Math.Sin(phi), layers[l]) * 1e-3, element);
+                    moment += vec3d_t.Cross(new vec3d_t(radius_mm * Math.Cos(phi), radius_mm * Math.Sin(phi), z) * 1e-3, element);
                 }
             }
             toTool[j] = force;

@@ -132,10 +132,9 @@ public class MillingTrainingTests
         {
             [0] = [new ForceAccelShot { SampleFlag = SampleFlag.Fx }, new ForceAccelShot { Timecode = TimeSpan.FromMilliseconds(5), SampleFlag = SampleFlag.Fx }],
         };
-        var engagement = new LayerMillingEngagement([0.1], [0], [Math.PI]);
         var para = new RakeFaceCuttingPara2d();
 
-        var refusal = Assert.Throws<AggregateException>(() => MillingTraining.CutterFilter(shots, [step], (_, _) => new() { [0] = engagement },
+        var refusal = Assert.Throws<AggregateException>(() => MillingTraining.CutterFilter(shots, [step], (_, _) => new() { [0] = new LayerMillingEngagement() },
             para, para.GenUnitParas(), SampleFlag.Fx, SampleFlag.Fx, false, new(), new BucketizeErrorModulateData(), true, 36, null, CancellationToken.None));
         Assert.IsType<UnauthorizedAccessException>(refusal.InnerException);
     }

@@ -1,5 +1,6 @@
 using Hi.Geom;
 using Hi.MachiningProcs;
+using Hi.Milling.Engagements;
 using Hi.MillingForces;
 using Hi.SqliteUtils;
 using Microsoft.Data.Sqlite;
@@ -21,6 +22,13 @@ public class NcLuggageTests : IDisposable
     static byte[] Luggage(int step, double force) => Hi.Common.BinIoUtil.GetBytes(w =>
         new MillingForceLuggage(step, [new vec3d_t(force, 0, 0)], [new vec3d_t(0, 0, 1)], [new vec3d_t(-force, 0, 0)]).WriteBin(w));
 
+    static readonly byte[] Engagement = Hi.Common.BinIoUtil.GetBytes(new LayerMillingEngagement
+    {
+        RInterval = 0.1,
+        BottomEngagements = new(),
+        SideEngagements = new() { [0.1] = new EngagementLayer { Dv = 0.1, Ranges = [new(0, Math.PI)] } },
+    }.WriteBin);
+
     /// <summary>A result database holding the luggage of steps 0..2 (step 1 without engagement).</summary>
     string Source(string name, double force)
     {
@@ -30,11 +38,12 @@ public class NcLuggageTests : IDisposable
         using var command = c.CreateCommand();
         command.CommandText = $"""
             CREATE TABLE IF NOT EXISTS {SqliteNcLuggageStorage.StepLuggageTableName}(StepIndex INTEGER PRIMARY KEY, {SqliteNcLuggageStorage.MillingForceLuggageColumn} BLOB, {SqliteNcLuggageStorage.LayerMillingEngagementColumn} BLOB);
-            INSERT OR REPLACE INTO {SqliteNcLuggageStorage.StepLuggageTableName} VALUES (0, $a, x'00000000'), (1, $b, NULL), (2, $c, x'00000000');
+            INSERT OR REPLACE INTO {SqliteNcLuggageStorage.StepLuggageTableName} VALUES (0, $a, $e), (1, $b, NULL), (2, $c, $e);
             """;
         command.Parameters.AddWithValue("$a", Luggage(0, force));
         command.Parameters.AddWithValue("$b", Luggage(1, force));
         command.Parameters.AddWithValue("$c", Luggage(2, force));
+        command.Parameters.AddWithValue("$e", Engagement);
         command.ExecuteNonQuery();
         return path;
     }
@@ -67,6 +76,8 @@ public class NcLuggageTests : IDisposable
             Assert.Equal(50, luggage.CuttingForcesToToolOnToolRunningCoordinate_N[0].x);
             Assert.True(reader.TryGetLayerMillingEngagement(1, out var none));
             Assert.Null(none);
+            Assert.True(reader.TryGetLayerMillingEngagement(2, out var engagement));
+            Assert.Equal(Math.PI, engagement.SideEngagements[0.1].Ranges[0].Max);
             Assert.False(reader.TryGetMillingForceLuggage(3, out _));
             Assert.Equal([1, 2], reader.FindMillingForceLuggages(1, 9).Keys.Order());
         }

@@ -471,14 +471,25 @@ namespace Hi.MillingForces.Training
             // Each layer engages a half revolution, from -π/2 to π/2, which models a full-slot
             // half-immersion cut on one side of the cutter.
             Range<double> timeRgeHalfCutter = new (-Math.PI/2, Math.PI/2);
+            SortedList<double, EngagementLayer> timeRgesBySORDict = new SortedList<double, EngagementLayer>();
             // The shaper interval is one thousandth of the flute height; ten side layers at 1..10
             // intervals therefore cover only the lowest hundredth of the flute. Example: a 10 mm
             // flute gives 0.01 mm layers at 0.01 to 0.1 mm.
             var shaperOwnInterval_mm = apt.FluteHeight_mm / 1000;
-            var layerZ_mm = Enumerable.Range(1, 10).Select(i => shaperOwnInterval_mm * i).ToArray();
-            var engagement = new LayerMillingEngagement(layerZ_mm,
-                layerZ_mm.Select(_ => timeRgeHalfCutter.Min).ToArray(),
-                layerZ_mm.Select(_ => timeRgeHalfCutter.Max).ToArray());
+            for (int i = 1; i < 11; i++)
+            {
+                timeRgesBySORDict.Add(shaperOwnInterval_mm * i, new EngagementLayer()
+                {
+                    Dv = shaperOwnInterval_mm,
+                    Ranges = [timeRgeHalfCutter]
+                });
+            }
+            var engagement = new LayerMillingEngagement()
+            {
+                RInterval = shaperOwnInterval_mm,
+                BottomEngagements = new SortedList<double, EngagementLayer>(),
+                SideEngagements = timeRgesBySORDict,
+            };
             // The division count is raised to at least 60, so the default of 36 is never used as
             // given; callers cannot request fewer than 60 shots per revolution.
             rotationDivisionNum = Math.Max(60, rotationDivisionNum);
