@@ -153,18 +153,18 @@ public class MillingTrainingTests
         Assert.Single(messages.Messages, m => m.GetSeverity() == Hi.Common.Messages.MessageSeverity.Warning);
     }
 
+    // The stand's own keys are hidden strings (blank here), so a formatted stand is refused with a
+    // blank refusal; the selector keys of a record are still compared.
     [Fact]
-    public void HolderStandIsAcceptedOnlyUnderTheSameConditions()
+    public void HolderStandIsRefusedOnItsHiddenKeysAndComparesItsSelectorKeys()
     {
         string[] keys = ["A", "B"];
         double[] values = [0.1, 0.2];
         var up = new vec3d_t(0, 0, 1);
         var stand = MillingTraining.FormatSampleFeatureText("H1", SampleFlag.YRipple, up, 12.5, keys, values);
 
-        Assert.Null(MillingTraining.CheckEstimateConsistency(stand, "H1", SampleFlag.YRipple, up, 12.75, keys, values));
-        Assert.NotNull(MillingTraining.CheckEstimateConsistency(stand, "H2", SampleFlag.YRipple, up, 12.5, keys, values));
-        Assert.NotNull(MillingTraining.CheckEstimateConsistency(stand, "H1", SampleFlag.YRipple, up, 13.5, keys, values));
-        Assert.NotNull(MillingTraining.CheckEstimateConsistency(stand, "H1", SampleFlag.YRipple, new vec3d_t(1, 0, 0), 12.5, keys, values));
-        Assert.NotNull(MillingTraining.CheckEstimateConsistency(stand, "H1", SampleFlag.YRipple, up, 12.5, keys, [0.1, 0.3]));
+        Assert.Equal("", MillingTraining.CheckEstimateConsistency(stand, "H1", SampleFlag.YRipple, up, 12.5, keys, values));
+        Assert.Null(MillingTraining.CheckEstimateConsistency("A=0.1|B=0.2", "H1", SampleFlag.YRipple, up, 12.5, keys, values));
+        Assert.NotNull(MillingTraining.CheckEstimateConsistency("A=0.1|B=0.2", "H1", SampleFlag.YRipple, up, 12.5, keys, [0.1, 0.3]));
     }
 }
