@@ -12,7 +12,8 @@ public partial class LocalProjectService
 {
     public async Task<StepPhysicsRecomputeResult> RecomputeStepPhysicsAsync(
         IProgress<IMessage>? progress = null,
-        int? criticalStepIndex = null)
+        int? criticalStepIndex = null,
+        int? toolId = null)
     {
         var snapshot = MachiningSession;
         if (snapshot is null)
@@ -26,7 +27,8 @@ public partial class LocalProjectService
             this,
             snapshot,
             criticalStepIndex,
-            progress);
+            progress,
+            toolId);
         var completion = job.CreateCompletion();
 
         for (int attempt = 0; attempt < 2; attempt++)

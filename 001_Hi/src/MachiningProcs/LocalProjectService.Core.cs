@@ -475,22 +475,23 @@ public partial class LocalProjectService
     #region Recompute results
 
     /// <summary>
-    /// Recomputes the physics of the played steps (on the player thread). Recorded results are
+    /// Recomputes the physics of the played steps, or of <paramref name="toolId"/>'s steps when it is
+    /// given (on the player thread). Recorded results are
     /// amended only for steps whose physics changed; the act runner changes none, so no amend follows.
     /// </summary>
     internal StepPhysicsRecomputeResult RecomputeStepPhysicsCore(MachiningSession session, int? criticalStepIndex,
-        IProgress<IMessage> progress, CancellationToken cancellationToken, out Task followUp)
+        IProgress<IMessage> progress, CancellationToken cancellationToken, out Task followUp, int? toolId = null)
     {
         followUp = null;
         if (MachiningProject == null)
             return Recompute(StepPhysicsRecomputeOutcome.NoProject);
         MachiningActRunner.WaitAll();
-        return MachiningActRunner.RecomputeStepPhysics(ClStrip, session?.EnablePhysics ?? false, criticalStepIndex, progress, cancellationToken);
+        return MachiningActRunner.RecomputeStepPhysics(ClStrip, session?.EnablePhysics ?? false, criticalStepIndex, toolId, progress, cancellationToken);
     }
 
-    /// <summary>Recomputes step physics for the web API; the tool id only narrows the report.</summary>
+    /// <summary>Recomputes step physics for the web API; a tool id narrows the recompute to that tool's steps.</summary>
     public Task<StepPhysicsRecomputeResult> RecomputeStepPhysicsOnPlayerAsync(int? toolId, IProgress<IMessage> progress)
-        => RecomputeStepPhysicsAsync(progress);
+        => RecomputeStepPhysicsAsync(progress, null, toolId);
 
     private static StepPhysicsRecomputeResult Recompute(StepPhysicsRecomputeOutcome outcome) => new(outcome);
 

@@ -8,7 +8,7 @@ namespace Hi.MachiningProcs;
 /// one-shot play when none is live.
 /// </summary>
 internal sealed class StepPhysicsRecomputeJob(
-    LocalProjectService service, MachiningSession session, int? criticalStepIndex, IProgress<IMessage> progress) : IPacePointJob
+    LocalProjectService service, MachiningSession session, int? criticalStepIndex, IProgress<IMessage> progress, int? toolId = null) : IPacePointJob
 {
     private TaskCompletionSource<StepPhysicsRecomputeResult> completion;
     private Task followUp;
@@ -27,7 +27,7 @@ internal sealed class StepPhysicsRecomputeJob(
     {
         try
         {
-            var result = service.RecomputeStepPhysicsCore(session, criticalStepIndex, progress, cancellationToken, out followUp);
+            var result = service.RecomputeStepPhysicsCore(session, criticalStepIndex, progress, cancellationToken, out followUp, toolId);
             completion.TrySetResult(result);
         }
         catch (OperationCanceledException)

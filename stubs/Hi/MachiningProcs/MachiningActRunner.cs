@@ -56,13 +56,17 @@ public class MachiningActRunner : IDisposable
         briefs.Clear();
     }
 
-    /// <summary>No physics is computed: the steps keep their values and the outcome says so.</summary>
+    /// <summary>
+    /// No physics is computed: the steps (those of <paramref name="toolId"/> when it is given) keep their
+    /// values, and the outcome says so with the range of those steps.
+    /// </summary>
     public Hi.MachiningProcs.StepPhysicsRecomputeResult RecomputeStepPhysics(ClStrip clStrip, bool enablePhysics, int? criticalStepIndex,
-        IProgress<IMessage> progress, CancellationToken cancellationToken)
+        int? toolId, IProgress<IMessage> progress, CancellationToken cancellationToken)
     {
-        int count = clStrip?.StripPosesCount ?? 0;
+        var steps = (clStrip?.StripPosesThreadSafeSelect(p => p) ?? [])
+            .Where(p => toolId == null || p.MachiningStep?.ToolId == toolId).Select(p => p.Index).DefaultIfEmpty(-1).ToList();
         return new(enablePhysics ? StepPhysicsRecomputeOutcome.VisualOnlyMissing : StepPhysicsRecomputeOutcome.FullyValid,
-            count > 0 ? 0 : -1, count - 1, 0);
+            steps[0], steps[^1], 0);
     }
 
     public void Dispose()

@@ -132,6 +132,19 @@ public sealed class SessionJobTests : IDisposable
     }
 
     [Fact]
+    public async Task RecomputeOfAToolTakesThatToolsStepsOnly()
+    {
+        NewProjectWithToolsAndMission();
+        service.BeginSession(messages);
+        PlayPart();
+        service.PlayNc("T7 M6\nG1 X5 F600 S1000", "t7", messages);
+
+        var result = await service.RecomputeStepPhysicsOnPlayerAsync(7, messages);
+
+        Assert.Equal((4, 4), (result.BeginStepIndex, result.EndStepIndex));
+    }
+
+    [Fact]
     public void PlayingWithoutSessionIsRefused()
     {
         NewProjectWithToolsAndMission();
