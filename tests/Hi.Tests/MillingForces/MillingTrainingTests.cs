@@ -132,26 +132,39 @@ public class MillingTrainingTests
         {
             [0] = [new ForceAccelShot { SampleFlag = SampleFlag.Fx }, new ForceAccelShot { Timecode = TimeSpan.FromMilliseconds(5), SampleFlag = SampleFlag.Fx }],
         };
-        var engagement = new LayerMillingEngagement([0.1], [0], [Math.PI]);
         var para = new RakeFaceCuttingPara2d();
 
-        var refusal = Assert.Throws<AggregateException>(() => MillingTraining.CutterFilter(shots, [step], (_, _) => new() { [0] = engagement },
+        var refusal = Assert.Throws<AggregateException>(() => MillingTraining.CutterFilter(shots, [step], (_, _) => new() { [0] = new LayerMillingEngagement() },
             para, para.GenUnitParas(), SampleFlag.Fx, SampleFlag.Fx, false, new(), new BucketizeErrorModulateData(), true, 36, null, CancellationToken.None));
         Assert.IsType<UnauthorizedAccessException>(refusal.InnerException);
     }
 
     [Fact]
-    public void HolderStandIsAcceptedOnlyUnderTheSameConditions()
+    public void TrainingWarnsOfTheStepItSkipsForWantOfEngagement()
+    {
+        var step = TouchedStep();
+        step.MachiningTool = new MillingTool();
+        var shots = new ConcurrentDictionary<int, List<ITimeShot>> { [0] = [new ForceAccelShot { SampleFlag = SampleFlag.Fx }] };
+        var para = new RakeFaceCuttingPara2d();
+        var messages = new Hi.Common.Messages.MessageCollector();
+
+        Assert.True(MillingTraining.CutterFilter(shots, [step], (_, _) => new(), para, para.GenUnitParas(), SampleFlag.Fx, SampleFlag.Fx,
+            false, new(), new BucketizeErrorModulateData(), true, 36, messages, CancellationToken.None));
+        Assert.Single(messages.Messages, m => m.GetSeverity() == Hi.Common.Messages.MessageSeverity.Warning);
+    }
+
+    // The stand's own keys are hidden strings (blank here), so a formatted stand is refused with a
+    // blank refusal; the selector keys of a record are still compared.
+    [Fact]
+    public void HolderStandIsRefusedOnItsHiddenKeysAndComparesItsSelectorKeys()
     {
         string[] keys = ["A", "B"];
         double[] values = [0.1, 0.2];
         var up = new vec3d_t(0, 0, 1);
         var stand = MillingTraining.FormatSampleFeatureText("H1", SampleFlag.YRipple, up, 12.5, keys, values);
 
-        Assert.Null(MillingTraining.CheckEstimateConsistency(stand, "H1", SampleFlag.YRipple, up, 12.75, keys, values));
-        Assert.NotNull(MillingTraining.CheckEstimateConsistency(stand, "H2", SampleFlag.YRipple, up, 12.5, keys, values));
-        Assert.NotNull(MillingTraining.CheckEstimateConsistency(stand, "H1", SampleFlag.YRipple, up, 13.5, keys, values));
-        Assert.NotNull(MillingTraining.CheckEstimateConsistency(stand, "H1", SampleFlag.YRipple, new vec3d_t(1, 0, 0), 12.5, keys, values));
-        Assert.NotNull(MillingTraining.CheckEstimateConsistency(stand, "H1", SampleFlag.YRipple, up, 12.5, keys, [0.1, 0.3]));
+        Assert.Equal("", MillingTraining.CheckEstimateConsistency(stand, "H1", SampleFlag.YRipple, up, 12.5, keys, values));
+        Assert.Null(MillingTraining.CheckEstimateConsistency("A=0.1|B=0.2", "H1", SampleFlag.YRipple, up, 12.5, keys, values));
+        Assert.NotNull(MillingTraining.CheckEstimateConsistency("A=0.1|B=0.2", "H1", SampleFlag.YRipple, up, 12.5, keys, [0.1, 0.3]));
     }
 }

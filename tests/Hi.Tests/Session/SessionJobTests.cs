@@ -132,6 +132,19 @@ public sealed class SessionJobTests : IDisposable
     }
 
     [Fact]
+    public async Task RecomputeOfAToolTakesThatToolsStepsOnly()
+    {
+        NewProjectWithToolsAndMission();
+        service.BeginSession(messages);
+        PlayPart();
+        service.PlayNc("T7 M6\nG1 X5 F600 S1000", "t7", messages);
+
+        var result = await service.RecomputeStepPhysicsOnPlayerAsync(7, messages);
+
+        Assert.Equal((4, 4), (result.BeginStepIndex, result.EndStepIndex));
+    }
+
+    [Fact]
     public void PlayingWithoutSessionIsRefused()
     {
         NewProjectWithToolsAndMission();
@@ -167,6 +180,40 @@ public sealed class SessionJobTests : IDisposable
 
         Assert.True(SpinWait.SpinUntil(() => service.PacePlayer.IsFinished, 10000));
         Assert.Equal(4, service.ClStrip.StripPosesCount);
+    }
+
+    /// <summary>Plays the mission with <paramref name="estimate"/> before or after the NC file until <paramref name="expected"/> is told.</summary>
+    List<string> PlayMissionWithEstimate(SetupAngleEstimationCommand estimate, string expected)
+    {
+        NewProjectWithToolsAndMission();
+        var mission = (ListCommand)service.MachiningProject.PlayerCommand;
+        mission.CommandEntryList.Insert(estimate.Timing == SetupAngleEstimationTiming.FirstContact ? 0 : 1, new EnablingWrapper(estimate));
+        service.BeginSession(messages);
+        service.PacePlayer.Start();
+        List<string> Notes() => service.ShellProgress.Messages.Select(m => m.GetNotification()).ToList();
+        Assert.True(SpinWait.SpinUntil(() => Notes().Any(n => n.Contains(expected)), 10000), string.Join("; ", Notes()));
+        return Notes();
+    }
+
+    [Fact]
+    public void EstimateWithTheDefaultChannelsRunsToTheShotMapping()
+    {
+        var notes = PlayMissionWithEstimate(new SetupAngleEstimationCommand { Timing = SetupAngleEstimationTiming.Immediate, ToolId = 3, ContactSeconds = 2, ShotRelFile = "shots.csv" },
+            "shots.csv: measured shots are not mapped");
+
+        Assert.DoesNotContain(notes, n => n.Contains("must include Force or Torque"));
+        Assert.Equal(0, service.LastSetupAngleOnlineResult.MappedStepNum);
+    }
+
+    // With 2 s of contact the estimate runs after steps 1-2 (1 s and 1.5 s of cutting); 100 s are never reached.
+    [Theory]
+    [InlineData(2, "shots.csv: measured shots are not mapped")]
+    [InlineData(100, "expired with its run")]
+    public void ArmedEstimateSeesThePlayedStepsAndExpiresWithTheRun(double contactSeconds, string expected)
+    {
+        PlayMissionWithEstimate(new SetupAngleEstimationCommand { ContactSeconds = contactSeconds, ShotRelFile = "shots.csv" }, expected);
+
+        Assert.False(service.IsSetupAngleEstimationArmed);
     }
 
     [Fact]
