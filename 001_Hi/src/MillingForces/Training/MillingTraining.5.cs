@@ -510,8 +510,8 @@ namespace Hi.MillingForces.Training
             for (int k = 0; k < feedSpdRecipes.Count; k++)
             {
                 var recipe = feedSpdRecipes[k];
-                var feedSpeed_mm_ds = MathUtil.Convert_mmdmin_To_mmds(recipe.Feed_mm_min);
-                var rpm_rads = MathUtil.Convert_rpm_To_radds(recipe.Spd_rpm);
+                var feedSpeed_mm_ds = recipe.Feed_mm_min.Convert_mmdmin_To_mmds();
+                var rpm_rads = recipe.Spd_rpm.Convert_rpm_To_radds(); 
 
                 // The per-revolution translation is the negative feed per tooth along x over the
                 // four tracks. Example: 720 mm/min at 1500 rpm with 4 tracks gives 0.12 mm per
