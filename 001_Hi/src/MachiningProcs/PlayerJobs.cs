@@ -8,7 +8,7 @@ namespace Hi.MachiningProcs;
 /// one-shot play when none is live.
 /// </summary>
 internal sealed class StepPhysicsRecomputeJob(
-    LocalProjectService service, MachiningSession session, int? criticalStepIndex, IProgress<IMessage> progress, int? toolId = null) : IPacePointJob
+    LocalProjectService service, MachiningSession session, int? criticalStepIndex, IProgress<IMessage> progress, int? toolId) : IPacePointJob
 {
     private TaskCompletionSource<StepPhysicsRecomputeResult> completion;
     private Task followUp;
