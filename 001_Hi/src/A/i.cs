@@ -348,7 +348,7 @@ internal static class i
                 // Shift zero is always tried, so a nonzero shift is kept only when it strictly
                 // lowers the residual.
                 double residual = Residual(tryAta, tryAtb, tryBtb);
-                if (residual < bestResidual)
+                if (residual < bestResidual || (shift == 0 && residual <= bestResidual))
                 {
                     bestResidual = residual;
                     bestShift = shift;
