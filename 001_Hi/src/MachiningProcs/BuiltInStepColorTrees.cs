@@ -378,7 +378,7 @@ public static class BuiltInStepColorTrees {
                     ShortName = ShortText(HighBreakageProbabilityLeafName, HighBreakageProbabilityLeafShortName, culture),
                     Hue_deg = 28f,
                     ValueKey = VK.BreakageProbRat,
-                    When = StepColorCondition.All(new StepColorTerm(VK.StressRat, StepColorOp.Ge, StressOverloadRatio))
+                    When = StepColorCondition.All(new StepColorTerm(VK.BreakageProbRat, StepColorOp.Ge, StressOverloadRatio))
                 },
                 new StepColorLeaf {
                     Id = SpindleTorqueSustainedOverloadLeafId,
@@ -421,19 +421,19 @@ public static class BuiltInStepColorTrees {
                     When = StepColorCondition.All(StepColorTerm.HasValue(VK.SpdlPwrBrief), new StepColorTerm(VK.SpdlOvhRat, StepColorOp.Ge, SpindleOverheatRatio))
                 },
                 new StepColorLeaf {
-                    Id = LoadNotEvaluatedLeafId,
-                    Name = Text(LoadNotEvaluatedLeafName, culture),
-                    ShortName = ShortText(LoadNotEvaluatedLeafName, LoadNotEvaluatedLeafShortName, culture),
-                    Hue_deg = 210f,
-                    When = StepColorCondition.Any(StepColorTerm.NoValue(VK.StressRat), StepColorTerm.NoValue(VK.SpdlTrqBrief), StepColorTerm.NoValue(VK.SpdlPwrBrief))
-                },
-                new StepColorLeaf {
                     Id = ThermalStressOverloadLeafId,
                     Name = Text(ThermalStressOverloadLeafName, culture),
                     ShortName = ShortText(ThermalStressOverloadLeafName, ThermalStressOverloadLeafShortName, culture),
                     Hue_deg = 80f,
                     ValueKey = VK.ThrmlRat,
                     When = StepColorCondition.All(new StepColorTerm(VK.ThrmlRat, StepColorOp.Ge, ThermalStressOverloadRatio))
+                },
+                new StepColorLeaf {
+                    Id = LoadNotEvaluatedLeafId,
+                    Name = Text(LoadNotEvaluatedLeafName, culture),
+                    ShortName = ShortText(LoadNotEvaluatedLeafName, LoadNotEvaluatedLeafShortName, culture),
+                    Hue_deg = 210f,
+                    When = StepColorCondition.Any(StepColorTerm.NoValue(VK.StressRat), StepColorTerm.NoValue(VK.SpdlTrqBrief), StepColorTerm.NoValue(VK.SpdlPwrBrief))
                 },
                 new StepColorLeaf {
                     Id = NormalCuttingLeafId,

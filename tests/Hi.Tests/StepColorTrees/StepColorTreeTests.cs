@@ -66,6 +66,11 @@ public class StepColorTreeTests
         Assert.Equal("加工状態", ja.Name);
         Assert.Equal("Machining State", BuiltInStepColorTrees.NewMachiningState().Name);
         Assert.Equal("Stress over", BuiltInStepColorTrees.ShortText("Stress overload", "Stress over", CultureInfo.GetCultureInfo("fr")));
+
+        var state = BuiltInStepColorTrees.NewMachiningState().Compile();
+        Assert.Equal(BuiltInStepColorTrees.HighBreakageProbabilityLeafId, state.Classify(Values(state,
+            (VK.Geom, 1), (VK.StressRat, 0.5), (VK.SpdlTrqBrief, 0.5), (VK.SpdlPwrBrief, 0.5), (VK.BreakageProbRat, 2)), out _));
+        Assert.Equal(BuiltInStepColorTrees.ThermalStressOverloadLeafId, state.Classify(Values(state, (VK.Geom, 1), (VK.ThrmlRat, 2)), out _));
     }
 
     [Fact]
