@@ -712,15 +712,14 @@ public sealed class CompiledStepColorTree
       return new StepColorCondition { Join = StepColorJoin.All, Terms = kept };
     }
 
-    // With Any, the terms on present keys remain.
-    if (kept.Count > 0)
+    // With Any, the terms on present keys remain unless an absent-key term is NoValue.
+    if (kept.Count > 0 && !terms.Any(t => aValueless.Contains(t.Key) && t.Op == StepColorOp.NoValue))
     {
       aFate = NodeFate.Kept;
       return new StepColorCondition { Join = StepColorJoin.Any, Terms = kept };
     }
 
-    // Only absent-key terms are left. Any NoValue among them makes the node always hold, written
-    // as All with no terms.
+    // Any NoValue on an absent key makes the node always hold, written as All with no terms.
     if (terms.Any(t => t.Op == StepColorOp.NoValue))
     {
       aFate = NodeFate.Always;

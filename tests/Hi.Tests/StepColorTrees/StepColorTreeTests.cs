@@ -150,14 +150,14 @@ public class StepColorTreeTests
 
         var spec = compiled.Specialization;
         Assert.Equal([1, 4], spec.Omitted.Select(n => n.Id));
-        Assert.Equal([(2, false), (3, true)], spec.Narrowed.Select(n => (n.Id, n.HoldsAlways)));
+        Assert.Equal([(2, true), (3, true)], spec.Narrowed.Select(n => (n.Id, n.HoldsAlways)));
         Assert.Equal([3], spec.Valueless.Select(n => n.Id));
         Assert.True(compiled.IsCompiledFor(absent));
         Assert.Empty(compiled.Authored.AbsentKeys);
         Assert.False(compiled.HasSameLogicAs(compiled.Authored));
-        Assert.Equal(["Z"], compiled.Keys);
+        Assert.Empty(compiled.Keys);
         Assert.Equal(2, compiled.Classify([1.0], out _));
-        Assert.Equal(3, compiled.Classify([0.0], out var value));
+        Assert.Equal(2, compiled.Classify([0.0], out var value));
         Assert.True(double.IsNaN(value));
         Assert.Equal(1, compiled.Authored.Classify(Values(compiled.Authored, ("X", 2)), out _));
     }
