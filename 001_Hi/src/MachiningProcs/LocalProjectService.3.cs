@@ -222,7 +222,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
                 }
                 return;
             }
-            string relativeWctPath = Path.GetRelativePath(MachiningProject?.BaseDirectory ?? Directory.GetCurrentDirectory(), wctPath);
+            string relativeWctPath = Path.GetRelativePath(MachiningProject?.BaseDirectory ?? Directory.GetCurrentDirectory(), Path.GetFullPath(resolvedPath));
             bool attachmentsFailed = false;
             long[]? attachments;
             try {
