@@ -308,13 +308,13 @@ public static class NcResultFolders
       return;
     }
     try {
-      // Under a restricted policy, a missing target counts as refused (allowAbsentTarget is
-      // false), but FileNotFoundException is swallowed, so a file that vanishes during removal is
+      // Under a restricted policy, a missing target is accepted (allowAbsentTarget is
+      // true), and FileNotFoundException is swallowed, so a file that vanishes during removal is
       // not an error.
       if (!pathPolicy.TryRemoveEntryUnder(
             parent, path, out PathRefusal refusal,
             allowAbsentTarget:
-            false)) {
+            true)) {
         throw new
           PathRefusedException(
             refusal,
