@@ -567,7 +567,7 @@ namespace Hi.MillingForces.Training
             return forceQuadraticParas.Select(
                 x =>
                 {
-                    return EvaluateQuadratic(x.Q, x.p, x.r, workingParas, vecN);
+                    return x.Q == null ? 0d : EvaluateQuadratic(x.Q, x.p, x.r, workingParas, vecN);
                 }).ToArray();
         }
 
