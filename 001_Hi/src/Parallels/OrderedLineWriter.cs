@@ -50,8 +50,8 @@ class OrderedLineWriter : IDisposable
 	public OrderedLineWriter(string filePath, IEnumerable<int> expectedIndices)
 	{
 		FileUtil.CreateWithDirectoryIfNotExisted(filePath);
-		// OpenWrite does not truncate; a longer existing file keeps its trailing bytes.
-		fileStream = File.OpenWrite(filePath);
+		// FileMode.Create truncates an existing file, so no trailing bytes remain.
+		fileStream = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.None);
 		writer = new StreamWriter(this.GetFileStream());
 		bulkWriter = new ParallelBulkWriter<object>(WriteLines, 131072);
 		pendingIndices = new SortedSet<int>(expectedIndices);

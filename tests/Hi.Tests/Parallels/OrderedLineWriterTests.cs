@@ -15,6 +15,12 @@ public class OrderedLineWriterTests
             writer.Wait();
         }
         Assert.Equal(["line0", "line1", "line2", "line3"], File.ReadAllLines(file));
+        using (var writer = new OrderedLineWriter(file, [0]))
+        {
+            writer.Add(0, "x");
+            writer.Wait();
+        }
+        Assert.Equal(["x"], File.ReadAllLines(file));
         Directory.Delete(Path.GetDirectoryName(Path.GetDirectoryName(file))!, true);
     }
 }
