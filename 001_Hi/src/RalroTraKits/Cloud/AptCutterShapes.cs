@@ -72,7 +72,7 @@ public static class AptCutterShapes
             return null;
         }
 
-        var apt = ((IGetGeneralApt)aptGetter.Apt)?.GetGeneralApt();
+        var apt = (aptGetter.Apt as IGetGeneralApt)?.GetGeneralApt();
         if (apt is null || apt.RefusesGeometry)
         {
             return null;
