@@ -45,7 +45,7 @@ namespace Hi.SessionCommands
             // constructor reads back.
             return new XElement(XName,
                 new XElement(nameof(IsEnabled), IsEnabled),
-                new XElement(nameof(Command), Command.MakeXmlSource(file, relFile, exhibitionOnly)));
+                Command == null ? null : new XElement(nameof(Command), Command.MakeXmlSource(file, relFile, exhibitionOnly)));
         }
         private bool isEnabled = true;
 
