@@ -300,7 +300,7 @@ namespace Hi.UniversalNc
             }
             else if (dic.TryGetValue(XmlKeys.lineIndex, out string _lineIndex))
             {
-                LineNo = System.Xml.XmlConvert.ToInt32(_lineIndex);
+                LineIndex = System.Xml.XmlConvert.ToInt32(_lineIndex);
                 dic.Remove(XmlKeys.lineIndex);
             }
             #endregion

@@ -47,5 +47,8 @@ public class UniversalNcStepTests
         Assert.Equal(8, step.FlexDictionary[XmlKeys.TOOL_NO]);
         Assert.False(step.FlexDictionary.ContainsKey(XmlKeys.SpindleDirection));
         Assert.True(double.IsNaN(step.GetQuantityByKey("absent")));
+
+        step.SetByRowDictionary(new() { [XmlKeys.lineIndex] = "6" });
+        Assert.Equal(6, step.LineIndex);
     }
 }
