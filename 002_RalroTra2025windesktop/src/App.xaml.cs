@@ -52,8 +52,8 @@ namespace RalroTra_2025_win_desktop {
 
             // Shutdown runs in reverse of startup: the host and its singletons are stopped and
             // disposed before SingleUserApp.AppEnd, pairing with AppBegin.
-            this.Exit += async (s, args) => {
-                await _host.StopAsync();
+            this.Exit += (s, args) => {
+                _host.StopAsync().GetAwaiter().GetResult();
                 _host.Dispose();
 
                 Hi.RalroTraKits.SingleUserApp.AppEnd();
