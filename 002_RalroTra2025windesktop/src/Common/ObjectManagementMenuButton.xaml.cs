@@ -149,6 +149,7 @@ namespace RalroTra_2025_win_desktop.Common
         private ContentControl _xmlEditorContent;
         private TextEditor _xmlEditor;
         private bool _isXmlMode;
+        private bool _isDragging;
         private object _originalEditorContent;
 
         public event Action<object> ObjectLoaded;
@@ -266,7 +267,15 @@ namespace RalroTra_2025_win_desktop.Common
                 // The object is also stored under its full type name, so a drop inside this
                 // process can take the live instance, not just the XML text.
                 dataObject.SetData(TargetObject.GetType().FullName, TargetObject);
-                DragDrop.DoDragDrop(this, dataObject, DragDropEffects.Copy);
+                _isDragging = true;
+                try
+                {
+                    DragDrop.DoDragDrop(this, dataObject, DragDropEffects.Copy);
+                }
+                finally
+                {
+                    _isDragging = false;
+                }
             }
         }
 
@@ -274,7 +283,7 @@ namespace RalroTra_2025_win_desktop.Common
         {
             // Drags offering either files or text are accepted. The drop handler decides at that
             // point which one to use.
-            if (e.Data.GetDataPresent(DataFormats.FileDrop) || e.Data.GetDataPresent(DataFormats.Text))
+            if (!_isDragging && (e.Data.GetDataPresent(DataFormats.FileDrop) || e.Data.GetDataPresent(DataFormats.Text)))
             {
                 e.Effects = DragDropEffects.Copy;
             }
@@ -287,6 +296,8 @@ namespace RalroTra_2025_win_desktop.Common
 
         private void OnDrop(object sender, DragEventArgs e)
         {
+            if (_isDragging)
+                return;
             try
             {
                 // Files take priority over text. Of several dropped files, only the first is
