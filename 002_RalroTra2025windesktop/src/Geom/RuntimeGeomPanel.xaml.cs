@@ -78,6 +78,9 @@ namespace RalroTra_2025_win_desktop.Geom
                             cubeTreeFile.SourceFile = filePath;
                         }
 
+                        // 加载所选文件
+                        cubeTreeFile.LoadByFile();
+
                         // 触发统一的数据集刷新
                         if (UpdateByContentFunc != null)
                         {
