@@ -36,7 +36,17 @@ namespace RalroTra_2025_win_desktop.Mech.ToolHouse
         /// <summary>
         /// 基础目录
         /// </summary>
-        public string BaseDirectory { get; set; } = null!;
+        public string BaseDirectory
+        {
+            get { return _baseDirectory; }
+            set
+            {
+                _baseDirectory = value;
+                StrutGeomControl.BaseDirectory = value;
+                ShaperGeomControl.BaseDirectory = value;
+            }
+        }
+        private string _baseDirectory = null!;
 
         /// <summary>
         /// AppService服务
