@@ -447,7 +447,7 @@ public partial class ToolHousePage : UserControl, INotifyPropertyChanged
                     if (toolViewModel != null)
                     {
                         int newToolId;
-                        if (int.TryParse(textBox.Text, out newToolId))
+                        if (int.TryParse(textBox.Text, out newToolId) && newToolId >= 1 && newToolId <= 1000)
                         {
                             int oldToolId = toolViewModel.Key;
                             
