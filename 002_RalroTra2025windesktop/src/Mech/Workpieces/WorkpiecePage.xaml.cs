@@ -655,15 +655,15 @@ namespace RalroTra_2025_win_desktop.Mech.Workpieces
                             return;
                         }
 
-                        // Only the file name is kept, so the load resolves
-                        // Resource/WorkpieceMaterial against the project base directory, not the
-                        // application folder the dialog opened in; a file picked from a subfolder
-                        // or elsewhere is looked up by name only.
+                        // The file is read from the picked location, but only the file name is
+                        // recorded, so a later load resolves Resource/WorkpieceMaterial against
+                        // the project base directory, not the application folder the dialog
+                        // opened in.
                         var relipath = Path.Combine("Resource", "WorkpieceMaterial", Path.GetFileName(filePath));
                         Workpiece.WorkpieceMaterial =
                             XFactory.GenByFile<WorkpieceMaterial>(
-                                baseDir,
-                                relipath,
+                                null,
+                                filePath,
                                 GenMode.MethodCreate);
                         Workpiece.WorkpieceMaterialFile = relipath;
 
@@ -715,14 +715,13 @@ namespace RalroTra_2025_win_desktop.Mech.Workpieces
                             return;
                         }
 
-                        // As with materials, the cutting parameter is loaded from
-                        // Resource/CuttingParameter under the project base directory using just
-                        // the picked file name.
+                        // As with materials, the cutting parameter is read from the picked file
+                        // and recorded under Resource/CuttingParameter by its file name.
                         var relipath = Path.Combine("Resource", "CuttingParameter", Path.GetFileName(filePath));
                         Workpiece.CuttingPara =
                             XFactory.GenByFile<ICuttingPara>(
-                                baseDir,
-                                relipath,
+                                null,
+                                filePath,
                                 GenMode.MethodCreate);
                         Workpiece.CuttingParaFile = relipath;
 
@@ -871,13 +870,13 @@ namespace RalroTra_2025_win_desktop.Mech.Workpieces
                         }
                         RawShapeEdgeRadioButton.IsEnabled = false;
                         // Create default CubeTreeFile
-                        if (Workpiece is not null)
+                        if (Workpiece is not null && Workpiece.InitGeom is not CubeTreeFile)
                         {
-                            // Switching to runtime geometry replaces the raw geometry with a new
-                            // default CubeTreeFile every time this item is chosen, so any previous
-                            // raw geometry on the workpiece is dropped rather than kept for
-                            // switching back.
+                            // Switching to runtime geometry replaces a non-runtime raw geometry
+                            // with a new default CubeTreeFile, so any previous common raw geometry
+                            // on the workpiece is dropped rather than kept for switching back.
                             Workpiece.InitGeom = new CubeTreeFile();
+                            _displayee?.ClearRawGeomCache();
                         }
                         RawRuntimeGeometryControl.UpdateUI();
                     }
