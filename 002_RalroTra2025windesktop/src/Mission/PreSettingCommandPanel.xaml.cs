@@ -21,6 +21,7 @@ namespace RalroTra_2025_win_desktop.Mission
         public MachiningProject? MachiningProject => MachiningProjectService?.MachiningProject;
         public UserService AppService { get; }
         public string? BaseDirectory => MachiningProject?.BaseDirectory;
+        private bool isSyncingSelection;
         #endregion
 
         #region コンストラクタ
@@ -61,7 +62,9 @@ namespace RalroTra_2025_win_desktop.Mission
             ResolutionTypeComboBox.Items.Add(fixedItem);
 
             // 初期選択
+            isSyncingSelection = true;
             ResolutionTypeComboBox.SelectedIndex = 0;
+            isSyncingSelection = false;
         }
         #endregion
 
@@ -124,9 +127,10 @@ namespace RalroTra_2025_win_desktop.Mission
         {
             try
             {
-                // This also runs while the items are being filled in on load, before a command is
-                // bound; returning here keeps that from replacing the command's resolution.
-                if (this.DataContext is not PreSettingCommand command) return;
+                // This also runs while the items are being filled in on load or while the
+                // selection is synchronised to the bound command; returning here keeps that from
+                // replacing the command's resolution.
+                if (isSyncingSelection || this.DataContext is not PreSettingCommand command) return;
 
                 // Each selection creates a fresh resolution object, so values typed for the
                 // previous choice are lost, including re-selecting the same type. The indexes must
@@ -144,9 +148,8 @@ namespace RalroTra_2025_win_desktop.Mission
                         command.MachiningMotionResolution = new Hi.Numerical.MachiningMotionResolutionUtils.FixedMachiningMotionResolution();
                         break;
                 }
-                // Setting SelectedIndex inside UpdateResolutionUI raises this handler again. This
-                // stops because the index already matches the new type, so WPF raises no further
-                // change.
+                // Setting SelectedIndex inside UpdateResolutionUI does not replace the resolution
+                // again, because the handler returns while the selection is being synchronised.
                 UpdateResolutionUI();
             }
             catch (Exception ex)
@@ -201,6 +204,7 @@ namespace RalroTra_2025_win_desktop.Mission
             // コンボボックスの表示を更新
             if (ResolutionTypeComboBox.Items.Count > 0)
             {
+                isSyncingSelection = true;
                 // The selection is set to match the bound command's type, so a loaded command
                 // shows its own strategy instead of the default index 0. A resolution of any other
                 // type leaves the selection unchanged.
@@ -216,6 +220,7 @@ namespace RalroTra_2025_win_desktop.Mission
                 {
                     ResolutionTypeComboBox.SelectedIndex = 2;
                 }
+                isSyncingSelection = false;
             }
         }
         #endregion
