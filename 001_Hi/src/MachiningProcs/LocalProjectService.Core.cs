@@ -35,7 +35,7 @@ public partial class LocalProjectService
     private bool aei;
     private readonly CancellationTokenSource aek = new();
     private bool ael;
-    private readonly List<anl> aeL = new();
+    private readonly List<PendingNcResultAmend> aeL = new();
     private readonly List<(int, int)> aeM = new();
     private Action<string> aem;
     private Action<bool> aeN;

@@ -61,8 +61,8 @@ public partial class LocalProjectService
     private void Bi()
     {
         ael = true;
-        foreach (anl pending in aeL)
-            pending.aHZ = true;
+        foreach (PendingNcResultAmend pending in aeL)
+            pending.ActualTimesDue = true;
     }
 
     /// <summary>Refuses <paramref name="operation"/> while a review is open.</summary>

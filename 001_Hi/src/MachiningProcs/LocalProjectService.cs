@@ -313,7 +313,7 @@ namespace Hi.MachiningProcs
             string fullPath = Path.GetFullPath(databasePath);
             // Matched by full path with the folder comparison, so differently written paths to the
             // same database are both removed.
-            aeL.RemoveAll(pending => string.Equals(Path.GetFullPath(pending.aHx), fullPath, NcResultFolders.PathComparison));
+            aeL.RemoveAll(pending => string.Equals(Path.GetFullPath(pending.DatabasePath), fullPath, NcResultFolders.PathComparison));
         }
 
         public int DeleteOrphanNcResults(string relResultsDirectory = null) {
@@ -405,8 +405,8 @@ namespace Hi.MachiningProcs
             AmendPendingResults(cancellationToken);
         }
 
-        private static bool HasPendingAmends(anl pending) {
-            return pending.aHZ || pending.aHz.Count > 0 || pending.ahA.Count > 0;
+        private static bool HasPendingAmends(PendingNcResultAmend pending) {
+            return pending.ActualTimesDue || pending.StepBriefRanges.Count > 0 || pending.LuggageRanges.Count > 0;
         }
 
         private CancellationToken PlayerCancellationToken {
@@ -459,7 +459,7 @@ namespace Hi.MachiningProcs
             // luggage.
             if (completion.IsFinalized || completion.Outcome == NcResultCompletionOutcome.NotFinalized) {
                 if (completion.FirstStepIndex >= 0) {
-                    anl pending = new anl { aHx = completion.DatabasePath, aHY = completion.FirstStepIndex, aHy = completion.LastStepIndex, aHZ = ael };
+                    PendingNcResultAmend pending = new PendingNcResultAmend { DatabasePath = completion.DatabasePath, FirstStepIndex = completion.FirstStepIndex, LastStepIndex = completion.LastStepIndex, ActualTimesDue = ael };
                     foreach ((int begin, int end) in aeM)
                         AddDirtyRange(pending, begin, end, false);
                     aeL.Add(pending);
@@ -596,24 +596,24 @@ namespace Hi.MachiningProcs
             if (end <= begin)
                 return;
             RunGuarded(ala.atx.aDR(), () => {
-                foreach (anl pending in aeL)
+                foreach (PendingNcResultAmend pending in aeL)
                     AddDirtyRange(pending, begin, end);
                 aeM.Add((begin, end));
             });
         }
 
         /// <summary>
-        /// begin/end is half-open and is clipped to the pending's inclusive step span aHY..aHy. For
+        /// begin/end is half-open and is clipped to the pending's inclusive step span FirstStepIndex..LastStepIndex. For
         /// span 10..19, (5,12) becomes (10,12) and (25,30) is dropped.
         /// </summary>
-        private static void AddDirtyRange(anl pending, int begin, int end, bool includeLuggage = true) {
-            int from = Math.Max(begin, pending.aHY);
-            int to = Math.Min(end, pending.aHy + 1);
+        private static void AddDirtyRange(PendingNcResultAmend pending, int begin, int end, bool includeLuggage = true) {
+            int from = Math.Max(begin, pending.FirstStepIndex);
+            int to = Math.Min(end, pending.LastStepIndex + 1);
             if (to <= from)
                 return;
-            MergeRange(pending.aHz, from, to);
+            MergeRange(pending.StepBriefRanges, from, to);
             if (includeLuggage)
-                MergeRange(pending.ahA, from, to);
+                MergeRange(pending.LuggageRanges, from, to);
         }
 
         /// <summary>
@@ -639,7 +639,7 @@ namespace Hi.MachiningProcs
         /// </summary>
         private int AmendPendingResultsCore(CancellationToken cancellationToken, bool reportFailures = true) {
             int failures = 0;
-            foreach (anl pending in aeL) {
+            foreach (PendingNcResultAmend pending in aeL) {
                 if (!HasPendingAmends(pending))
                     continue;
                 if (cancellationToken.IsCancellationRequested)
@@ -648,24 +648,24 @@ namespace Hi.MachiningProcs
                 try {
                     // The amender is opened only when times or briefs are due. For luggage-only
                     // entries it stays null and is not used.
-                    using (SqliteNcResultAmender amender = pending.aHZ || pending.aHz.Count > 0 ? SqliteNcResultStorage.OpenWrite(PathPolicy.Current.Resolve(null, pending.aHx, PathAccess.Write)) : null) {
+                    using (SqliteNcResultAmender amender = pending.ActualTimesDue || pending.StepBriefRanges.Count > 0 ? SqliteNcResultStorage.OpenWrite(PathPolicy.Current.Resolve(null, pending.DatabasePath, PathAccess.Write)) : null) {
                         NcResultAmendResult timesResult = default;
-                        if (pending.aHZ) {
-                            timesResult = amender.AmendActualTimes(d(pending.aHY, pending.aHy), cancellationToken);
-                            // aHZ stays set after a cancelled pass so the times are redone next
+                        if (pending.ActualTimesDue) {
+                            timesResult = amender.AmendActualTimes(d(pending.FirstStepIndex, pending.LastStepIndex), cancellationToken);
+                            // ActualTimesDue stays set after a cancelled pass so the times are redone next
                             // time.
                             if (!timesResult.Cancelled)
-                                pending.aHZ = false;
+                                pending.ActualTimesDue = false;
                         }
                         int briefSteps = 0;
                         int briefBins = 0;
                         bool briefsCancelled = false;
-                        while (pending.aHz.Count > 0) {
+                        while (pending.StepBriefRanges.Count > 0) {
                             if (cancellationToken.IsCancellationRequested) {
                                 briefsCancelled = true;
                                 break;
                             }
-                            (int begin, int end) = pending.aHz[0];
+                            (int begin, int end) = pending.StepBriefRanges[0];
                             NcResultAmendResult briefResult = amender.AmendStepBriefs(E(begin, end), cancellationToken);
                             briefSteps += briefResult.Steps;
                             briefBins += briefResult.Bins;
@@ -675,23 +675,23 @@ namespace Hi.MachiningProcs
                             }
                             // A brief range is removed only after it was amended in full. On
                             // cancel the rest stays queued.
-                            pending.aHz.RemoveAt(0);
+                            pending.StepBriefRanges.RemoveAt(0);
                         }
                         long luggageRows = 0L;
                         bool luggageCancelled = false;
                         Exception luggageError = null;
-                        if (pending.ahA.Count > 0 && !cancellationToken.IsCancellationRequested) {
-                            string luggagePath = Path.Combine(Path.GetDirectoryName(pending.aHx) ?? ala.atx.Cb(), NcResultRecorder.LuggageFileName);
+                        if (pending.LuggageRanges.Count > 0 && !cancellationToken.IsCancellationRequested) {
+                            string luggagePath = Path.Combine(Path.GetDirectoryName(pending.DatabasePath) ?? ala.atx.Cb(), NcResultRecorder.LuggageFileName);
                             try {
-                                DateTime createdUtc = SqliteNcResultStorage.ReadMeta(PathPolicy.Current.Resolve(null, pending.aHx, PathAccess.Read)).CreatedUtc;
-                                NcLuggageAmendResult luggageResult = SqliteNcLuggageStorage.Amend(PathPolicy.Current.Resolve(null, luggagePath, PathAccess.Write), b().DatabasePath, createdUtc, pending.ahA, cancellationToken, null);
+                                DateTime createdUtc = SqliteNcResultStorage.ReadMeta(PathPolicy.Current.Resolve(null, pending.DatabasePath, PathAccess.Read)).CreatedUtc;
+                                NcLuggageAmendResult luggageResult = SqliteNcLuggageStorage.Amend(PathPolicy.Current.Resolve(null, luggagePath, PathAccess.Write), b().DatabasePath, createdUtc, pending.LuggageRanges, cancellationToken, null);
                                 // When the luggage is not found, nothing is left to amend and the
                                 // ranges are dropped. Otherwise only the ranges finished so far
                                 // are removed.
                                 if (!luggageResult.Found) {
-                                    pending.ahA.Clear();
+                                    pending.LuggageRanges.Clear();
                                 } else {
-                                    pending.ahA.RemoveRange(0, luggageResult.Ranges);
+                                    pending.LuggageRanges.RemoveRange(0, luggageResult.Ranges);
                                     luggageRows = luggageResult.Rows;
                                     luggageCancelled = luggageResult.Cancelled;
                                 }
@@ -699,30 +699,30 @@ namespace Hi.MachiningProcs
                                 luggageError = ex;
                             }
                         }
-                        // aha keeps the last error text, and a successful pass clears it.
-                        pending.aha = luggageError != null ? luggageError.Message : null;
+                        // LastError keeps the last error text, and a successful pass clears it.
+                        pending.LastError = luggageError != null ? luggageError.Message : null;
                         if (timesResult.Steps > 0 || briefSteps > 0 || luggageRows > 0L) {
                             string suffix = timesResult.Cancelled | briefsCancelled | luggageCancelled ? ala.atx.aDr() : ala.atx.Cb();
                             ShellProgress shellProgress = ShellProgress;
                             if (shellProgress != null)
-                                MessageUtil.SystemProgressFmt(shellProgress, ala.atx.aDS(), FormattableStringFactory.Create(ala.atx.aDs(), pending.aHx, timesResult.Steps, briefSteps, timesResult.Bins + briefBins, luggageRows, stopwatch.Elapsed.TotalSeconds, suffix), null);
+                                MessageUtil.SystemProgressFmt(shellProgress, ala.atx.aDS(), FormattableStringFactory.Create(ala.atx.aDs(), pending.DatabasePath, timesResult.Steps, briefSteps, timesResult.Bins + briefBins, luggageRows, stopwatch.Elapsed.TotalSeconds, suffix), null);
                         }
                         if (luggageError != null) {
                             failures++;
                             if (reportFailures) {
                                 ShellProgress shellProgress = ShellProgress;
                                 if (shellProgress != null)
-                                    MessageUtil.SystemWarningFmt(shellProgress, ala.atx.aDT(), FormattableStringFactory.Create(ala.atx.aDt(), pending.aHx, luggageError.Message), luggageError);
+                                    MessageUtil.SystemWarningFmt(shellProgress, ala.atx.aDT(), FormattableStringFactory.Create(ala.atx.aDt(), pending.DatabasePath, luggageError.Message), luggageError);
                             }
                         }
                     }
                 } catch (Exception ex) {
                     failures++;
-                    pending.aha = ex.Message;
+                    pending.LastError = ex.Message;
                     if (reportFailures) {
                         ShellProgress shellProgress = ShellProgress;
                         if (shellProgress != null)
-                            MessageUtil.SystemWarningFmt(shellProgress, ala.atx.aDU(), FormattableStringFactory.Create(ala.atx.aDu(), pending.aHx, ex.Message), ex);
+                            MessageUtil.SystemWarningFmt(shellProgress, ala.atx.aDU(), FormattableStringFactory.Create(ala.atx.aDu(), pending.DatabasePath, ex.Message), ex);
                     }
                 }
             }
