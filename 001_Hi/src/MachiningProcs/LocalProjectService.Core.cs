@@ -24,47 +24,47 @@ public partial class LocalProjectService
     #region State
 
     // NC-result recording
-    private readonly object aee = new();
-    private NcResultRecorder aeF;
-    private NcResultRecorder aef;
-    private Action<ClStripPos> aeG;
-    private Action aeg;
-    private string aeH;
-    private NcResultCompletion aeh;
-    private bool aeJ;
-    private bool aei;
-    private readonly CancellationTokenSource aek = new();
-    private bool ael;
-    private readonly List<PendingNcResultAmend> aeL = new();
-    private readonly List<(int, int)> aeM = new();
-    private Action<string> aem;
-    private Action<bool> aeN;
+    private readonly object ncResultRecordingLock = new();
+    private NcResultRecorder ncResultRecorder;
+    private NcResultRecorder finishingNcResultRecorder;
+    private Action<ClStripPos> recorderPosAdded;
+    private Action recorderPlayEnded;
+    private string recordingTemplate;
+    private NcResultCompletion lastNcResultCompletion;
+    private bool recordingProducedResult;
+    private bool backgroundAmendsCancelled;
+    private readonly CancellationTokenSource backgroundAmendsCancellation = new();
+    private bool actualTimesChanged;
+    private readonly List<PendingNcResultAmend> pendingAmends = new();
+    private readonly List<(int, int)> changedStepRanges = new();
+    private Action<string> meshedGeomWriting;
+    private Action<bool> waitingForActs;
     // recompute
-    private string aeE;
+    private string recomputeFailure;
     private int aEm;
     private int _shellCloseStarted;
     private string _shellCloseRunId;
     // NC-result review
-    private readonly object aen = new();
-    private NcResultReview aeO;
-    private string aeo;
-    private Action aep;
-    private Action aeQ;
-    private int aer;
-    private int aeP;
-    private readonly ConcurrentDictionary<string, int> aeq = new();
-    private string aeR;
-    private int aES;
-    private Action aeT;
-    private long aEU;
-    private readonly object adx = new();
-    private int ady;
+    private readonly object ncResultReviewLock = new();
+    private NcResultReview ncResultReview;
+    private string loadingReviewDirectory;
+    private Action beforeNcResultReviewHoldLock;
+    private Action afterNcResultReviewHoldIncrement;
+    private int ncResultReviewHookCounter;
+    private int ncResultReviewHoldCount;
+    private readonly ConcurrentDictionary<string, int> reviewWarnedStepVariableKeys = new();
+    private string closedReviewDirectory;
+    private int ncResultReviewCloseCount;
+    private Action ncResultReviewChanged;
+    private long reviewReadCount;
+    private readonly object ncResultReviewHoldLock = new();
+    private int hostTeardownInFlight;
     // project edits
-    private readonly object aeV = new();
-    private int aev;
-    private TimeSpan aew = TimeSpan.FromSeconds(30);
-    private TaskCompletionSource<bool> aeW;
-    private readonly object aeY = new();
+    private readonly object projectEditLock = new();
+    private int projectEditUseCount;
+    private TimeSpan projectEditDrainTimeout = TimeSpan.FromSeconds(30);
+    private TaskCompletionSource<bool> projectEditGate;
+    private readonly object stepDefinitionEditLock = new();
 
     private MachiningProject machiningProject;
     private string machiningProjectPath;
@@ -130,7 +130,7 @@ public partial class LocalProjectService
     public TimeSpan RecomputePacePointTimeout { get; set; } = TimeSpan.FromSeconds(30);
 
     /// <summary>True while the hosting program shuts the service down.</summary>
-    public bool IsHostTeardownInFlight => Volatile.Read(ref ady) != 0;
+    public bool IsHostTeardownInFlight => Volatile.Read(ref hostTeardownInFlight) != 0;
 
     #region Project
 
@@ -541,7 +541,7 @@ public partial class LocalProjectService
     /// <summary>Ends the session and the player; called once by the host.</summary>
     public void Dispose()
     {
-        Interlocked.Exchange(ref ady, 1);
+        Interlocked.Exchange(ref hostTeardownInFlight, 1);
         EndSession(null);
         ReleaseNcResultTracking();
         CloseNcResultReviewCore(null);

@@ -415,7 +415,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
     /// </summary>
     private bool TryReadReviewStepBrief(NcResultReview review, int stepIndex, out MillingForceBrief? millingForceBrief, out SeqPhysicsState? seqPhysicsState) {
         // Every review read attempt is counted, including ones that fail.
-        aEU++;
+        reviewReadCount++;
         try {
             if (review.TryGetStepBrief(stepIndex, out StepBrief? brief)) {
                 millingForceBrief = brief!.MillingForceBrief;
@@ -435,7 +435,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
     /// 从评审结果读取某步的加工力载荷；评审已释放时返回 false。
     /// </summary>
     private bool TryReadReviewMillingForceLuggage(NcResultReview review, int stepIndex, out MillingForceLuggage? luggage) {
-        aEU++;
+        reviewReadCount++;
         try {
             return review.TryGetMillingForceLuggage(stepIndex, out luggage);
         } catch (ObjectDisposedException) {
@@ -450,7 +450,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
     /// 从评审结果读取某步的啮合数据；评审已释放时返回 false。
     /// </summary>
     private bool TryReadReviewLayerMillingEngagement(NcResultReview review, int stepIndex, out LayerMillingEngagement? engagement) {
-        aEU++;
+        reviewReadCount++;
         try {
             return review.TryGetLayerMillingEngagement(stepIndex, out engagement);
         } catch (ObjectDisposedException) {
@@ -473,7 +473,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
         foreach (StepVariableWrite write in writes) {
             // TryAdd succeeds only on the first write to a given key, so each variable is warned
             // about at most once. Dropped writes are still reported as handled by returning true.
-            if (write.Key != null && aeq.TryAdd(write.Key, 0)) {
+            if (write.Key != null && reviewWarnedStepVariableKeys.TryAdd(write.Key, 0)) {
                 ShellProgress? shellProgress = ShellProgress;
                 if (shellProgress != null) {
                     MessageUtil.SystemWarningFmt(shellProgress, ala.atx.aEo(),
@@ -552,24 +552,24 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
     internal string? GetNcResultReviewDirectory() {
         // An active review object takes priority. The stored directory covers the case where no
         // review object is set.
-        return aeO?.Directory ?? aeo;
+        return ncResultReview?.Directory ?? loadingReviewDirectory;
     }
 
     /// <summary>
     /// 等待在途工程编辑排空的时限；<see cref="Timeout.InfiniteTimeSpan"/> 表示无限等待。
     /// </summary>
     public TimeSpan ProjectEditDrainTimeout {
-        get => aew;
-        set => aew = value;
+        get => projectEditDrainTimeout;
+        set => projectEditDrainTimeout = value;
     }
 
     /// <summary>结束一次在途工程编辑；计数归零时唤醒等待者。</summary>
     internal void ReleaseProjectEditUse() {
-        lock (aeV) {
+        lock (projectEditLock) {
             // Each call must pair with one earlier acquisition. An extra release would drive the
             // count below zero and never wake waiters.
-            if (--aev == 0) {
-                Monitor.PulseAll(aeV);
+            if (--projectEditUseCount == 0) {
+                Monitor.PulseAll(projectEditLock);
             }
         }
     }
@@ -578,15 +578,15 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
     /// 关闭编辑闸门，并在时限内等待在途编辑排空；超时抛 <see cref="ProjectFileBusyException"/>。
     /// </summary>
     private void CloseProjectEditGateAndDrain() {
-        lock (aeV) {
+        lock (projectEditLock) {
             // The gate is replaced before draining, so new edits see it closed while the existing
             // ones finish.
-            aeW = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            projectEditGate = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             TimeSpan timeout = ProjectEditDrainTimeout;
             var stopwatch = Stopwatch.StartNew();
-            while (aev > 0) {
+            while (projectEditUseCount > 0) {
                 if (timeout == Timeout.InfiniteTimeSpan) {
-                    Monitor.Wait(aeV);
+                    Monitor.Wait(projectEditLock);
                     continue;
                 }
                 // A zero or negative timeout means no wait at all. The remaining time is capped to
@@ -594,7 +594,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
                 double remainingMs = timeout <= TimeSpan.Zero ? 0d : Math.Min((timeout - stopwatch.Elapsed).TotalMilliseconds, int.MaxValue);
                 // The count is checked again after a timed-out wait, because the last edit may
                 // have been released just as the time ran out.
-                if ((remainingMs <= 0d || !Monitor.Wait(aeV, (int)remainingMs)) && aev > 0) {
+                if ((remainingMs <= 0d || !Monitor.Wait(projectEditLock, (int)remainingMs)) && projectEditUseCount > 0) {
                     throw new ProjectFileBusyException(ala.atx.aEt());
                 }
             }
@@ -606,17 +606,17 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
     /// </summary>
     private void OpenProjectEditGate() {
         TaskCompletionSource<bool>? gate;
-        lock (aeV) {
-            gate = aeW;
-            aeW = null;
+        lock (projectEditLock) {
+            gate = projectEditGate;
+            projectEditGate = null;
         }
         // The gate is completed outside the lock. Continuations already run asynchronously, so
-        // waiters never resume while aeV is held.
+        // waiters never resume while projectEditLock is held.
         gate?.TrySetResult(true);
     }
 
     /// <summary>
     /// 编辑步定义时使用的锁对象。
     /// </summary>
-    public object StepDefinitionEditLock => aeY;
+    public object StepDefinitionEditLock => stepDefinitionEditLock;
 }

@@ -23,21 +23,21 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
   }
 
   internal Action? BeforeNcResultReviewHoldLock {
-    get => aep;
-    set => aep = value;
+    get => beforeNcResultReviewHoldLock;
+    set => beforeNcResultReviewHoldLock = value;
   }
 
   internal Action? AfterNcResultReviewHoldIncrement {
-    get => aeQ;
-    set => aeQ = value;
+    get => afterNcResultReviewHoldIncrement;
+    set => afterNcResultReviewHoldIncrement = value;
   }
 
   internal int NcResultReviewHookCounter {
-    get => aer;
-    set => aer = value;
+    get => ncResultReviewHookCounter;
+    set => ncResultReviewHookCounter = value;
   }
 
-  public NcResultReview? NcResultReview => aeO;
+  public NcResultReview? NcResultReview => ncResultReview;
 
   /// <summary>
   /// Raised when a review has been opened or closed.
@@ -46,21 +46,21 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
     add {
       // This is a lock-free compare-and-swap loop. It retries until no other add or remove has
       // replaced the delegate in between, so concurrent subscribers are never lost.
-      Action? current = aeT;
+      Action? current = ncResultReviewChanged;
       Action? observed;
       do {
         observed = current;
         var combined = (Action?)Delegate.Combine(observed, value);
-        current = Interlocked.CompareExchange(ref aeT, combined, observed);
+        current = Interlocked.CompareExchange(ref ncResultReviewChanged, combined, observed);
       } while (!ReferenceEquals(current, observed));
     }
     remove {
-      Action? current = aeT;
+      Action? current = ncResultReviewChanged;
       Action? observed;
       do {
         observed = current;
         var reduced = (Action?)Delegate.Remove(observed, value);
-        current = Interlocked.CompareExchange(ref aeT, reduced, observed);
+        current = Interlocked.CompareExchange(ref ncResultReviewChanged, reduced, observed);
       } while (!ReferenceEquals(current, observed));
     }
   }
@@ -113,7 +113,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
     // The change event fires only on success and only after the hold is released. Handlers
     // therefore never run while the count is raised.
     if (result) {
-      aeT?.Invoke();
+      ncResultReviewChanged?.Invoke();
     }
     return result;
   }
@@ -129,8 +129,8 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
     var refusal = CurrentHoldRefusal();
     if (refusal == NcResultReviewHoldRefusal.None) {
       BeforeNcResultReviewHoldLock?.Invoke();
-      lock (adx) {
-        Interlocked.Increment(ref aeP);
+      lock (ncResultReviewHoldLock) {
+        Interlocked.Increment(ref ncResultReviewHoldCount);
         var owned = false;
         try {
           AfterNcResultReviewHoldIncrement?.Invoke();
@@ -141,7 +141,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
           // throws. Without it the count would stay raised and every later acquire would look
           // held.
           if (!owned) {
-            Interlocked.Decrement(ref aeP);
+            Interlocked.Decrement(ref ncResultReviewHoldCount);
           }
         }
       }
@@ -157,7 +157,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
     if (PacePlayer.IsLocked) {
       return NcResultReviewHoldRefusal.PlayerLocked;
     }
-    if (IsHostTeardownInFlight || Volatile.Read(ref ady) != 0) {
+    if (IsHostTeardownInFlight || Volatile.Read(ref hostTeardownInFlight) != 0) {
       return NcResultReviewHoldRefusal.TeardownInFlight;
     }
     var session = MachiningSession;
@@ -179,22 +179,22 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
   /// Release a prior successful acquire.
   /// </summary>
   private void ReleaseNcResultReviewHold() {
-    Interlocked.Decrement(ref aeP);
+    Interlocked.Decrement(ref ncResultReviewHoldCount);
   }
 
   /// <summary>
   /// The hold counts as held while at least one acquire is outstanding.
   /// </summary>
-  internal bool IsNcResultReviewHeld => Volatile.Read(ref aeP) != 0;
+  internal bool IsNcResultReviewHeld => Volatile.Read(ref ncResultReviewHoldCount) != 0;
 
   private bool TryOpenNcResultReviewCore(
     string? resultDirectory,
     IProgress<IMessage>? messageProgress,
     IProgress<IMessage>? progress) {
-    lock (aen) {
+    lock (ncResultReviewLock) {
       string? recordingDirectory;
-      lock (aee) {
-        recordingDirectory = aeF?.ResultDirectory;
+      lock (ncResultRecordingLock) {
+        recordingDirectory = ncResultRecorder?.ResultDirectory;
       }
       // The directory is normalized the same way as the resolved request, so a trailing separator
       // cannot defeat the equality test below.
@@ -217,7 +217,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
       // While loading, this holds the requested directory. Failing that it holds the recording
       // directory, or the pending placeholder. The finally clears it on every exit path, including
       // exceptions.
-      aeo = resultDirectory ?? recordingDirectory ?? Localize.NcResultReview_PendingCurrent;
+      loadingReviewDirectory = resultDirectory ?? recordingDirectory ?? Localize.NcResultReview_PendingCurrent;
       try {
         NcResultCompletion? completion = null;
         if (IsNcResultRecording) {
@@ -233,12 +233,12 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
           completion = ReferenceEquals(before, after) ? null : after;
         }
         var directory = resultDirectory ?? ResolveCurrentNcResultDirectory(completion);
-        aeo = directory;
+        loadingReviewDirectory = directory;
         // The path is resolved before the current review is closed. A path rejected by the policy
         // throws here and leaves the open review intact.
         PathPolicy.Current.Resolve(directory, NcResultRecorder.DatabaseFileName, PathAccess.Read);
         // The previous directory is captured before closing, because closing clears the review.
-        var previousDirectory = aeO?.Directory;
+        var previousDirectory = ncResultReview?.Directory;
         CloseNcResultReviewCore(messageProgress);
         if (completion?.ResultDirectory != null) {
           var luggageText = completion.Luggage switch {
@@ -275,13 +275,13 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
           var review = new NcResultReview(directory, SqliteNcResultStorage.OpenRead(dbPath));
           // The review is published before the remaining steps. If a later step fails or is
           // cancelled, the abort teardown then finds it and disposes it.
-          aeO = review;
+          ncResultReview = review;
           WarnIfIncomplete(review, progress);
           PrepareNcResultReview(review, progress);
           // The replay stops when either token is cancelled. The linked source is disposed right
           // after replay.
           using (var cancellation = CancellationTokenSource.CreateLinkedTokenSource(
-                   GetNcResultReviewCancellationToken(), aek.Token)) {
+                   GetNcResultReviewCancellationToken(), backgroundAmendsCancellation.Token)) {
             ReplayNcResultReview(review, cancellation.Token, progress);
           }
           FinishNcResultReviewLoad(review, progress);
@@ -343,7 +343,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
           throw;
         }
       } finally {
-        aeo = null;
+        loadingReviewDirectory = null;
       }
     }
   }
@@ -383,7 +383,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
     }
     try {
       // The review lock keeps the close from interleaving with an open running on another thread.
-      lock (aen) {
+      lock (ncResultReviewLock) {
         CloseNcResultReviewCore(messageProgress);
       }
     } finally {
@@ -464,10 +464,10 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
     NcResultReview? toDispose;
     // The review is detached under the lock but disposed outside it, so disposal never runs while
     // the lock is held.
-    lock (aen) {
-      toDispose = aeO;
-      aeO = null;
-      aeq.Clear();
+    lock (ncResultReviewLock) {
+      toDispose = ncResultReview;
+      ncResultReview = null;
+      reviewWarnedStepVariableKeys.Clear();
     }
     // When no review is open, nothing is disposed, counted or raised.
     if (toDispose == null) {
@@ -475,15 +475,15 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
     }
     toDispose.Dispose();
     // Each actual close raises the counter once.
-    Interlocked.Increment(ref aES);
-    aeR = toDispose.Directory;
-    aeT?.Invoke();
+    Interlocked.Increment(ref ncResultReviewCloseCount);
+    closedReviewDirectory = toDispose.Directory;
+    ncResultReviewChanged?.Invoke();
   }
 
   private void ReportNcResultReviewClosed(IProgress<IMessage>? progress) {
     // The closed directory is read and cleared together, so each close is reported at most once.
-    var closedDirectory = aeR;
-    aeR = null;
+    var closedDirectory = closedReviewDirectory;
+    closedReviewDirectory = null;
     if (closedDirectory != null && progress != null) {
       MessageUtil.SystemProgressFmt(progress,
         Localize.NcResultReview_Closed,
@@ -500,7 +500,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
     MachiningActRunner?.ResetStateAndClStrip(StepDiagnosticProgress, progress);
     TeardownNcResultReviewCore();
     // The directory is cleared so a failed open is not later reported as a normal close.
-    aeR = null;
+    closedReviewDirectory = null;
   }
 
   /// <summary>

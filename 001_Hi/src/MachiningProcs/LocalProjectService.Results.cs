@@ -12,13 +12,13 @@ public partial class LocalProjectService
     /// <summary>Ends the recording: completes the recorder and reports where the result went.</summary>
     private void BG()
     {
-        if (aeH == null)
+        if (recordingTemplate == null)
         {
             WarnNotRecording();
             return;
         }
         FinishNcResultRecording(false, false, true, true, PlayerCancellationToken);
-        if (aeh is { ResultDirectory: { } directory } completion)
+        if (lastNcResultCompletion is { ResultDirectory: { } directory } completion)
             ShellProgress?.SystemProgressFmt(Localize.NcResultRecording_Stopped,
                 System.Runtime.CompilerServices.FormattableStringFactory.Create(Localize.NcResultRecording_Stopped_Fmt,
                     directory, completion.Counts.Steps,
@@ -29,9 +29,9 @@ public partial class LocalProjectService
     /// <summary>On a runtime reset: the recording so far ends as interrupted and recording goes on into a new result.</summary>
     private void Bg()
     {
-        lock (aee)
+        lock (ncResultRecordingLock)
         {
-            if (aeH == null)
+            if (recordingTemplate == null)
                 return;
             FinishNcResultRecording(true, false, false, false, CancellationToken.None, true);
             AttachRecorder();
@@ -42,16 +42,16 @@ public partial class LocalProjectService
     private void BH()
     {
         CancelBackgroundAmends();
-        lock (aee)
-            if (aeH != null || aeF != null)
+        lock (ncResultRecordingLock)
+            if (recordingTemplate != null || ncResultRecorder != null)
                 FinishNcResultRecording(true, false, true, false, CancellationToken.None);
     }
 
     /// <summary>After a play ended: the recorder learns that the play ran to its end.</summary>
     private void Bh()
     {
-        lock (aee)
-            aeF?.NotePlayEnded();
+        lock (ncResultRecordingLock)
+            ncResultRecorder?.NotePlayEnded();
     }
 
     /// <summary>Amends the finished results now.</summary>
@@ -60,8 +60,8 @@ public partial class LocalProjectService
     /// <summary>The actual times of the steps changed: every finished result amends them again.</summary>
     private void Bi()
     {
-        ael = true;
-        foreach (PendingNcResultAmend pending in aeL)
+        actualTimesChanged = true;
+        foreach (PendingNcResultAmend pending in pendingAmends)
             pending.ActualTimesDue = true;
     }
 
@@ -100,7 +100,7 @@ public partial class LocalProjectService
 
     #region Review
 
-    private NcResultReview PeekOpenNcResultReview() => aeO;
+    private NcResultReview PeekOpenNcResultReview() => ncResultReview;
 
     private CancellationToken GetNcResultReviewCancellationToken()
         => PacePlayer.IsOnPlayerThread ? PlayerCancellationToken : CancellationToken.None;

@@ -549,11 +549,11 @@ public partial class LocalProjectService
         {
             // The first read is without the lock. On a miss the value is rebuilt under the lock
             // and read again.
-            var absence = Volatile.Read(ref aFB);
+            var absence = Volatile.Read(ref stepKeyAbsence);
             if (absence is not null)
                 return absence;
             RefreshStepKeyAbsence();
-            return Volatile.Read(ref aFB);
+            return Volatile.Read(ref stepKeyAbsence);
         }
     }
 
@@ -567,17 +567,17 @@ public partial class LocalProjectService
     /// </summary>
     private bool RefreshStepKeyAbsence()
     {
-        lock (aFb)
+        lock (stepKeyAbsenceLock)
         {
             var equipment = MachiningEquipment;
             var absence = equipment is null
                 ? Hi.MachiningSteps.StepKeyAbsence.None
                 : Hi.MachiningSteps.StepKeyAbsence.Of(equipment.SpindleCapability, SetupEquipment?.SpindleCapabilityFile);
-            var previous = Volatile.Read(ref aFB);
+            var previous = Volatile.Read(ref stepKeyAbsence);
             // An equal absence is not rewritten and reports no change.
             if (absence.IsSameAs(previous))
                 return false;
-            Volatile.Write(ref aFB, absence);
+            Volatile.Write(ref stepKeyAbsence, absence);
             // A new absence may be stored yet still return false, because only a change in the key
             // set counts. A null previous value is compared as None.
             return !(previous ?? Hi.MachiningSteps.StepKeyAbsence.None).Keys.SetEquals(absence.Keys);
@@ -595,7 +595,7 @@ public partial class LocalProjectService
         // On the player thread the refresh is not applied here; only the flag is set.
         if (PacePlayer.IsOnPlayerThread)
         {
-            aFc = true;
+            stepRefreshPending = true;
             return;
         }
         ApplyStepRefresh();

@@ -24,9 +24,9 @@ public partial class LocalProjectService
     private readonly ConcurrentDictionary<string, int> _reportedMessageKeys = new();
     private readonly ConcurrentDictionary<string, ConcurrentDictionary<int, object>> stepVariableValues = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, PropertyAccess<MachiningStep>> registeredStepVariables = new(StringComparer.Ordinal);
-    private StepKeyAbsence aFB;
-    private readonly object aFb = new();
-    private bool aFc;
+    private StepKeyAbsence stepKeyAbsence;
+    private readonly object stepKeyAbsenceLock = new();
+    private bool stepRefreshPending;
     private int propertyRevision;
     private int inspectingSlotGeneration;
     private static int blockStatsEpoch;
@@ -168,7 +168,7 @@ public partial class LocalProjectService
 
     private void ApplyStepRefresh()
     {
-        aFc = false;
+        stepRefreshPending = false;
         RefreshStepState();
     }
 

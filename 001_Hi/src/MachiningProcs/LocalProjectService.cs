@@ -83,7 +83,7 @@ namespace Hi.MachiningProcs
 
         private bool ReportRecomputeTimeout(string operation, IProgress<IMessage> progress) {
             double timeoutSeconds = RecomputePacePointTimeout.TotalSeconds;
-            string failure = Volatile.Read(ref aeE);
+            string failure = Volatile.Read(ref recomputeFailure);
             if (progress == null) {
                 // Order of causes: a stored failure text first, then a nonzero aEm, then the plain
                 // timeout.
@@ -100,47 +100,47 @@ namespace Hi.MachiningProcs
         }
 
         internal Action<string> MeshedGeomWriting {
-            get { return aem; }
-            set { aem = value; }
+            get { return meshedGeomWriting; }
+            set { meshedGeomWriting = value; }
         }
 
         internal Action<bool> WaitingForActs {
-            get { return aeN; }
-            set { aeN = value; }
+            get { return waitingForActs; }
+            set { waitingForActs = value; }
         }
 
         public bool IsNcResultRecording {
             get {
-                lock (aee) {
-                    return aeH != null;
+                lock (ncResultRecordingLock) {
+                    return recordingTemplate != null;
                 }
             }
         }
 
         public NcResultRecorder NcResultRecorder {
             get {
-                lock (aee) {
-                    return aeF;
+                lock (ncResultRecordingLock) {
+                    return ncResultRecorder;
                 }
             }
         }
 
         public NcResultCompletion LastNcResultCompletion {
             get {
-                lock (aee) {
-                    return aeh;
+                lock (ncResultRecordingLock) {
+                    return lastNcResultCompletion;
                 }
             }
         }
 
         public void BeginNcResultRecording(string relDirectoryTemplate) {
             if (!IsOnRunningThread) {
-                // Fast path: with no recording active, the start happens directly under aee
+                // Fast path: with no recording active, the start happens directly under ncResultRecordingLock
                 // without a thread hop. The check is repeated inside the lock because another
                 // caller may have started recording meanwhile.
-                if (Volatile.Read(ref aeH) == null) {
-                    lock (aee) {
-                        if (aeH == null) {
+                if (Volatile.Read(ref recordingTemplate) == null) {
+                    lock (ncResultRecordingLock) {
+                        if (recordingTemplate == null) {
                             StartNcResultRecording(relDirectoryTemplate);
                             return;
                         }
@@ -163,20 +163,20 @@ namespace Hi.MachiningProcs
             // recording untouched.
             string parent = ParentOfNcResultTemplate(template);
             bool started = false;
-            // If finishing the old recording or the checks throw, the finally leaves aeH null, so
+            // If finishing the old recording or the checks throw, the finally leaves recordingTemplate null, so
             // a failed start ends up "not recording", not half-started.
             try {
-                if (aeH != null)
+                if (recordingTemplate != null)
                     FinishNcResultRecording(false, false, true, true, PlayerCancellationToken, true);
                 ReportExistingResults(AdjustRootedParent(template, parent));
-                aeH = template;
+                recordingTemplate = template;
                 started = true;
             } finally {
                 if (!started)
-                    aeH = null;
+                    recordingTemplate = null;
             }
-            aeJ = false;
-            // Must follow the aeH assignment because the new recorder is built from aeH.
+            recordingProducedResult = false;
+            // Must follow the recordingTemplate assignment because the new recorder is built from recordingTemplate.
             AttachRecorder();
             ShellProgress shellProgress = ShellProgress;
             if (shellProgress == null)
@@ -191,7 +191,7 @@ namespace Hi.MachiningProcs
             }
             // Off the running thread with nothing recording, it only warns and makes no thread
             // hop.
-            if (Volatile.Read(ref aeH) == null) {
+            if (Volatile.Read(ref recordingTemplate) == null) {
                 WarnNotRecording();
                 return;
             }
@@ -221,14 +221,14 @@ namespace Hi.MachiningProcs
         }
 
         /// <summary>
-        /// Runs the action under aee only once act results are drained. Whether recording is on is
+        /// Runs the action under ncResultRecordingLock only once act results are drained. Whether recording is on is
         /// sampled outside the lock, and the wait also happens outside it, so waiting never holds
-        /// aee. If recording starts between the sample and the lock, the loop goes round again and
+        /// ncResultRecordingLock. If recording starts between the sample and the lock, the loop goes round again and
         /// waits first. A failing WaitAll is swallowed so the action still runs.
         /// </summary>
         private void RunWithRecordingQuiesced(Action action) {
             while (true) {
-                bool recording = Volatile.Read(ref aeH) != null;
+                bool recording = Volatile.Read(ref recordingTemplate) != null;
                 if (recording) {
                     WaitingForActs?.Invoke(false);
                     try {
@@ -236,10 +236,10 @@ namespace Hi.MachiningProcs
                     } catch (Exception) {
                     }
                 }
-                lock (aee) {
+                lock (ncResultRecordingLock) {
                     // Runs when the sample said "recording" (the drain already happened) or when
                     // recording is off now. Only "was off, now on" loops.
-                    if (recording || aeH == null) {
+                    if (recording || recordingTemplate == null) {
                         action();
                         break;
                     }
@@ -254,8 +254,8 @@ namespace Hi.MachiningProcs
 
         public IReadOnlyList<NcResultEntry> ListNcResults(string relResultsDirectory = null) {
             string recordingDirectory;
-            lock (aee) {
-                recordingDirectory = aeF?.ResultDirectory;
+            lock (ncResultRecordingLock) {
+                recordingDirectory = ncResultRecorder?.ResultDirectory;
             }
             // An unresolvable path gives an empty list, not an exception. The recording directory
             // is passed so Enumerate can tell the active folder apart.
@@ -268,10 +268,10 @@ namespace Hi.MachiningProcs
             if (string.IsNullOrWhiteSpace(relResultDirectory))
                 throw new ArgumentException(ala.atx.aDG(), ala.atx.aDg());
             string directory = Path.TrimEndingDirectorySeparator(ResolvePath(relResultDirectory.Trim(), PathAccess.Read));
-            string recordingDirectory = Volatile.Read(ref aeF)?.ResultDirectory;
-            string finishingDirectory = aef?.ResultDirectory;
+            string recordingDirectory = Volatile.Read(ref ncResultRecorder)?.ResultDirectory;
+            string finishingDirectory = finishingNcResultRecorder?.ResultDirectory;
             bool isRecording = NcResultFolders.IsSameFolder(recordingDirectory, directory) || NcResultFolders.IsSameFolder(finishingDirectory, directory);
-            bool isReviewing = NcResultFolders.IsSameFolder(aeO?.Directory, directory);
+            bool isReviewing = NcResultFolders.IsSameFolder(ncResultReview?.Directory, directory);
             bool exists = System.IO.Directory.Exists(directory);
             // A folder being recorded or finished is still being written, so its entry is not
             // read.
@@ -286,13 +286,13 @@ namespace Hi.MachiningProcs
             string databasePath = Path.Combine(directory, NcResultRecorder.DatabaseFileName);
             string resolvedDatabasePath = null;
             PathRefusal refusal = default;
-            // Checked and deleted under aee so a recording cannot start on this folder between the
+            // Checked and deleted under ncResultRecordingLock so a recording cannot start on this folder between the
             // check and the delete.
-            lock (aee) {
-                string recordingDirectory = aeF?.ResultDirectory;
+            lock (ncResultRecordingLock) {
+                string recordingDirectory = ncResultRecorder?.ResultDirectory;
                 if (recordingDirectory != null && string.Equals(Path.GetFullPath(recordingDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), directory, NcResultFolders.PathComparison))
                     throw new InvalidOperationException(string.Concat(ala.atx.mD(), directory, ala.atx.aDH()));
-                string reviewingDirectory = aeO?.Directory;
+                string reviewingDirectory = ncResultReview?.Directory;
                 if (reviewingDirectory != null && string.Equals(Path.GetFullPath(reviewingDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), directory, NcResultFolders.PathComparison))
                     throw new InvalidOperationException(string.Concat(ala.atx.mD(), directory, ala.atx.aDh()));
                 try {
@@ -313,13 +313,13 @@ namespace Hi.MachiningProcs
             string fullPath = Path.GetFullPath(databasePath);
             // Matched by full path with the folder comparison, so differently written paths to the
             // same database are both removed.
-            aeL.RemoveAll(pending => string.Equals(Path.GetFullPath(pending.DatabasePath), fullPath, NcResultFolders.PathComparison));
+            pendingAmends.RemoveAll(pending => string.Equals(Path.GetFullPath(pending.DatabasePath), fullPath, NcResultFolders.PathComparison));
         }
 
         public int DeleteOrphanNcResults(string relResultsDirectory = null) {
             string recordingDirectory;
-            lock (aee) {
-                recordingDirectory = aeF?.ResultDirectory;
+            lock (ncResultRecordingLock) {
+                recordingDirectory = ncResultRecorder?.ResultDirectory;
             }
             // Returns 0 when the path cannot be resolved. The recording directory is passed so the
             // active folder can be told apart.
@@ -347,8 +347,8 @@ namespace Hi.MachiningProcs
         private void CancelBackgroundAmends() {
             // The flag is set before cancelling so FinishNcResultRecording skips starting new
             // amends.
-            aei = true;
-            aek.Cancel();
+            backgroundAmendsCancelled = true;
+            backgroundAmendsCancellation.Cancel();
         }
 
         private void FlushNcResultTracking() {
@@ -373,28 +373,28 @@ namespace Hi.MachiningProcs
         }
 
         /// <summary>
-        /// aef takes the recorder before aeF is cleared, so ReadNcResult still treats the folder as
-        /// recording while it is being completed. keepTemplate leaves aeH set so a restart does not
+        /// finishingNcResultRecorder takes the recorder before ncResultRecorder is cleared, so ReadNcResult still treats the folder as
+        /// recording while it is being completed. keepTemplate leaves recordingTemplate set so a restart does not
         /// report "not recording" in between.
         /// </summary>
         private void FinishNcResultRecording(bool interrupted, bool cancelled, bool keepIfEmpty, bool writeOutputs, CancellationToken cancellationToken, bool keepTemplate = false) {
-            NcResultRecorder recorder = aeF;
+            NcResultRecorder recorder = ncResultRecorder;
             if (recorder != null)
-                aef = recorder;
-            Volatile.Write(ref aeF, null);
+                finishingNcResultRecorder = recorder;
+            Volatile.Write(ref ncResultRecorder, null);
             if (!keepTemplate)
-                aeH = null;
-            // Once a completion in this recording has produced a result directory (aeJ), later
+                recordingTemplate = null;
+            // Once a completion in this recording has produced a result directory (recordingProducedResult), later
             // empty recorders are discarded even when keepIfEmpty is asked for.
             if (recorder != null)
-                CompleteRecorder(recorder, interrupted, cancelled, keepIfEmpty && !aeJ, writeOutputs);
+                CompleteRecorder(recorder, interrupted, cancelled, keepIfEmpty && !recordingProducedResult, writeOutputs);
             // After CancelBackgroundAmends no new amend pass is started.
-            if (aei)
+            if (backgroundAmendsCancelled)
                 return;
             // Interrupted runs leave the queued amends in place and only report that some are
             // waiting.
             if (interrupted) {
-                if (aeL.Exists(HasPendingAmends)) {
+                if (pendingAmends.Exists(HasPendingAmends)) {
                     ShellProgress shellProgress = ShellProgress;
                     if (shellProgress == null)
                         return;
@@ -417,7 +417,7 @@ namespace Hi.MachiningProcs
             try {
                 return CompleteRecorderCore(recorder, interrupted, cancelled, keepIfEmpty, writeOutputs);
             } finally {
-                aef = null;
+                finishingNcResultRecorder = null;
             }
         }
 
@@ -451,23 +451,23 @@ namespace Hi.MachiningProcs
                 writeOutputs ? new Func<long[]>(CollectNativeAttachmentHandles) : null,
                 writeOutputs ? b().DatabasePath : null);
             recorder.Dispose();
-            aeh = completion;
+            lastNcResultCompletion = completion;
             if (completion.ResultDirectory != null)
-                aeJ = true;
+                recordingProducedResult = true;
             // Amends are queued only for results that actually contain steps (FirstStepIndex >=
             // 0). Ranges changed during recording are replayed as brief ranges only, without
             // luggage.
             if (completion.IsFinalized || completion.Outcome == NcResultCompletionOutcome.NotFinalized) {
                 if (completion.FirstStepIndex >= 0) {
-                    PendingNcResultAmend pending = new PendingNcResultAmend { DatabasePath = completion.DatabasePath, FirstStepIndex = completion.FirstStepIndex, LastStepIndex = completion.LastStepIndex, ActualTimesDue = ael };
-                    foreach ((int begin, int end) in aeM)
+                    PendingNcResultAmend pending = new PendingNcResultAmend { DatabasePath = completion.DatabasePath, FirstStepIndex = completion.FirstStepIndex, LastStepIndex = completion.LastStepIndex, ActualTimesDue = actualTimesChanged };
+                    foreach ((int begin, int end) in changedStepRanges)
                         AddDirtyRange(pending, begin, end, false);
-                    aeL.Add(pending);
+                    pendingAmends.Add(pending);
                 }
             }
             // Per-recording change tracking restarts for the next recorder.
-            ael = false;
-            aeM.Clear();
+            actualTimesChanged = false;
+            changedStepRanges.Clear();
             return completion;
         }
 
@@ -503,18 +503,18 @@ namespace Hi.MachiningProcs
         }
 
         private void AttachRecorder() {
-            NcResultRecorder recorder = new NcResultRecorder(MachiningProject?.BaseDirectory, aeH, Path.GetFileNameWithoutExtension(MachiningProjectPath), ShellProgress, 131072);
-            aeF = recorder;
+            NcResultRecorder recorder = new NcResultRecorder(MachiningProject?.BaseDirectory, recordingTemplate, Path.GetFileNameWithoutExtension(MachiningProjectPath), ShellProgress, 131072);
+            ncResultRecorder = recorder;
             ClStrip clStrip = ClStrip;
             if (clStrip != null) {
-                // The handlers are kept in aeG and aeg so the same delegate instances can be
+                // The handlers are kept in recorderPosAdded and recorderPlayEnded so the same delegate instances can be
                 // unsubscribed in DetachRecorder.
-                aeG = pos => recorder.NotePosAdded(pos);
-                clStrip.PosAdded += aeG;
+                recorderPosAdded = pos => recorder.NotePosAdded(pos);
+                clStrip.PosAdded += recorderPosAdded;
             }
             OnSyntaxPieceRan += recorder.NoteSyntaxPieceRan;
-            aeg = () => recorder.NotePlayEnded();
-            OnNcFileRan += aeg;
+            recorderPlayEnded = () => recorder.NotePlayEnded();
+            OnNcFileRan += recorderPlayEnded;
             if (MachiningActRunner != null)
                 MachiningActRunner.ResultSink = recorder;
         }
@@ -523,13 +523,13 @@ namespace Hi.MachiningProcs
             if (MachiningActRunner != null && ReferenceEquals(MachiningActRunner.ResultSink, recorder))
                 MachiningActRunner.ResultSink = null;
             ClStrip clStrip = ClStrip;
-            if (clStrip != null && aeG != null)
-                clStrip.PosAdded -= aeG;
-            aeG = null;
+            if (clStrip != null && recorderPosAdded != null)
+                clStrip.PosAdded -= recorderPosAdded;
+            recorderPosAdded = null;
             OnSyntaxPieceRan -= recorder.NoteSyntaxPieceRan;
-            if (aeg != null)
-                OnNcFileRan -= aeg;
-            aeg = null;
+            if (recorderPlayEnded != null)
+                OnNcFileRan -= recorderPlayEnded;
+            recorderPlayEnded = null;
         }
 
         public static string ParentOfNcResultTemplate(string template) {
@@ -591,14 +591,14 @@ namespace Hi.MachiningProcs
         }
 
         private void MarkStepsChanged(int begin, int end) {
-            // Empty or reversed ranges are ignored. The range also goes into aeM so a recorder
+            // Empty or reversed ranges are ignored. The range also goes into changedStepRanges so a recorder
             // completed later gets it.
             if (end <= begin)
                 return;
             RunGuarded(ala.atx.aDR(), () => {
-                foreach (PendingNcResultAmend pending in aeL)
+                foreach (PendingNcResultAmend pending in pendingAmends)
                     AddDirtyRange(pending, begin, end);
-                aeM.Add((begin, end));
+                changedStepRanges.Add((begin, end));
             });
         }
 
@@ -639,7 +639,7 @@ namespace Hi.MachiningProcs
         /// </summary>
         private int AmendPendingResultsCore(CancellationToken cancellationToken, bool reportFailures = true) {
             int failures = 0;
-            foreach (PendingNcResultAmend pending in aeL) {
+            foreach (PendingNcResultAmend pending in pendingAmends) {
                 if (!HasPendingAmends(pending))
                     continue;
                 if (cancellationToken.IsCancellationRequested)
@@ -730,8 +730,8 @@ namespace Hi.MachiningProcs
         }
 
         private int AmendPendingResults(CancellationToken cancellationToken) {
-            // Linking with aek lets CancelBackgroundAmends stop a pass already under way.
-            using (CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, aek.Token)) {
+            // Linking with backgroundAmendsCancellation lets CancelBackgroundAmends stop a pass already under way.
+            using (CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, backgroundAmendsCancellation.Token)) {
                 return AmendPendingResultsCore(linked.Token, true);
             }
         }
