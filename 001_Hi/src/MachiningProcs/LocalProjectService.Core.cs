@@ -298,7 +298,7 @@ public partial class LocalProjectService
     }
 
     /// <summary>The live machining: a session is open.</summary>
-    private bool am() => MachiningSession != null;
+    private bool IsSessionOpen() => MachiningSession != null;
 
     private MachiningSession.PacedPlayRefusal GetPacedPlayRefusal(MachiningSession session)
     {
@@ -432,7 +432,7 @@ public partial class LocalProjectService
             Logger?.LogError("{Title}: {Operation}", title, operation);
     }
 
-    private void A(Exception exception, IProgress<IMessage> progress)
+    private void WarnNcResultReviewFailure(Exception exception, IProgress<IMessage> progress)
     {
         if (progress != null)
             progress.SystemWarning(nameof(NcResultReview), exception.Message, exception);
@@ -441,12 +441,12 @@ public partial class LocalProjectService
     }
 
     /// <summary>Records that a review has no luggage file.</summary>
-    private void A(NcResultReview review, IProgress<IMessage> progress)
+    private void MarkNoLuggage(NcResultReview review, IProgress<IMessage> progress)
     {
         review.LuggageState = NcResultLuggageState.None;
     }
 
-    private void A(IProgress<IMessage> progress, string title, string text)
+    private void ReportSystemErrorOrLog(IProgress<IMessage> progress, string title, string text)
     {
         if (progress != null)
             progress.SystemError(title, text);

@@ -167,9 +167,9 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
                     strip.StripPosesClearLock.ExitReadLock();
                 }
                 progressCounter += steps.Count;
-                // Progress is reported at most once per aL() steps, counted across batches, so
+                // Progress is reported at most once per ReviewProgressInterval() steps, counted across batches, so
                 // large results don't flood the progress channel.
-                if (progressCounter >= aL()) {
+                if (progressCounter >= ReviewProgressInterval()) {
                     progressCounter = 0;
                     if (progress != null) {
                         MessageUtil.SystemProgressFmt(progress, ala.atx.adZ(),
@@ -218,7 +218,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
                 review.WctState = NcResultWctState.Mismatch;
                 if (progress != null) {
                     MessageUtil.SystemWarningFmt(progress, ala.atx.aEC(),
-                        FormattableStringFactory.Create(ala.atx.aEc(), wctPath, G(actualSha256), G(expectedSha256)), null);
+                        FormattableStringFactory.Create(ala.atx.aEc(), wctPath, ShortenDigest(actualSha256), ShortenDigest(expectedSha256)), null);
                 }
                 return;
             }
@@ -346,7 +346,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
     private void LoadNcLuggage(NcResultReview review, IProgress<IMessage>? progress) {
         string luggagePath = Path.Combine(review.Directory, NcResultRecorder.LuggageFileName);
         if (!PathPolicy.Current.TryResolve(review.Directory, NcResultRecorder.LuggageFileName, PathAccess.Read, progress, out string? resolvedPath) || !File.Exists(resolvedPath)) {
-            A(review, progress);
+            MarkNoLuggage(review, progress);
             return;
         }
         review.LuggagePath = luggagePath;
@@ -362,7 +362,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
                 if (NcResultFolders.TryResolveHotJournalTarget(resolvedPath, out string? pendingPath)) {
                     SqliteNcLuggageStorage.SettleSidecar(pendingPath);
                     if (!PathPolicy.Current.TryResolve(review.Directory, NcResultRecorder.LuggageFileName, PathAccess.Read, progress, out resolvedPath)) {
-                        A(review, progress);
+                        MarkNoLuggage(review, progress);
                         return;
                     }
                 }
@@ -424,7 +424,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
             }
         } catch (ObjectDisposedException) {
         } catch (Exception ex) {
-            A(ex, null);
+            WarnNcResultReviewFailure(ex, null);
         }
         millingForceBrief = null;
         seqPhysicsState = null;
@@ -440,7 +440,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
             return review.TryGetMillingForceLuggage(stepIndex, out luggage);
         } catch (ObjectDisposedException) {
         } catch (Exception ex) {
-            A(ex, null);
+            WarnNcResultReviewFailure(ex, null);
         }
         luggage = null;
         return false;
@@ -455,7 +455,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
             return review.TryGetLayerMillingEngagement(stepIndex, out engagement);
         } catch (ObjectDisposedException) {
         } catch (Exception ex) {
-            A(ex, null);
+            WarnNcResultReviewFailure(ex, null);
         }
         engagement = null;
         return false;
@@ -500,7 +500,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
     private bool IsProjectMutationBlocked(bool nested) {
         // The player thread is never blocked. Otherwise, mutation is allowed only from the thread
         // running NC lines, or, for nested calls, while NC lines are nested.
-        if (!am() || PacePlayer.IsOnPlayerThread) {
+        if (!IsSessionOpen() || PacePlayer.IsOnPlayerThread) {
             return false;
         }
         MachiningSession? session = MachiningSession;
@@ -511,7 +511,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
     /// 报告工程修改被拒绝，恒返回 false。
     /// </summary>
     private bool ReportProjectMutationBlocked(IProgress<IMessage>? progress) {
-        A(progress ?? ShellProgress, ala.atx.aER(), ala.atx.aEr());
+        ReportSystemErrorOrLog(progress ?? ShellProgress, ala.atx.aER(), ala.atx.aEr());
         return false;
     }
 
@@ -531,7 +531,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
     /// 当前线程是否处于回放线程、NC 执行线程与泵线程之外。
     /// </summary>
     private bool IsOutsideMachiningThreads(MachiningSession? session) {
-        return am() && !PacePlayer.IsOnPlayerThread && session?.IsRunningNcLinesOnThisThread != true &&
+        return IsSessionOpen() && !PacePlayer.IsOnPlayerThread && session?.IsRunningNcLinesOnThisThread != true &&
                MachiningActRunner?.IsOnPumpThread != true;
     }
 

@@ -10,7 +10,7 @@ public partial class LocalProjectService
     #region Recording
 
     /// <summary>Ends the recording: completes the recorder and reports where the result went.</summary>
-    private void BG()
+    private void EndNcResultRecordingCore()
     {
         if (recordingTemplate == null)
         {
@@ -27,7 +27,7 @@ public partial class LocalProjectService
     }
 
     /// <summary>On a runtime reset: the recording so far ends as interrupted and recording goes on into a new result.</summary>
-    private void Bg()
+    private void RestartNcResultRecording()
     {
         lock (ncResultRecordingLock)
         {
@@ -39,7 +39,7 @@ public partial class LocalProjectService
     }
 
     /// <summary>On the end of the session or service: background amends stop and the recording ends as interrupted.</summary>
-    private void BH()
+    private void StopAmendsAndInterruptRecording()
     {
         CancelBackgroundAmends();
         lock (ncResultRecordingLock)
@@ -48,17 +48,17 @@ public partial class LocalProjectService
     }
 
     /// <summary>After a play ended: the recorder learns that the play ran to its end.</summary>
-    private void Bh()
+    private void NoteNcResultPlayEnded()
     {
         lock (ncResultRecordingLock)
             ncResultRecorder?.NotePlayEnded();
     }
 
     /// <summary>Amends the finished results now.</summary>
-    private void BI() => AmendPendingResults(CancellationToken.None);
+    private void AmendPendingResultsNow() => AmendPendingResults(CancellationToken.None);
 
     /// <summary>The actual times of the steps changed: every finished result amends them again.</summary>
-    private void Bi()
+    private void MarkActualTimesChanged()
     {
         actualTimesChanged = true;
         foreach (PendingNcResultAmend pending in pendingAmends)
@@ -66,10 +66,10 @@ public partial class LocalProjectService
     }
 
     /// <summary>Refuses <paramref name="operation"/> while a review is open.</summary>
-    private void E(string operation) => ThrowIfNcResultReviewOpen(operation);
+    private void EnsureNoNcResultReviewOpen(string operation) => ThrowIfNcResultReviewOpen(operation);
 
     /// <summary>The step briefs of steps [begin, end) that the act runner holds.</summary>
-    private IEnumerable<StepBrief> E(int begin, int end)
+    private IEnumerable<StepBrief> StepBriefsInRange(int begin, int end)
     {
         for (int index = begin; index < end; index++)
             if (MachiningActRunner.TryGetStepBrief(index, out var brief))
@@ -77,7 +77,7 @@ public partial class LocalProjectService
     }
 
     /// <summary>The actual times of steps [first, last] of the strip.</summary>
-    private IEnumerable<NcResultActualTimeAmendment> d(int first, int last)
+    private IEnumerable<NcResultActualTimeAmendment> ActualTimesInRange(int first, int last)
     {
         var strip = ClStrip;
         if (strip == null)
@@ -88,13 +88,13 @@ public partial class LocalProjectService
     }
 
     /// <summary>Where the act runner keeps the luggage of the played steps.</summary>
-    private MachiningLuggageStore b() => MachiningActRunner.Luggage;
+    private MachiningLuggageStore GetLuggageStore() => MachiningActRunner.Luggage;
 
     /// <summary>A digest shortened for messages.</summary>
-    private static string G(string sha256) => sha256 is { Length: > 12 } ? sha256[..12] : sha256;
+    private static string ShortenDigest(string sha256) => sha256 is { Length: > 12 } ? sha256[..12] : sha256;
 
     /// <summary>Steps between two progress reports of a review replay.</summary>
-    private static int aL() => 65536;
+    private static int ReviewProgressInterval() => 65536;
 
     #endregion
 

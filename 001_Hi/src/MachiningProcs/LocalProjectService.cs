@@ -33,8 +33,8 @@ namespace Hi.MachiningProcs
             }
             if (IsHostTeardownInFlight)
                 return ReportTeardownInFlight(operation, progress);
-            // Rejects only while a one-shot play runs and am() is true.
-            return !PacePlayer.IsRunningOneShot || !am() || ReportOneShotRunning(operation, progress);
+            // Rejects only while a one-shot play runs and IsSessionOpen() is true.
+            return !PacePlayer.IsRunningOneShot || !IsSessionOpen() || ReportOneShotRunning(operation, progress);
         }
 
         /// <summary>
@@ -157,7 +157,7 @@ namespace Hi.MachiningProcs
         private void StartNcResultRecording(string relDirectoryTemplate) {
             if (MachiningProject?.BaseDirectory == null)
                 throw new InvalidOperationException(ala.atx.aDC());
-            E(ala.atx.aDc());
+            EnsureNoNcResultReviewOpen(ala.atx.aDc());
             string template = string.IsNullOrWhiteSpace(relDirectoryTemplate) ? NcResultRecorder.DefaultRelDirectoryTemplate : relDirectoryTemplate.Trim();
             // Called before any state changes, so an invalid template throws with the previous
             // recording untouched.
@@ -217,7 +217,7 @@ namespace Hi.MachiningProcs
         }
 
         private void EndNcResultRecordingOnRunningThread() {
-            RunWithRecordingQuiesced(BG);
+            RunWithRecordingQuiesced(EndNcResultRecordingCore);
         }
 
         /// <summary>
@@ -333,15 +333,15 @@ namespace Hi.MachiningProcs
         }
 
         internal void ResetNcResultTracking() {
-            RunGuarded(ala.atx.aDi(), Bg);
+            RunGuarded(ala.atx.aDi(), RestartNcResultRecording);
         }
 
         internal void ReleaseNcResultTracking() {
-            RunGuarded(ala.atx.aDJ(), BH);
+            RunGuarded(ala.atx.aDJ(), StopAmendsAndInterruptRecording);
         }
 
         private void RefreshNcResultTracking() {
-            RunGuarded(ala.atx.aDj(), Bh);
+            RunGuarded(ala.atx.aDj(), NoteNcResultPlayEnded);
         }
 
         private void CancelBackgroundAmends() {
@@ -352,7 +352,7 @@ namespace Hi.MachiningProcs
         }
 
         private void FlushNcResultTracking() {
-            RunGuarded(ala.atx.aDK(), BI);
+            RunGuarded(ala.atx.aDK(), AmendPendingResultsNow);
         }
 
         /// <summary>
@@ -449,7 +449,7 @@ namespace Hi.MachiningProcs
             NcResultCompletion completion = recorder.Complete(finalize,
                 writeOutputs ? new Action<string>(WriteMeshedGeom) : null,
                 writeOutputs ? new Func<long[]>(CollectNativeAttachmentHandles) : null,
-                writeOutputs ? b().DatabasePath : null);
+                writeOutputs ? GetLuggageStore().DatabasePath : null);
             recorder.Dispose();
             lastNcResultCompletion = completion;
             if (completion.ResultDirectory != null)
@@ -587,7 +587,7 @@ namespace Hi.MachiningProcs
         }
 
         internal void NoteNcResultTrackingChanged() {
-            RunGuarded(ala.atx.aDq(), Bi);
+            RunGuarded(ala.atx.aDq(), MarkActualTimesChanged);
         }
 
         private void MarkStepsChanged(int begin, int end) {
@@ -651,7 +651,7 @@ namespace Hi.MachiningProcs
                     using (SqliteNcResultAmender amender = pending.ActualTimesDue || pending.StepBriefRanges.Count > 0 ? SqliteNcResultStorage.OpenWrite(PathPolicy.Current.Resolve(null, pending.DatabasePath, PathAccess.Write)) : null) {
                         NcResultAmendResult timesResult = default;
                         if (pending.ActualTimesDue) {
-                            timesResult = amender.AmendActualTimes(d(pending.FirstStepIndex, pending.LastStepIndex), cancellationToken);
+                            timesResult = amender.AmendActualTimes(ActualTimesInRange(pending.FirstStepIndex, pending.LastStepIndex), cancellationToken);
                             // ActualTimesDue stays set after a cancelled pass so the times are redone next
                             // time.
                             if (!timesResult.Cancelled)
@@ -666,7 +666,7 @@ namespace Hi.MachiningProcs
                                 break;
                             }
                             (int begin, int end) = pending.StepBriefRanges[0];
-                            NcResultAmendResult briefResult = amender.AmendStepBriefs(E(begin, end), cancellationToken);
+                            NcResultAmendResult briefResult = amender.AmendStepBriefs(StepBriefsInRange(begin, end), cancellationToken);
                             briefSteps += briefResult.Steps;
                             briefBins += briefResult.Bins;
                             if (briefResult.Cancelled) {
@@ -684,7 +684,7 @@ namespace Hi.MachiningProcs
                             string luggagePath = Path.Combine(Path.GetDirectoryName(pending.DatabasePath) ?? ala.atx.Cb(), NcResultRecorder.LuggageFileName);
                             try {
                                 DateTime createdUtc = SqliteNcResultStorage.ReadMeta(PathPolicy.Current.Resolve(null, pending.DatabasePath, PathAccess.Read)).CreatedUtc;
-                                NcLuggageAmendResult luggageResult = SqliteNcLuggageStorage.Amend(PathPolicy.Current.Resolve(null, luggagePath, PathAccess.Write), b().DatabasePath, createdUtc, pending.LuggageRanges, cancellationToken, null);
+                                NcLuggageAmendResult luggageResult = SqliteNcLuggageStorage.Amend(PathPolicy.Current.Resolve(null, luggagePath, PathAccess.Write), GetLuggageStore().DatabasePath, createdUtc, pending.LuggageRanges, cancellationToken, null);
                                 // When the luggage is not found, nothing is left to amend and the
                                 // ranges are dropped. Otherwise only the ranges finished so far
                                 // are removed.
