@@ -249,7 +249,7 @@ namespace Hi.MachiningProcs
 
         private void InvokeOnPlayerThread(string operation, Action action) {
             // Blocks the caller until the action has run.
-            RunOnPlayerAsync(operation, progress => { action(); return true; }, (IProgress<IMessage>)null, false).GetAwaiter().GetResult();
+            RunOnPlayerAsync(operation, progress => { action(); return true; }, null, false).GetAwaiter().GetResult();
         }
 
         public IReadOnlyList<NcResultEntry> ListNcResults(string relResultsDirectory = null) {
@@ -495,7 +495,7 @@ namespace Hi.MachiningProcs
                 int count = clStrip.StripPoses.Count;
                 long[] handles = new long[count];
                 for (int i = 0; i < count; i++)
-                    handles[i] = ((CbtrPickable)clStrip.GetStripPos(i, true)).NativeAttachmentHandle;
+                    handles[i] = clStrip.GetStripPos(i, true).NativeAttachmentHandle;
                 return handles;
             } finally {
                 clStrip.StripPosesClearLock.ExitReadLock();
