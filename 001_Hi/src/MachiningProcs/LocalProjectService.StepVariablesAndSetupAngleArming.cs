@@ -688,11 +688,10 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
             return;
         }
 
-        long currentRunCount = runCount;
         // Expires only when a later run has started, or when the arming was taken during a live
         // run and that same run is now ending. An arming taken while idle survives until the count
         // moves past the one recorded.
-        if (!(currentRunCount > armed.RunCount || armed.IsRunLive && currentRunCount == armed.RunCount)
+        if (!(runCount > armed.RunCount || armed.IsRunLive && runCount == armed.RunCount)
             || !ReferenceEquals(Interlocked.CompareExchange(ref _setupAngleArming, null, armed), armed))
         {
             return;
