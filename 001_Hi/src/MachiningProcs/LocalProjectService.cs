@@ -503,7 +503,7 @@ namespace Hi.MachiningProcs
         }
 
         private void AttachRecorder() {
-            NcResultRecorder recorder = new NcResultRecorder(MachiningProject?.BaseDirectory, recordingTemplate, Path.GetFileNameWithoutExtension(MachiningProjectPath), ShellProgress, 131072);
+            NcResultRecorder recorder = new NcResultRecorder(MachiningProject?.BaseDirectory, recordingTemplate, Path.GetFileNameWithoutExtension(MachiningProjectPath), ShellProgress, NcResultRecorder.DefaultQueueCapacity);
             ncResultRecorder = recorder;
             ClStrip clStrip = ClStrip;
             if (clStrip != null) {
