@@ -10,15 +10,15 @@ public partial class LocalProjectService
     #region Recording
 
     /// <summary>Ends the recording: completes the recorder and reports where the result went.</summary>
-    private void BG()
+    private void EndNcResultRecordingCore()
     {
-        if (aeH == null)
+        if (recordingTemplate == null)
         {
             WarnNotRecording();
             return;
         }
         FinishNcResultRecording(false, false, true, true, PlayerCancellationToken);
-        if (aeh is { ResultDirectory: { } directory } completion)
+        if (lastNcResultCompletion is { ResultDirectory: { } directory } completion)
             ShellProgress?.SystemProgressFmt(Localize.NcResultRecording_Stopped,
                 System.Runtime.CompilerServices.FormattableStringFactory.Create(Localize.NcResultRecording_Stopped_Fmt,
                     directory, completion.Counts.Steps,
@@ -27,11 +27,11 @@ public partial class LocalProjectService
     }
 
     /// <summary>On a runtime reset: the recording so far ends as interrupted and recording goes on into a new result.</summary>
-    private void Bg()
+    private void RestartNcResultRecording()
     {
-        lock (aee)
+        lock (ncResultRecordingLock)
         {
-            if (aeH == null)
+            if (recordingTemplate == null)
                 return;
             FinishNcResultRecording(true, false, false, false, CancellationToken.None, true);
             AttachRecorder();
@@ -39,37 +39,37 @@ public partial class LocalProjectService
     }
 
     /// <summary>On the end of the session or service: background amends stop and the recording ends as interrupted.</summary>
-    private void BH()
+    private void StopAmendsAndInterruptRecording()
     {
         CancelBackgroundAmends();
-        lock (aee)
-            if (aeH != null || aeF != null)
+        lock (ncResultRecordingLock)
+            if (recordingTemplate != null || ncResultRecorder != null)
                 FinishNcResultRecording(true, false, true, false, CancellationToken.None);
     }
 
     /// <summary>After a play ended: the recorder learns that the play ran to its end.</summary>
-    private void Bh()
+    private void NoteNcResultPlayEnded()
     {
-        lock (aee)
-            aeF?.NotePlayEnded();
+        lock (ncResultRecordingLock)
+            ncResultRecorder?.NotePlayEnded();
     }
 
     /// <summary>Amends the finished results now.</summary>
-    private void BI() => AmendPendingResults(CancellationToken.None);
+    private void AmendPendingResultsNow() => AmendPendingResults(CancellationToken.None);
 
     /// <summary>The actual times of the steps changed: every finished result amends them again.</summary>
-    private void Bi()
+    private void MarkActualTimesChanged()
     {
-        ael = true;
-        foreach (anl pending in aeL)
-            pending.aHZ = true;
+        actualTimesChanged = true;
+        foreach (PendingNcResultAmend pending in pendingAmends)
+            pending.ActualTimesDue = true;
     }
 
     /// <summary>Refuses <paramref name="operation"/> while a review is open.</summary>
-    private void E(string operation) => ThrowIfNcResultReviewOpen(operation);
+    private void EnsureNoNcResultReviewOpen(string operation) => ThrowIfNcResultReviewOpen(operation);
 
     /// <summary>The step briefs of steps [begin, end) that the act runner holds.</summary>
-    private IEnumerable<StepBrief> E(int begin, int end)
+    private IEnumerable<StepBrief> StepBriefsInRange(int begin, int end)
     {
         for (int index = begin; index < end; index++)
             if (MachiningActRunner.TryGetStepBrief(index, out var brief))
@@ -77,7 +77,7 @@ public partial class LocalProjectService
     }
 
     /// <summary>The actual times of steps [first, last] of the strip.</summary>
-    private IEnumerable<NcResultActualTimeAmendment> d(int first, int last)
+    private IEnumerable<NcResultActualTimeAmendment> ActualTimesInRange(int first, int last)
     {
         var strip = ClStrip;
         if (strip == null)
@@ -88,19 +88,19 @@ public partial class LocalProjectService
     }
 
     /// <summary>Where the act runner keeps the luggage of the played steps.</summary>
-    private MachiningLuggageStore b() => MachiningActRunner.Luggage;
+    private MachiningLuggageStore GetLuggageStore() => MachiningActRunner.Luggage;
 
     /// <summary>A digest shortened for messages.</summary>
-    private static string G(string sha256) => sha256 is { Length: > 12 } ? sha256[..12] : sha256;
+    private static string ShortenDigest(string sha256) => sha256 is { Length: > 12 } ? sha256[..12] : sha256;
 
     /// <summary>Steps between two progress reports of a review replay.</summary>
-    private static int aL() => 65536;
+    private static int ReviewProgressInterval() => 65536;
 
     #endregion
 
     #region Review
 
-    private NcResultReview PeekOpenNcResultReview() => aeO;
+    private NcResultReview PeekOpenNcResultReview() => ncResultReview;
 
     private CancellationToken GetNcResultReviewCancellationToken()
         => PacePlayer.IsOnPlayerThread ? PlayerCancellationToken : CancellationToken.None;
