@@ -124,14 +124,14 @@ public partial class PlayerToolBar : ToolBar
     /// <summary>
     /// 路由命令可用性
     /// </summary>
-    private bool CanStart => MachiningProject is { } w && !w.PacePlayer.IsRunning && !w.PacePlayer.IsFinished;
-    private bool CanPause => MachiningProject is { } w && w.PacePlayer.IsRunning;
-    private bool CanRunLineOrStep => MachiningProject is { } w && !w.PacePlayer.IsFinished;
+    private bool CanStart => MachiningProject is { } project && !project.PacePlayer.IsRunning && !project.PacePlayer.IsFinished;
+    private bool CanPause => MachiningProject is { } project && project.PacePlayer.IsRunning;
+    private bool CanRunLineOrStep => MachiningProject is { } project && !project.PacePlayer.IsFinished;
     /// <summary>
     /// Stop is allowed while the player is locked, which covers both running and paused, and after
     /// it has finished.
     /// </summary>
-    private bool CanStop => MachiningProject is { } w && (w.PacePlayer.IsLocked || w.PacePlayer.IsFinished);
+    private bool CanStop => MachiningProject is { } project && (project.PacePlayer.IsLocked || project.PacePlayer.IsFinished);
     private bool CanReset => MachiningProject is { };
 
     private void CanExecuteStart(object sender, CanExecuteRoutedEventArgs e)
@@ -155,32 +155,32 @@ public partial class PlayerToolBar : ToolBar
 
     private void UpdateUI()
     {
-        MachiningProject? w = this.MachiningProject;
+        MachiningProject? project = this.MachiningProject;
 
-        if (w == null)
+        if (project == null)
         {
             this.StatusTextBlock.Text = (string)this.FindResource("Player_Status_NoProject")!;
             this.StatusTextBlock.Background = Brushes.LightGray;
             return;
         }
 
-        PacePlayer p = w.PacePlayer;
+        PacePlayer player = project.PacePlayer;
 
         // The order of the checks sets which status wins: running, then paused (locked), then
         // finished, then ready.
-        if (p.IsRunning)
+        if (player.IsRunning)
         {
             // 运行中
             this.StatusTextBlock.Text = (string)this.FindResource("Player_Status_Running")!;
             this.StatusTextBlock.Background = Brushes.Yellow;
         }
-        else if (p.IsLocked)
+        else if (player.IsLocked)
         {
             // 已锁定
             this.StatusTextBlock.Text = (string)this.FindResource("Player_Status_Paused")!;
             this.StatusTextBlock.Background = Brushes.LightGray;
         }
-        else if (p.IsFinished)
+        else if (player.IsFinished)
         {
             // 已完成
             this.StatusTextBlock.Text = (string)this.FindResource("Player_Status_Finished")!;
@@ -204,19 +204,19 @@ public partial class PlayerToolBar : ToolBar
     /// </summary>
     private void ExecuteStart(object sender, ExecutedRoutedEventArgs e)
     {
-        if (this.MachiningProject is not { } w)
+        if (this.MachiningProject is not { } project)
             return;
 
         // An unlocked player starts fresh. A locked player is resumed only when it is neither
         // running nor finished; in every other case nothing happens. The player plays the mission
         // of the open session, so a session is begun first (an open one is kept).
-        if (!w.PacePlayer.IsLocked)
+        if (!project.PacePlayer.IsLocked)
         {
             this.MachiningProjectService.BeginSession();
-            w.PacePlayer.Start();
+            project.PacePlayer.Start();
         }
-        else if (!w.PacePlayer.IsRunning && !w.PacePlayer.IsFinished)
-            w.PacePlayer.Resume();
+        else if (!project.PacePlayer.IsRunning && !project.PacePlayer.IsFinished)
+            project.PacePlayer.Resume();
     }
 
     /// <summary>
@@ -224,10 +224,10 @@ public partial class PlayerToolBar : ToolBar
     /// </summary>
     private void ExecutePause(object sender, ExecutedRoutedEventArgs e)
     {
-        if (this.MachiningProject is not { } w)
+        if (this.MachiningProject is not { } project)
             return;
 
-        w.PacePlayer.Pause();
+        project.PacePlayer.Pause();
     }
 
     /// <summary>
@@ -235,12 +235,12 @@ public partial class PlayerToolBar : ToolBar
     /// </summary>
     private void ExecuteRunLine(object sender, ExecutedRoutedEventArgs e)
     {
-        if (this.MachiningProject is not { } w)
+        if (this.MachiningProject is not { } project)
             return;
 
-        BeginSessionIfUnlocked(w);
+        BeginSessionIfUnlocked(project);
         // Line stepping goes through NcRunner, while pace stepping goes through PacePlayer.
-        w.NcRunner.RunToLineEnd();
+        project.NcRunner.RunToLineEnd();
     }
 
     /// <summary>
@@ -248,20 +248,20 @@ public partial class PlayerToolBar : ToolBar
     /// </summary>
     private void ExecuteRunStep(object sender, ExecutedRoutedEventArgs e)
     {
-        if (this.MachiningProject is not { } w)
+        if (this.MachiningProject is not { } project)
             return;
 
-        BeginSessionIfUnlocked(w);
-        w.PacePlayer.RunToNextPace();
+        BeginSessionIfUnlocked(project);
+        project.PacePlayer.RunToNextPace();
     }
 
     /// <summary>
     /// Run Line and Run Step start the mission when the player is not locked; as for Start, the
     /// player plays the mission of the open session, so a session is begun first.
     /// </summary>
-    private void BeginSessionIfUnlocked(MachiningProject w)
+    private void BeginSessionIfUnlocked(MachiningProject project)
     {
-        if (!w.PacePlayer.IsLocked)
+        if (!project.PacePlayer.IsLocked)
             this.MachiningProjectService.BeginSession();
     }
 
@@ -270,10 +270,10 @@ public partial class PlayerToolBar : ToolBar
     /// </summary>
     private void ExecuteStop(object sender, ExecutedRoutedEventArgs e)
     {
-        if (this.MachiningProject is not { } w)
+        if (this.MachiningProject is not { } project)
             return;
 
-        w.PacePlayer.Terminate();
+        project.PacePlayer.Terminate();
     }
 
     /// <summary>
