@@ -174,17 +174,17 @@ namespace RalroTra_2025_win_desktop.Numerical.Controller
                     entry.X = newPosition.X;
                     entry.Y = newPosition.Y;
                     entry.Z = newPosition.Z;
-                    var params_ = HeidenhainCoordinateEntryDisplayee;
+                    var heidenhainEntryParams = HeidenhainCoordinateEntryDisplayee;
                     // The display steps run only when the displayee exists; the table change is
                     // kept either way.
-                    if (params_ != null)
+                    if (heidenhainEntryParams != null)
                     {
-                        params_.ShowHeidenhainDatumPreset = true;
+                        heidenhainEntryParams.ShowHeidenhainDatumPreset = true;
                         // Checking the box fires the toggle handler, which sets the same values
                         // again.
                         ShowDatumPresetToggle.IsChecked = true;
                         MachiningProjectDisplayee.RenderingFlagBitArray[8] = true;
-                        params_.HeidenhainCycleDef247Q339 = entry.Index;
+                        heidenhainEntryParams.HeidenhainCycleDef247Q339 = entry.Index;
                         MessageKit.AddMessage($"已将Datum Preset #{entry.Index}设置为P0参考点");
                     }
                 }
