@@ -442,12 +442,10 @@ namespace RalroTra_2025_win_desktop.Common
             {
                 var dir = Path.GetDirectoryName(filePath);
                 var file = Path.GetFileName(filePath);
-                var rel = file;
-                GenMode mode = GenMode.FileNameIsResource;
                 // The file name alone serves as the relative path under its own folder. Load
                 // resources are passed only for resource loads, so ordinary files get an empty
                 // array.
-                var obj = XFactory.GenByFile<object>(dir, rel, mode,
+                var obj = XFactory.GenByFile<object>(dir, file, GenMode.FileNameIsResource,
                     isResource ? (LoadResources ?? Array.Empty<object>()) : Array.Empty<object>());
 
                 if (obj != null && ValidateAndSetObject(obj))
