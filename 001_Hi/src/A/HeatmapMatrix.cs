@@ -12,7 +12,7 @@ internal sealed class HeatmapMatrix
     /// <summary>
     /// Read-only handle; callers fill the list in place.
     /// </summary>
-    private readonly List<g> cells = new List<g>();
+    private readonly List<HeatmapCell> cells = new List<HeatmapCell>();
     private int binCount;
     private int toolCount;
     private double valueMax;
@@ -44,7 +44,7 @@ internal sealed class HeatmapMatrix
     /// </summary>
     private bool isApproximate;
 
-    public List<g> Cells
+    public List<HeatmapCell> Cells
     {
         get
         {

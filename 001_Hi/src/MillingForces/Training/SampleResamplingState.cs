@@ -20,20 +20,20 @@ internal sealed class SampleResamplingState
     public int Dimension { get; set; }
     /// <summary>Coefficient index used when the one at <see cref="Dimension"/> is zero; -1 for none.</summary>
     public int ComponentNum { get; set; }
-    public global::A.I Statistics { get; set; }
+    public global::A.SignResolution Statistics { get; set; }
     public double DegreePerBucket { get; set; }
 
     /// <summary>
     /// Resolves the signs of the grouped steps on their pooled samples, takes each step's final
     /// bucket and returns the bucket index by step, the samples of those buckets and the statistics.
     /// </summary>
-    public (Dictionary<int, int> Shifts, List<TrainingSample> Samples, global::A.I Statistics) Resample(global::A.h grouping)
+    public (Dictionary<int, int> Shifts, List<TrainingSample> Samples, global::A.SignResolution Statistics) Resample(global::A.PhaseGrouping grouping)
     {
         var buckets = SamplesBuckets.Where(kv => grouping.b().ContainsKey(kv.Key)).ToDictionary(kv => kv.Key, kv => kv.Value);
         var pooled = grouping.b().Where(kv => buckets.ContainsKey(kv.Key))
             .SelectMany(kv => buckets[kv.Key][kv.Value]).Where(IsSelected).ToList();
-        var statistics = global::A.i.A(pooled, grouping.B(), grouping.a(), ElementNum, Dimension, ComponentNum, Progress, Token);
-        var shifts = global::A.i.A(grouping, statistics);
+        var statistics = global::A.StepPhaseFitting.A(pooled, grouping.B(), grouping.a(), ElementNum, Dimension, ComponentNum, Progress, Token);
+        var shifts = global::A.StepPhaseFitting.A(grouping, statistics);
         var samples = shifts.Where(kv => buckets.ContainsKey(kv.Key))
             .SelectMany(kv => buckets[kv.Key][kv.Value]).Where(IsSelected).ToList();
         statistics.ResampledCount = shifts.Count;
@@ -45,7 +45,7 @@ internal sealed class SampleResamplingState
 
     private bool IsSelected(TrainingSample sample) => (SampleFlag & sample.Category.SampleDataEnum) != 0;
 
-    public string FormatGroup(global::A.H group) => FormattableString.Invariant(
+    public string FormatGroup(global::A.PhaseRegion group) => FormattableString.Invariant(
         $"{group.A().Count} steps, {group.a()} divisions, period {group.B()}, phase {group.b() * DegreePerBucket:0.#} deg, band {group.C():0.##}, coverage {group.F():0.##}, {(group.IsResampled ? "resampled" : "not resampled")}");
 
     /// <summary>The step's angle offset: its bucket index in degrees.</summary>

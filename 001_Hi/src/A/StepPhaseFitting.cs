@@ -14,7 +14,7 @@ using Hi.MillingForces.Training;
 /// Per-step phase fitting: groups consecutive steps into regions, finds each region's
 /// common phase, resolves step sign ambiguities and offers a single-shift rescue pass.
 /// </summary>
-internal static class i
+internal static class StepPhaseFitting
 {
     // ---------------------------------------------------------------- Parameters
 
@@ -42,7 +42,7 @@ internal static class i
     /// Evaluates all steps: builds one fit per step, groups them into regions and
     /// assembles one phase per region.
     /// </summary>
-    internal static h A(
+    internal static PhaseGrouping A(
         IEnumerable<KeyValuePair<int, List<List<TrainingSample>>>> evals,
         IReadOnlyDictionary<int, SampleContext> sset,
         SampleFlag flag,
@@ -50,7 +50,7 @@ internal static class i
         IProgress<IMessage>? prog,
         CancellationToken ct)
     {
-        h result = new();
+        PhaseGrouping result = new();
 
         SampleFlag a, b;
         // EHR/EOHR takes precedence when both pairs are present; without a complete pair nothing
@@ -163,7 +163,7 @@ internal static class i
         {
             ct.ThrowIfCancellationRequested();
 
-            H step = AssembleStep(group);
+            PhaseRegion step = AssembleStep(group);
             int newIndex = result.a().Count;
             result.a().Add(step);
 
@@ -260,8 +260,8 @@ internal static class i
     /// </summary>
     internal static bool A(
         IEnumerable<KeyValuePair<int, List<List<TrainingSample>>>> evals,
-        h result,
-        I signs,
+        PhaseGrouping result,
+        SignResolution signs,
         SampleFlag flag,
         CancellationToken ct)
     {
@@ -359,7 +359,7 @@ internal static class i
             if (bestShift != 0)
             {
                 changed = true;
-                H step = result.a()[z];
+                PhaseRegion step = result.a()[z];
                 // Step phase wraps modulo B, while member codes wrap modulo each step's own
                 // division count.
                 step.A(Mod(step.b() + bestShift, (double)step.B()));
@@ -533,10 +533,10 @@ internal static class i
     /// Combines the region's per-step correlation profiles into one phase, estimates the
     /// noise level and coverage, and fits the phase drift over time.
     /// </summary>
-    private static H AssembleStep(List<DivisionFit> fits)
+    private static PhaseRegion AssembleStep(List<DivisionFit> fits)
     {
         DivisionFit first = fits[0];
-        H step = new();
+        PhaseRegion step = new();
         step.A(first.Divisions);
         step.a(first.Period);
         step.A().AddRange(fits.Select(f => f.Model));
@@ -814,17 +814,17 @@ internal static class i
     /// Solves the common coefficients with one sign per eligible step, choosing the signs
     /// that minimise the residual (exhaustively when few, heuristically otherwise).
     /// </summary>
-    internal static I A(
+    internal static SignResolution A(
         List<TrainingSample> samples,
         IReadOnlyDictionary<int, int> stepOf,
-        IReadOnlyList<H> steps,
+        IReadOnlyList<PhaseRegion> steps,
         int dim,
         int primaryIndex,
         int secondaryIndex,
         IProgress<IMessage>? prog,
         CancellationToken ct)
     {
-        I result = new();
+        SignResolution result = new();
         for (int k = 0; k < steps.Count; k++)
         {
             result.A()[k] = 1;
@@ -1218,13 +1218,13 @@ internal static class i
     /// <summary>
     /// Final division codes: steps whose sign was flipped are shifted by half a period.
     /// </summary>
-    internal static Dictionary<int, int> A(h result, I signs)
+    internal static Dictionary<int, int> A(PhaseGrouping result, SignResolution signs)
     {
         Dictionary<int, int> codes = [];
         foreach (var kv in result.b())
         {
             int stepIndex = result.B()[kv.Key];
-            H step = result.a()[stepIndex];
+            PhaseRegion step = result.a()[stepIndex];
             int code = kv.Value;
             if (step.G() && signs.A().TryGetValue(stepIndex, out int sign) && sign < 0)
             {

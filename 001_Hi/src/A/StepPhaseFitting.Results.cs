@@ -3,22 +3,22 @@ using Hi.MillingForces.Training;
 namespace A;
 
 /// <summary>
-/// Result of the phase grouping (<see cref="i"/>): the regions, each step's region and division
+/// Result of the phase grouping (<see cref="StepPhaseFitting"/>): the regions, each step's region and division
 /// code, the steps left out, and the refusal text when grouping failed.
 /// </summary>
-internal sealed class h
+internal sealed class PhaseGrouping
 {
-    private readonly List<H> regions = new();
+    private readonly List<PhaseRegion> regions = new();
     private readonly Dictionary<int, int> regionOfStep = new();
     private readonly Dictionary<int, int> codeOfStep = new();
     private readonly List<int> dropped = new();
 
     /// <summary>Refusal text; null when the grouping succeeded.</summary>
     public string Error { get; private set; }
-    public List<H> Groups => regions;
+    public List<PhaseRegion> Groups => regions;
 
     internal void A(string error) => Error = error;
-    internal List<H> a() => regions;
+    internal List<PhaseRegion> a() => regions;
     internal Dictionary<int, int> B() => regionOfStep;
     internal Dictionary<int, int> b() => codeOfStep;
     internal List<int> C() => dropped;
@@ -28,7 +28,7 @@ internal sealed class h
 /// One region of consecutive steps sharing a phase: its division count and period, the step
 /// contexts, the phase (in divisions) and the checks of its reliability.
 /// </summary>
-internal sealed class H
+internal sealed class PhaseRegion
 {
     private readonly List<SampleContext> models = new();
     private int divisions;
@@ -71,10 +71,10 @@ internal sealed class H
 }
 
 /// <summary>
-/// Result of the sign resolution (<see cref="i"/>): the common coefficients, one sign per region,
+/// Result of the sign resolution (<see cref="StepPhaseFitting"/>): the common coefficients, one sign per region,
 /// the best and second-best residuals, and what the resampling made of it.
 /// </summary>
-internal sealed class I
+internal sealed class SignResolution
 {
     private readonly Dictionary<int, int> signs = new();
     private double[] coefficients;
