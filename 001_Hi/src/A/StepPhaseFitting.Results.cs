@@ -17,11 +17,11 @@ internal sealed class PhaseGrouping
     public string Error { get; private set; }
     public List<PhaseRegion> Groups => regions;
 
-    internal void A(string error) => Error = error;
-    internal List<PhaseRegion> a() => regions;
-    internal Dictionary<int, int> B() => regionOfStep;
-    internal Dictionary<int, int> b() => codeOfStep;
-    internal List<int> C() => dropped;
+    internal void SetError(string error) => Error = error;
+    internal List<PhaseRegion> Regions() => regions;
+    internal Dictionary<int, int> RegionOfStep() => regionOfStep;
+    internal Dictionary<int, int> CodeOfStep() => codeOfStep;
+    internal List<int> Dropped() => dropped;
 }
 
 /// <summary>
@@ -47,27 +47,26 @@ internal sealed class PhaseRegion
     /// <summary>True when the region's phase is reliable, so its steps are resampled.</summary>
     public bool IsResampled => reliable;
 
-    internal List<SampleContext> A() => models;
-    internal void A(int value) => divisions = value;
-    internal int a() => divisions;
-    internal void a(int value) => period = value;
-    internal int B() => period;
+    internal List<SampleContext> Contexts() => models;
+    internal void SetDivisions(int value) => divisions = value;
+    internal int Divisions() => divisions;
+    internal void SetPeriod(int value) => period = value;
+    internal int Period() => period;
     /// <summary>Set for a two-flute region whose period is half the divisions; its steps carry a sign.</summary>
-    internal void a(bool value) => halved = value;
-    internal bool G() => halved;
-    internal void A(bool value) => reliable = value;
-    internal bool E() => reliable;
-    internal void A(double value) => phase = value;
-    internal double b() => phase;
-    internal void a(double value) => peak = value;
-    internal void C(double value) => bandFraction = value;
-    internal double C() => bandFraction;
-    internal double e() => bandFraction;
-    internal void c(double value) => coverage = value;
-    internal double F() => coverage;
-    internal void D(double value) => noise = value;
-    internal void B(double value) => driftSpread = value;
-    internal void b(double value) => driftSlope = value;
+    internal void SetHalved(bool value) => halved = value;
+    internal bool IsHalved() => halved;
+    internal void SetReliable(bool value) => reliable = value;
+    internal bool IsReliable() => reliable;
+    internal void SetPhase(double value) => phase = value;
+    internal double Phase() => phase;
+    internal void SetPeak(double value) => peak = value;
+    internal void SetBandFraction(double value) => bandFraction = value;
+    internal double BandFraction() => bandFraction;
+    internal void SetCoverage(double value) => coverage = value;
+    internal double Coverage() => coverage;
+    internal void SetNoise(double value) => noise = value;
+    internal void SetDriftSpread(double value) => driftSpread = value;
+    internal void SetDriftSlope(double value) => driftSlope = value;
 }
 
 /// <summary>
@@ -90,12 +89,12 @@ internal sealed class SignResolution
     public bool AnyResampled { get; set; }
     public bool AllResampled { get; set; }
 
-    internal Dictionary<int, int> A() => signs;
-    internal double[] a() => coefficients;
-    internal void A(double[] value) => coefficients = value;
-    internal void a(bool value) => observable = value;
-    internal void A(bool value) => flipped = value;
-    internal void A(double value) => residual = value;
-    internal void a(double value) => secondResidual = value;
-    internal void A(string value) => Warning = value;
+    internal Dictionary<int, int> Signs() => signs;
+    internal double[] Coefficients() => coefficients;
+    internal void SetCoefficients(double[] value) => coefficients = value;
+    internal void SetObservable(bool value) => observable = value;
+    internal void SetFlipped(bool value) => flipped = value;
+    internal void SetResidual(double value) => residual = value;
+    internal void SetSecondResidual(double value) => secondResidual = value;
+    internal void SetWarning(string value) => Warning = value;
 }

@@ -42,7 +42,7 @@ internal static class StepPhaseFitting
     /// Evaluates all steps: builds one fit per step, groups them into regions and
     /// assembles one phase per region.
     /// </summary>
-    internal static PhaseGrouping A(
+    internal static PhaseGrouping GroupByPhase(
         IEnumerable<KeyValuePair<int, List<List<TrainingSample>>>> evals,
         IReadOnlyDictionary<int, SampleContext> sset,
         SampleFlag flag,
@@ -67,7 +67,7 @@ internal static class StepPhaseFitting
         }
         else
         {
-            result.A(ala.atx.fs());
+            result.SetError(ala.atx.fs());
             return result;
         }
 
@@ -78,7 +78,7 @@ internal static class StepPhaseFitting
         {
             if (sset.Values.Any(s => s.FluteNum == 2))
             {
-                result.A(ala.atx.fT());
+                result.SetError(ala.atx.fT());
                 return result;
             }
         }
@@ -94,12 +94,12 @@ internal static class StepPhaseFitting
 
             if (!sset.TryGetValue(e.Key, out var s))
             {
-                result.C().Add(e.Key);
+                result.Dropped().Add(e.Key);
                 continue;
             }
             if (s.FluteNum is not 1 and not 2)
             {
-                result.A(
+                result.SetError(
                     ala.atx.ft() + ala.atx.Bq() + e.Key
                   + ala.atx.BJ() + s.FluteNum + ala.atx.aL());
                 return result;
@@ -108,7 +108,7 @@ internal static class StepPhaseFitting
             DivisionFit? fit = DivisionFit.Create(e.Key, e.Value, s, a, b);
             if (fit is null)
             {
-                result.C().Add(e.Key);
+                result.Dropped().Add(e.Key);
                 prog?.SystemWarningFmt(ala.atx.fU(),
                     FormattableStringFactory.Create(ala.atx.fu(), e.Key), null);
                 continue;
@@ -118,13 +118,13 @@ internal static class StepPhaseFitting
             if (fit.ActiveCount >= MaxActiveFraction * fit.Period)
             {
                 multiLobeRejected++;
-                result.C().Add(e.Key);
+                result.Dropped().Add(e.Key);
                 continue;
             }
             if (!fit.Symmetric)
             {
                 syntheticRejected++;
-                result.C().Add(e.Key);
+                result.Dropped().Add(e.Key);
                 continue;
             }
 
@@ -133,7 +133,7 @@ internal static class StepPhaseFitting
 
         if (fits.Count == 0)
         {
-            result.A(multiLobeRejected + syntheticRejected > 0
+            result.SetError(multiLobeRejected + syntheticRejected > 0
                 ? ala.atx.fv() + multiLobeRejected
                   + ala.atx.fW() + ala.atx.fw() + syntheticRejected + ala.atx.fX() + ala.atx.fx()
                 : ala.atx.fV());
@@ -143,13 +143,13 @@ internal static class StepPhaseFitting
         // evaluation fails.
         if (multiLobeRejected > fits.Count)
         {
-            result.A(ala.atx.fY() + multiLobeRejected
+            result.SetError(ala.atx.fY() + multiLobeRejected
                  + ala.atx.fy() + fits.Count + ala.atx.fZ() + ala.atx.fz());
             return result;
         }
         if (syntheticRejected > fits.Count)
         {
-            result.A(ala.atx.GA() + ala.atx.Eb() + syntheticRejected
+            result.SetError(ala.atx.GA() + ala.atx.Eb() + syntheticRejected
                  + ala.atx.Ga() + fits.Count + ala.atx.GB() + ala.atx.Gb());
             return result;
         }
@@ -164,35 +164,35 @@ internal static class StepPhaseFitting
             ct.ThrowIfCancellationRequested();
 
             PhaseRegion step = AssembleStep(group);
-            int newIndex = result.a().Count;
-            result.a().Add(step);
+            int newIndex = result.Regions().Count;
+            result.Regions().Add(step);
 
-            if (!step.E())
+            if (!step.IsReliable())
             {
                 foreach (var fit in group)
                 {
-                    result.C().Add(fit.StepKey);
+                    result.Dropped().Add(fit.StepKey);
                 }
                 prog?.SystemWarningFmt(ala.atx.GD(),
                     FormattableStringFactory.Create(ala.atx.Gd(),
                         group.First().StepKey, group.Last().StepKey,
-                        PercentText.OfRatio(step.e()),
-                        PercentText.OfRatio(step.F()), step.C()), null);
+                        PercentText.OfRatio(step.BandFraction()),
+                        PercentText.OfRatio(step.Coverage()), step.BandFraction()), null);
                 continue;
             }
 
             foreach (var fit in group)
             {
-                result.B()[fit.StepKey] = newIndex;
+                result.RegionOfStep()[fit.StepKey] = newIndex;
                 // Step code is the region phase plus this step's offset, rounded and wrapped; for
                 // example phase 3.6, offset 10.2 and a() = 8 give 14 mod 8 = 6.
-                result.b()[fit.StepKey] = Mod((int)Math.Round(step.b() + fit.Offset), step.a());
+                result.CodeOfStep()[fit.StepKey] = Mod((int)Math.Round(step.Phase() + fit.Offset), step.Divisions());
             }
         }
 
-        if (result.b().Count == 0)
+        if (result.CodeOfStep().Count == 0)
         {
-            result.A(ala.atx.GE());
+            result.SetError(ala.atx.GE());
         }
         return result;
     }
@@ -258,24 +258,24 @@ internal static class StepPhaseFitting
     /// Tries a single shift of each step's division assignment and keeps it where it
     /// lowers the least-squares residual of the pooled samples.
     /// </summary>
-    internal static bool A(
+    internal static bool Regroup(
         IEnumerable<KeyValuePair<int, List<List<TrainingSample>>>> evals,
         PhaseGrouping result,
         SignResolution signs,
         SampleFlag flag,
         CancellationToken ct)
     {
-        if (signs.a() == null)
+        if (signs.Coefficients() == null)
         {
             return false;
         }
-        double[] coef = signs.a();
+        double[] coef = signs.Coefficients();
         int dim = coef.Length;
         Dictionary<int, List<List<TrainingSample>>> samples = evals
-            .Where(e => result.b().ContainsKey(e.Key))
+            .Where(e => result.CodeOfStep().ContainsKey(e.Key))
             .ToDictionary(e => e.Key, e => e.Value);
-        List<List<int>> members = result.a().Select(_ => new List<int>()).ToList();
-        foreach (var kv in result.B())
+        List<List<int>> members = result.Regions().Select(_ => new List<int>()).ToList();
+        foreach (var kv in result.RegionOfStep())
         {
             if (samples.ContainsKey(kv.Key))
             {
@@ -284,7 +284,7 @@ internal static class StepPhaseFitting
         }
 
         var residuals = new List<(SampleInstance Instance, double Residual)>();
-        for (int z = 0; z < result.a().Count; z++)
+        for (int z = 0; z < result.Regions().Count; z++)
         {
             foreach (var sample in StepSamples(z, 0))
             {
@@ -313,13 +313,13 @@ internal static class StepPhaseFitting
         double[,] ata = new double[dim, dim];
         double[] atb = new double[dim];
         double btb = 0;
-        for (int z = 0; z < result.a().Count; z++)
+        for (int z = 0; z < result.Regions().Count; z++)
         {
-            A(ata, atb, ref btb, Normal(z, 0), 1, dim);
+            AddNormalTerm(ata, atb, ref btb, Normal(z, 0), 1, dim);
         }
 
         bool changed = false;
-        for (int z = 0; z < result.a().Count; z++)
+        for (int z = 0; z < result.Regions().Count; z++)
         {
             if (members[z].Count == 0)
             {
@@ -333,7 +333,7 @@ internal static class StepPhaseFitting
             double[,] baseAta = (double[,])ata.Clone();
             double[] baseAtb = (double[])atb.Clone();
             double baseBtb = btb;
-            A(baseAta, baseAtb, ref baseBtb, own, -1, dim);
+            AddNormalTerm(baseAta, baseAtb, ref baseBtb, own, -1, dim);
 
             int bestShift = 0;
             double bestResidual = double.PositiveInfinity;
@@ -344,7 +344,7 @@ internal static class StepPhaseFitting
                 double[,] tryAta = (double[,])baseAta.Clone();
                 double[] tryAtb = (double[])baseAtb.Clone();
                 double tryBtb = baseBtb;
-                A(tryAta, tryAtb, ref tryBtb, term, 1, dim);
+                AddNormalTerm(tryAta, tryAtb, ref tryBtb, term, 1, dim);
                 // Shift zero is always tried, so a nonzero shift is kept only when it strictly
                 // lowers the residual.
                 double residual = Residual(tryAta, tryAtb, tryBtb);
@@ -359,20 +359,20 @@ internal static class StepPhaseFitting
             if (bestShift != 0)
             {
                 changed = true;
-                PhaseRegion step = result.a()[z];
+                PhaseRegion step = result.Regions()[z];
                 // Step phase wraps modulo B, while member codes wrap modulo each step's own
                 // division count.
-                step.A(Mod(step.b() + bestShift, (double)step.B()));
+                step.SetPhase(Mod(step.Phase() + bestShift, (double)step.Period()));
                 foreach (int key in members[z])
                 {
-                    result.b()[key] = Mod(result.b()[key] + bestShift, samples[key].Count);
+                    result.CodeOfStep()[key] = Mod(result.CodeOfStep()[key] + bestShift, samples[key].Count);
                 }
                 // The accumulated system is updated with the chosen term so later steps are scored
                 // against it.
                 ata = baseAta;
                 atb = baseAtb;
                 btb = baseBtb;
-                A(ata, atb, ref btb, bestTerm, 1, dim);
+                AddNormalTerm(ata, atb, ref btb, bestTerm, 1, dim);
             }
         }
         return changed;
@@ -381,11 +381,11 @@ internal static class StepPhaseFitting
         {
             // Steps that are not eligible, or have no negative sign, need no extra half-period
             // shift.
-            if (!result.a()[step].G() || !signs.A().TryGetValue(step, out int sign) || sign >= 0)
+            if (!result.Regions()[step].IsHalved() || !signs.Signs().TryGetValue(step, out int sign) || sign >= 0)
             {
                 return 0;
             }
-            return result.a()[step].B();
+            return result.Regions()[step].Period();
         }
 
         IEnumerable<TrainingSample> StepSamples(int step, int shift)
@@ -394,7 +394,7 @@ internal static class StepPhaseFitting
             foreach (int key in members[step])
             {
                 List<List<TrainingSample>> divs = samples[key];
-                int index = Mod(result.b()[key] + extra + shift, divs.Count);
+                int index = Mod(result.CodeOfStep()[key] + extra + shift, divs.Count);
                 foreach (var sample in divs[index])
                 {
                     if ((flag & sample.Category.SampleDataEnum) != 0)
@@ -537,14 +537,14 @@ internal static class StepPhaseFitting
     {
         DivisionFit first = fits[0];
         PhaseRegion step = new();
-        step.A(first.Divisions);
-        step.a(first.Period);
-        step.A().AddRange(fits.Select(f => f.Model));
+        step.SetDivisions(first.Divisions);
+        step.SetPeriod(first.Period);
+        step.Contexts().AddRange(fits.Select(f => f.Model));
         // The flag holds only for b() == 2 steps whose period was halved.
-        step.a(first.Model.FluteNum == 2 && step.B() < step.a());
-        step.C(Median(fits.Select(f => (double)f.BandCount / f.Divisions)));
+        step.SetHalved(first.Model.FluteNum == 2 && step.Period() < step.Divisions());
+        step.SetBandFraction(Median(fits.Select(f => (double)f.BandCount / f.Divisions)));
 
-        int period = step.B();
+        int period = step.Period();
 
         foreach (var fit in fits)
         {
@@ -590,10 +590,10 @@ internal static class StepPhaseFitting
         // A negative peak index means no fit produced a profile.
         if (peak < 0)
         {
-            step.A(false);
+            step.SetReliable(false);
             return step;
         }
-        step.a(peakValue);
+        step.SetPeak(peakValue);
 
         double phase = peak;
         if (period >= 3)
@@ -609,7 +609,7 @@ internal static class StepPhaseFitting
                 phase = Mod(peak + 0.5 * (left - right) / curvature, (double)period);
             }
         }
-        step.A(phase);
+        step.SetPhase(phase);
 
         // ---- noise level from divisions without band signal ----
         List<double> quiet = [];
@@ -630,7 +630,7 @@ internal static class StepPhaseFitting
             // Rayleigh median to scale
             noise = Median(quiet) / 1.17741002251547;
         }
-        step.D(noise);
+        step.SetNoise(noise);
         // Rayleigh level exceeded with probability 1/1000, √(2 ln 1000) ≈ 3.72σ.
         double level = noise * Math.Sqrt(2.0 * Math.Log(1000.0));
 
@@ -672,21 +672,21 @@ internal static class StepPhaseFitting
                 banded.Add((double)withBand / valid);
             }
         }
-        step.c(coverage.Count > 0 ? Median(coverage) : double.NaN);
+        step.SetCoverage(coverage.Count > 0 ? Median(coverage) : double.NaN);
         if (banded.Count > 0)
         {
-            step.C(Median(banded));
+            step.SetBandFraction(Median(banded));
         }
         // Coverage is compared with band fraction only when noise was estimated; a ratio outside
         // [0.4, 2.5] fails the step.
-        if (noise > 0 && !double.IsNaN(step.F()) && step.e() > 0)
+        if (noise > 0 && !double.IsNaN(step.Coverage()) && step.BandFraction() > 0)
         {
-            double ratio = step.F() / step.e();
-            step.A(ratio >= MinRatio && ratio <= MaxRatio);
+            double ratio = step.Coverage() / step.BandFraction();
+            step.SetReliable(ratio >= MinRatio && ratio <= MaxRatio);
         }
-        if (step.C() < MinBandFraction)
+        if (step.BandFraction() < MinBandFraction)
         {
-            step.A(false);
+            step.SetReliable(false);
         }
 
         // ---- phase drift over time ----
@@ -723,14 +723,14 @@ internal static class StepPhaseFitting
         if (drift.Count >= 2)
         {
             double meanShift = drift.Average(d => d.Shift);
-            step.B(Math.Sqrt(drift.Average(d => (d.Shift - meanShift) * (d.Shift - meanShift))));
+            step.SetDriftSpread(Math.Sqrt(drift.Average(d => (d.Shift - meanShift) * (d.Shift - meanShift))));
             double meanTime = drift.Average(d => d.Time);
             double timeSpread = drift.Sum(d => (d.Time - meanTime) * (d.Time - meanTime));
             if (timeSpread > 0)
             {
                 // Drift slope is the least-squares slope of shift against time; it needs at least
                 // two distinct times.
-                step.b(drift.Sum(d => (d.Time - meanTime) * (d.Shift - meanShift)) / timeSpread);
+                step.SetDriftSlope(drift.Sum(d => (d.Time - meanTime) * (d.Shift - meanShift)) / timeSpread);
             }
         }
         return step;
@@ -814,7 +814,7 @@ internal static class StepPhaseFitting
     /// Solves the common coefficients with one sign per eligible step, choosing the signs
     /// that minimise the residual (exhaustively when few, heuristically otherwise).
     /// </summary>
-    internal static SignResolution A(
+    internal static SignResolution ResolveSigns(
         List<TrainingSample> samples,
         IReadOnlyDictionary<int, int> stepOf,
         IReadOnlyList<PhaseRegion> steps,
@@ -827,10 +827,10 @@ internal static class StepPhaseFitting
         SignResolution result = new();
         for (int k = 0; k < steps.Count; k++)
         {
-            result.A()[k] = 1;
+            result.Signs()[k] = 1;
         }
         HashSet<int> used = stepOf.Values.ToHashSet();
-        List<int> free = Enumerable.Range(0, steps.Count).Where(k => steps[k].G() && used.Contains(k)).ToList();
+        List<int> free = Enumerable.Range(0, steps.Count).Where(k => steps[k].IsHalved() && used.Contains(k)).ToList();
         Dictionary<int, int> slot = free.Select((k, index) => (k, index)).ToDictionary(e => e.k, e => e.index);
 
         double[,] ata = new double[dim, dim];
@@ -881,7 +881,7 @@ internal static class StepPhaseFitting
         // Degenerate means no common right-hand side (for example 1e-9 relative to the largest
         // per-step norm), so only relative step signs are observable.
         bool degenerate = perStep.Length != 0 && commonNorm <= 1e-9 * Math.Max(1.0, maxStepNorm);
-        result.a(perStep.Length != 0 && !degenerate);
+        result.SetObservable(perStep.Length != 0 && !degenerate);
 
         int count = free.Count;
         int[] best = Enumerable.Repeat(1, count).ToArray();
@@ -890,8 +890,8 @@ internal static class StepPhaseFitting
         if (count == 0)
         {
             double[] rhs = Rhs(best);
-            result.A(Solve(rhs));
-            result.A(Residual(rhs, result.a()));
+            result.SetCoefficients(Solve(rhs));
+            result.SetResidual(Residual(rhs, result.Coefficients()));
             return result;
         }
 
@@ -956,7 +956,7 @@ internal static class StepPhaseFitting
             else
             {
                 flip = false;
-                result.A(ala.atx.Gf());
+                result.SetWarning(ala.atx.Gf());
             }
             if (flip)
             {
@@ -968,15 +968,15 @@ internal static class StepPhaseFitting
                 {
                     coef[k] = -coef[k];
                 }
-                result.A(true);
+                result.SetFlipped(true);
             }
         }
-        result.A(coef);
-        result.A(bestResidual);
-        result.a(secondResidual);
+        result.SetCoefficients(coef);
+        result.SetResidual(bestResidual);
+        result.SetSecondResidual(secondResidual);
         for (int k = 0; k < count; k++)
         {
-            result.A()[free[k]] = best[k];
+            result.Signs()[free[k]] = best[k];
         }
         return result;
 
@@ -1218,19 +1218,19 @@ internal static class StepPhaseFitting
     /// <summary>
     /// Final division codes: steps whose sign was flipped are shifted by half a period.
     /// </summary>
-    internal static Dictionary<int, int> A(PhaseGrouping result, SignResolution signs)
+    internal static Dictionary<int, int> FinalCodes(PhaseGrouping result, SignResolution signs)
     {
         Dictionary<int, int> codes = [];
-        foreach (var kv in result.b())
+        foreach (var kv in result.CodeOfStep())
         {
-            int stepIndex = result.B()[kv.Key];
-            PhaseRegion step = result.a()[stepIndex];
+            int stepIndex = result.RegionOfStep()[kv.Key];
+            PhaseRegion step = result.Regions()[stepIndex];
             int code = kv.Value;
-            if (step.G() && signs.A().TryGetValue(stepIndex, out int sign) && sign < 0)
+            if (step.IsHalved() && signs.Signs().TryGetValue(stepIndex, out int sign) && sign < 0)
             {
                 // A flipped sign is equivalent to shifting by half the division count, wrapped
                 // into the full range.
-                code = (code + step.B()) % step.a();
+                code = (code + step.Period()) % step.Divisions();
             }
             codes[kv.Key] = code;
         }
@@ -1241,7 +1241,7 @@ internal static class StepPhaseFitting
     /// Adds (sign = 1) or removes (sign = -1) a normal-equation term; only the upper
     /// triangle of the matrix is kept.
     /// </summary>
-    internal static void A(double[,] ata, double[] atb, ref double btb,
+    internal static void AddNormalTerm(double[,] ata, double[] atb, ref double btb,
         (double[,], double[], double) src, int sign, int dim)
     {
         btb += sign * src.Item3;

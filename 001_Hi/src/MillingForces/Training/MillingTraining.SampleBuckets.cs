@@ -191,7 +191,7 @@ public static partial class MillingTraining
         state.Dimension = cuttingPara is RakeFaceCuttingPara3d ? 2 : cuttingPara is RakeFaceCuttingPara2d ? 1 : -1;
         state.ComponentNum = cuttingPara is RakeFaceCuttingPara3d ? 5 : cuttingPara is RakeFaceCuttingPara2d ? 3 : -1;
 
-        var grouping = global::A.StepPhaseFitting.A(
+        var grouping = global::A.StepPhaseFitting.GroupByPhase(
             state.SamplesBuckets, sampleContexts, state.SampleFlag, state.BucketNum, state.Progress, state.Token);
         if (grouping.Error != null)
         {
@@ -208,7 +208,7 @@ public static partial class MillingTraining
             // Regrouping runs at most three rounds after the first resample; each round
             // re-resamples with the statistics of the previous one, and the loop stops early once
             // Regroup reports no change.
-            if (!global::A.StepPhaseFitting.A(state.SamplesBuckets, grouping, state.Statistics, state.SampleFlag, state.Token))
+            if (!global::A.StepPhaseFitting.Regroup(state.SamplesBuckets, grouping, state.Statistics, state.SampleFlag, state.Token))
             {
                 break;
             }

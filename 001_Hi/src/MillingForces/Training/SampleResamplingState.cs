@@ -29,24 +29,24 @@ internal sealed class SampleResamplingState
     /// </summary>
     public (Dictionary<int, int> Shifts, List<TrainingSample> Samples, global::A.SignResolution Statistics) Resample(global::A.PhaseGrouping grouping)
     {
-        var buckets = SamplesBuckets.Where(kv => grouping.b().ContainsKey(kv.Key)).ToDictionary(kv => kv.Key, kv => kv.Value);
-        var pooled = grouping.b().Where(kv => buckets.ContainsKey(kv.Key))
+        var buckets = SamplesBuckets.Where(kv => grouping.CodeOfStep().ContainsKey(kv.Key)).ToDictionary(kv => kv.Key, kv => kv.Value);
+        var pooled = grouping.CodeOfStep().Where(kv => buckets.ContainsKey(kv.Key))
             .SelectMany(kv => buckets[kv.Key][kv.Value]).Where(IsSelected).ToList();
-        var statistics = global::A.StepPhaseFitting.A(pooled, grouping.B(), grouping.a(), ElementNum, Dimension, ComponentNum, Progress, Token);
-        var shifts = global::A.StepPhaseFitting.A(grouping, statistics);
+        var statistics = global::A.StepPhaseFitting.ResolveSigns(pooled, grouping.RegionOfStep(), grouping.Regions(), ElementNum, Dimension, ComponentNum, Progress, Token);
+        var shifts = global::A.StepPhaseFitting.FinalCodes(grouping, statistics);
         var samples = shifts.Where(kv => buckets.ContainsKey(kv.Key))
             .SelectMany(kv => buckets[kv.Key][kv.Value]).Where(IsSelected).ToList();
         statistics.ResampledCount = shifts.Count;
-        statistics.DroppedCount = grouping.C().Count;
+        statistics.DroppedCount = grouping.Dropped().Count;
         statistics.AnyResampled = grouping.Groups.Any(z => z.IsResampled);
-        statistics.AllResampled = grouping.Groups.Count > 0 && grouping.Groups.All(z => z.IsResampled) && grouping.C().Count == 0;
+        statistics.AllResampled = grouping.Groups.Count > 0 && grouping.Groups.All(z => z.IsResampled) && grouping.Dropped().Count == 0;
         return (shifts, samples, statistics);
     }
 
     private bool IsSelected(TrainingSample sample) => (SampleFlag & sample.Category.SampleDataEnum) != 0;
 
     public string FormatGroup(global::A.PhaseRegion group) => FormattableString.Invariant(
-        $"{group.A().Count} steps, {group.a()} divisions, period {group.B()}, phase {group.b() * DegreePerBucket:0.#} deg, band {group.C():0.##}, coverage {group.F():0.##}, {(group.IsResampled ? "resampled" : "not resampled")}");
+        $"{group.Contexts().Count} steps, {group.Divisions()} divisions, period {group.Period()}, phase {group.Phase() * DegreePerBucket:0.#} deg, band {group.BandFraction():0.##}, coverage {group.Coverage():0.##}, {(group.IsResampled ? "resampled" : "not resampled")}");
 
     /// <summary>The step's angle offset: its bucket index in degrees.</summary>
     public StepVariableWrite ToStepVariableWrite(KeyValuePair<int, int> shift)
