@@ -71,7 +71,7 @@ internal static class StepPhaseFitting
             return result;
         }
 
-        // Prec/Load combined with an EHR or EOHR flag is refused when any step's model has b() ==
+        // Prec/Load combined with an EHR or EOHR flag is refused when any step's model has FluteNum ==
         // 2.
         if (a == SampleFlag.Prec &&
             (flag.HasFlag(SampleFlag.EHR) || flag.HasFlag(SampleFlag.EOHR)))
@@ -86,7 +86,7 @@ internal static class StepPhaseFitting
         // ---- One fit per step ----
         List<DivisionFit> fits = [];
         int multiLobeRejected = 0, syntheticRejected = 0;
-        // Steps are processed in model a() order, with unknown keys last, so regions follow time
+        // Steps are processed in model TimeSpan order, with unknown keys last, so regions follow time
         // order.
         foreach (var e in evals.OrderBy(e => sset.TryGetValue(e.Key, out var m) ? m.TimeSpan : TimeSpan.MaxValue))
         {
@@ -185,7 +185,7 @@ internal static class StepPhaseFitting
             {
                 result.RegionOfStep()[fit.StepKey] = newIndex;
                 // Step code is the region phase plus this step's offset, rounded and wrapped; for
-                // example phase 3.6, offset 10.2 and a() = 8 give 14 mod 8 = 6.
+                // example phase 3.6, offset 10.2 and Divisions() = 8 give 14 mod 8 = 6.
                 result.CodeOfStep()[fit.StepKey] = Mod((int)Math.Round(step.Phase() + fit.Offset), step.Divisions());
             }
         }
@@ -360,7 +360,7 @@ internal static class StepPhaseFitting
             {
                 changed = true;
                 PhaseRegion step = result.Regions()[z];
-                // Step phase wraps modulo B, while member codes wrap modulo each step's own
+                // Step phase wraps modulo Period(), while member codes wrap modulo each step's own
                 // division count.
                 step.SetPhase(Mod(step.Phase() + bestShift, (double)step.Period()));
                 foreach (int key in members[z])
@@ -468,7 +468,7 @@ internal static class StepPhaseFitting
         foreach (var fit in fits)
         {
             bool split;
-            // A region continues only while c(), division count, b() and step duration (within
+            // A region continues only while MachiningTool, division count, FluteNum and step duration (within
             // 0.1%) match, the gap from the previous step's end is at most 4 revolutions and the
             // region spans at most 512 revolutions.
             if (prev != null
@@ -479,7 +479,7 @@ internal static class StepPhaseFitting
                 && !(fit.Model.TimeSpan - RegionEnd(prev, divisions) > MaxGapRevolutions * fit.Model.CyclePeriod)
                 && !(fit.Model.TimeSpan - current![0].Model.TimeSpan > MaxRegionRevolutions * fit.Model.CyclePeriod))
             {
-                // Steps with and without a C() phase are never mixed, because offsets between them
+                // Steps with and without a _tangentialAngle_rad phase are never mixed, because offsets between them
                 // cannot use that phase.
                 split = double.IsNaN(prev.Model._tangentialAngle_rad) != double.IsNaN(fit.Model._tangentialAngle_rad);
             }
@@ -513,7 +513,7 @@ internal static class StepPhaseFitting
                 double phase = 0;
                 if (!double.IsNaN(fit.Model._tangentialAngle_rad) && !double.IsNaN(first.Model._tangentialAngle_rad))
                 {
-                    // C() is in radians; the difference from the first step is converted to
+                    // _tangentialAngle_rad is in radians; the difference from the first step is converted to
                     // divisions and added to elapsed.
                     phase = (fit.Model._tangentialAngle_rad - first.Model._tangentialAngle_rad) / radPerDivision;
                 }
@@ -540,7 +540,7 @@ internal static class StepPhaseFitting
         step.SetDivisions(first.Divisions);
         step.SetPeriod(first.Period);
         step.Contexts().AddRange(fits.Select(f => f.Model));
-        // The flag holds only for b() == 2 steps whose period was halved.
+        // The flag holds only for FluteNum == 2 steps whose period was halved.
         step.SetHalved(first.Model.FluteNum == 2 && step.Period() < step.Divisions());
         step.SetBandFraction(Median(fits.Select(f => (double)f.BandCount / f.Divisions)));
 
@@ -1364,7 +1364,7 @@ internal static class StepPhaseFitting
                 Counts = counts,
                 DivisionSpan = span,
             };
-            // Period is halved only for b() == 2 EHR fits with an even division count.
+            // Period is halved only for FluteNum == 2 EHR fits with an even division count.
             fit.Period = model.FluteNum == 2 && first == SampleFlag.EHR && count % 2 == 0 ? count / 2 : count;
             fit.Band = BandAmplitudes(inputs, count);
             fit.BandCount = fit.Band.Count(v => v > 0);
