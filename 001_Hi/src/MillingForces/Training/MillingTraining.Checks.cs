@@ -84,7 +84,7 @@ namespace Hi.MillingForces.Training
                     for (int i = 0; algorithmSelectorKeys != null && algorithmSelectorValues != null
                                     && i < algorithmSelectorKeys.Count && i < algorithmSelectorValues.Length; i++)
                         if (string.Equals(algorithmSelectorKeys[i], key, StringComparison.OrdinalIgnoreCase)
-                            && !Ek.Equals(got, algorithmSelectorValues[i]))
+                            && !NearlyEqualComparer.Equals(got, algorithmSelectorValues[i]))
                             return FormattableString.Invariant(
                                 $"{key} estimate {got * 180.0 / Math.PI:0.########} deg but cutter {key} {algorithmSelectorValues[i] * 180.0 / Math.PI:0.########} deg");
                 }
@@ -220,7 +220,7 @@ namespace Hi.MillingForces.Training
                             {
                                 tool.GatherRefusal ??= refR.get_s21();
                             }
-                            else if (!dir.SequenceEqual(algoVals, Ek))
+                            else if (!dir.SequenceEqual(algoVals, NearlyEqualComparer))
                             {
                                 tool.GatherRefusal ??= refR.get_s22();
                             }
@@ -353,7 +353,7 @@ namespace Hi.MillingForces.Training
             }
         }
 
-        internal static Dictionary<int, LayerMillingEngagement> FutureLlsp(Func<int, int, Dictionary<int, LayerMillingEngagement>> futureEngagementProvider,
+        internal static Dictionary<int, LayerMillingEngagement> FindFutureEngagements(Func<int, int, Dictionary<int, LayerMillingEngagement>> futureEngagementProvider,
             int now, int ahead, IProgress<IMessage> progress)
         {
             // A provider failure is reported and turned into null. Callers treat that null like
@@ -366,7 +366,7 @@ namespace Hi.MillingForces.Training
             }
         }
         /// <summary>Apply the no-utilization policy and return whether training should continue.</summary>
-        internal static bool NoLlsp(int stepIndex, bool futureProvider, LayerMillingEngagement future,
+        internal static bool CheckEngagement(int stepIndex, bool futureProvider, LayerMillingEngagement future,
             TrainingReport report, bool warn, IProgress<IMessage> progress)
         {
             // The cutter warning is ensured even when a future engagement exists.

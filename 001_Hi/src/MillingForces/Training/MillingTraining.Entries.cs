@@ -86,7 +86,7 @@ namespace Hi.MillingForces.Training
             cancellationToken.ThrowIfCancellationRequested();
 
             double squareSum;
-            symmetricPara(steps, usefulTrainingSamples, newPara, messageProgress, cancellationToken, out squareSum);
+            EvaluateFit(steps, usefulTrainingSamples, newPara, messageProgress, cancellationToken, out squareSum);
             // squareRatio receives the modulated square sum of the new fit, which is also shown as
             // the mean accuracy in the note.
             squareRatio = squareSum;

@@ -143,7 +143,7 @@ namespace Hi.MillingForces.Training
             SolveLeastSquares(source2, symmetricEngageFillParameter.ElementNum, null, progress, cancellationToken, out var symmetricKVector,
                         out _);
             cancellationToken.ThrowIfCancellationRequested();
-            symmetricPara(steps, source2, symmetricKVector, progress, cancellationToken, out var symmetricPara0);
+            EvaluateFit(steps, source2, symmetricKVector, progress, cancellationToken, out var symmetricPara0);
 
             // The reported residual ratio comes from the symmetric fit, not the real fit, despite
             // the output name.
@@ -155,13 +155,13 @@ namespace Hi.MillingForces.Training
             return para;
         }
 
-        private static void symmetricPara(
+        private static void EvaluateFit(
                 List<MachiningStep?> steps,
                 List<TrainingSample> sslist,
                 Vector<double> para,
                 IProgress<IMessage>? progress,
                 CancellationToken cancellationToken,
-                out double symmetricPara)
+                out double correlationRatio)
         {
             // With no samples, the residual is NaN and no sorting happens.
             if (sslist.Count == 0)
@@ -171,7 +171,7 @@ namespace Hi.MillingForces.Training
                                               ResATx.Warning_XYDirection_Header,
                                               ResATx.Warning_XYDirection_Content);
 
-                symmetricPara = double.NaN;
+                correlationRatio = double.NaN;
                 return;
             }
 
@@ -179,8 +179,8 @@ namespace Hi.MillingForces.Training
                 MessageUtil.SystemProgress(progress,
                                            ResATx.ProgressHeader_AngularCompensation_Field,
                                            ResATx.ProgressContent_AngularCompensation_Field);
-            ComputeCorrelation(sslist, para, out symmetricPara);
-            string note1 = $"{ResATx.Note_StrucInterp_Field}{Environment.NewLine}{ResATx.Note_PositionComplete_Field}{PercentText.OfRatio(symmetricPara)}";
+            ComputeCorrelation(sslist, para, out correlationRatio);
+            string note1 = $"{ResATx.Note_StrucInterp_Field}{Environment.NewLine}{ResATx.Note_PositionComplete_Field}{PercentText.OfRatio(correlationRatio)}";
             if (progress != null)
                 MessageUtil.SystemSuccess(progress,
                                           ResATx.ProgressHeader_StrucInterp_Field,
@@ -264,7 +264,7 @@ namespace Hi.MillingForces.Training
             foreach (var segment in SegmentedReadUtil.AlignedSegments(stepCandidates.Keys, SampleBufferSize))
             {
                 cancelToken.ThrowIfCancellationRequested();
-                var layerEngagements = FutureLlsp(getLayerEngagement, segment.Item1, segment.Item2, progress);
+                var layerEngagements = FindFutureEngagements(getLayerEngagement, segment.Item1, segment.Item2, progress);
                 Parallel.ForEach(segment.Item3,
                                  new ParallelOptions { CancellationToken = cancelToken },
                                  stepIndex => TrainCutterStep(stepIndex, stepCandidates[stepIndex], steps, layerEngagements,
@@ -328,7 +328,7 @@ namespace Hi.MillingForces.Training
             foreach (var segment in SegmentedReadUtil.AlignedSegments(filteredCutter.Keys, SampleBufferSize))
             {
                 cancelToken.ThrowIfCancellationRequested();
-                var layerEngagements = FutureLlsp(getLayerEngagement, segment.Item1, segment.Item2, progress);
+                var layerEngagements = FindFutureEngagements(getLayerEngagement, segment.Item1, segment.Item2, progress);
                 Parallel.ForEach(segment.Item3,
                                  new ParallelOptions { CancellationToken = cancelToken },
                                  stepIndex => FilterAngleStep(stepIndex, filteredCutter[stepIndex], steps, layerEngagements,

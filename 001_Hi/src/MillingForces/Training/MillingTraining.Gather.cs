@@ -37,7 +37,7 @@ public static partial class MillingTraining
     public static double ReTrainAnchorOutputScale { get; set; }
 
     /// <summary>Equal doubles within a relative 1e-9, or both NaN.</summary>
-    private static readonly IEqualityComparer<double> Ek = EqualityComparer<double>.Create(
+    private static readonly IEqualityComparer<double> NearlyEqualComparer = EqualityComparer<double>.Create(
         (a, b) => a == b || Math.Abs(a - b) <= 1e-9 * Math.Max(Math.Abs(a), Math.Abs(b)) || (double.IsNaN(a) && double.IsNaN(b)),
         _ => 0);
 
@@ -148,7 +148,7 @@ public static partial class MillingTraining
     {
         var step = steps[stepIndex];
         var engagement = layerEngagements?.GetValueOrDefault(stepIndex);
-        if (!NoLlsp(stepIndex, layerEngagements != null, engagement, new TrainingReport(), true, progress))
+        if (!CheckEngagement(stepIndex, layerEngagements != null, engagement, new TrainingReport(), true, progress))
             return;
         CollectShotSamples(stepIndex, shots, step.MachiningTool, step.MachineMotionStep, 1, engagement, cutter, basisParas,
             sampleFlags, removeRefusalSamples, elementNum, filteredPositions,
@@ -167,7 +167,7 @@ public static partial class MillingTraining
         var step = steps[stepIndex];
         var motion = step.MachineMotionStep;
         var engagement = layerEngagements?.GetValueOrDefault(stepIndex);
-        if (motion == null || !NoLlsp(stepIndex, layerEngagements != null, engagement, new TrainingReport(), true, progress))
+        if (motion == null || !CheckEngagement(stepIndex, layerEngagements != null, engagement, new TrainingReport(), true, progress))
             return;
         var samples = GenerateAngleFilters(stepIndex, shots, step.MachiningTool, motion, motion.SpindleSpeed_radds,
             engagement, cutter, elementNum, text => progress?.SystemWarning(nameof(MillingTraining), text));

@@ -330,7 +330,7 @@ public static partial class MillingTraining
 
         // The error is measured on the same valid samples used for fitting, so it is an in-sample
         // estimate.
-        symmetricPara(steps, validSamples, teachCoefficients, progress, token, out var percentageError);
+        EvaluateFit(steps, validSamples, teachCoefficients, progress, token, out var percentageError);
         error = percentageError;
 
         validSampleNum = validSamples.Count;
