@@ -52,18 +52,18 @@ internal static class StepPhaseFitting
     {
         PhaseGrouping result = new();
 
-        SampleFlag a, b;
+        SampleFlag first, second;
         // EHR/EOHR takes precedence when both pairs are present; without a complete pair nothing
         // is fitted.
         if (flag.HasFlag(SampleFlag.EHR) && flag.HasFlag(SampleFlag.EOHR))
         {
-            a = SampleFlag.EHR;
-            b = SampleFlag.EOHR;
+            first = SampleFlag.EHR;
+            second = SampleFlag.EOHR;
         }
         else if (flag.HasFlag(SampleFlag.Prec) && flag.HasFlag(SampleFlag.Load))
         {
-            a = SampleFlag.Prec;
-            b = SampleFlag.Load;
+            first = SampleFlag.Prec;
+            second = SampleFlag.Load;
         }
         else
         {
@@ -73,7 +73,7 @@ internal static class StepPhaseFitting
 
         // Prec/Load combined with an EHR or EOHR flag is refused when any step's model has FluteNum ==
         // 2.
-        if (a == SampleFlag.Prec &&
+        if (first == SampleFlag.Prec &&
             (flag.HasFlag(SampleFlag.EHR) || flag.HasFlag(SampleFlag.EOHR)))
         {
             if (sset.Values.Any(s => s.FluteNum == 2))
@@ -105,7 +105,7 @@ internal static class StepPhaseFitting
                 return result;
             }
 
-            DivisionFit? fit = DivisionFit.Create(e.Key, e.Value, s, a, b);
+            DivisionFit? fit = DivisionFit.Create(e.Key, e.Value, s, first, second);
             if (fit is null)
             {
                 result.Dropped().Add(e.Key);
