@@ -362,7 +362,7 @@ internal static class StepPhaseFitting
                 PhaseRegion step = result.Regions()[z];
                 // Step phase wraps modulo Period(), while member codes wrap modulo each step's own
                 // division count.
-                step.SetPhase(Mod(step.Phase() + bestShift, (double)step.Period()));
+                step.SetPhase(Mod(step.Phase() + bestShift, step.Period()));
                 foreach (int key in members[z])
                 {
                     result.CodeOfStep()[key] = Mod(result.CodeOfStep()[key] + bestShift, samples[key].Count);
@@ -525,7 +525,7 @@ internal static class StepPhaseFitting
     }
 
     private static TimeSpan RegionEnd(DivisionFit fit, int divisions)
-        => fit.Model.TimeSpan + (double)fit.DivisionSpan * (fit.Model.CyclePeriod / (double)divisions);
+        => fit.Model.TimeSpan + fit.DivisionSpan * (fit.Model.CyclePeriod / divisions);
 
     // ------------------------------------------------------------------ Step assembly
 
@@ -566,7 +566,7 @@ internal static class StepPhaseFitting
             {
                 // Each profile is linearly interpolated at its offset-shifted position so
                 // fractional offsets align before averaging.
-                double pos = Mod(k + fit.Offset, (double)period);
+                double pos = Mod(k + fit.Offset, period);
                 int lo = (int)Math.Floor(pos);
                 double frac = pos - lo;
                 double value = fit.Profile[lo % period] * (1.0 - frac) + fit.Profile[(lo + 1) % period] * frac;
@@ -606,7 +606,7 @@ internal static class StepPhaseFitting
             double curvature = left - 2.0 * center + right;
             if (curvature < 0 && !double.IsInfinity(left) && !double.IsInfinity(right))
             {
-                phase = Mod(peak + 0.5 * (left - right) / curvature, (double)period);
+                phase = Mod(peak + 0.5 * (left - right) / curvature, period);
             }
         }
         step.SetPhase(phase);
@@ -711,7 +711,7 @@ internal static class StepPhaseFitting
                         argMax = k;
                     }
                 }
-                double shift = Mod(argMax - (phase + fit.Offset), (double)period);
+                double shift = Mod(argMax - (phase + fit.Offset), period);
                 // The drift shift is wrapped into (-period/2, period/2].
                 if (shift > period / 2.0)
                 {

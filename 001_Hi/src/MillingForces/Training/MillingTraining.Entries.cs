@@ -117,11 +117,9 @@ namespace Hi.MillingForces.Training
                                                          IProgress<IMessage> messageProgress,
                                                         CancellationToken cancellationToken)
         {
-            double error;
-            int sampleCount;
             return GatherAndGetUpdate(stepToTimeShotListDictionary, clStrip, anchorPara,
                                     sampleFlags, outlierRatio, cycleDivisionNum, messageProgress,
-                                    cancellationToken, out error, out sampleCount);
+                                    cancellationToken, out _, out _);
         }
         /// <summary>
         /// Returns null on empty input, on any gather or report stage that asks to terminate, or on
@@ -155,7 +153,6 @@ namespace Hi.MillingForces.Training
                 var steps = clStrip.StripPosesThreadSafeSelect(x => x.MachiningStep).ToList();
 
                 ConcurrentDictionary<int, List<List<TrainingSample>>> stepTrainingSetsDict = new();
-                var anchorPara_weighted = anchorPara;
 
                 BucketizeErrorModulateData aggregated = new BucketizeErrorModulateData();
                 // The anchor is used both as the simulation parameter and as the source of unit
@@ -163,8 +160,8 @@ namespace Hi.MillingForces.Training
                 if (!CutterFilter(stepToTimeShotListDictionary,
                                                 steps,
                                                 FindLayerMillingEngagements,
-                                                anchorPara_weighted,
-                                                anchorPara_weighted.GenUnitParas(),
+                                                anchorPara,
+                                                anchorPara.GenUnitParas(),
                                                 sampleFlags, sampleFlags,
                                                 false,
                                                 stepTrainingSetsDict, aggregated, true,
@@ -572,7 +569,7 @@ namespace Hi.MillingForces.Training
                             stepTrainingSetsDict, stepTrainingSets_pedigreeDict, null,
                             rotationDivisionNum,
                             messageProgress, cancellationToken,
-                            out double squareRatio, out var sc);
+                            out _, out _);
             // The physics model version is carried over only when the source is already a
             // rake-face parameter.
             if (para != null && src is IRakeFaceCuttingPara)

@@ -60,10 +60,9 @@ namespace Hi.MillingForces.Training {
         private static HashSet<SampleInstance> SelectTopInstancesForPara(
             List<TrainingSample> samples, ICuttingPara template, double b,
             IProgress<IMessage>? pm, CancellationToken ct) {
-            Matrix<double> mat; double[] vec; Matrix<double> svdU; DenseVector xs;
             // Only the fitted coefficient vector is used here; the other solver outputs are
             // discarded.
-            SolveRegularizedSvd(samples, null, null, template.ElementNum, pm, ct, out var best, out mat, out vec, out svdU, out xs);
+            SolveRegularizedSvd(samples, null, null, template.ElementNum, pm, ct, out var best, out _, out _, out _, out _);
             return SelectTopInstances(samples, best, b);
         }
         /// <summary>把 step variable 按每批 4096 条写入宿主服务。</summary>
@@ -204,7 +203,7 @@ namespace Hi.MillingForces.Training {
             Dictionary<int, int> indexMap, SampleFlag flags) {
             // Every block key must be in indexMap with a valid index; an index of −1 throws here.
             return blockSamples.SelectMany(kv => kv.Value[indexMap[kv.Key]])
-                .Where(it => ((int)flags & (int)it.Category.SampleDataEnum) != 0)
+                .Where(it => (flags & it.Category.SampleDataEnum) != 0)
                 .ToList();
         }
         /// <summary>

@@ -54,8 +54,7 @@ public static partial class MillingTraining
         // their flute form count.
         if (cuttingPara.FluteFormNum != 1)
         {
-            var head = MillingTrainingStrings.OnePointToolOnlyPrefix;
-            result = $"{head}{MillingTrainingStrings.ModelHadFluteFormNum}{cuttingPara.FluteFormNum}{MillingTrainingStrings.ModelFluteFormNumSuffix}";
+            result = $"{MillingTrainingStrings.OnePointToolOnlyPrefix}{MillingTrainingStrings.ModelHadFluteFormNum}{cuttingPara.FluteFormNum}{MillingTrainingStrings.ModelFluteFormNumSuffix}";
             return null;
         }
 
@@ -484,8 +483,7 @@ public static partial class MillingTraining
 
         if (cuttingPara.FluteFormNum != 1)
         {
-            var head = MillingTrainingStrings.OnePointToolOnlyPrefix;
-            result = $"{head}{MillingTrainingStrings.ModelHadFluteFormNum}{cuttingPara.FluteFormNum}{MillingTrainingStrings.ModelFluteFormNumSuffix}";
+            result = $"{MillingTrainingStrings.OnePointToolOnlyPrefix}{MillingTrainingStrings.ModelHadFluteFormNum}{cuttingPara.FluteFormNum}{MillingTrainingStrings.ModelFluteFormNumSuffix}";
             return null;
         }
 
@@ -572,7 +570,7 @@ public static partial class MillingTraining
             // The base fit uses the default model's element count, so its coefficients match the
             // default model rather than the one being trained.
             SolveRegularizedSvd(
-                validBaseSamples, (DenseMatrix?)null, (Svd<double>?)null, defaultPara.ElementNum, progress, token,
+                validBaseSamples, null, null, defaultPara.ElementNum, progress, token,
                 out var frequenciesCoefficients, out _, out _, out _, out _);
 
             token.ThrowIfCancellationRequested();
@@ -612,7 +610,6 @@ public static partial class MillingTraining
         }
 
         var remainingBucketNum = remainingPreciseBuckets.Count;
-        var message = MillingTrainingStrings.ExternalSamplesTrainingStrategy;
 
         if (progress != null)
         {
@@ -621,7 +618,7 @@ public static partial class MillingTraining
                 MillingTrainingStrings.ExternalSampleCategorizationTitle,
                 FormattableStringFactory.Create(
                     MillingTrainingStrings.ExternalSampleCategorizationFmt,
-                    preciseShifts!.Count, correctedBucketNum, remainingBucketNum, message,
+                    preciseShifts!.Count, correctedBucketNum, remainingBucketNum, MillingTrainingStrings.ExternalSamplesTrainingStrategy,
                     preciseSamples!.Count, correctedSamples.Count),
                 null);
         }
