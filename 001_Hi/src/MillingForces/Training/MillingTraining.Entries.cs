@@ -187,16 +187,16 @@ namespace Hi.MillingForces.Training
                 }
                 // Steps that pair phases get sample contexts from their shot times only when some
                 // exist; otherwise the context map is null.
-                var excludeStepIndxSet = CollectStepsByFlute(steps,
+                var validBucketIndices = CollectStepsByFlute(steps,
                                                             stepTrainingSetsDict.Keys, messageProgress);
                 var stepTimeSpans = ComputeTimeSpansByIndex(stepToTimeShotListDictionary);
-                var excludedStepImScoreByStep = excludeStepIndxSet.Count > 0
-                    ? BuildSampleContexts(steps, excludeStepIndxSet,
+                var preciseSampleContexts = validBucketIndices.Count > 0
+                    ? BuildSampleContexts(steps, validBucketIndices,
                         stepTimeSpans, messageProgress)
                     : null;
 
                 return TrainWithPreciseSamples(anchorPara, anchorPara, sampleFlags, outlierRatio,
-                                                steps, excludeStepIndxSet, excludedStepImScoreByStep,
+                                                steps, validBucketIndices, preciseSampleContexts,
                                                 stepTrainingSetsDict, stepTrainingSetsDict, stepTimeSpans, cycleDivisionNum,
                                                 messageProgress, cancellationToken,
                                                 out error, out sampleCount);
