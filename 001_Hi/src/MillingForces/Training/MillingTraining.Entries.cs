@@ -86,7 +86,7 @@ namespace Hi.MillingForces.Training
             cancellationToken.ThrowIfCancellationRequested();
 
             double squareSum;
-            symmetricPara(steps, usefulTrainingSamples, newPara, messageProgress, cancellationToken, out squareSum);
+            EvaluateFit(steps, usefulTrainingSamples, newPara, messageProgress, cancellationToken, out squareSum);
             // squareRatio receives the modulated square sum of the new fit, which is also shown as
             // the mean accuracy in the note.
             squareRatio = squareSum;
@@ -117,11 +117,9 @@ namespace Hi.MillingForces.Training
                                                          IProgress<IMessage> messageProgress,
                                                         CancellationToken cancellationToken)
         {
-            double error;
-            int sampleCount;
             return GatherAndGetUpdate(stepToTimeShotListDictionary, clStrip, anchorPara,
                                     sampleFlags, outlierRatio, cycleDivisionNum, messageProgress,
-                                    cancellationToken, out error, out sampleCount);
+                                    cancellationToken, out _, out _);
         }
         /// <summary>
         /// Returns null on empty input, on any gather or report stage that asks to terminate, or on
@@ -155,7 +153,6 @@ namespace Hi.MillingForces.Training
                 var steps = clStrip.StripPosesThreadSafeSelect(x => x.MachiningStep).ToList();
 
                 ConcurrentDictionary<int, List<List<TrainingSample>>> stepTrainingSetsDict = new();
-                var anchorPara_weighted = anchorPara;
 
                 BucketizeErrorModulateData aggregated = new BucketizeErrorModulateData();
                 // The anchor is used both as the simulation parameter and as the source of unit
@@ -163,8 +160,8 @@ namespace Hi.MillingForces.Training
                 if (!CutterFilter(stepToTimeShotListDictionary,
                                                 steps,
                                                 FindLayerMillingEngagements,
-                                                anchorPara_weighted,
-                                                anchorPara_weighted.GenUnitParas(),
+                                                anchorPara,
+                                                anchorPara.GenUnitParas(),
                                                 sampleFlags, sampleFlags,
                                                 false,
                                                 stepTrainingSetsDict, aggregated, true,
@@ -190,16 +187,16 @@ namespace Hi.MillingForces.Training
                 }
                 // Steps that pair phases get sample contexts from their shot times only when some
                 // exist; otherwise the context map is null.
-                var excludeStepIndxSet = CollectStepsByFlute(steps,
+                var validBucketIndices = CollectStepsByFlute(steps,
                                                             stepTrainingSetsDict.Keys, messageProgress);
                 var stepTimeSpans = ComputeTimeSpansByIndex(stepToTimeShotListDictionary);
-                var excludedStepImScoreByStep = excludeStepIndxSet.Count > 0
-                    ? BuildSampleContexts(steps, excludeStepIndxSet,
+                var preciseSampleContexts = validBucketIndices.Count > 0
+                    ? BuildSampleContexts(steps, validBucketIndices,
                         stepTimeSpans, messageProgress)
                     : null;
 
                 return TrainWithPreciseSamples(anchorPara, anchorPara, sampleFlags, outlierRatio,
-                                                steps, excludeStepIndxSet, excludedStepImScoreByStep,
+                                                steps, validBucketIndices, preciseSampleContexts,
                                                 stepTrainingSetsDict, stepTrainingSetsDict, stepTimeSpans, cycleDivisionNum,
                                                 messageProgress, cancellationToken,
                                                 out error, out sampleCount);
@@ -572,7 +569,7 @@ namespace Hi.MillingForces.Training
                             stepTrainingSetsDict, stepTrainingSets_pedigreeDict, null,
                             rotationDivisionNum,
                             messageProgress, cancellationToken,
-                            out double squareRatio, out var sc);
+                            out _, out _);
             // The physics model version is carried over only when the source is already a
             // rake-face parameter.
             if (para != null && src is IRakeFaceCuttingPara)

@@ -54,8 +54,7 @@ public static partial class MillingTraining
         // their flute form count.
         if (cuttingPara.FluteFormNum != 1)
         {
-            var head = MillingTrainingStrings.OnePointToolOnlyPrefix;
-            result = $"{head}{MillingTrainingStrings.ModelHadFluteFormNum}{cuttingPara.FluteFormNum}{MillingTrainingStrings.ModelFluteFormNumSuffix}";
+            result = $"{MillingTrainingStrings.OnePointToolOnlyPrefix}{MillingTrainingStrings.ModelHadFluteFormNum}{cuttingPara.FluteFormNum}{MillingTrainingStrings.ModelFluteFormNumSuffix}";
             return null;
         }
 
@@ -191,7 +190,7 @@ public static partial class MillingTraining
         state.Dimension = cuttingPara is RakeFaceCuttingPara3d ? 2 : cuttingPara is RakeFaceCuttingPara2d ? 1 : -1;
         state.ComponentNum = cuttingPara is RakeFaceCuttingPara3d ? 5 : cuttingPara is RakeFaceCuttingPara2d ? 3 : -1;
 
-        var grouping = global::A.i.A(
+        var grouping = global::A.StepPhaseFitting.GroupByPhase(
             state.SamplesBuckets, sampleContexts, state.SampleFlag, state.BucketNum, state.Progress, state.Token);
         if (grouping.Error != null)
         {
@@ -208,7 +207,7 @@ public static partial class MillingTraining
             // Regrouping runs at most three rounds after the first resample; each round
             // re-resamples with the statistics of the previous one, and the loop stops early once
             // Regroup reports no change.
-            if (!global::A.i.A(state.SamplesBuckets, grouping, state.Statistics, state.SampleFlag, state.Token))
+            if (!global::A.StepPhaseFitting.Regroup(state.SamplesBuckets, grouping, state.Statistics, state.SampleFlag, state.Token))
             {
                 break;
             }
@@ -330,7 +329,7 @@ public static partial class MillingTraining
 
         // The error is measured on the same valid samples used for fitting, so it is an in-sample
         // estimate.
-        symmetricPara(steps, validSamples, teachCoefficients, progress, token, out var percentageError);
+        EvaluateFit(steps, validSamples, teachCoefficients, progress, token, out var percentageError);
         error = percentageError;
 
         validSampleNum = validSamples.Count;
@@ -484,8 +483,7 @@ public static partial class MillingTraining
 
         if (cuttingPara.FluteFormNum != 1)
         {
-            var head = MillingTrainingStrings.OnePointToolOnlyPrefix;
-            result = $"{head}{MillingTrainingStrings.ModelHadFluteFormNum}{cuttingPara.FluteFormNum}{MillingTrainingStrings.ModelFluteFormNumSuffix}";
+            result = $"{MillingTrainingStrings.OnePointToolOnlyPrefix}{MillingTrainingStrings.ModelHadFluteFormNum}{cuttingPara.FluteFormNum}{MillingTrainingStrings.ModelFluteFormNumSuffix}";
             return null;
         }
 
@@ -572,7 +570,7 @@ public static partial class MillingTraining
             // The base fit uses the default model's element count, so its coefficients match the
             // default model rather than the one being trained.
             SolveRegularizedSvd(
-                validBaseSamples, (DenseMatrix?)null, (Svd<double>?)null, defaultPara.ElementNum, progress, token,
+                validBaseSamples, null, null, defaultPara.ElementNum, progress, token,
                 out var frequenciesCoefficients, out _, out _, out _, out _);
 
             token.ThrowIfCancellationRequested();
@@ -612,7 +610,6 @@ public static partial class MillingTraining
         }
 
         var remainingBucketNum = remainingPreciseBuckets.Count;
-        var message = MillingTrainingStrings.ExternalSamplesTrainingStrategy;
 
         if (progress != null)
         {
@@ -621,7 +618,7 @@ public static partial class MillingTraining
                 MillingTrainingStrings.ExternalSampleCategorizationTitle,
                 FormattableStringFactory.Create(
                     MillingTrainingStrings.ExternalSampleCategorizationFmt,
-                    preciseShifts!.Count, correctedBucketNum, remainingBucketNum, message,
+                    preciseShifts!.Count, correctedBucketNum, remainingBucketNum, MillingTrainingStrings.ExternalSamplesTrainingStrategy,
                     preciseSamples!.Count, correctedSamples.Count),
                 null);
         }
