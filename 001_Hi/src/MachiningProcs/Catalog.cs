@@ -6,25 +6,25 @@ namespace Hi.MachiningProcs;
 internal static class Catalog
 {
     /// <summary>Title: a removed step property is still referenced by colour trees.</summary>
-    public const string _ = "Step Property Still Referenced";
+    public const string StepPropertyStillReferenced = "Step Property Still Referenced";
     /// <summary>Title: a step variable named like a built-in property is ignored.</summary>
-    public const string a8 = "Step Variable Ignored";
+    public const string StepVariableIgnored = "Step Variable Ignored";
     /// <summary>Title: a step variable key is given more than once.</summary>
-    public const string a9 = "Step Variable Duplicated";
+    public const string StepVariableDuplicated = "Step Variable Duplicated";
     /// <summary>Error of a trace asked for inside a holding read.</summary>
-    public const string e6 = "A trace cannot run inside a holding read.";
+    public const string TraceInsideHoldingRead = "A trace cannot run inside a holding read.";
     /// <summary>Title: a step variable uses an unsafe element.</summary>
-    public const string hb = "Step Variable Blocked";
+    public const string StepVariableBlocked = "Step Variable Blocked";
     /// <summary>Suffix of a cut list of limit messages.</summary>
-    public const string hc = ", ...";
+    public const string TruncatedNamesSuffix = ", ...";
     /// <summary>Title: a step variable exceeds a resource limit.</summary>
-    public const string hd = "Step Variable Excluded";
+    public const string StepVariableExcluded = "Step Variable Excluded";
     /// <summary>Suffix of a cut list of errors.</summary>
-    public const string he = "; ...";
+    public const string TruncatedErrorsSuffix = "; ...";
     /// <summary>Title: a step variable does not compile.</summary>
-    public const string hf = "Step Variable Error";
+    public const string StepVariableError = "Step Variable Error";
     /// <summary>Title: a step variable references unregistered types.</summary>
-    public const string hg = "Step Variable Reference Unregistered";
+    public const string StepVariableReferenceUnregistered = "Step Variable Reference Unregistered";
 
     public const string UserStepVariableMessagePrefix = "UserStepVariable:";
     public const string InvalidStepVariableMessagePrefix = "InvalidStepVariable:";

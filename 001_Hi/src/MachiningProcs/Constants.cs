@@ -6,7 +6,7 @@ namespace Hi.MachiningProcs;
 internal static class Constants
 {
     /// <summary>No suffix.</summary>
-    public const string C1350 = "";
+    public const string NoSuffix = "";
     /// <summary>Separator of listed errors.</summary>
-    public const string C1353 = "; ";
+    public const string ErrorSeparator = "; ";
 }

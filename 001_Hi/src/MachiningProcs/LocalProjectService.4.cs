@@ -56,7 +56,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
             var joined = string.Join(", ", referencingTreeKeys);
             MessageUtil.ConfigurationWarningFmt(
                 messageProgress,
-                Catalog._,
+                Catalog.StepPropertyStillReferenced,
                 $"참조 중인 색상 트리 '{joined}'이(가) 있는 단계 속성 '{key}'(을)를 제거하여 색상 트리가 더 이상 참조할 수 없습니다.");
         }
 
@@ -203,7 +203,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
         // always restored in finally, even when a property or the tree throws.
         if (HoldingDepth > 0)
         {
-            return new(null, double.NaN, [], walk, Catalog.e6);
+            return new(null, double.NaN, [], walk, Catalog.TraceInsideHoldingRead);
         }
 
         var keys = compiled.Keys;
@@ -374,11 +374,11 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
         var userVariables = Volatile.Read(ref _userStepVariables);
         foreach (var ignored in userVariables.Ignored)
         {
-            MessageUtil.ConfigurationWarningFmt(messageProgress, Catalog.a8, $"단계 속성 무시: '{ignored}'(은)는 내장 단계 속성과 동일한 단어라 무시되었습니다.");
+            MessageUtil.ConfigurationWarningFmt(messageProgress, Catalog.StepVariableIgnored, $"단계 속성 무시: '{ignored}'(은)는 내장 단계 속성과 동일한 단어라 무시되었습니다.");
         }
         foreach (var duplicate in userVariables.Duplicates)
         {
-            MessageUtil.ConfigurationWarningFmt(messageProgress, Catalog.a9, $"단계 속성 중복: '{duplicate}'(은)가 여러 번 지정되어 해당 지정의 마지막 지정이 적용되었습니다.");
+            MessageUtil.ConfigurationWarningFmt(messageProgress, Catalog.StepVariableDuplicated, $"단계 속성 중복: '{duplicate}'(은)가 여러 번 지정되어 해당 지정의 마지막 지정이 적용되었습니다.");
         }
         foreach (var failed in userVariables.Errors)
         {
@@ -386,28 +386,28 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
             var errors = failed.Errors;
             if (errors.Any(static e => e.IsUnsafe))
             {
-                MessageUtil.ConfigurationWarningFmt(messageProgress, Catalog.hb, $"단계 속성 차단: '{key}'에 안전하지 않은 요소(네트워크/파일 등 외부 I/O·리플렉션/DLL 로드·프로세스·런타임)가 포함되어 단계 속성이 제외되었습니다.");
+                MessageUtil.ConfigurationWarningFmt(messageProgress, Catalog.StepVariableBlocked, $"단계 속성 차단: '{key}'에 안전하지 않은 요소(네트워크/파일 등 외부 I/O·리플렉션/DLL 로드·프로세스·런타임)가 포함되어 단계 속성이 제외되었습니다.");
             }
             else if (errors.Any(static e => e.IsResourceExceeded))
             {
                 var names = errors.Where(static e => e.IsResourceExceeded).Select(static e => e.Message).Distinct().ToList();
                 // At most ten distinct limit messages are listed, with a suffix added when more
                 // were cut.
-                var names2 = string.Join(", ", names.Take(10)) + (names.Count > 10 ? Catalog.hc : Constants.C1350);
-                MessageUtil.ConfigurationWarningFmt(messageProgress, Catalog.hd, $"단계 속성 제외: '{key}'에 리ソース 제한(허용/명령 수/실행시간/depth/크기)을 초과한 요소({names2})가 포함되어 단계 속성이 제외되었습니다.");
+                var names2 = string.Join(", ", names.Take(10)) + (names.Count > 10 ? Catalog.TruncatedNamesSuffix : Constants.NoSuffix);
+                MessageUtil.ConfigurationWarningFmt(messageProgress, Catalog.StepVariableExcluded, $"단계 속성 제외: '{key}'에 리ソース 제한(허용/명령 수/실행시간/depth/크기)을 초과한 요소({names2})가 포함되어 단계 속성이 제외되었습니다.");
             }
             else
             {
                 // Only the first three errors are joined into the detail text.
-                var detail = string.Join(Constants.C1353, errors.Take(3)) + (errors.Count > 3 ? Catalog.he : Constants.C1350);
-                MessageUtil.ConfigurationWarningFmt(messageProgress, Catalog.hf, $"단계 속성 오류: '{key}'의 식 파악에 실패했습니다.{detail}");
+                var detail = string.Join(Constants.ErrorSeparator, errors.Take(3)) + (errors.Count > 3 ? Catalog.TruncatedErrorsSuffix : Constants.NoSuffix);
+                MessageUtil.ConfigurationWarningFmt(messageProgress, Catalog.StepVariableError, $"단계 속성 오류: '{key}'의 식 파악에 실패했습니다.{detail}");
             }
         }
         foreach (var unregisteredImport in userVariables.UnregisteredImports)
         {
             var key = unregisteredImport.Key;
             var unregisteredTypes = unregisteredImport.UnregisteredTypes;
-            MessageUtil.ConfigurationWarningFmt(messageProgress, Catalog.hg, $"단계 속성 외부 참조 불충분: '{key}'가 외부 {unregisteredTypes}(을)를 참조하지만 {unregisteredTypes}가 스크립트 평가 컨텍스트에 사전에 등록되어 있지 않습니다.");
+            MessageUtil.ConfigurationWarningFmt(messageProgress, Catalog.StepVariableReferenceUnregistered, $"단계 속성 외부 참조 불충분: '{key}'가 외부 {unregisteredTypes}(을)를 참조하지만 {unregisteredTypes}가 스크립트 평가 컨텍스트에 사전에 등록되어 있지 않습니다.");
         }
     }
 

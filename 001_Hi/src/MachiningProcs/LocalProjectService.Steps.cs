@@ -249,7 +249,7 @@ public partial class LocalProjectService
             return;
         foreach (var (key, reserved) in Volatile.Read(ref _userStepVariables).Invalid)
             if (_reportedMessageKeys.TryAdd(Catalog.InvalidStepVariableMessagePrefix + key, 0))
-                messageProgress.ConfigurationWarning(Catalog.hf, reserved);
+                messageProgress.ConfigurationWarning(Catalog.StepVariableError, reserved);
     }
 
     /// <summary>Registers a step variable computed by <paramref name="variableFunc"/> (values written later when null).</summary>
