@@ -220,7 +220,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
     }
 
     private static PresentAttribute CreateStepColorTreePresentAttribute(string kindKey)
-        => new(kindKey, kindKey, default, Res190.g())
+        => new(kindKey, kindKey, default, StepColorTreeFormats.Category())
         {
             // 値は色見本木の分類で、数値として扱われないように分類の意味にする。
             IsCategorical = true,

@@ -3,8 +3,8 @@ namespace Hi.MachiningProcs;
 /// <summary>
 /// Readable format of a step colour tree's category value.
 /// </summary>
-internal static class Res190
+internal static class StepColorTreeFormats
 {
     /// <summary>A category is a whole leaf id.</summary>
-    public static string g() => "0";
+    public static string Category() => "0";
 }
