@@ -114,7 +114,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
     }
 
     private static string JoinProblemMessages(IEnumerable<StepColorTreeProblem> problems)
-        => string.Join(Common.Messages.ResourceConsts.SenpaiCommaA, problems.Select(p => p.Code));
+        => string.Join(Common.Messages.ResourceConsts.IdeographicComma, problems.Select(p => p.Code));
 
     // 同期呼び出し中の再入の防止。
     internal static bool TryBeginMachiningTravelTimeCalculation()
@@ -262,7 +262,7 @@ public partial class LocalProjectService : IProjectService, IMachiningProjectGet
         {
             // Distinct removes repeated messages, since a tree can report the same problem at
             // several nodes.
-            var detail = string.Join(Common.Messages.ResourceConsts.SenpaiCommaA, problems.Select(p => p.Code).Distinct());
+            var detail = string.Join(Common.Messages.ResourceConsts.IdeographicComma, problems.Select(p => p.Code).Distinct());
             MessageUtil.ConfigurationWarningFmt(
                 messageProgress,
                 Res131,

@@ -165,9 +165,9 @@ namespace Hi.SessionCommands
             {
                 // The result has the form "<localized list label>:<Title>". A blank title gives
                 // the label alone.
-                return $"{text[TextResourceManager.Keys.Command.pcmdl]}:{Title}";
+                return $"{text[TextResourceManager.Keys.Command.list]}:{Title}";
             }
-            return text[TextResourceManager.Keys.Command.pcmdl];
+            return text[TextResourceManager.Keys.Command.list];
         }
         /// <summary>
         /// 內部子指令封裝，每個條目包含一個指令物件與啟用狀態。

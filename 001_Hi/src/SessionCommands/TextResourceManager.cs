@@ -9,7 +9,7 @@ namespace Hi.SessionCommands
         {
             public static class Command
             {
-                public const string pcmdl = "List";
+                public const string list = "List";
                 public const string machiningresolution = "Machining Motion Resolution";
             }
         }

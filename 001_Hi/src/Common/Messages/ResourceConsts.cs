@@ -4,5 +4,5 @@ namespace Hi.Common.Messages;
 public static class ResourceConsts
 {
     /// <summary>The enumeration comma of Japanese text.</summary>
-    public const string SenpaiCommaA = "、";
+    public const string IdeographicComma = "、";
 }
