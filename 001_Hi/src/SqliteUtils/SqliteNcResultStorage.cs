@@ -370,8 +370,7 @@ public static class SqliteNcResultStorage
 
 		if (num2 > SchemaVersion)
 		{
-			long num4 = num2;
-			InvalidDataException ex2 = new InvalidDataException($"{path}{ala.atx.dC()}{num4}{ala.atx.Cv()}{SchemaVersion}{ala.atx.aL()}");
+			InvalidDataException ex2 = new InvalidDataException($"{path}{ala.atx.dC()}{num2}{ala.atx.Cv()}{SchemaVersion}{ala.atx.aL()}");
 			// The Data entry is what IsNewerSchema looks for. Its value is the file's version, for
 			// example 5 when this build supports 4.
 			ex2.Data[ala.atx.dc()] = (int)num2;
@@ -381,8 +380,7 @@ public static class SqliteNcResultStorage
 		// Versions below 1 are rejected, for example 0 in a database whose version was never set.
 		if (num2 < 1)
 		{
-			long num5 = num2;
-			throw new InvalidDataException($"{path}{ala.atx.dC()}{num5}{ala.atx.Cv()}{SchemaVersion}{ala.atx.aL()}");
+			throw new InvalidDataException($"{path}{ala.atx.dC()}{num2}{ala.atx.Cv()}{SchemaVersion}{ala.atx.aL()}");
 		}
 
 		// The third query must return a non-null value, or the file is not taken as a result file.
