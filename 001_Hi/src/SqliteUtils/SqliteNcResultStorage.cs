@@ -343,8 +343,8 @@ public static class SqliteNcResultStorage
 	/// <summary>打开连接并校验库头，返回格式版本。</summary>
 	internal static int ValidateHeader(SqliteConnection connection, string path, string setupSql)
 	{
-		long num;
-		long num2;
+		long applicationId;
+		long schemaVersion;
 		bool flag;
 		try
 		{
@@ -354,8 +354,8 @@ public static class SqliteNcResultStorage
 				ExecuteSql(connection, setupSql);
 			}
 
-			num = (long)QueryScalar(connection, ala.atx.Cs());
-			num2 = (long)QueryScalar(connection, ala.atx.CS());
+			applicationId = (long)QueryScalar(connection, ala.atx.Cs());
+			schemaVersion = (long)QueryScalar(connection, ala.atx.CS());
 			flag = QueryScalar(connection, ala.atx.da()) != null;
 		}
 		catch (SqliteException ex) when (ex.SqliteErrorCode == 11 || ex.SqliteErrorCode == 26)
@@ -363,24 +363,24 @@ public static class SqliteNcResultStorage
 			throw new InvalidDataException(path + ala.atx.dB() + ex.Message, ex);
 		}
 
-		if (num != ApplicationId)
+		if (applicationId != ApplicationId)
 		{
-			throw new InvalidDataException($"{path}{ala.atx.db()}{num}{ala.atx.Cu()}{ApplicationId}{ala.atx.aL()}");
+			throw new InvalidDataException($"{path}{ala.atx.db()}{applicationId}{ala.atx.Cu()}{ApplicationId}{ala.atx.aL()}");
 		}
 
-		if (num2 > SchemaVersion)
+		if (schemaVersion > SchemaVersion)
 		{
-			InvalidDataException ex2 = new InvalidDataException($"{path}{ala.atx.dC()}{num2}{ala.atx.Cv()}{SchemaVersion}{ala.atx.aL()}");
+			InvalidDataException ex2 = new InvalidDataException($"{path}{ala.atx.dC()}{schemaVersion}{ala.atx.Cv()}{SchemaVersion}{ala.atx.aL()}");
 			// The Data entry is what IsNewerSchema looks for. Its value is the file's version, for
 			// example 5 when this build supports 4.
-			ex2.Data[ala.atx.dc()] = (int)num2;
+			ex2.Data[ala.atx.dc()] = (int)schemaVersion;
 			throw ex2;
 		}
 
 		// Versions below 1 are rejected, for example 0 in a database whose version was never set.
-		if (num2 < 1)
+		if (schemaVersion < 1)
 		{
-			throw new InvalidDataException($"{path}{ala.atx.dC()}{num2}{ala.atx.Cv()}{SchemaVersion}{ala.atx.aL()}");
+			throw new InvalidDataException($"{path}{ala.atx.dC()}{schemaVersion}{ala.atx.Cv()}{SchemaVersion}{ala.atx.aL()}");
 		}
 
 		// The third query must return a non-null value, or the file is not taken as a result file.
@@ -390,7 +390,7 @@ public static class SqliteNcResultStorage
 		}
 
 		// The result is always in 1..SchemaVersion.
-		return (int)num2;
+		return (int)schemaVersion;
 	}
 
 	public static bool IsNewerSchema(Exception exception)
