@@ -1,6 +1,5 @@
 using System.Xml;
 using System.Xml.Linq;
-using Hi.Common.Messages;
 using Hi.Common.XmlUtils;
 using Hi.Geom;
 
@@ -57,7 +56,7 @@ internal static class ModelXml
 
     /// <summary>The object whose element is the first child of <paramref name="wrapper"/>.</summary>
     public static T Child<T>(XElement wrapper, string baseDirectory)
-        => XFactory.GenByChild<T>(wrapper, baseDirectory, (IProgress<IMessage>)null);
+        => XFactory.GenByChild<T>(wrapper, baseDirectory, null);
 
     /// <summary>
     /// An object loaded from a file: the element <c>{name}File</c> keeps the file path relative to

@@ -511,7 +511,7 @@ public static class SqliteNcLuggageStorage
                     // the + 1. A range lying wholly outside gives first >= last and writes
                     // nothing, yet still counts as processed.
                     long first = Math.Max(rangeFirst, meta.FirstStepIndex);
-                    long last = Math.Min((long)rangeLast, meta.LastStepIndex + 1L);
+                    long last = Math.Min(rangeLast, meta.LastStepIndex + 1L);
                     for (long firstInChunk = first; firstInChunk < last; firstInChunk += chunkSteps)
                     {
                         if (cancellationToken.IsCancellationRequested)

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Common;
 using System.Globalization;
 using System.IO;
 using System.Text;
@@ -386,7 +385,7 @@ public sealed class SqliteNcResultAmender : IDisposable
     /// <returns>展開したバンドル。行が存在しない場合は <see langword="null"/>。</returns>
     private BundleReader BindBundle(SqliteCommand command, string bundleName, int transaction)
     {
-        ( (DbParameter)command.Parameters[0] ).Value = (long)transaction;
+        command.Parameters[0].Value = (long)transaction;
 
         int routeSectionId,
             accumBranchId,
@@ -402,7 +401,7 @@ public sealed class SqliteNcResultAmender : IDisposable
 
         // The read buffer can be longer than this blob, so only the first caret bytes are passed
         // on.
-        return BundleReader.Attach(Bundle.Import(bundleName, transaction, routeSectionId, accumBranchId, (ReadOnlySpan<byte>)bundleReadBuffer.AsSpan(0, caret), (byte[])null));
+        return BundleReader.Attach(Bundle.Import(bundleName, transaction, routeSectionId, accumBranchId, bundleReadBuffer.AsSpan(0, caret), null));
     }
 
     /// <summary>
@@ -429,10 +428,10 @@ public sealed class SqliteNcResultAmender : IDisposable
         ReadOnlySpan<byte> binary = bundleWriter.Compress(bundleBlob);
 
         SqliteParameterCollection parameters = command.Parameters;
-        ( (DbParameter)parameters[0] ).Value = 1L;
-        ( (DbParameter)parameters[1] ).Value = (long)bundleBlob.Length;
-        ( (DbParameter)parameters[2] ).Value = binary.ToArray();
-        ( (DbParameter)parameters[3] ).Value = (long)target.GetIndex();
+        parameters[0].Value = 1L;
+        parameters[1].Value = (long)bundleBlob.Length;
+        parameters[2].Value = binary.ToArray();
+        parameters[3].Value = (long)target.GetIndex();
 
         // Anything other than exactly one updated row means the bundle row has vanished or is not
         // unique, and the exception rolls the batch back.
@@ -454,8 +453,8 @@ public sealed class SqliteNcResultAmender : IDisposable
 
         if ( shouldApply )
         {
-            ( (DbParameter)amendStatusUpdateCommand.Parameters[0] ).Value = statusText;
-            ( (DbParameter)amendStatusUpdateCommand.Parameters[1] ).Value = currentTime;
+            amendStatusUpdateCommand.Parameters[0].Value = statusText;
+            amendStatusUpdateCommand.Parameters[1].Value = currentTime;
             amendStatusUpdateCommand.ExecuteNonQuery();
         }
 
@@ -641,8 +640,8 @@ public sealed class SqliteNcResultAmender : IDisposable
         bool updated = false;
 
         // ステップの区分値を直接更新する。
-        ( (DbParameter)stepSectionUpdateCommand.Parameters[0] ).Value = (long)sectionOrder;
-        ( (DbParameter)stepSectionUpdateCommand.Parameters[1] ).Value = (long)brief.StepIndex;
+        stepSectionUpdateCommand.Parameters[0].Value = (long)sectionOrder;
+        stepSectionUpdateCommand.Parameters[1].Value = (long)brief.StepIndex;
         // A changed ncsteps row alone is enough to count the step as applied.
         if ( stepSectionUpdateCommand.ExecuteNonQuery() != 0 )
         {
