@@ -29,7 +29,7 @@ namespace Analysis
             // MillingForceLuggage.NoCut.
             if (brief != null && brief.IsNoCut && HasZeroedRecords(data))
             {
-                return data.AsSpan(0, 8).ToArray();
+                return data.AsSpan(0, HeaderSize).ToArray();
             }
             return CompressRecords(data);
         }
