@@ -116,10 +116,9 @@ namespace Hi.SessionCommands
                     break;
             }
 
-            string machiningMotionResolutionName = displayName;
-            if (!string.IsNullOrEmpty(machiningMotionResolutionName))
+            if (!string.IsNullOrEmpty(displayName))
             {
-                return $"{text[TextResourceManager.Keys.Command.machiningresolution]}:{machiningMotionResolutionName}";
+                return $"{text[TextResourceManager.Keys.Command.machiningresolution]}:{displayName}";
             }
             return text[TextResourceManager.Keys.Command.machiningresolution];
         }
