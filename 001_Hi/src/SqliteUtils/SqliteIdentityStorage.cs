@@ -131,7 +131,7 @@ public sealed class SqliteIdentityStorage
         {
             await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
         }
-        catch (SqliteException e) when (e.SqliteErrorCode == 19) // SQLITE_CONSTRAINT
+        catch (SqliteException e) when (e.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT)
         {
             return IdentityResult.Failed(new IdentityError { Code = nameof(CreateUserAsync), Description = e.Message });
         }

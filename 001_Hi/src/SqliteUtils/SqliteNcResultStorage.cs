@@ -358,7 +358,7 @@ public static class SqliteNcResultStorage
 			schemaVersion = (long)QueryScalar(connection, ala.atx.CS());
 			flag = QueryScalar(connection, ala.atx.da()) != null;
 		}
-		catch (SqliteException ex) when (ex.SqliteErrorCode == 11 || ex.SqliteErrorCode == 26)
+		catch (SqliteException ex) when (ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_CORRUPT || ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_NOTADB)
 		{
 			throw new InvalidDataException(path + ala.atx.dB() + ex.Message, ex);
 		}
@@ -452,7 +452,7 @@ public static class SqliteNcResultStorage
 						return true;
 					}
 				}
-				catch (SqliteException ex) when (ex.SqliteErrorCode != 5 && ex.SqliteErrorCode != 6)
+				catch (SqliteException ex) when (ex.SqliteErrorCode != SQLitePCL.raw.SQLITE_BUSY && ex.SqliteErrorCode != SQLitePCL.raw.SQLITE_LOCKED)
 				{
 				}
 
@@ -470,12 +470,12 @@ public static class SqliteNcResultStorage
 			// The result is the inverse of the mode match: a matching mode means not finalized.
 			return !string.Equals(obj as string, ala.atx.Dz(), StringComparison.OrdinalIgnoreCase);
 		}
-		catch (SqliteException ex2) when (ex2.SqliteErrorCode == 5 || ex2.SqliteErrorCode == 6)
+		catch (SqliteException ex2) when (ex2.SqliteErrorCode == SQLitePCL.raw.SQLITE_BUSY || ex2.SqliteErrorCode == SQLitePCL.raw.SQLITE_LOCKED)
 		{
 			diagnosis = ex2.Message;
 			return true;
 		}
-		catch (SqliteException ex3) when (ex3.SqliteErrorCode == 13)
+		catch (SqliteException ex3) when (ex3.SqliteErrorCode == SQLitePCL.raw.SQLITE_FULL)
 		{
 			diagnosis = ex3.Message;
 			return false;

@@ -353,7 +353,7 @@ namespace Hi.SqliteUtils
                 {
                     _insertSyntaxPiece.ExecuteNonQuery();
                 }
-                catch (SqliteException ex) when (ex.SqliteErrorCode==19) // SQLITE_CONSTRAINT
+                catch (SqliteException ex) when (ex.SqliteErrorCode==SQLitePCL.raw.SQLITE_CONSTRAINT)
                 {
                     throw new ArgumentException($"program_piece_id={pieceId} 不存在；写入 SyntaxPiece 会违反外键约束。", nameof(pieceId), ex);
                 }
@@ -440,7 +440,7 @@ namespace Hi.SqliteUtils
                         cmd.CommandTimeout=2;
                         lock_state=cmd.ExecuteScalar();
                     }
-                    catch (SqliteException ex) when (ex.SqliteErrorCode is 5 or 6) // SQLITE_BUSY / SQLITE_LOCKED
+                    catch (SqliteException ex) when (ex.SqliteErrorCode is SQLitePCL.raw.SQLITE_BUSY or SQLitePCL.raw.SQLITE_LOCKED)
                     {
                         throw new InvalidOperationException("SQLite 写后锁定枚举失败："+DatabasePath+"。", ex);
                     }
