@@ -132,24 +132,24 @@ namespace Hi.SessionCommands
                                 PathAccess.Write, out outputPath, out var outputRefusal);
                         // The head is read only once the relative path has resolved under the
                         // workpiece base directory with read-write access.
-                        var head1 = allowed ? CubeTreeFile.CheckHead(outputPath) : CubeTreeFileHeadCheck.None;
-                        var head12ManualConfirm = false;
+                        var headCheck = allowed ? CubeTreeFile.CheckHead(outputPath) : CubeTreeFileHeadCheck.None;
+                        var invalidAfterConfirm = false;
                         // An existing file with an invalid head is overwritten only after the user
                         // confirms. If the user declines, the action returns without writing.
-                        if (head1 == CubeTreeFileHeadCheck.Invalid)
+                        if (headCheck == CubeTreeFileHeadCheck.Invalid)
                         {
                             if (!sessionShell.ConfirmOverwrite(RelFile))
                                 return;
                             // The head is read again after confirmation. If it is still invalid, a
                             // warning is posted before the write.
-                            head1 = CubeTreeFile.CheckHead(outputPath);
-                            head12ManualConfirm = head1 == CubeTreeFileHeadCheck.Invalid;
+                            headCheck = CubeTreeFile.CheckHead(outputPath);
+                            invalidAfterConfirm = headCheck == CubeTreeFileHeadCheck.Invalid;
                         }
 
                         var info = allowed ? new FileInfo(outputPath) : null;
                         // `info` is null when `allowed` is false. A Valid head implies `allowed`,
                         // so the short-circuit keeps `info.Exists` from being read on null.
-                        var hasValidFile = head1 == CubeTreeFileHeadCheck.Valid
+                        var hasValidFile = headCheck == CubeTreeFileHeadCheck.Valid
                              && info.Exists;
                         // A valid, existing, non-empty file is never overwritten. A valid but
                         // zero-length file falls through to the write with a warning.
@@ -159,7 +159,7 @@ namespace Hi.SessionCommands
                                 $"FilePath = {RelFile} contains meaningful data. We will not overwrite it.", null);
                             return;
                         }
-                        if (head12ManualConfirm)
+                        if (invalidAfterConfirm)
                             MessageUtil.SystemWarningFmt(sessionShell.ShellProgress, "MeshedFile",
                                 $"FilePath = {RelFile} may be overwritten, ensure no loss of important data.", null);
                         else if (hasValidFile)
