@@ -348,92 +348,92 @@ public static class BuiltInStepColorTrees {
             Name = Text(CollisionLeafName, culture),
             ShortName = ShortText(CollisionLeafName, CollisionLeafName, culture),
             Hue_deg = 00,
-            When = StepColorCondition.All(StepColorTerm.HasValue(VK.Collide))
+            When = StepColorCondition.All(StepColorTerm.HasValue(StepPropertyKeys.Collide))
         });
         t.Nodes.Add(new StepColorLeaf {
             Id = RapidCutLeafId,
             Name = Text(RapidCutLeafName, culture),
             ShortName = ShortText(RapidCutLeafName, RapidCutLeafName, culture),
             Hue_deg = 00,
-            When = StepColorCondition.All(new StepColorTerm(VK.RapidCut, StepColorOp.Eq, 1))
+            When = StepColorCondition.All(new StepColorTerm(StepPropertyKeys.RapidCut, StepColorOp.Eq, 1))
         });
         // The group matches only when Geom equals 1. Its children therefore only ever see steps
         // that touch material.
         StepColorGroup cuttingGroup = new() {
             Id = CuttingGroupId,
             Name = Text(CuttingGroupName, culture),
-            When = StepColorCondition.All(new StepColorTerm(VK.Geom, StepColorOp.Eq, 1)),
+            When = StepColorCondition.All(new StepColorTerm(StepPropertyKeys.Geom, StepColorOp.Eq, 1)),
             Children = {
                 new StepColorLeaf {
                     Id = StressOverloadLeafId,
                     Name = Text(StressOverloadLeafName, culture),
                     ShortName = ShortText(StressOverloadLeafName, StressOverloadLeafShortName, culture),
                     Hue_deg = 28f,
-                    ValueKey = VK.StressRat,
-                    When = StepColorCondition.All(new StepColorTerm(VK.StressRat, StepColorOp.Ge, StressOverloadRatio))
+                    ValueKey = StepPropertyKeys.StressRat,
+                    When = StepColorCondition.All(new StepColorTerm(StepPropertyKeys.StressRat, StepColorOp.Ge, StressOverloadRatio))
                 },
                 new StepColorLeaf {
                     Id = HighBreakageProbabilityLeafId,
                     Name = Text(HighBreakageProbabilityLeafName, culture),
                     ShortName = ShortText(HighBreakageProbabilityLeafName, HighBreakageProbabilityLeafShortName, culture),
                     Hue_deg = 28f,
-                    ValueKey = VK.BreakageProbRat,
-                    When = StepColorCondition.All(new StepColorTerm(VK.BreakageProbRat, StepColorOp.Ge, StressOverloadRatio))
+                    ValueKey = StepPropertyKeys.BreakageProbRat,
+                    When = StepColorCondition.All(new StepColorTerm(StepPropertyKeys.BreakageProbRat, StepColorOp.Ge, StressOverloadRatio))
                 },
                 new StepColorLeaf {
                     Id = SpindleTorqueSustainedOverloadLeafId,
                     Name = Text(SpindleTorqueSustainedOverloadLeafName, culture),
                     ShortName = ShortText(SpindleTorqueSustainedOverloadLeafName, SpindleTorqueSustainedOverloadLeafShortName, culture),
                     Hue_deg = 28f,
-                    ValueKey = VK.SpdlRat,
-                    When = StepColorCondition.All(new StepColorTerm(VK.SpdlTrqRat, StepColorOp.Gt, SpindleOverloadRatio), new StepColorTerm(VK.SpdlSustainRat, StepColorOp.Ge, SpindleOverloadRatio))
+                    ValueKey = StepPropertyKeys.SpdlRat,
+                    When = StepColorCondition.All(new StepColorTerm(StepPropertyKeys.SpdlTrqRat, StepColorOp.Gt, SpindleOverloadRatio), new StepColorTerm(StepPropertyKeys.SpdlSustainRat, StepColorOp.Ge, SpindleOverloadRatio))
                 },
                 new StepColorLeaf {
                     Id = SpindlePowerSustainedOverloadLeafId,
                     Name = Text(SpindlePowerSustainedOverloadLeafName, culture),
                     ShortName = ShortText(SpindlePowerSustainedOverloadLeafName, SpindlePowerSustainedOverloadLeafShortName, culture),
                     Hue_deg = 28f,
-                    ValueKey = VK.SpdlRat,
-                    When = StepColorCondition.All(new StepColorTerm(VK.SpdlPwrRat, StepColorOp.Gt, SpindleOverloadRatio), new StepColorTerm(VK.SpdlSustainRat, StepColorOp.Ge, SpindleOverloadRatio))
+                    ValueKey = StepPropertyKeys.SpdlRat,
+                    When = StepColorCondition.All(new StepColorTerm(StepPropertyKeys.SpdlPwrRat, StepColorOp.Gt, SpindleOverloadRatio), new StepColorTerm(StepPropertyKeys.SpdlSustainRat, StepColorOp.Ge, SpindleOverloadRatio))
                 },
                 new StepColorLeaf {
                     Id = SpindleTorqueOverloadLeafId,
                     Name = Text(SpindleTorqueOverloadLeafName, culture),
                     ShortName = ShortText(SpindleTorqueOverloadLeafName, SpindleTorqueOverloadLeafShortName, culture),
                     Hue_deg = 50f,
-                    ValueKey = VK.SpdlRat,
-                    When = StepColorCondition.All(new StepColorTerm(VK.SpdlTrqBrief, StepColorOp.Gt, SpindleOverloadRatio))
+                    ValueKey = StepPropertyKeys.SpdlRat,
+                    When = StepColorCondition.All(new StepColorTerm(StepPropertyKeys.SpdlTrqBrief, StepColorOp.Gt, SpindleOverloadRatio))
                 },
                 new StepColorLeaf {
                     Id = SpindlePowerOverloadLeafId,
                     Name = Text(SpindlePowerOverloadLeafName, culture),
                     ShortName = ShortText(SpindlePowerOverloadLeafName, SpindlePowerOverloadLeafShortName, culture),
                     Hue_deg = 50f,
-                    ValueKey = VK.SpdlPwrBrief,
-                    When = StepColorCondition.All(new StepColorTerm(VK.SpdlPwrBrief, StepColorOp.Gt, SpindleOverloadRatio))
+                    ValueKey = StepPropertyKeys.SpdlPwrBrief,
+                    When = StepColorCondition.All(new StepColorTerm(StepPropertyKeys.SpdlPwrBrief, StepColorOp.Gt, SpindleOverloadRatio))
                 },
                 new StepColorLeaf {
                     Id = SpindleOverheatLeafId,
                     Name = Text(SpindleOverheatLeafName, culture),
                     ShortName = ShortText(SpindleOverheatLeafName, SpindleOverheatLeafShortName, culture),
                     Hue_deg = 50f,
-                    ValueKey = VK.SpdlOvhRat,
-                    When = StepColorCondition.All(StepColorTerm.HasValue(VK.SpdlPwrBrief), new StepColorTerm(VK.SpdlOvhRat, StepColorOp.Ge, SpindleOverheatRatio))
+                    ValueKey = StepPropertyKeys.SpdlOvhRat,
+                    When = StepColorCondition.All(StepColorTerm.HasValue(StepPropertyKeys.SpdlPwrBrief), new StepColorTerm(StepPropertyKeys.SpdlOvhRat, StepColorOp.Ge, SpindleOverheatRatio))
                 },
                 new StepColorLeaf {
                     Id = ThermalStressOverloadLeafId,
                     Name = Text(ThermalStressOverloadLeafName, culture),
                     ShortName = ShortText(ThermalStressOverloadLeafName, ThermalStressOverloadLeafShortName, culture),
                     Hue_deg = 80f,
-                    ValueKey = VK.ThrmlRat,
-                    When = StepColorCondition.All(new StepColorTerm(VK.ThrmlRat, StepColorOp.Ge, ThermalStressOverloadRatio))
+                    ValueKey = StepPropertyKeys.ThrmlRat,
+                    When = StepColorCondition.All(new StepColorTerm(StepPropertyKeys.ThrmlRat, StepColorOp.Ge, ThermalStressOverloadRatio))
                 },
                 new StepColorLeaf {
                     Id = LoadNotEvaluatedLeafId,
                     Name = Text(LoadNotEvaluatedLeafName, culture),
                     ShortName = ShortText(LoadNotEvaluatedLeafName, LoadNotEvaluatedLeafShortName, culture),
                     Hue_deg = 210f,
-                    When = StepColorCondition.Any(StepColorTerm.NoValue(VK.StressRat), StepColorTerm.NoValue(VK.SpdlTrqBrief), StepColorTerm.NoValue(VK.SpdlPwrBrief))
+                    When = StepColorCondition.Any(StepColorTerm.NoValue(StepPropertyKeys.StressRat), StepColorTerm.NoValue(StepPropertyKeys.SpdlTrqBrief), StepColorTerm.NoValue(StepPropertyKeys.SpdlPwrBrief))
                 },
                 new StepColorLeaf {
                     Id = NormalCuttingLeafId,
@@ -453,7 +453,7 @@ public static class BuiltInStepColorTrees {
             Name = Text(AirCutLeafName, culture),
             ShortName = ShortText(AirCutLeafName, AirCutLeafShortName, culture),
             Hue_deg = 180f,
-            When = StepColorCondition.All(new StepColorTerm(VK.Geom, StepColorOp.Eq, 0), new StepColorTerm(VK.Rapid, StepColorOp.Eq, 0))
+            When = StepColorCondition.All(new StepColorTerm(StepPropertyKeys.Geom, StepColorOp.Eq, 0), new StepColorTerm(StepPropertyKeys.Rapid, StepColorOp.Eq, 0))
         });
         // The rapid leaf has no When condition and is placed last among the top-level nodes.
         t.Nodes.Add(new StepColorLeaf {
@@ -479,14 +479,14 @@ public static class BuiltInStepColorTrees {
             Name = Text(CollisionLeafName, culture),
             ShortName = ShortText(CollisionLeafName, CollisionLeafName, culture),
             Hue_deg = 00,
-            When = StepColorCondition.All(StepColorTerm.HasValue(VK.Collide))
+            When = StepColorCondition.All(StepColorTerm.HasValue(StepPropertyKeys.Collide))
         });
         t.Nodes.Add(new StepColorLeaf {
             Id = RapidCutLeafId,
             Name = Text(RapidCutLeafName, culture),
             ShortName = ShortText(RapidCutLeafName, RapidCutLeafName, culture),
             Hue_deg = 00,
-            When = StepColorCondition.All(new StepColorTerm(VK.RapidCut, StepColorOp.Eq, 1))
+            When = StepColorCondition.All(new StepColorTerm(StepPropertyKeys.RapidCut, StepColorOp.Eq, 1))
         });
         // This single leaf covers every step where Geom equals 1. Its hue of 210 matches the Load
         // not evaluated leaf of the full scheme, so material contact looks the same whether or not
@@ -496,14 +496,14 @@ public static class BuiltInStepColorTrees {
             Name = Text(CuttingLeafName, culture),
             ShortName = ShortText(CuttingLeafName, CuttingLeafShortName, culture),
             Hue_deg = 210,
-            When = StepColorCondition.All(new StepColorTerm(VK.Geom, StepColorOp.Eq, 1))
+            When = StepColorCondition.All(new StepColorTerm(StepPropertyKeys.Geom, StepColorOp.Eq, 1))
         });
         t.Nodes.Add(new StepColorLeaf {
             Id = AirCutLeafId,
             Name = Text(AirCutLeafName, culture),
             ShortName = ShortText(AirCutLeafName, AirCutLeafShortName, culture),
             Hue_deg = 180f,
-            When = StepColorCondition.All(new StepColorTerm(VK.Geom, StepColorOp.Eq, 0), new StepColorTerm(VK.Rapid, StepColorOp.Eq, 0))
+            When = StepColorCondition.All(new StepColorTerm(StepPropertyKeys.Geom, StepColorOp.Eq, 0), new StepColorTerm(StepPropertyKeys.Rapid, StepColorOp.Eq, 0))
         });
         t.Nodes.Add(new StepColorLeaf {
             Id = RapidLeafId,

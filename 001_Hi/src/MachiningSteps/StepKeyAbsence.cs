@@ -8,9 +8,9 @@ public sealed class StepKeyAbsence
 {
     private static readonly string[] SpindleKeys =
     [
-        Hi.MachiningProcs.VK.SpdlRat, Hi.MachiningProcs.VK.SpdlTrqRat, Hi.MachiningProcs.VK.SpdlPwrRat,
-        Hi.MachiningProcs.VK.SpdlSustainRat, Hi.MachiningProcs.VK.SpdlTrqBrief, Hi.MachiningProcs.VK.SpdlPwrBrief,
-        Hi.MachiningProcs.VK.SpdlOvhRat,
+        Hi.MachiningProcs.StepPropertyKeys.SpdlRat, Hi.MachiningProcs.StepPropertyKeys.SpdlTrqRat, Hi.MachiningProcs.StepPropertyKeys.SpdlPwrRat,
+        Hi.MachiningProcs.StepPropertyKeys.SpdlSustainRat, Hi.MachiningProcs.StepPropertyKeys.SpdlTrqBrief, Hi.MachiningProcs.StepPropertyKeys.SpdlPwrBrief,
+        Hi.MachiningProcs.StepPropertyKeys.SpdlOvhRat,
     ];
 
     private StepKeyAbsence(IReadOnlySet<string> keys, string spindleCapabilityFile)

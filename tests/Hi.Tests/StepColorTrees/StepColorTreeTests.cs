@@ -69,8 +69,8 @@ public class StepColorTreeTests
 
         var state = BuiltInStepColorTrees.NewMachiningState().Compile();
         Assert.Equal(BuiltInStepColorTrees.HighBreakageProbabilityLeafId, state.Classify(Values(state,
-            (VK.Geom, 1), (VK.StressRat, 0.5), (VK.SpdlTrqBrief, 0.5), (VK.SpdlPwrBrief, 0.5), (VK.BreakageProbRat, 2)), out _));
-        Assert.Equal(BuiltInStepColorTrees.ThermalStressOverloadLeafId, state.Classify(Values(state, (VK.Geom, 1), (VK.ThrmlRat, 2)), out _));
+            (StepPropertyKeys.Geom, 1), (StepPropertyKeys.StressRat, 0.5), (StepPropertyKeys.SpdlTrqBrief, 0.5), (StepPropertyKeys.SpdlPwrBrief, 0.5), (StepPropertyKeys.BreakageProbRat, 2)), out _));
+        Assert.Equal(BuiltInStepColorTrees.ThermalStressOverloadLeafId, state.Classify(Values(state, (StepPropertyKeys.Geom, 1), (StepPropertyKeys.ThrmlRat, 2)), out _));
     }
 
     [Fact]

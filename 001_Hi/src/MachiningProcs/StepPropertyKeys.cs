@@ -1,7 +1,7 @@
 namespace Hi.MachiningProcs;
 
 /// <summary>Step-property keys that the built-in step colour trees read.</summary>
-public static class VK
+public static class StepPropertyKeys
 {
     public const string Geom = nameof(Geom);
     public const string Rapid = nameof(Rapid);
