@@ -31,26 +31,26 @@ public partial class LocalProjectService
         pendingRecompute = null;
         SetupAngleOnlineRequest request = result.Request;
         if (!ValidateSetupAngleRequest(request, messageProgress))
-            return Done(result, K.RequestInvalid);
+            return Done(result, SetupAngleOnlineTexts.RequestInvalid);
 
         var session = MachiningSession;
         if (session is null || ClStrip is null)
         {
             if (messageProgress is not null)
-                MessageUtil.SystemError(messageProgress, K.Pipeline, K.NoProjectLoaded);
-            return Done(result, K.NoProjectLoadedNote);
+                MessageUtil.SystemError(messageProgress, SetupAngleOnlineTexts.Pipeline, SetupAngleOnlineTexts.NoProjectLoaded);
+            return Done(result, SetupAngleOnlineTexts.NoProjectLoadedNote);
         }
 
         // the NC run must have finished: the shots of a live run are incomplete
         if (session.IsRunningNcLinesOnOtherThreads)
         {
             if (messageProgress is not null)
-                MessageUtil.SystemError(messageProgress, K.NcRunBusy, K.NcRunBusyMessage);
-            return Done(result, K.NcRunBusyNote);
+                MessageUtil.SystemError(messageProgress, SetupAngleOnlineTexts.NcRunBusy, SetupAngleOnlineTexts.NcRunBusyMessage);
+            return Done(result, SetupAngleOnlineTexts.NcRunBusyNote);
         }
 
         if (messageProgress is not null)
-            MessageUtil.SystemProgressFmt(messageProgress, K.Run,
+            MessageUtil.SystemProgressFmt(messageProgress, SetupAngleOnlineTexts.Run,
                 $"{toolId}号工具の設定角を求めます （待機{request.ContactSeconds}秒, "
                 + $"開始工程{fromStepIndex}, シコット:{request.ShotRelFile}）");
 
@@ -65,15 +65,15 @@ public partial class LocalProjectService
         if (!window.HasContact)
         {
             if (messageProgress is not null)
-                MessageUtil.SystemErrorFmt(messageProgress, K.Window,
+                MessageUtil.SystemErrorFmt(messageProgress, SetupAngleOnlineTexts.Window,
                     $"{toolId}号工具が工程{fromStepIndex}から突入に達しません "
                     + $"（工程{steps.Count}まで走査。設定角をそのままにしました）");
-            return Done(result, K.WindowNotReachedMessage);
+            return Done(result, SetupAngleOnlineTexts.WindowNotReachedMessage);
         }
         // Contact was found but the requested duration was not reached. The run continues with the
         // shorter window.
         if (!window.Reached && messageProgress is not null)
-            MessageUtil.SystemWarningFmt(messageProgress, K.Window,
+            MessageUtil.SystemWarningFmt(messageProgress, SetupAngleOnlineTexts.Window,
                 $"{window.ResolvedToolId}号工具の最初の工程が{window.Accumulated.TotalSeconds}秒です "
                 + $"（要求{request.ContactSeconds}秒・工程{window.TouchedStepNum}個・工程{fromStepIndex}から）。"
                 + "ある程度の突入と見て、求まった値があれば適用します");
@@ -104,10 +104,10 @@ public partial class LocalProjectService
         if (result.MappedStepNum == 0)
         {
             if (messageProgress is not null)
-                MessageUtil.SystemErrorFmt(messageProgress, K.Map,
+                MessageUtil.SystemErrorFmt(messageProgress, SetupAngleOnlineTexts.Map,
                     $"{window.ResolvedToolId}号工具の工程 {mappingSection.Min}-{mappingSection.Max} にシコットが1個も載りません（シコットF：{request.ShotRelFile}）。"
                     + "シコットF・シコット参照値を合わせる値（相対Z座標・旋回角）をご確認ください");
-            return Done(result, K.MapProducedUsableShots);
+            return Done(result, SetupAngleOnlineTexts.MapProducedUsableShots);
         }
 
         // ---- estimate ----
@@ -128,39 +128,39 @@ public partial class LocalProjectService
         if (estimate is null && markDemands.QueuedAny())
         {
             DiagnoseMarkIngressOutcome(messageProgress, window.ResolvedToolId);
-            return Done(result, K.MarkIngressDeferredRetryMessage);
+            return Done(result, SetupAngleOnlineTexts.MarkIngressDeferredRetryMessage);
         }
         if (estimate is null)
         {
             if (messageProgress is not null)
-                MessageUtil.SystemErrorFmt(messageProgress, K.Estimate,
+                MessageUtil.SystemErrorFmt(messageProgress, SetupAngleOnlineTexts.Estimate,
                     $"工具{window.ResolvedToolId} 設定角: 推定に失敗（工程 {result.MappedStepNum}/{mappingSection.Min}-{mappingSection.Max}）");
-            return Done(result, K.NoScatterObjectsWithSpindleFeedReadout);
+            return Done(result, SetupAngleOnlineTexts.NoScatterObjectsWithSpindleFeedReadout);
         }
 
         // ---- report only ----
         if (!request.ApplyToTool && estimate.AngleFromFourierFit)
         {
             if (messageProgress is not null)
-                MessageUtil.SystemSuccessFmt(messageProgress, K.EstimateFourier,
-                    FormattableStringFactory.Create(K.EstimateFourierFormat, new object[]
+                MessageUtil.SystemSuccessFmt(messageProgress, SetupAngleOnlineTexts.EstimateFourier,
+                    FormattableStringFactory.Create(SetupAngleOnlineTexts.EstimateFourierFormat, new object[]
                     {
                         window.ResolvedToolId, estimate.Angle_deg, estimate.Period_deg,
                         window.Accumulated.TotalSeconds, mappingSection.Min, mappingSection.Max
                     }));
-            return Done(result, K.NotAppliedNote);
+            return Done(result, SetupAngleOnlineTexts.NotAppliedNote);
         }
         if (!request.ApplyToTool)
         {
             if (messageProgress is not null)
-                MessageUtil.SystemSuccessFmt(messageProgress, K.EstimateOnly,
-                    FormattableStringFactory.Create(K.EstimateOnlyFormat, new object[]
+                MessageUtil.SystemSuccessFmt(messageProgress, SetupAngleOnlineTexts.EstimateOnly,
+                    FormattableStringFactory.Create(SetupAngleOnlineTexts.EstimateOnlyFormat, new object[]
                     {
                         window.ResolvedToolId, estimate.Angle_deg, estimate.Period_deg,
                         window.Accumulated.TotalSeconds, mappingSection.Min, mappingSection.Max,
                         estimate.UsedStepNum, estimate.StepNum, estimate.Contrast, estimate.Scatter_deg
                     }));
-            return Done(result, K.NotAppliedNote);
+            return Done(result, SetupAngleOnlineTexts.NotAppliedNote);
         }
 
         // ---- safety gate ----
@@ -179,20 +179,20 @@ public partial class LocalProjectService
                 double candidate_deg = WrapDegrees(current_deg + sign * estimate.Angle_deg);
                 double alternative_deg = WrapDegrees(current_deg + sign * estimate.AlternativeAngle_deg);
                 if (messageProgress is not null)
-                    MessageUtil.SystemWarningFmt(messageProgress, K.RefusedAlternative,
-                        FormattableStringFactory.Create(K.RefusedAlternativeFormat, new object[]
+                    MessageUtil.SystemWarningFmt(messageProgress, SetupAngleOnlineTexts.RefusedAlternative,
+                        FormattableStringFactory.Create(SetupAngleOnlineTexts.RefusedAlternativeFormat, new object[]
                         {
                             window.ResolvedToolId, estimate.Angle_deg, refusal,
                             candidate_deg, alternative_deg, candidate_deg
                         }));
             }
             else if (messageProgress is not null)
-                MessageUtil.SystemWarningFmt(messageProgress, K.Refused,
-                    FormattableStringFactory.Create(K.RefusedFormat, new object[]
+                MessageUtil.SystemWarningFmt(messageProgress, SetupAngleOnlineTexts.Refused,
+                    FormattableStringFactory.Create(SetupAngleOnlineTexts.RefusedFormat, new object[]
                     {
                         window.ResolvedToolId, estimate.Angle_deg, refusal
                     }));
-            return Done(result, K.RefusedNotePrefix + refusal);
+            return Done(result, SetupAngleOnlineTexts.RefusedNotePrefix + refusal);
         }
 
         // This is the last cancellation point before the tool is changed. After it, the setup
@@ -210,18 +210,18 @@ public partial class LocalProjectService
         if (Math.Abs(delta) < SetupAngleEstimation.MinDeltaToApply_deg)
         {
             if (messageProgress is not null)
-                MessageUtil.SystemSuccessFmt(messageProgress, K.SmallDelta,
-                    FormattableStringFactory.Create(K.SmallDeltaFormat, new object[]
+                MessageUtil.SystemSuccessFmt(messageProgress, SetupAngleOnlineTexts.SmallDelta,
+                    FormattableStringFactory.Create(SetupAngleOnlineTexts.SmallDeltaFormat, new object[]
                     {
                         window.ResolvedToolId, delta, period_deg, SetupAngleEstimation.MinDeltaToApply_deg
                     }));
-            return Done(result, K.SmallDeltaNotePrefix + delta.ToString("0.###") + K.SmallDeltaNoteSuffix);
+            return Done(result, SetupAngleOnlineTexts.SmallDeltaNotePrefix + delta.ToString("0.###") + SetupAngleOnlineTexts.SmallDeltaNoteSuffix);
         }
 
         // ---- apply ----
         if (!TryApplySetupAngleEstimate(estimate, messageProgress, out double delta_deg))
         {
-            result.RefusalReason = K.MillingToolRejected;
+            result.RefusalReason = SetupAngleOnlineTexts.MillingToolRejected;
             return Done(result, result.RefusalReason);
         }
         result.Applied = true;
@@ -230,13 +230,13 @@ public partial class LocalProjectService
         // pendingRecompute null.
         pendingRecompute = new PendingStepPhysicsRecompute(this, null, messageProgress, cancellationToken);
 
-        return Done(result, K.AppliedNotePrefix + delta_deg.ToString("0.###") + K.AppliedNoteSuffix);
+        return Done(result, SetupAngleOnlineTexts.AppliedNotePrefix + delta_deg.ToString("0.###") + SetupAngleOnlineTexts.AppliedNoteSuffix);
     }
 
     private static SetupAngleOnlineResult Done(SetupAngleOnlineResult result, string note)
     {
         // Before a window is selected, the note is prefixed with the unknown-window text.
-        result.Note = (result.Window?.ToString() ?? K.WindowUnknown) + K.NoteSeparator + note;
+        result.Note = (result.Window?.ToString() ?? SetupAngleOnlineTexts.WindowUnknown) + SetupAngleOnlineTexts.NoteSeparator + note;
         return result;
     }
 
@@ -256,33 +256,33 @@ public partial class LocalProjectService
         if (result.Recompute.Outcome == StepPhysicsRecomputeOutcome.NoProject)
         {
             if (messageProgress is not null)
-                MessageUtil.SystemWarningFmt(messageProgress, K.Recompute,
+                MessageUtil.SystemWarningFmt(messageProgress, SetupAngleOnlineTexts.Recompute,
                     $"ツール{window.ResolvedToolId}（{delta:+0.###;-0.###;0}°）: 物理値を再計算できません（プロジェクト未ロード）。物理値は更新していません（工程{result.Recompute.EndStepIndex}）");
-            return Done(result, K.AppliedNotePrefix + delta.ToString("0.###") + K.RecomputeNoProjectNoteSuffix);
+            return Done(result, SetupAngleOnlineTexts.AppliedNotePrefix + delta.ToString("0.###") + SetupAngleOnlineTexts.RecomputeNoProjectNoteSuffix);
         }
         if (result.Recompute.Outcome is StepPhysicsRecomputeOutcome.CyclePeriodUnavailable or StepPhysicsRecomputeOutcome.Threw)
         {
             if (messageProgress is not null)
-                MessageUtil.SystemWarningFmt(messageProgress, K.Recompute,
+                MessageUtil.SystemWarningFmt(messageProgress, SetupAngleOnlineTexts.Recompute,
                     $"ツール{window.ResolvedToolId}（{delta:+0.###;-0.###;0}°, {window.Accumulated.TotalSeconds}秒, 工程{window.FirstStepIndex}-{window.LastStepIndex}）: 物理値を再計算できません（{result.Recompute.Outcome}）");
-            return Done(result, K.AppliedNotePrefix + delta.ToString("0.###")
-                + K.RecomputeOutcomeNoteSeparator + result.Recompute.Outcome + K.RecomputeFailedNoteSuffix);
+            return Done(result, SetupAngleOnlineTexts.AppliedNotePrefix + delta.ToString("0.###")
+                + SetupAngleOnlineTexts.RecomputeOutcomeNoteSeparator + result.Recompute.Outcome + SetupAngleOnlineTexts.RecomputeFailedNoteSuffix);
         }
         // Failure outcomes have already returned. The Fourier path reports without contrast and
         // scatter.
         if (estimate.AngleFromFourierFit)
         {
             if (messageProgress is not null)
-                MessageUtil.SystemSuccessFmt(messageProgress, K.Recompute,
+                MessageUtil.SystemSuccessFmt(messageProgress, SetupAngleOnlineTexts.Recompute,
                     $"ツール{window.ResolvedToolId}（{delta:+0.###;-0.###;0}°, {window.Accumulated.TotalSeconds}秒, 工程{window.FirstStepIndex}-{window.LastStepIndex}, Fourier½ 2倍フィット）: 物理値を再計算（{result.Recompute.Outcome}, 工程{result.Recompute.BeginStepIndex}-{result.Recompute.EndStepIndex}, 力抽出{result.Recompute.ForceStepCount}）");
-            return Done(result, K.AppliedNotePrefix + delta.ToString("0.###")
-                + K.RecomputeOutcomeNoteSeparator + result.Recompute.Outcome);
+            return Done(result, SetupAngleOnlineTexts.AppliedNotePrefix + delta.ToString("0.###")
+                + SetupAngleOnlineTexts.RecomputeOutcomeNoteSeparator + result.Recompute.Outcome);
         }
         if (messageProgress is not null)
-            MessageUtil.SystemSuccessFmt(messageProgress, K.Recompute,
+            MessageUtil.SystemSuccessFmt(messageProgress, SetupAngleOnlineTexts.Recompute,
                 $"ツール{window.ResolvedToolId}（{delta:+0.###;-0.###;0}°, {window.Accumulated.TotalSeconds}秒, 工程{window.FirstStepIndex}-{window.LastStepIndex}）: 候補{estimate.UsedStepNum}/{estimate.StepNum} コントラスト{estimate.Contrast:0.0}, スキャッター{estimate.Scatter_deg:0.0}°, 物理値を再計算（{result.Recompute.Outcome}, 工程{result.Recompute.BeginStepIndex}-{result.Recompute.EndStepIndex}, 力抽出{result.Recompute.ForceStepCount}）");
-        return Done(result, K.AppliedNotePrefix + delta.ToString("0.###")
-            + K.RecomputeOutcomeNoteSeparator + result.Recompute.Outcome);
+        return Done(result, SetupAngleOnlineTexts.AppliedNotePrefix + delta.ToString("0.###")
+            + SetupAngleOnlineTexts.RecomputeOutcomeNoteSeparator + result.Recompute.Outcome);
     }
 
     /// <summary>
@@ -396,7 +396,7 @@ public partial class LocalProjectService
             }
 
             if (separatedBanks == 0 && messageProgress is not null)
-                MessageUtil.SystemErrorFmt(messageProgress, K.Map,
+                MessageUtil.SystemErrorFmt(messageProgress, SetupAngleOnlineTexts.Map,
                     $"工具{toolId}の "
                         + $"工程 {stepSection.Min}-{stepSection.Max} の 時刻 に シコット が載らないシコットファイルです。"
                         + "シコットF・工具指定 が正しいかご確認ください");
@@ -472,7 +472,7 @@ public partial class LocalProjectService
         if (tool is null)
         {
             if (messageProgress is not null)
-                MessageUtil.SystemWarningFmt(messageProgress, K.AngleApply,
+                MessageUtil.SystemWarningFmt(messageProgress, SetupAngleOnlineTexts.AngleApply,
                     $"工具{estimate.ToolId} 設定角: 適用先工具不明（処理中映像ファイル入力・ClStrip接続中のみ適用可）");
             return false;
         }
@@ -483,13 +483,13 @@ public partial class LocalProjectService
         double updated = WrapDegrees(old + delta);
         tool.SetupAngle_deg = updated;
         if (messageProgress is not null)
-            MessageUtil.SystemSuccessFmt(messageProgress, K.AngleApply,
+            MessageUtil.SystemSuccessFmt(messageProgress, SetupAngleOnlineTexts.AngleApply,
                 $"工具{estimate.ToolId} 設定角: {old}° → {updated}°（処理中映像推定 {estimate.Angle_deg:+.##;-.##;0}°, 周期 {estimate.Period_deg}°）");
 
         if (estimate.AngleFromFourierFit)
         {
             if (messageProgress is not null)
-                MessageUtil.SystemMessageFmt(messageProgress, K.Fit,
+                MessageUtil.SystemMessageFmt(messageProgress, SetupAngleOnlineTexts.Fit,
                     $"工具{estimate.ToolId} 設定角は高調波フィットの2倍周期候補 {estimate.FourierFitToolIds} から採用 "
                     + $"（適用前 {WrapDegrees(old + SetupAngleEstimation.RotationSignConvention * estimate.AngleBeforeFourierFit_deg)}°）");
             // The holder azimuth is written only for a Fourier-fit estimate whose azimuth did not
@@ -502,7 +502,7 @@ public partial class LocalProjectService
                 tool.HolderZeroAzimuthDate = DateTime.UtcNow;
                 tool.HolderZeroAzimuthStand = estimate.HolderZeroAzimuthStand;
                 if (messageProgress is not null)
-                    MessageUtil.SystemMessageFmt(messageProgress, K.RunHolder,
+                    MessageUtil.SystemMessageFmt(messageProgress, SetupAngleOnlineTexts.RunHolder,
                         $"工具{estimate.ToolId} ホルダー 0°方位: {estimate.HolderZeroAzimuth_deg}° をツールに記録（{estimate.TransverseChannels} から推定）");
             }
         }
@@ -510,13 +510,13 @@ public partial class LocalProjectService
             && estimate.CandidatePickedAtTorqueTiming)
         {
             if (messageProgress is not null)
-                MessageUtil.SystemWarningFmt(messageProgress, K.TorqueTimed,
+                MessageUtil.SystemWarningFmt(messageProgress, SetupAngleOnlineTexts.TorqueTimed,
                     $"工具{estimate.ToolId} →{estimate.FluteNum} 本の60..840類で 溝 {estimate.TorqueTimedResidualRatio:0.####}（{SetupAngleEstimation.MinTorqueTimedResidualRatioToApply}以上）と "
                     + $"時期余裕 {estimate.TorqueTimingMargin_deg:0.#}°（{SetupAngleEstimation.MinTorqueTimingMarginToApply_deg:0.#}°以上）が保たれ、トルク畦点と {estimate.TorqueTimedOwnShift_deg:0.#}°（{SetupAngleEstimation.MaxTorqueTimedOwnShiftToApply_deg}°超）ずれる候補でした。"
                     + $"適用で残るコーナーヨウセキ残差が加工点にも残る角度です。(適用値 {WrapDegrees(old + SetupAngleEstimation.RotationSignConvention * estimate.AlternativeAngle_deg)}°)");
         }
         else if (estimate.ScaleFixed && !double.IsNaN(estimate.AlternativeAngle_deg) && messageProgress is not null)
-            MessageUtil.SystemWarningFmt(messageProgress, K.TorqueTimed,
+            MessageUtil.SystemWarningFmt(messageProgress, SetupAngleOnlineTexts.TorqueTimed,
                 $"工具{estimate.ToolId} コーナーヨウセキ数 {estimate.FluteNum}歯の60..840類で 設定角の決定候補は {WrapDegrees(old + SetupAngleEstimation.RotationSignConvention * estimate.AlternativeAngle_deg)}° — 未判別の設定角縁として扱いません");
 
         // delta_deg stays 0 on every false return.

@@ -50,7 +50,7 @@ public partial class LocalProjectService
 
     /// <summary>Reports what the mark-ingress demands of an estimate left queued.</summary>
     private void DiagnoseMarkIngressOutcome(IProgress<IMessage> messageProgress, int toolId)
-        => messageProgress?.SystemWarningFmt(K.Estimate, $"Tool {toolId}: the estimate waits for queued mark ingress.");
+        => messageProgress?.SystemWarningFmt(SetupAngleOnlineTexts.Estimate, $"Tool {toolId}: the estimate waits for queued mark ingress.");
 
     /// <summary>True when <paramref name="step"/> of <paramref name="toolId"/> cut long enough to carry shots.</summary>
     private static bool HasShotTime(MachiningStep step, StepTimeShotUtil.CycleSamplingMode cycleSamplingMode, int toolId)

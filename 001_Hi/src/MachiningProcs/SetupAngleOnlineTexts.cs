@@ -3,7 +3,7 @@ namespace Hi.MachiningProcs;
 /// <summary>
 /// Readable titles and notes of the online setup-angle workflow.
 /// </summary>
-internal static class K
+internal static class SetupAngleOnlineTexts
 {
     public const string RequestInvalid = "The request is invalid.";
     public const string Pipeline = "Setup Angle Pipeline";
