@@ -331,7 +331,7 @@ public static class BuiltInStepColorTrees {
     /// example, "Short name of " + "Rapid cut" gives "Short name of Rapid cut", the key ShortText
     /// looks up. If either side is reworded, every translated short name falls back to English.
     /// </summary>
-    const string GO = "Short name of ";
+    const string ShortNamePrefix = "Short name of ";
     /// <summary>
     /// This builds the full scheme. Collision and rapid cut come first, then a Cutting group that
     /// applies when Geom equals 1, then air cut, then rapid. Inside the group, the physics leaves
@@ -518,7 +518,7 @@ public static class BuiltInStepColorTrees {
     /// A text source is created once per culture name and then reused. Concurrent first calls for
     /// the same name may each build a source, but only one of them is kept.
     /// </summary>
-    static readonly ConcurrentDictionary<string, ICommandTextSource> Go = new(StringComparer.OrdinalIgnoreCase);
+    static readonly ConcurrentDictionary<string, ICommandTextSource> TextSourcesByCulture = new(StringComparer.OrdinalIgnoreCase);
 
     // 色樹名稱文字取自本類別的翻譯資源；英文或未指定文化時直接回傳英文。
     public static string Text(string english, CultureInfo? culture) {
@@ -530,7 +530,7 @@ public static class BuiltInStepColorTrees {
         // The cache is keyed by culture name and ignores case, so "ja" and "JA" share one text
         // source. The source is built from the culture passed on the first call for that name. A
         // missing translation gives null from the source, and then the English text is returned.
-        return Go.GetOrAdd(culture.Name, c => ResourceUtil.GenTextSource(culture, typeof(BuiltInStepColorTrees)))[english] is { } text ? text : english;
+        return TextSourcesByCulture.GetOrAdd(culture.Name, c => ResourceUtil.GenTextSource(culture, typeof(BuiltInStepColorTrees)))[english] is { } text ? text : english;
     }
 
     // ShortName 以 key "Short name of {Name}"（Name 為 English）查翻譯；無 key 或回傳 key 本身時 fallback 到 englishShortName。
@@ -539,8 +539,8 @@ public static class BuiltInStepColorTrees {
         // English short name, not the long name.
         if (englishName == null || culture == null || string.IsNullOrEmpty(culture.Name) || culture.TwoLetterISOLanguageName == "en")
             return englishShortName;
-        ICommandTextSource src = Go.GetOrAdd(culture.Name, c => ResourceUtil.GenTextSource(culture, typeof(BuiltInStepColorTrees)));
-        string key = GO + englishName;
+        ICommandTextSource src = TextSourcesByCulture.GetOrAdd(culture.Name, c => ResourceUtil.GenTextSource(culture, typeof(BuiltInStepColorTrees)));
+        string key = ShortNamePrefix + englishName;
         string text = src[key];
         // Some sources return the key itself when they have no entry, so a result equal to "Short
         // name of …" is treated the same as null. Either way, the English short name is used
