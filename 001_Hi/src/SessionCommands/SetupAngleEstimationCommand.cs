@@ -447,7 +447,7 @@ public class SetupAngleEstimationCommand : ITitleCommand, ISessionCommand, IMake
             : $"T{ToolId.ToString(CultureInfo.InvariantCulture)}";
         // The timing's enum name is spaced into words and used as a localization key, so renaming
         // an enum member also changes the key.
-        var tail = $"{text[Common.NameUtil.SpacePascalWords(Timing.ToString())]}, {tool}, {ContactSeconds.ToString(Texts.G, CultureInfo.InvariantCulture)}{Texts.SecondSuffix}";
+        var tail = $"{text[Common.NameUtil.SpacePascalWords(Timing.ToString())]}, {tool}, {ContactSeconds.ToString(Texts.GeneralNumberFormat, CultureInfo.InvariantCulture)}{Texts.SecondSuffix}";
         // The recording path is appended only when one is set, so an unconfigured command gets a
         // shorter title.
         if (!string.IsNullOrWhiteSpace(ShotRelFile))

@@ -10,7 +10,7 @@ internal static class Texts
     public const string SetupAngleEstimationCouldNotRun = "The setup-angle estimation could not run";
     public const string NextTool = "Next Tool";
     public const string SmartHolder = "Smart Holder";
-    public const string G = "G";
+    public const string GeneralNumberFormat = "G";
     public const string SecondSuffix = " s";
     public const string TitleSeparator = "(";
     public const string TitleSuffix = ")";
