@@ -49,8 +49,7 @@ public sealed record NcResultCompletion(
     {
         get
         {
-            var v = Outcome;
-            return v is NcResultCompletionOutcome.Success or NcResultCompletionOutcome.WctAbsent;
+            return Outcome is NcResultCompletionOutcome.Success or NcResultCompletionOutcome.WctAbsent;
         }
     }
 
