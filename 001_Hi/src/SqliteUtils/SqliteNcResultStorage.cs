@@ -343,8 +343,8 @@ public static class SqliteNcResultStorage
 	/// <summary>打开连接并校验库头，返回格式版本。</summary>
 	internal static int ValidateHeader(SqliteConnection connection, string path, string setupSql)
 	{
-		long num;
-		long num2;
+		long applicationId;
+		long schemaVersion;
 		bool flag;
 		try
 		{
@@ -354,35 +354,33 @@ public static class SqliteNcResultStorage
 				ExecuteSql(connection, setupSql);
 			}
 
-			num = (long)QueryScalar(connection, ala.atx.Cs());
-			num2 = (long)QueryScalar(connection, ala.atx.CS());
+			applicationId = (long)QueryScalar(connection, ala.atx.Cs());
+			schemaVersion = (long)QueryScalar(connection, ala.atx.CS());
 			flag = QueryScalar(connection, ala.atx.da()) != null;
 		}
-		catch (SqliteException ex) when (ex.SqliteErrorCode == 11 || ex.SqliteErrorCode == 26)
+		catch (SqliteException ex) when (ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_CORRUPT || ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_NOTADB)
 		{
 			throw new InvalidDataException(path + ala.atx.dB() + ex.Message, ex);
 		}
 
-		if (num != ApplicationId)
+		if (applicationId != ApplicationId)
 		{
-			throw new InvalidDataException($"{path}{ala.atx.db()}{num}{ala.atx.Cu()}{ApplicationId}{ala.atx.aL()}");
+			throw new InvalidDataException($"{path}{ala.atx.db()}{applicationId}{ala.atx.Cu()}{ApplicationId}{ala.atx.aL()}");
 		}
 
-		if (num2 > SchemaVersion)
+		if (schemaVersion > SchemaVersion)
 		{
-			long num4 = num2;
-			InvalidDataException ex2 = new InvalidDataException($"{path}{ala.atx.dC()}{num4}{ala.atx.Cv()}{SchemaVersion}{ala.atx.aL()}");
+			InvalidDataException ex2 = new InvalidDataException($"{path}{ala.atx.dC()}{schemaVersion}{ala.atx.Cv()}{SchemaVersion}{ala.atx.aL()}");
 			// The Data entry is what IsNewerSchema looks for. Its value is the file's version, for
 			// example 5 when this build supports 4.
-			ex2.Data[ala.atx.dc()] = (int)num2;
+			ex2.Data[ala.atx.dc()] = (int)schemaVersion;
 			throw ex2;
 		}
 
 		// Versions below 1 are rejected, for example 0 in a database whose version was never set.
-		if (num2 < 1)
+		if (schemaVersion < 1)
 		{
-			long num5 = num2;
-			throw new InvalidDataException($"{path}{ala.atx.dC()}{num5}{ala.atx.Cv()}{SchemaVersion}{ala.atx.aL()}");
+			throw new InvalidDataException($"{path}{ala.atx.dC()}{schemaVersion}{ala.atx.Cv()}{SchemaVersion}{ala.atx.aL()}");
 		}
 
 		// The third query must return a non-null value, or the file is not taken as a result file.
@@ -392,7 +390,7 @@ public static class SqliteNcResultStorage
 		}
 
 		// The result is always in 1..SchemaVersion.
-		return (int)num2;
+		return (int)schemaVersion;
 	}
 
 	public static bool IsNewerSchema(Exception exception)
@@ -454,7 +452,7 @@ public static class SqliteNcResultStorage
 						return true;
 					}
 				}
-				catch (SqliteException ex) when (ex.SqliteErrorCode != 5 && ex.SqliteErrorCode != 6)
+				catch (SqliteException ex) when (ex.SqliteErrorCode != SQLitePCL.raw.SQLITE_BUSY && ex.SqliteErrorCode != SQLitePCL.raw.SQLITE_LOCKED)
 				{
 				}
 
@@ -472,12 +470,12 @@ public static class SqliteNcResultStorage
 			// The result is the inverse of the mode match: a matching mode means not finalized.
 			return !string.Equals(obj as string, ala.atx.Dz(), StringComparison.OrdinalIgnoreCase);
 		}
-		catch (SqliteException ex2) when (ex2.SqliteErrorCode == 5 || ex2.SqliteErrorCode == 6)
+		catch (SqliteException ex2) when (ex2.SqliteErrorCode == SQLitePCL.raw.SQLITE_BUSY || ex2.SqliteErrorCode == SQLitePCL.raw.SQLITE_LOCKED)
 		{
 			diagnosis = ex2.Message;
 			return true;
 		}
-		catch (SqliteException ex3) when (ex3.SqliteErrorCode == 13)
+		catch (SqliteException ex3) when (ex3.SqliteErrorCode == SQLitePCL.raw.SQLITE_FULL)
 		{
 			diagnosis = ex3.Message;
 			return false;
