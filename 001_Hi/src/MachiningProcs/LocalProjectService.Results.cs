@@ -65,9 +65,6 @@ public partial class LocalProjectService
             pending.ActualTimesDue = true;
     }
 
-    /// <summary>Refuses <paramref name="operation"/> while a review is open.</summary>
-    private void EnsureNoNcResultReviewOpen(string operation) => ThrowIfNcResultReviewOpen(operation);
-
     /// <summary>The step briefs of steps [begin, end) that the act runner holds.</summary>
     private IEnumerable<StepBrief> StepBriefsInRange(int begin, int end)
     {

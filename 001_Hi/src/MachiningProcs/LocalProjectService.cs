@@ -157,7 +157,7 @@ namespace Hi.MachiningProcs
         private void StartNcResultRecording(string relDirectoryTemplate) {
             if (MachiningProject?.BaseDirectory == null)
                 throw new InvalidOperationException(ala.atx.aDC());
-            EnsureNoNcResultReviewOpen(ala.atx.aDc());
+            ThrowIfNcResultReviewOpen(ala.atx.aDc());
             string template = string.IsNullOrWhiteSpace(relDirectoryTemplate) ? NcResultRecorder.DefaultRelDirectoryTemplate : relDirectoryTemplate.Trim();
             // Called before any state changes, so an invalid template throws with the previous
             // recording untouched.
