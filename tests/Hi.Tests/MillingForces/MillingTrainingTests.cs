@@ -73,32 +73,36 @@ public class MillingTrainingTests
         Assert.Equal(3 * 2 * known.Length, sampleNum);
     }
 
-    [Fact]
-    public void PhaseGroupedTrainingFindsEachStepsBucketAndRecoversTheCoefficients()
+    const int DivisionNum = 24, TrueShift = 7;
+
+    /// <summary>
+    /// Angle buckets of the steps in <paramref name="stepScales"/>: in group j, sample i takes the
+    /// load at angle j + i and its output comes from <paramref name="known"/> at angle
+    /// <see cref="TrueShift"/> + i, times the step's scale. Each step gets a context.
+    /// </summary>
+    static (ConcurrentDictionary<int, List<List<TrainingSample>>> Buckets, Dictionary<int, SampleContext> Contexts) PhaseBuckets(
+        double[] known, params double[] stepScales)
     {
-        const int divisionNum = 24, trueShift = 7, stepNum = 3;
-        var template = new RakeFaceCuttingPara2d();
-        var known = Enumerable.Range(0, template.ElementNum).Select(i => 50.0 + 20 * i).ToArray();
         var random = new Random(11);
         // The cutter is engaged over two thirds of the turn, with an uneven load along it.
         double Load(int angle) => angle < 16 ? 1 + Math.Sin(2 * Math.PI * angle / 16) + 0.05 * angle : 0;
         var inputs = new[] { SampleFlag.Fx, SampleFlag.Fy }.ToDictionary(f => f, f =>
         {
             var direction = known.Select(_ => random.NextDouble()).ToArray();
-            return Enumerable.Range(0, divisionNum)
+            return Enumerable.Range(0, DivisionNum)
                 .Select(a => direction.Select(d => Load(a) * (d + 0.3 * random.NextDouble())).ToArray()).ToArray();
         });
         var buckets = new ConcurrentDictionary<int, List<List<TrainingSample>>>();
         var contexts = new Dictionary<int, SampleContext>();
         var tool = new MillingTool();
-        for (int step = 0; step < stepNum; step++)
+        for (int step = 0; step < stepScales.Length; step++)
         {
-            buckets[step] = Enumerable.Range(0, divisionNum).Select(j => inputs.SelectMany(flag => Enumerable.Range(0, divisionNum)
+            buckets[step] = Enumerable.Range(0, DivisionNum).Select(j => inputs.SelectMany(flag => Enumerable.Range(0, DivisionNum)
                 .Select(i => new TrainingSample
                 {
                     Category = new SampleCategory(step, i, flag.Key),
-                    InputArray = flag.Value[(j + i) % divisionNum],
-                    Output = flag.Value[(trueShift + i) % divisionNum].Zip(known, (x, k) => x * k).Sum(),
+                    InputArray = flag.Value[(j + i) % DivisionNum],
+                    Output = stepScales[step] * flag.Value[(TrueShift + i) % DivisionNum].Zip(known, (x, k) => x * k).Sum(),
                 })).ToList()).ToList();
             contexts[step] = new SampleContext
             {
@@ -106,11 +110,40 @@ public class MillingTrainingTests
                 FluteNum = 1, MachiningTool = tool,
             };
         }
+        return (buckets, contexts);
+    }
+
+    [Fact]
+    public void PhaseGroupedTrainingFindsEachStepsBucketAndRecoversTheCoefficients()
+    {
+        var template = new RakeFaceCuttingPara2d();
+        var known = Enumerable.Range(0, template.ElementNum).Select(i => 50.0 + 20 * i).ToArray();
+        var (buckets, contexts) = PhaseBuckets(known, 1, 1, 1);
 
         var trained = MillingTraining.TrainBySampleContexts(template, SampleFlag.Fx | SampleFlag.Fy, 1, [], contexts,
-            buckets, divisionNum, null, CancellationToken.None, out double correlation, out int sampleNum, out string refusal);
+            buckets, DivisionNum, null, CancellationToken.None, out double correlation, out int sampleNum, out string refusal);
 
         Assert.Null(refusal);
+        Assert.NotNull(trained);
+        for (int i = 0; i < known.Length; i++)
+            Assert.Equal(known[i], trained.GetElementByIndex(i), 6);
+        Assert.Equal(1, correlation, 9);
+    }
+
+    // Buckets 0 to 2 are the valid precise ones; their base samples are off (as from another
+    // feed) and must stay out of the base fit that picks the shifts of buckets 3 to 9.
+    [Fact]
+    public void CorrectedTrainingFitsTheBaseOnTheBaseBucketsAlone()
+    {
+        var template = new RakeFaceCuttingPara2d();
+        var known = Enumerable.Range(0, template.ElementNum).Select(i => 50.0 + 20 * i).ToArray();
+        var (precise, contexts) = PhaseBuckets(known, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1);
+        var (based, _) = PhaseBuckets(known, -10, -10, -10, 1, 1, 1, 1, 1, 1, 1);
+
+        var trained = MillingTraining.TrainWithPreciseSamples(template, template, SampleFlag.Fx | SampleFlag.Fy, 1, [],
+            new HashSet<int> { 0, 1, 2 }, contexts.Where(c => c.Key < 3).ToDictionary(), based, precise, null, DivisionNum,
+            null, CancellationToken.None, out double correlation, out _);
+
         Assert.NotNull(trained);
         for (int i = 0; i < known.Length; i++)
             Assert.Equal(known[i], trained.GetElementByIndex(i), 6);

@@ -508,9 +508,8 @@ public static partial class MillingTraining
                 MillingTrainingStrings.GroupingExternalSamples, null);
         }
 
-        // When any base bucket exists, all sample buckets are flattened, not just the base
-        // buckets; validity filtering below narrows them.
-        var baseSamples = baseBuckets.Count > 0 ? BuildSamplesForFlags(sampleFlag, samplesBuckets) : new List<TrainingSample>();
+        // Only the base buckets are flattened; the valid precise buckets stay out of the base fit.
+        var baseSamples = baseBuckets.Count > 0 ? BuildSamplesForFlags(sampleFlag, baseBuckets) : new List<TrainingSample>();
 
         if (progress != null)
         {
