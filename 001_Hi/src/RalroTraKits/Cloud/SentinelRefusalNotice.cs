@@ -115,7 +115,7 @@ public sealed partial record SentinelRefusalNotice(
             page.StatusText(hiApiStatus), page.StatusText(substituteStatus));
         if (advice is not null) diagnostic += string.Format(CultureInfo.InvariantCulture, page.Advice_, advice);
         var msg = page.Lead + Environment.NewLine + Environment.NewLine
-                  + page.Explanation[cause].Replace("{url}", advice) + Environment.NewLine + Environment.NewLine + diagnostic;
+                  + page.Explanation[cause].Replace("{url}", url) + Environment.NewLine + Environment.NewLine + diagnostic;
         if (url is not null) msg += Environment.NewLine + Environment.NewLine + page.Link + Environment.NewLine + url;
         return new SentinelRefusalNotice(cause, page.Title, msg, url);
     }
