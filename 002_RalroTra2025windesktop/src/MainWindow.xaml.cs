@@ -321,10 +321,11 @@ public partial class MainWindow : Window, IDisposable, INotifyPropertyChanged
         GraphicCacheSlider.IsSnapToTickEnabled = true;
         GraphicCacheSlider.TickFrequency = 10;
 
-        // Setup event handlers for cache controls
-        GraphicCacheLowerLimitTextBox.TextChanged += OnGraphicCacheLimitChanged;
-        GraphicCacheUpperLimitTextBox.TextChanged += OnGraphicCacheLimitChanged;
-        GraphicCacheValueTextBox.TextChanged += OnGraphicCacheValueChanged;
+        // Setup event handlers for cache controls; a typed value is taken when its box loses focus,
+        // so a clamp does not rewrite the text between keystrokes.
+        GraphicCacheLowerLimitTextBox.LostKeyboardFocus += OnGraphicCacheLimitChanged;
+        GraphicCacheUpperLimitTextBox.LostKeyboardFocus += OnGraphicCacheLimitChanged;
+        GraphicCacheValueTextBox.LostKeyboardFocus += OnGraphicCacheValueChanged;
         GraphicCacheSlider.ValueChanged += OnGraphicCacheSliderChanged;
     }
 
@@ -355,10 +356,10 @@ public partial class MainWindow : Window, IDisposable, INotifyPropertyChanged
     /// <summary>
     /// Handle graphic cache limit changed event
     /// </summary>
-    private void OnGraphicCacheLimitChanged(object sender, TextChangedEventArgs e)
+    private void OnGraphicCacheLimitChanged(object sender, RoutedEventArgs e)
     {
-        // Text that does not parse, such as an empty box while typing, is ignored and the last
-        // valid limit is kept.
+        // Text that does not parse, such as an empty box, is ignored and the last valid limit is
+        // kept.
         if (sender is TextBox textBox && double.TryParse(textBox.Text, out double value))
         {
             if (textBox == GraphicCacheLowerLimitTextBox)
@@ -366,8 +367,6 @@ public partial class MainWindow : Window, IDisposable, INotifyPropertyChanged
                 // Ensure lower limit is not negative
                 if (value < 0)
                 {
-                    // Writing the text raises this handler again with "0", which then runs the
-                    // same path with a valid value.
                     value = 0;
                     textBox.Text = "0";
                 }
@@ -413,15 +412,13 @@ public partial class MainWindow : Window, IDisposable, INotifyPropertyChanged
     /// <summary>
     /// Handle graphic cache value changed event (user input)
     /// </summary>
-    private void OnGraphicCacheValueChanged(object sender, TextChangedEventArgs e)
+    private void OnGraphicCacheValueChanged(object sender, RoutedEventArgs e)
     {
-        // Avoid recursive updates when slider changes the value
         var currentText = GraphicCacheValueTextBox.Text;
         var sliderValue = GraphicCacheSlider.Value.ToString("F0");
         
-        // The slider handler writes its value back into this box as "F0" text, which fires this
-        // handler again; when the text already equals the slider value it is skipped, which stops
-        // the two handlers from feeding each other forever.
+        // The slider handler writes its value back into this box as "F0" text; when the text
+        // already equals the slider value it is skipped.
         if (currentText != sliderValue && double.TryParse(GraphicCacheValueTextBox.Text, out double cacheValue))
         {
             // Round to integer since we only display integer values
@@ -458,8 +455,6 @@ public partial class MainWindow : Window, IDisposable, INotifyPropertyChanged
         var roundedValue = Math.Round(e.NewValue);
         // Math.Round rounds halves to even, so 12.5 becomes 12 and 13.5 becomes 14.
         AppService.UserConfig.GraphicCacheMb = (int)roundedValue;
-        // This text change re-enters OnGraphicCacheValueChanged, which sees text equal to the
-        // slider value and returns without saving again.
         GraphicCacheValueTextBox.Text = AppService.UserConfig.GraphicCacheMb.ToString("F0");
         AppService.LooseSaveUserConfig();
     }
